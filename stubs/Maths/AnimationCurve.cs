@@ -62,12 +62,26 @@ namespace UnityEngine
         }
         public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
 
-        public void RemoveKey(int index) => m_Curve.RemoveAt(index);
-
-        public int MoveKey(int index, Keyframe key)
+        // Sets the key's in and out tangents to one slope: the neighbours' slopes blended by weight
+        // (0 evens them out); an end key takes the slope to its one neighbour.
+        public void SmoothTangents(int index, float weight)
         {
-            m_Curve.RemoveAt(index);
-            return AddKey(key);
+            int n = m_Curve.Count;
+            if (index < 0 || index >= n) return;
+            Keyframe k = m_Curve[index];
+            float m;
+            if (n < 2) m = 0f;
+            else if (index == 0) m = Slope(m_Curve[0], m_Curve[1]);
+            else if (index == n - 1) m = Slope(m_Curve[n - 2], m_Curve[n - 1]);
+            else m = (1f + weight) * 0.5f * Slope(m_Curve[index - 1], k) + (1f - weight) * 0.5f * Slope(k, m_Curve[index + 1]);
+            k.inTangent = m; k.outTangent = m;
+            m_Curve[index] = k;
+        }
+
+        static float Slope(Keyframe a, Keyframe b)
+        {
+            float dt = b.time - a.time;
+            return dt != 0f ? (b.value - a.value) / dt : 0f;
         }
 
         public float Evaluate(float time)

@@ -94,7 +94,6 @@ namespace UnityEngine
         {
             int i = 0;
             while (i < n && timeOf(i) < time) i++;
-            if (i == 0 && n > 0 && timeOf(0) >= time) return 0;
             return i;
         }
 

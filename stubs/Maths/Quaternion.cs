@@ -56,15 +56,6 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
         }
 
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = normalized;
-            if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-            angle = 2f * (float)Math.Acos(Math.Min(1f, q.w)) * Mathf.Rad2Deg;
-            float s = (float)Math.Sqrt(Math.Max(0f, 1f - q.w * q.w));
-            axis = s > 1e-5f ? new Vector3(q.x / s, q.y / s, q.z / s) : Vector3.right;
-        }
-
         // Z first, then X, then Y, all about the fixed axes (Unity's order).
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
@@ -101,7 +92,7 @@ namespace UnityEngine
         {
             a %= 360f;
             if (a < 0f) a += 360f;
-            return a >= 360f ? 0f : a;
+            return a >= 360f ? 0f : a + 0f; // + 0f turns -0 into 0
         }
 
         public static Quaternion Normalize(Quaternion q)
@@ -173,8 +164,6 @@ namespace UnityEngine
             return FromBasis(x, y, z);
         }
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-        public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
-        public void SetLookRotation(Vector3 view) { this = LookRotation(view, Vector3.up); }
 
         public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
         {
@@ -192,7 +181,6 @@ namespace UnityEngine
             Vector3 c = Vector3.Cross(a, b);
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + dot));
         }
-        public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
