@@ -16,16 +16,16 @@ namespace Husk.Figure
         Name,
         /// <summary>"Stay." — from a distance as it arrives.</summary>
         Stay,
-        /// <summary>"Come closer." — as it starts to walk toward you.</summary>
-        ComeCloser,
         /// <summary>You are at the front door.</summary>
         DontGo,
+        /// <summary>"Come closer." — as it starts to walk toward you.</summary>
+        ComeCloser,
         /// <summary>You ran while it was stalking you.</summary>
         WhereAreYouGoing,
-        /// <summary>It is close, out of sight behind something.</summary>
-        Breath,
         /// <summary>It has you.</summary>
         FoundYou,
+        /// <summary>It is close, out of sight behind something.</summary>
+        Breath,
     }
 
     /// <summary>

@@ -2,9 +2,6 @@ using System;
 
 namespace Husk.Player
 {
-    /// <summary>How Logan is, by how near anyone else is.</summary>
-    public enum LoganMood { Together, Alone, Isolated }
-
     /// <summary>
     /// Logan's mood: how alone he is, from the distance to the nearest other player and how long
     /// that has lasted.

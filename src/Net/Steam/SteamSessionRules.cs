@@ -4,9 +4,6 @@ using Husk.Core;
 
 namespace Husk.Net.Steam
 {
-    /// <summary>Where a Steam session stands. Off means Steam is not running this time.</summary>
-    public enum SteamSessionState { Off, Idle, OpeningLobby, Hosting, EnteringLobby, Connecting, Joined }
-
     /// <summary>
     /// The decisions behind HUSK's Steam party, as pure functions of plain data so they can be tested without
     /// Steam: the connect strings and Steam addresses, the session's state machine, why a game ended, and refusing
