@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Husk.Day;
 using Husk.Net;
 using UnityEngine;
 

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace Husk.Willie
+namespace Husk.Creatures
 {
     /// <summary>A boat that has vanished rises and shrinks over a second and a half and goes.</summary>
     public class WillieBoatLeaving : MonoBehaviour

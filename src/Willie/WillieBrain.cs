@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace Husk.Willie
+namespace Husk.Creatures
 {
     /// <summary>
     /// What Willie does this instant: which state he is in, who he has his eye on, where he
@@ -90,7 +90,7 @@ namespace Husk.Willie
         public void SomeoneWentOut() => ClockStarted = true;
 
         /// <summary>Whether he is awake at all.</summary>
-        public bool Awake => State != WillieState.Dormant;
+        public bool Awake => State != WillieState.Asleep;
 
         /// <summary>Where he is heading this tick, when that is a walk he chose
         /// himself; a chase walks to the target instead.</summary>
@@ -138,10 +138,10 @@ namespace Husk.Willie
         public bool Laughed { get; private set; }
 
         /// <summary>Somebody whistled: wakes him. No-op unless he is asleep.</summary>
-        public void WhistleTaken() { if (State == WillieState.Dormant) Wake(byWhistle: true); }
+        public void WhistleTaken() { if (State == WillieState.Asleep) Wake(byWhistle: true); }
 
         /// <summary>Wakes him without a whistle. No-op unless he is asleep.</summary>
-        public void WakeNow() { if (State == WillieState.Dormant) Wake(byWhistle: false); }
+        public void WakeNow() { if (State == WillieState.Asleep) Wake(byWhistle: false); }
 
         /// <summary>
         /// Can run between ticks, from WhistleTaken or WakeNow, or inside Tick when WakeAt passes.
@@ -177,7 +177,7 @@ namespace Husk.Willie
             if (ClockStarted) SecondsSinceOut += dt;
 
             // Asleep: he wakes on his own once WakeAt has passed since somebody came out.
-            if (State == WillieState.Dormant)
+            if (State == WillieState.Asleep)
             {
                 // Woken inside this tick, so WokeNow shows now, and the latch is cleared so the
                 // next tick does not show it again. He returns here, so Waking's timer, the laugh
