@@ -88,7 +88,7 @@ namespace Husk.Audio
             get
             {
                 var run = CoopRun.Instance;
-                return run != null && run.IsSpawned && run.Outcome.Value != RunOutcome.Undecided;
+                return run != null && run.IsSpawned && run.Outcome.Value != RunOutcome.None;
             }
         }
 

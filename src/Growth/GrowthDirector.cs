@@ -252,7 +252,7 @@ namespace Husk.Growth
         void ServeUpdate()
         {
             var run = CoopRun.Instance;
-            if (run == null || run.Outcome.Value != CoopOutcome.Running) return;
+            if (run == null || run.Outcome.Value != RunOutcome.None) return;
 
             // On the first served frame, every cell that is not empty is queued, so the first send
             // carries the whole current state to the guests.

@@ -249,7 +249,7 @@ namespace Husk.Net
             if (!RunGoing.Value) return;
             // With no spawned CoopRun, the run counts as not over, so only the leader may go back.
             bool gameOver = CoopRun.Instance != null && CoopRun.Instance.IsSpawned
-                            && CoopRun.Instance.Outcome.Value != (byte)RunOutcome.Ongoing;
+                            && CoopRun.Instance.Outcome.Value != RunOutcome.None;
             if (rules.Leader != rpcParams.Receive.SenderClientId && !gameOver) return;
             CoopNetwork.Instance.ServerBackToLobby(false);
         }

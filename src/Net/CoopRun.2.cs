@@ -355,7 +355,7 @@ namespace Husk.Net
             ServerLoganTick();
             ServerTableTick();
 
-            if (Outcome.Value != RunOutcome.Ongoing)
+            if (Outcome.Value != RunOutcome.None)
             {
                 // lobbyAt is set to -1 on firing, so the return to the lobby is asked for only
                 // once. It runs on real time, not scaled game time.
@@ -473,7 +473,7 @@ namespace Husk.Net
 
             // Checked after the sync, so the last health and states go out before the run is
             // ended.
-            if (rules.Outcome != RunOutcome.Ongoing)
+            if (rules.Outcome != RunOutcome.None)
             {
                 ServerEndRun();
             }
@@ -483,7 +483,7 @@ namespace Husk.Net
         /// on anyone else.</summary>
         public void ServerEscapeEveryone()
         {
-            if (!IsSpawned || !IsServer || rules == null || Outcome.Value != RunOutcome.Ongoing)
+            if (!IsSpawned || !IsServer || rules == null || Outcome.Value != RunOutcome.None)
             {
                 return;
             }
@@ -499,7 +499,7 @@ namespace Husk.Net
             }
 
             SyncAll();
-            if (rules.Outcome != RunOutcome.Ongoing)
+            if (rules.Outcome != RunOutcome.None)
             {
                 ServerEndRun();
             }

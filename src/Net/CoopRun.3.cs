@@ -288,7 +288,7 @@ namespace Husk.Net
             var who = rpcParams.Receive.SenderClientId;
             var p = rules != null ? rules.Find(who) : null;
             // Drops are accepted only while the run is still running.
-            if (p == null || (int)Outcome.Value != (int)RunOutcome.Running) return;
+            if (p == null || (int)Outcome.Value != (int)RunOutcome.None) return;
             // Only a real kind.
             if (kind == 0 || !System.Enum.IsDefined(typeof(Husk.Items.ThingKind), kind)) return;
 

@@ -170,7 +170,7 @@ namespace Husk.Net
         private void ServerLoganTick()
         {
             // Once the run has an outcome, no Logan clock advances and no pulse fires.
-            if (Outcome.Value != RunOutcome.Alive) return;
+            if (Outcome.Value != RunOutcome.None) return;
             LoganTuning.Numbers t = LoganTuning.Current;
             IReadOnlyList<NetPlayer> all = NetPlayer.All;
             for (int i = 0; i < all.Count; i++)

@@ -26,7 +26,7 @@ namespace Husk.Net
             ulong who = rpcParams.Receive.SenderClientId;
             PlaneRules plane = GamePlane;
             var thing = new BagThing((ThingKind)kind, sub, amount);
-            if (plane == null || Outcome.Value != RunOutcome.Running) return;
+            if (plane == null || Outcome.Value != RunOutcome.None) return;
             // Only the things a plane wants — the server is where a tampered game is caught.
             if (thing.kind != ThingKind.PlanePart && thing.kind != ThingKind.PlaneSeat) return;
             Bag bag = ServerBagOf(who);
@@ -58,7 +58,7 @@ namespace Husk.Net
         {
             ulong who = rpcParams.Receive.SenderClientId;
             PlaneRules plane = GamePlane;
-            if (plane == null || Outcome.Value != RunOutcome.Running) return;
+            if (plane == null || Outcome.Value != RunOutcome.None) return;
             // Letting go stops the repair; the plane is pushed only if a repair was in fact
             // stopped.
             if (!holding) { if (plane.StopRepair(who)) PushPlane(); return; }
@@ -72,7 +72,7 @@ namespace Husk.Net
         {
             ulong who = rpcParams.Receive.SenderClientId;
             PlaneRules plane = GamePlane;
-            if (plane == null || Outcome.Value != RunOutcome.Running || !AtThePlane(who)) return;
+            if (plane == null || Outcome.Value != RunOutcome.None || !AtThePlane(who)) return;
             if (!plane.Board(who)) return;
             helping.Remove(who);
             PushPlane();
@@ -102,7 +102,7 @@ namespace Husk.Net
         {
             PlaneRules plane = GamePlane;
             // LeavePlane is tried last, so it runs only while the plane exists and the run is on.
-            if (plane == null || Outcome.Value != RunOutcome.Running || !plane.LeavePlane(who)) return false;
+            if (plane == null || Outcome.Value != RunOutcome.None || !plane.LeavePlane(who)) return false;
             PushPlane();
             if (!TooSoon(who, Ask.GetOut, 2f))
                 PlaneNewsRpc(Texts.Pack("{0} got out of the plane.", NameOf(who)));
@@ -115,7 +115,7 @@ namespace Husk.Net
         void DebugFitAllRpc(RpcParams rpcParams = default)
         {
             PlaneRules plane = GamePlane;
-            if (plane == null || !DebugAllowed.Value || Outcome.Value != RunOutcome.Running) return;
+            if (plane == null || !DebugAllowed.Value || Outcome.Value != RunOutcome.None) return;
             if (plane.AllPartsOn && plane.SeatsFound >= 4) plane.RepairAtOnce();
             else
             {
@@ -141,7 +141,7 @@ namespace Husk.Net
         // Debug: every thing lying at the plane into the player's bag, the keys first.
         void ServerPlaneThingsTo(ulong who)
         {
-            if (PlaneSite.Instance == null || Outcome.Value != RunOutcome.Running) return;
+            if (PlaneSite.Instance == null || Outcome.Value != RunOutcome.None) return;
             var pickups = PlaneSite.Instance.Pickups;
             int goneToBag = 0;
             // Two passes, the keys first, so they reach the bag before anything else.
@@ -191,7 +191,7 @@ namespace Husk.Net
         void ServerPlaneTick()
         {
             PlaneRules plane = GamePlane;
-            if (plane == null || rules == null || Outcome.Value != RunOutcome.Running) return;
+            if (plane == null || rules == null || Outcome.Value != RunOutcome.None) return;
             // ulong.MaxValue stands for no one repairing.
             if (plane.Repairer != ulong.MaxValue)
             {
@@ -228,13 +228,13 @@ namespace Husk.Net
         void ServerTakeOff()
         {
             PlaneRules plane = GamePlane;
-            if (plane == null || rules == null || Outcome.Value != RunOutcome.Running) return;
+            if (plane == null || rules == null || Outcome.Value != RunOutcome.None) return;
             // FlyOff is handed a copy of those aboard, not the plane's own list.
             int flown = rules.FlyOff(new List<ulong>(plane.Aboard));
             SyncAll();
             Debug.Log($"[HUSK co-op] The plane took off with {flown} aboard.");
             // The run ends only if the rules say it is over after this flight.
-            if (rules.Outcome != RunOutcome.Running) ServerEndRun();
+            if (rules.Outcome != RunOutcome.None) ServerEndRun();
         }
 
         /// <summary>News about the plane said to everyone, from the server.</summary>
@@ -328,7 +328,7 @@ namespace Husk.Net
         /// <summary>Open or shut a shut thing at the server, checking how far away the asking player is if asked to.</summary>
         public void ServerOpenOrShut(ulong who, int index, bool checkReach)
         {
-            if (!IsServer || rules == null || Outcome.Value != RunOutcome.Running) return;
+            if (!IsServer || rules == null || Outcome.Value != RunOutcome.None) return;
             if (index < 0 || index >= shutOpen.Count || index >= ShutPlace.All.Count) return;
             RunRules.Player me = rules.Find(who);
             if (me == null || me.state != RunPlayerState.Playing) return;
@@ -428,7 +428,7 @@ namespace Husk.Net
                 body.ServerSetSilenced(!ServerMayTalk(player.id));
                 // After the run is over the tally and silencing still keep up, but no walking is
                 // counted.
-                if (Outcome.Value != RunOutcome.Running) continue;
+                if (Outcome.Value != RunOutcome.None) continue;
                 // Each step measured on the ground from the last place he was seen, only
                 // while he is playing and not away.
                 if (player.state == RunPlayerState.Playing && !player.away
@@ -451,7 +451,7 @@ namespace Husk.Net
         {
             // Ends once only: the rules must say it is over while the shared outcome still says
             // running, and that outcome is set below.
-            if (rules == null || rules.Outcome == RunOutcome.Running || Outcome.Value != RunOutcome.Running) return;
+            if (rules == null || rules.Outcome == RunOutcome.None || Outcome.Value != RunOutcome.None) return;
             Debug.Log($"[HUSK co-op] The run is over: {rules.Outcome}.");
             ServerTableIntoTally();
             // What everyone's run came to, handed to everyone at once and kept as the last one.

@@ -93,7 +93,7 @@ namespace Husk.Net
             {
                 // Only a finished outcome ends the run locally; changes back to InProgress are
                 // ignored.
-                if (now == RunOutcome.InProgress) return;
+                if (now == RunOutcome.None) return;
                 if (Husk.Core.GameManager.Instance != null)
                     Husk.Core.GameManager.Instance.CoopRunOver(now);
                 if (CoopNetwork.Instance != null)
@@ -218,7 +218,7 @@ namespace Husk.Net
         void YukiLeadRpc(Vector3 target, RpcParams rpcParams = default)
         {
             var who = rpcParams.Receive.SenderClientId;
-            if (rules == null || Outcome.Value != RunOutcome.InProgress) return;
+            if (rules == null || Outcome.Value != RunOutcome.None) return;
             // This cooldown is shared by everyone: one lead per 5 seconds for the whole run.
             if (Time.time < yukiLeadAllowedAt) return;
             var body = NetPlayer.Of(who);
@@ -245,7 +245,7 @@ namespace Husk.Net
         void PetDogRpc(RpcParams rpcParams = default)
         {
             var who = rpcParams.Receive.SenderClientId;
-            if (rules == null || Outcome.Value != RunOutcome.InProgress) return;
+            if (rules == null || Outcome.Value != RunOutcome.None) return;
             var player = rules.Find(who);
             if (player == null || player.state != RunRules.State.Up) return;
             // One pet at a time for the whole run, until petSeconds have passed.
@@ -289,7 +289,7 @@ namespace Husk.Net
 
         void ServerTake(ulong who, PickupKind kind, int index, bool checkReach)
         {
-            if (rules == null || Outcome.Value != RunOutcome.InProgress) return;
+            if (rules == null || Outcome.Value != RunOutcome.None) return;
             var player = rules.Find(who);
             if (player == null || player.state != RunRules.State.Up) return;
 

@@ -101,7 +101,7 @@ namespace Husk.Net
                 players.RemoveAll(p => p.id == formerId);
             }
 
-            if (Outcome != RunOutcome.InProgress || Find(id) != null) return;
+            if (Outcome != RunOutcome.None || Find(id) != null) return;
 
             // A player who already escaped is not let back into the run.
             if (state == RunPlayerState.Escaped) return;
@@ -130,7 +130,7 @@ namespace Husk.Net
             var p = Find(id);
             // Only a standing player who is present, in a run still going, takes damage. A zero or
             // negative amount is ignored.
-            if (p == null || p.away || p.state != RunPlayerState.Up || amount <= 0f || Outcome != RunOutcome.InProgress) return false;
+            if (p == null || p.away || p.state != RunPlayerState.Up || amount <= 0f || Outcome != RunOutcome.None) return false;
 
             p.health = Math.Max(0f, p.health - amount);
             // Any hit, even one they survive, loses the progress of whoever they were reviving.
@@ -182,7 +182,7 @@ namespace Husk.Net
         public void Escape(ulong id)
         {
             var p = Find(id);
-            if (p == null || p.away || p.state != RunPlayerState.Up || Outcome != RunOutcome.InProgress) return;
+            if (p == null || p.away || p.state != RunPlayerState.Up || Outcome != RunOutcome.None) return;
             p.state = RunPlayerState.Escaped;
             StopRevivesBy(id);
             CheckEnd();
@@ -194,7 +194,7 @@ namespace Husk.Net
         public int FlyOff(ICollection<ulong> aboard)
         {
             // Once the run has an outcome, taking off changes nothing.
-            if (Outcome != RunOutcome.InProgress) return 0;
+            if (Outcome != RunOutcome.None) return 0;
 
             int escaped = 0;
             foreach (var p in players)
@@ -225,7 +225,7 @@ namespace Husk.Net
             // Nobody can revive themselves through this method. That goes through ReviveSelf.
             if (helping == null || who == null || ReferenceEquals(helping, who)) return false;
 
-            if (helping.away || who.away || Outcome != RunOutcome.InProgress) return false;
+            if (helping.away || who.away || Outcome != RunOutcome.None) return false;
             if (helping.state != RunPlayerState.Up || who.state != RunPlayerState.Downed) return false;
 
             if (distance > reviveReach)
@@ -258,7 +258,7 @@ namespace Husk.Net
         public bool ReviveSelf(ulong id)
         {
             var p = Find(id);
-            if (p == null || p.away || p.state != RunPlayerState.Downed || Outcome != RunOutcome.InProgress) return false;
+            if (p == null || p.away || p.state != RunPlayerState.Downed || Outcome != RunOutcome.None) return false;
             p.revive = 0f;
             p.state = RunPlayerState.Up;
             p.health = Math.Min(maxHealth * p.cap, reviveHealth);
@@ -279,7 +279,7 @@ namespace Husk.Net
         public bool ScareMaySlam(ulong id, float distanceToDoor, bool doorIsExit, bool doorIsOpen)
         {
             var p = Find(id);
-            if (p == null || p.away || p.state != RunPlayerState.Up || Outcome != RunOutcome.InProgress)
+            if (p == null || p.away || p.state != RunPlayerState.Up || Outcome != RunOutcome.None)
                 return false;
             return !doorIsExit && doorIsOpen && distanceToDoor <= ScareSlamReach;
         }
@@ -287,7 +287,7 @@ namespace Husk.Net
         void CheckEnd()
         {
             // The outcome is set only once, and an empty run never ends here.
-            if (Outcome != RunOutcome.InProgress || players.Count == 0) return;
+            if (Outcome != RunOutcome.None || players.Count == 0) return;
 
             bool someoneAlive = false, someoneEscaped = false;
             foreach (var p in players)
@@ -298,7 +298,7 @@ namespace Husk.Net
 
             // An away player still counts by their state, so one who was standing keeps the run
             // going.
-            if (!someoneAlive) Outcome = someoneEscaped ? RunOutcome.Escaped : RunOutcome.Wiped;
+            if (!someoneAlive) Outcome = someoneEscaped ? RunOutcome.Escaped : RunOutcome.AllDowned;
         }
     }
 }
