@@ -247,7 +247,7 @@ namespace Husk.Creatures
             ThingTuning tt = ThingTuning.Load();
             foreach (NetPlayer np in NetPlayer.All)
             {
-                if (!np.IsSpawned || np.State != LifeState.Alive) continue;
+                if (!np.IsSpawned || np.State != RunPlayerState.Up) continue;
                 if (HouseZone.IsNear(np.transform.position)) continue;
 
                 // The head, not the feet.

@@ -304,7 +304,7 @@ namespace Husk.Creatures
 
             foreach (NetPlayer player in NetPlayer.All)
             {
-                if (!player.IsSpawned || player.State != NetPlayerState.Alive) continue;
+                if (!player.IsSpawned || player.State != RunPlayerState.Up) continue;
                 if (HouseZone.IsNear(player.transform.position)) continue;
                 if (GameManager.Instance != null && GameManager.Instance.Plane.IsAboard(player.OwnerClientId)) continue;
                 if (SafeSeat.IsSafe(player.OwnerClientId)) continue;

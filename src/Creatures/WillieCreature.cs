@@ -372,7 +372,7 @@ namespace Husk.Creatures
             players.Clear();
             foreach (NetPlayer p in NetPlayer.All)
             {
-                if (!p.IsSpawned || p.State != PlayerState.Alive) continue;
+                if (!p.IsSpawned || p.State != RunPlayerState.Up) continue;
                 if (HouseZone.IsNear(p.transform.position)) continue;
                 if (GameManager.Instance != null && GameManager.Instance.Plane.IsAboard(p.OwnerClientId)) continue;
                 if (SafeSeat.IsSafe(p.OwnerClientId)) continue;

@@ -374,7 +374,7 @@ namespace Husk.Figure
             foreach (var p in NetPlayer.All)
             {
                 // The current target is dealt with by the main approach, not here.
-                if (p == target || !p.IsSpawned || p.State != PlayerState.Alive) continue;
+                if (p == target || !p.IsSpawned || p.State != RunPlayerState.Up) continue;
                 if (p.Head == null) continue;
                 if (!FigureTargetPicker.InTouch(transform.position, p.transform.position, tuning.strikeDistance)) continue;
                 // who keeps the other player's own colliders from blocking the line to their head.
@@ -1250,7 +1250,7 @@ namespace Husk.Figure
             // Anyone spraying it from where it can be seen, not only the one it is after.
             foreach (var p in NetPlayer.All)
             {
-                if (!p.IsSpawned || p.State != PlayerState.Alive) continue;
+                if (!p.IsSpawned || p.State != RunPlayerState.Up) continue;
                 // Only a flame that is lit, burning and spraying counts.
                 if (!p.FlameLit || !p.FlameBurning || !p.FlameSpraying) continue;
                 if (p.Head == null) continue;
@@ -1285,7 +1285,7 @@ namespace Husk.Figure
             candidates.Clear();
             foreach (var p in NetPlayer.All)
             {
-                if (!p.IsSpawned || p.State != PlayerState.Alive) continue;
+                if (!p.IsSpawned || p.State != RunPlayerState.Up) continue;
                 if (!HouseZone.IsNear(p.transform.position) || !CanWalkTo(p)) continue;
                 candidates.Add(new FigureTargetPicker.Candidate
                 {
@@ -1298,7 +1298,7 @@ namespace Husk.Figure
             {
                 foreach (var p in NetPlayer.All)
                 {
-                    if (p.IsSpawned && p.State == PlayerState.Alive && !SafeSeat.IsSafe(p.OwnerClientId))
+                    if (p.IsSpawned && p.State == RunPlayerState.Up && !SafeSeat.IsSafe(p.OwnerClientId))
                     {
                         candidates.Add(new FigureTargetPicker.Candidate
                         {
@@ -1339,7 +1339,7 @@ namespace Husk.Figure
             float nearest = 9999f;
             foreach (var p in NetPlayer.All)
             {
-                if (p.IsSpawned && p.State == PlayerState.Alive)
+                if (p.IsSpawned && p.State == RunPlayerState.Up)
                 {
                     nearest = Mathf.Min(nearest, Vector3.Distance(point, p.transform.position));
                 }

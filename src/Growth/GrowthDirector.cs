@@ -270,7 +270,7 @@ namespace Husk.Growth
             var pack = NetPlayer.All;
             foreach (var body in pack)
             {
-                if (!body.IsSpawned || body.State != PlayerState.Alive) continue;
+                if (!body.IsSpawned || body.State != RunPlayerState.Up) continue;
                 ulong id = body.OwnerClientId;
                 int cell = grid.CellAt(body.transform.position, 0f);
                 // Each body keeps its last cell that was not grown. The nearest cell is used only
@@ -298,7 +298,7 @@ namespace Husk.Growth
 
             foreach (var body in pack)
             {
-                if (!body.IsSpawned || body.State != PlayerState.Alive) continue;
+                if (!body.IsSpawned || body.State != RunPlayerState.Up) continue;
                 if (!body.FlameLit || !body.FlameBurning || body.Head == null) continue;
                 // Without a lighter transform, the flame is taken from the head.
                 var muzzle = body.LighterTransform != null ? body.LighterTransform : body.Head;
@@ -321,7 +321,7 @@ namespace Husk.Growth
                 ulong id = body.OwnerClientId;
                 // A body that is not alive is remembered. When it is alive again, it gets a 2 s
                 // grace before its first hit.
-                if (body.State != PlayerState.Alive) { wasDown.Add(id); continue; }
+                if (body.State != RunPlayerState.Up) { wasDown.Add(id); continue; }
                 if (wasDown.Remove(id)) nextHitFor[id] = Time.time + 2f;
 
                 int cell = grid.CellAt(body.transform.position, 0f);

@@ -64,7 +64,7 @@ namespace Husk.Items
             float best = float.MaxValue;
             foreach (var player in Object.FindObjectsByType<NetPlayer>(FindObjectsSortMode.None))
             {
-                if (player == mine || !player.IsSpawned || player.State != PlayerState.Alive) continue;
+                if (player == mine || !player.IsSpawned || player.State != RunPlayerState.Up) continue;
                 var to = player.transform.position - mine.transform.position;
                 // Reach is a straight 3D distance, but the angle below ignores height.
                 if (to.magnitude > run.Tuning.tradeReach) continue;

@@ -448,7 +448,7 @@ namespace Husk.Net
                 }
 
                 PlayerController body = held != null ? held.GetComponent<PlayerController>() : null;
-                if (body == null || body.Tuning == null || player.state != RunPlayerState.Alive
+                if (body == null || body.Tuning == null || player.state != RunPlayerState.Up
                     || player.health >= rules.maxHealth)
                 {
                     continue;
@@ -492,7 +492,7 @@ namespace Husk.Net
             // they are.
             foreach (RunRules.Player player in new List<RunRules.Player>(rules.Players))
             {
-                if (player.state == RunPlayerState.Alive)
+                if (player.state == RunPlayerState.Up)
                 {
                     rules.Escape(player.id);
                 }
@@ -590,7 +590,7 @@ namespace Husk.Net
             // One carrier at a time, and the asker must be seated, alive and close enough to where
             // the radio lies.
             if (now.carrier != ulong.MaxValue || asking == null
-                || asking.state != RunPlayerState.Alive || !CloseEnough(who, now.position))
+                || asking.state != RunPlayerState.Up || !CloseEnough(who, now.position))
             {
                 return; // taken, out of reach, or gone
             }

@@ -26,9 +26,9 @@ namespace Husk.Net
             if (radio.carrier == ulong.MaxValue) return;
 
             var carrier = rules.Find(radio.carrier);
-            // The carrier keeps the radio only while present, AllFine and not away. Any other
+            // The carrier keeps the radio only while present, up and not away. Any other
             // case, including having left, puts it down.
-            if (carrier != null && carrier.state == PlayerCondition.AllFine && !carrier.away) return;
+            if (carrier != null && carrier.state == RunPlayerState.Up && !carrier.away) return;
 
             var spot = LastSeen(radio.carrier, radio.position);
             // Within 1.5 units only. Otherwise the radio stays at the last-seen spot, even off the
@@ -296,9 +296,9 @@ namespace Husk.Net
             if (whoNp == null) return;   // no player to drop it beside
 
             var aboard = GameManager.Instance != null && GameManager.Instance.Plane.IsAboard(who);
-            // Refused while not AllFine or aboard the plane. Their bag is re-sent, undoing any
+            // Refused while not up or aboard the plane. Their bag is re-sent, undoing any
             // removal they made locally.
-            if (p.state != PlayerCondition.AllFine || aboard)
+            if (p.state != RunPlayerState.Up || aboard)
             {
                 ServerSyncBag(who);   // put their copy right
                 return;

@@ -186,7 +186,7 @@ namespace Husk.Net
                     loganMadness[id] = mad = new LoganMadness();
                 // Leaving here skips both ticks and the insane flag, so neither clock moves and
                 // the flag keeps its last value.
-                if (p.State != RunPlayerState.InRange)
+                if (p.State != RunPlayerState.Up)
                 {
                     // While he is not in range, his clocks stand still.
                     continue;
@@ -201,7 +201,7 @@ namespace Husk.Net
                     NetPlayer o = all[j];
                     if (o == null || o == p || !o.IsSpawned) continue;
                     // A downed player still counts as company. Players in any other state do not.
-                    if (o.State != RunPlayerState.InRange
+                    if (o.State != RunPlayerState.Up
                         && o.State != RunPlayerState.Downed) continue;
                     crew = true;
                     gap = Mathf.Min(gap, Vector3.Distance(at, o.transform.position));
@@ -248,7 +248,7 @@ namespace Husk.Net
                 RunRules.Player q = players[i];
                 // Logan himself, players not in range, and players marked away are never hurt by a
                 // pulse.
-                if (q.id == logan || q.state != RunPlayerState.InRange || q.away) continue;
+                if (q.id == logan || q.state != RunPlayerState.Up || q.away) continue;
                 if (SafeSeat.IsSafe(q.id)) continue;
 
                 NetPlayer p = NetPlayer.Of(q.id);
@@ -568,7 +568,7 @@ namespace Husk.Net
             // plane.
             RunRules.Player p = rules != null ? rules.Find(who) : null;
             NetPlayer body = NetPlayer.Of(who);
-            return p != null && p.state == RunPlayerState.InRange
+            return p != null && p.state == RunPlayerState.Up
                 && body != null && Station != null
                 && Station.InReach(body.transform.position);
         }

@@ -215,7 +215,7 @@ namespace Husk.Net
                 // AwayAndUp for the dropped-player wait.
                 int waitingFor = 0;
                 foreach (RunRules.Player player in rules.Players)
-                    if (player.state == RunPlayerState.Playing && !plane.IsAboard(player.id)) waitingFor++;
+                    if (player.state == RunPlayerState.Up && !plane.IsAboard(player.id)) waitingFor++;
                 if (CoopNetwork.Instance != null)
                     waitingFor += CoopNetwork.Instance.AwayAndUp(tuning.planeWaitsForDroppedSeconds);
                 bool keysAboard = ServerKeysAboard();
@@ -331,7 +331,7 @@ namespace Husk.Net
             if (!IsServer || rules == null || Outcome.Value != RunOutcome.None) return;
             if (index < 0 || index >= shutOpen.Count || index >= ShutPlace.All.Count) return;
             RunRules.Player me = rules.Find(who);
-            if (me == null || me.state != RunPlayerState.Playing) return;
+            if (me == null || me.state != RunPlayerState.Up) return;
             // Server-side calls pass false and skip the reach check.
             if (checkReach && !CloseEnough(who, ShutPlace.All[index].transform.position)) return;
             // Flips between 0 and 1.
@@ -431,7 +431,7 @@ namespace Husk.Net
                 if (Outcome.Value != RunOutcome.None) continue;
                 // Each step measured on the ground from the last place he was seen, only
                 // while he is playing and not away.
-                if (player.state == RunPlayerState.Playing && !player.away
+                if (player.state == RunPlayerState.Up && !player.away
                     && lastStep.TryGetValue(player.id, out Vector3 prior))
                 {
                     Vector3 step = body.transform.position - prior;

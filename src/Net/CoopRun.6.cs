@@ -83,7 +83,7 @@ namespace Husk.Net
             // Once the run has an outcome, nobody can sit.
             if (!IsServer || serverTable == null || rules == null || Outcome.Value != RunOutcome.None) return false;
             // Away or downed players cannot sit.
-            var p = rules.Find(who); if (p == null || p.state != RunRules.PlayerState.Active || p.away) return false;
+            var p = rules.Find(who); if (p == null || p.state != RunPlayerState.Up || p.away) return false;
             if (seat < 0 || seat >= 4) return false;
             var box = Husk.Cards.CardTable.Instance;
             // The reach check is skipped when the scene has no card table or that chair is empty.
@@ -130,7 +130,7 @@ namespace Husk.Net
             foreach (ulong id in seatedNow)
             {
                 var p = rules.Find(id);
-                bool leaving = p == null || p.state != RunRules.PlayerState.Active || Outcome.Value != RunOutcome.None;
+                bool leaving = p == null || p.state != RunPlayerState.Up || Outcome.Value != RunOutcome.None;
                 var np = NetPlayer.Of(id);
                 int chair = serverTable.SeatOf(id);
                 // Walking more than 2.5 units from your chair gives up the seat.
@@ -143,7 +143,7 @@ namespace Husk.Net
             bool allSeated = true, anyActive = false;
             foreach (var p in rules.Players)
             {
-                if (p.state == RunRules.PlayerState.Active && !p.away)
+                if (p.state == RunPlayerState.Up && !p.away)
                 {
                     anyActive = true;
                     if (!serverTable.IsSeated(p.id)) { allSeated = false; break; }
@@ -225,7 +225,7 @@ namespace Husk.Net
         {
             var p = rules != null ? rules.Find(id) : null;
             // Without rules, no one can trade.
-            return p != null && p.state == RunRules.PlayerState.Active && DealOf(id) == null;
+            return p != null && p.state == RunPlayerState.Up && DealOf(id) == null;
         }
 
         [Rpc(SendTo.Server)]

@@ -247,7 +247,7 @@ namespace Husk.Net
             var who = rpcParams.Receive.SenderClientId;
             if (rules == null || Outcome.Value != RunOutcome.None) return;
             var player = rules.Find(who);
-            if (player == null || player.state != RunRules.State.Up) return;
+            if (player == null || player.state != RunPlayerState.Up) return;
             // One pet at a time for the whole run, until petSeconds have passed.
             if (Time.time < dogPettedUntil) return;
 
@@ -291,7 +291,7 @@ namespace Husk.Net
         {
             if (rules == null || Outcome.Value != RunOutcome.None) return;
             var player = rules.Find(who);
-            if (player == null || player.state != RunRules.State.Up) return;
+            if (player == null || player.state != RunPlayerState.Up) return;
 
             var thing = Find(kind, index);
             if (thing == null) return;
@@ -337,7 +337,7 @@ namespace Husk.Net
             if (index < 0 || index >= doors.Length || rules == null) return;
 
             var player = rules.Find(who);
-            if (player == null || player.state != RunRules.State.Up) return;
+            if (player == null || player.state != RunPlayerState.Up) return;
 
             var door = doors[index];
             // The client's index has been range-checked above; locked doors and doors out of reach

@@ -96,8 +96,8 @@ namespace Husk.Player
                 float withinMetres = float.PositiveInfinity;
                 mood = localSolitude.Tick(dt, withinMetres, false, t);
             }
-            // A player not in the party state counts as together.
-            if (netL != null && netL.State != PartyState.InParty) mood = LoganMood.Together;
+            // A player who is not up counts as together.
+            if (netL != null && netL.State != RunPlayerState.Up) mood = LoganMood.Together;
             Mood = mood;
 
             // The notice appears only on the frame his mood turns Isolated, and at most once until

@@ -133,7 +133,7 @@ namespace Husk.UI
             bool near = figure != null && figure.IsInTheHouse && figure.DistanceToPlayer < FigureCloseMetres
                 && (figure.Phase == FigurePhase.Approaching || figure.Phase == FigurePhase.Watching);
             NetPlayer mine = Mine();
-            bool busy = mine != null && mine.State != RunPlayerState.Active;
+            bool busy = mine != null && mine.State != RunPlayerState.Up;
             // The first two seconds of a run are never quiet.
             return HintBook.QuietMoment(
                 GameManager.IsPlaying && runSeconds > 2f, sinceScare, near, busy);
@@ -186,7 +186,7 @@ namespace Husk.UI
             NetPlayer me = Mine();
             // Revive is offered only to an active local player who can see another player downed
             // and not worn by a mimic.
-            if (me != null && me.State == RunPlayerState.Active)
+            if (me != null && me.State == RunPlayerState.Up)
             {
                 foreach (NetPlayer p in NetPlayer.All)
                     if (p != null && p != me && p.State == RunPlayerState.Downed && !p.WornByMimic)

@@ -92,7 +92,7 @@ namespace Husk.UI
                 if (!GameManager.Online) return false;
                 if (DownedView.WatchingAFriend) return true;
                 NetPlayer mine = NetPlayer.Mine();
-                return mine != null && mine.State != RunPlayerState.Active;
+                return mine != null && mine.State != RunPlayerState.Up;
             }
         }
 

@@ -177,8 +177,8 @@ namespace Husk.World
             {
                 foreach (Husk.Net.NetPlayer human in Husk.Net.NetPlayer.All)
                 {
-                    // Only spawned players in the Human state count. Others are never shouted at.
-                    if (human != null && human.IsSpawned && human.State == PlayerState.Human)
+                    // Only spawned players who are up count. Others are never shouted at.
+                    if (human != null && human.IsSpawned && human.State == Husk.Net.RunPlayerState.Up)
                     {
                         watched.Add(human.transform.position);
                     }

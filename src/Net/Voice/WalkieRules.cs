@@ -14,6 +14,6 @@ namespace Husk.Net.Voice
         public static bool Sends(ThingKind held) { return held == ThingKind.WalkieTalkie; }
 
         // Hears the walkie channel only when carrying one, and only while alive or downed.
-        public static bool Hears(Bag bag, RunPlayerState state) { return bag != null && bag.Has(ThingKind.WalkieTalkie) && (state == RunPlayerState.Alive || state == RunPlayerState.Downed); }
+        public static bool Hears(Bag bag, RunPlayerState state) { return bag != null && bag.Has(ThingKind.WalkieTalkie) && (state == RunPlayerState.Up || state == RunPlayerState.Downed); }
     }
 }
