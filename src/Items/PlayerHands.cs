@@ -713,7 +713,7 @@ namespace Husk.Items
 
             var bag = Bag.Mine;
             var gs  = Core.GameManager.Instance != null
-                    ? Core.GameManager.Instance.State : Core.GameState.Explore;
+                    ? Core.GameManager.Instance.State : Core.GameState.Playing;
 
             // Holding the same thing somewhere else is the same action:
             // take it out of the new slot and carry on.

@@ -70,7 +70,7 @@ namespace Husk.UI
         static void DrawRunInfo(float s)
         {
             var gm = GameManager.Instance;
-            if (gm == null || gm.State != RunState.Playing) return;
+            if (gm == null || gm.State != GameState.Playing) return;
 
             var me = NetPlayer.Mine();
 
