@@ -379,7 +379,7 @@ namespace Husk.Audio
             }
             SkunkRiverCreature skunk = SkunkRiverCreature.Instance;
             // The creature counts only while it is visible and not submerged.
-            if (skunk != null && skunk.isActiveAndEnabled && skunk.Visible && skunk.State != SkunkRiverCreature.PresenceState.Submerged)
+            if (skunk != null && skunk.isActiveAndEnabled && skunk.Visible && skunk.State != RiverState.Submerged)
             {
                 best = Mathf.Min(best, Flat(here, skunk.transform.position));
             }

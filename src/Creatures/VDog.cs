@@ -420,7 +420,7 @@ TellTheOthers();
             ItemSpawner spawner = Object.FindAnyObjectByType<ItemSpawner>();
             if (spawner != null)
             {
-                if (kind == YukiKind.Things)
+                if (kind == YukiKind.ThingsToFind)
                     foreach (ItemPickup it in spawner.Items)
                         if (it != null && it.isActiveAndEnabled) spots.Add(it.transform.position);
                 if (kind == YukiKind.LighterFluid)
@@ -430,7 +430,7 @@ TellTheOthers();
                     foreach (SprayPickup s in spawner.SprayCans)
                         if (s != null && s.isActiveAndEnabled) spots.Add(s.transform.position);
             }
-            if (kind == YukiKind.Things)
+            if (kind == YukiKind.ThingsToFind)
                 foreach (ThingPickup t in ThingPickup.DroppedHouseItems)
                     if (t != null && t.isActiveAndEnabled) spots.Add(t.transform.position);
             ComfortSpawner comforts = ComfortSpawner.Instance;

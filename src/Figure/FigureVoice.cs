@@ -181,7 +181,7 @@ namespace Husk.Figure
             bool approaching = f.phase == FigurePhase.Approaching || f.phase == FigurePhase.Watching;
 
             // At the front door.
-            bool atExit = f.playerNearExit && f.phase != FigurePhase.Hidden
+            bool atExit = f.playerNearExit && f.phase != FigurePhase.Away
                           && f.phase != FigurePhase.Burned;
             // At most one line per frame, in this order of priority: door, running, breath.
             if (Once(ref exitRolled, atExit, now, dontGoReadyAt, s.dontGoChance))

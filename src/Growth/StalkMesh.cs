@@ -110,7 +110,7 @@ namespace Husk.Growth
         /// =====================================================================
         /// LEAVES -- long ribbons arching outwards and drooping towards the tip,
         /// in a broken-up spiral round the stem. The lowest ones are more likely
-        /// to be dead. CornAtlas.Part.Leaf / LeafShred / LeafDead.
+        /// to be dead. CornAtlas.Part.LeafA (plain) / LeafB (shredded) / LeafC (dead).
         /// =====================================================================
         private static void Leaves(Parts p, StalkDetail detail, System.Random random)
         {
@@ -132,9 +132,9 @@ namespace Husk.Growth
                 double roll = random.NextDouble();
                 // One roll serves both tests. The lowest three leaves are dead 80% of the time and
                 // shredded 20%, never plain. The others are plain 50%, shredded 30% and dead 20%.
-                CornAtlas.Part part = i < 3 && roll < 0.6 ? CornAtlas.Part.LeafDead
-                    : roll < 0.5 ? CornAtlas.Part.Leaf
-                    : roll < 0.8 ? CornAtlas.Part.LeafShred : CornAtlas.Part.LeafDead;
+                CornAtlas.Part part = i < 3 && roll < 0.6 ? CornAtlas.Part.LeafC
+                    : roll < 0.5 ? CornAtlas.Part.LeafA
+                    : roll < 0.8 ? CornAtlas.Part.LeafB : CornAtlas.Part.LeafC;
 
                 Ribbon(p, StemPoint(attach), azimuth, length, arch, droop, width, twist, part,
                        rich ? 5 : 3, rich ? 0.13f : 0f);
@@ -295,7 +295,7 @@ namespace Husk.Growth
                 float a = (i + 0.3f) / blades * Mathf.PI * 2f; // round the compass, off the husk marks
                 var bearing = ringX * Mathf.Cos(a) + ringY * Mathf.Sin(a);
                 var side = Vector3.Cross(bearing, y).normalized;
-                var blade = i % 2 == 0 ? CornAtlas.Part.Glume : CornAtlas.Part.GlumeLong;
+                var blade = i % 2 == 0 ? CornAtlas.Part.HuskA : CornAtlas.Part.HuskB;
                 int row = p.Vertices.Count;
 
                 for (int j = 0; j <= lengthSegments; j++)

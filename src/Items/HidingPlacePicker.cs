@@ -28,7 +28,7 @@ namespace Husk.Items
             /// <summary>What kind of thing it is.</summary>
             public PlaceKind kind;
             public Place(string room, int floor, string wing, bool shut)
-                : this(room, floor, wing, shut, PlaceKind.OtherPlace)
+                : this(room, floor, wing, shut, PlaceKind.SideTable)
             {
             }
 

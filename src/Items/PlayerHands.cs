@@ -648,7 +648,7 @@ namespace Husk.Items
             }
 
             // Runs every LateUpdate, so the radio's place always follows the held slot.
-            radio.MoveTo(bag.Held == slot ? RadioPlace.LeftHand : RadioPlace.InTheBag);
+            radio.MoveTo(bag.Held == slot ? RadioPlace.InHand : RadioPlace.InPocket);
         }
 
         // — pressing with it —

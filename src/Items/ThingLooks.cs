@@ -15,7 +15,7 @@ namespace Husk.Items
             {
                 case ThingKind.HouseItem: go = HouseItem((ItemId)thing.sub); break;
                 case ThingKind.PlaneSeat:
-                case ThingKind.RepairPart: go = PlanePartLooks.Make(thing.kind == ThingKind.PlaneSeat ? "Seat" : Husk.World.PlaneParts.PartId(thing.sub), null, withCollider); break;
+                case ThingKind.PlanePart: go = PlanePartLooks.Make(thing.kind == ThingKind.PlaneSeat ? "Seat" : Husk.World.PlaneParts.PartId(thing.sub), null, withCollider); break;
                 // Comfort goods carry the stock's dress straight from the thing.
                 case ThingKind.Cigarettes: go = ComfortPickup.MakeLook(false, Mathf.RoundToInt(thing.amount), BottleKind.Whisky, 1f); break;
                 case ThingKind.Bottle: go = ComfortPickup.MakeLook(true, 0, (BottleKind)thing.sub, thing.amount); break;

@@ -332,13 +332,13 @@ namespace Husk.Items
             // result. Every call shuffles with the same random, so reordering changes the whole
             // spread.
             int iHouse = Place(houseSpots, random, t,
-                (ThingKind.Flashlight, t.flashlightsInHouse), (ThingKind.CarbideLamp, t.carbideInHouse),
+                (ThingKind.Flashlight, t.flashlightsInHouse), (ThingKind.Carbide, t.carbideInHouse),
                 (ThingKind.MedKit, t.medKitsInHouse), (ThingKind.Inhaler, t.inhalersInHouse),
                 (ThingKind.Battery, t.batteriesInHouse), (ThingKind.Food, t.foodInHouse), (ThingKind.Water, t.waterInHouse));
             int iFarm = Place(farm, random, t,
                 (ThingKind.Flashlight, t.flashlightsOnFarm), (ThingKind.Battery, t.batteriesOnFarm),
                 (ThingKind.MedKit, t.medKitsOnFarm), (ThingKind.Inhaler, t.inhalersOnFarm),
-                (ThingKind.CarbideLamp, t.carbideOnFarm), (ThingKind.Food, t.foodOnFarm), (ThingKind.Water, t.waterOnFarm));
+                (ThingKind.Carbide, t.carbideOnFarm), (ThingKind.Food, t.foodOnFarm), (ThingKind.Water, t.waterOnFarm));
             List<Vector3> zones = Free(ZoneSpots(), taken);
             // Just outside the dense forest's edge.
             List<Vector3> denseEdge = DenseForestEdgeSpots(t.denseForestEdgeOut);
@@ -356,9 +356,9 @@ namespace Husk.Items
             farm.RemoveRange(0, iFarm);
             zones.RemoveRange(0, iZones);
             // The walkies, last, on what is spare.
-            Place(houseSpots, random, t, (ThingKind.Walkie, t.walkieTalkiesInHouse));
-            Place(farm, random, t, (ThingKind.Walkie, t.walkieTalkiesOnFarm));
-            Place(zones, random, t, (ThingKind.Walkie, t.walkieTalkiesInZones));
+            Place(houseSpots, random, t, (ThingKind.WalkieTalkie, t.walkieTalkiesInHouse));
+            Place(farm, random, t, (ThingKind.WalkieTalkie, t.walkieTalkiesOnFarm));
+            Place(zones, random, t, (ThingKind.WalkieTalkie, t.walkieTalkiesInZones));
             UnityEngine.Debug.Log($"[HUSK] New finds put out: {pickups.Count} things; free places: {nHouse} in the house, {nFarm} on the farm, {nZones} out in the zones, {nDenseEdge} by the dense forest.");
             foreach (int index in takenEarly)
             {

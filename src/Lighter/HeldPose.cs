@@ -151,9 +151,9 @@ namespace Husk.Lighter
             switch (kind)
             {
                 case ThingKind.Bottle: return LeftGrip.Wide;
-                case ThingKind.Fuel:
-                case ThingKind.Tapegun:
-                case ThingKind.Hammer:
+                case ThingKind.Carbide:
+                case ThingKind.Flashlight:
+                case ThingKind.WalkieTalkie:
                     return LeftGrip.Narrow;
                 // Every kind not listed here, including any added later, gets the wide grip.
                 default:

@@ -602,7 +602,7 @@ namespace Husk.Net
             }
             now.carrier = who;
             now.controller = who;
-            now.place = (byte)RadioPlace.Carried;
+            now.place = (byte)RadioPlace.InHand;
             now.version++;
             Radio.Value = now;
         }
@@ -620,7 +620,7 @@ namespace Husk.Net
             {
                 return; // a state the machine doesn't know is dropped, not clamped to carried
             }
-            if (place == (byte)RadioPlace.Down)
+            if (place == (byte)RadioPlace.PutDown)
             {
                 NetPlayer holder = NetPlayer.Of(who);
                 // Puts down more than 6 units from the holder, or at a non-finite spot, are moved
@@ -644,7 +644,7 @@ namespace Husk.Net
             // Only a put-down clears the carrier; any other known place leaves the radio with
             // whoever holds it.
             now.place = place;
-            if (place == (byte)RadioPlace.Down)
+            if (place == (byte)RadioPlace.PutDown)
             {
                 ServerRadioOutOfBag(who);
                 now.carrier = ulong.MaxValue;

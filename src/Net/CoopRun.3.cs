@@ -171,7 +171,7 @@ namespace Husk.Net
             var result = CatchEscape.TryCatch(health, new CatchReply(this), damage, DeathCause.Figure);
             // When held, nothing is answered here.
             if (result == CatchResult.Held) return;
-            CatchAnswerRpc(result == CatchResult.Slipped ? CatchAnswer.Slipped : CatchAnswer.Killed);
+            CatchAnswerRpc(result == CatchResult.Slipped ? CatchAnswer.Slipped : CatchAnswer.NotUsed);
         }
 
         public void ServerSendGrowth(ushort[] cells, byte[] states)

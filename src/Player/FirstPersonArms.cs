@@ -163,7 +163,7 @@ namespace Husk.Player
             // A raised can takes the left hand before anything else that is held.
             if (can != null && can.gameObject.activeInHierarchy && jet.Raise > 0.001f)
             {
-                grip = (int)HeldPose.LeftGrip.Cylinder;
+                grip = (int)HeldPose.LeftGrip.Narrow;
                 gripPos = can.TransformPoint(HeldPose.LeftOnCanPosition);
                 gripTurn = can.rotation * HeldPose.LeftOnCanTurn;
             }

@@ -372,7 +372,7 @@ namespace Husk.Player
             bool cannotStand = currentHeight < tuning.standHeight - 0.05f;
             LastJumpRefusal = JumpRules.CanJump(
                 IsGrounded, IsCrouching || cannotStand, LookOnly, input.Held, motion != Motion.Walk, sinceJump, tuning.jumpCooldown);
-            if (LastJumpRefusal != JumpRules.Refusal.Allowed) return false;
+            if (LastJumpRefusal != JumpRules.Refusal.None) return false;
 
             // Standing at a wall that can be vaulted turns the jump into a vault.
             if (FindVault(out Vector3 landing, out float top))

@@ -211,7 +211,7 @@ namespace Husk.Player
             {
                 // When the clock runs out, a run with enough of it right still
                 // escapes.
-                Outcome = EnoughIsRight ? EscapeOutcome.Escaped : EscapeOutcome.OutOfTime;
+                Outcome = EnoughIsRight ? EscapeOutcome.Escaped : EscapeOutcome.Failed;
             }
         }
 
