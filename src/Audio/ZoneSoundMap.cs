@@ -46,10 +46,10 @@ namespace Husk.Audio
             Vector2 flat = new Vector2(position.x, position.z);
             // The checks run in this order, so where areas overlap the first match wins. A spot in
             // none of them counts as the farm.
-            if (SoundArea(SoundZone.Forest).Contains(flat)) { return SoundZone.Forest; }
-            if (SoundArea(SoundZone.Creek).Contains(flat)) { return SoundZone.Creek; }
-            if (SoundArea(SoundZone.Airstrip).Contains(flat)) { return SoundZone.Airstrip; }
-            if (SoundArea(SoundZone.Prairie).Contains(flat)) { return SoundZone.Prairie; }
+            if (RectOf(SoundZone.Forest).Contains(flat)) { return SoundZone.Forest; }
+            if (RectOf(SoundZone.Creek).Contains(flat)) { return SoundZone.Creek; }
+            if (RectOf(SoundZone.Airstrip).Contains(flat)) { return SoundZone.Airstrip; }
+            if (RectOf(SoundZone.Prairie).Contains(flat)) { return SoundZone.Prairie; }
             return SoundZone.Farm;
         }
 
@@ -59,7 +59,7 @@ namespace Husk.Audio
         /// </summary>
         public static float Depth(SoundZone zone, Vector3 position)
         {
-            Rect rect = SoundArea(zone);
+            Rect rect = RectOf(zone);
             // atX and atZ are metres to the nearer edge on each axis. Either is negative on a side
             // the position has passed.
             float atX = Mathf.Min(position.x - rect.xMin, rect.xMax - position.x);

@@ -744,6 +744,10 @@ namespace Husk.Creatures
         bool CanGoFor(Vector3 feet)
             => Moonlit(feet) && (Hunt.IsOn || OnTheFarm(feet));
 
+        /// <summary>Whether the feet stand on the farm's own ground.</summary>
+        static bool OnTheFarm(Vector3 feet)
+            => Husk.Audio.ZoneSoundMap.FarmGround.Contains(new Vector2(feet.x, feet.z));
+
         /// <summary>
         /// A cone from the torch head with a clear line at the end of it. Static because the dog is
         /// not the only thing with a rule for this.
