@@ -71,8 +71,8 @@ namespace Husk.Audio
             library = director != null ? director.Library : null;
 
             // Both schedules draw from the same generator, so their rolls interleave.
-            schedule = new GunfireSchedule(tuning, random, appointed: false);
-            barrages = new GunfireSchedule(tuning, random, appointed: true);
+            schedule = new GunfireSchedule(tuning, random, barrages: false);
+            barrages = new GunfireSchedule(tuning, random, barrages: true);
             BurstsPlayed = 0;
         }
 

@@ -561,7 +561,7 @@ TellTheOthers();
 
             float s = UiStyle.Scale;
             Rect box = new Rect(Screen.width * 0.25f, Screen.height * 0.12f, Screen.width * 0.5f, 44f * s);
-            UiStyle.Plate(box, opaque: 0.94f);
+            UiStyle.Plate(box, 0f, alpha: 0.94f);
             UiStyle.ShadowedLabel(new Rect(box.x, box.y - 1f * s, box.width, box.height),
                 text, UiStyle.Text(24, UiStyle.Pale, TextAnchor.MiddleCenter));
         }

@@ -581,7 +581,7 @@ namespace Husk.Creatures
             {
                 return;
             }
-            var source = OneShotAudio.Play(sounds.Get(s), at, volume, reach: reach);
+            var source = OneShotAudio.Play(sounds.Get(s), at, volume, maxDistance: reach);
             // The caption key is "willie-" plus the caption, attached only when a source was
             // actually played.
             if (caption != null && source != null)

@@ -420,7 +420,7 @@ namespace Husk.Items
                 GameManager.Instance.LoseItem((ItemId)thing.sub);
 
             ThingPickup.Make(thing, spot, yaw, Net.PickupKind.Dropped,
-                ThingPickup.NextSoloId());
+                ThingPickup.NextSoloId(), null);
         }
 
         /// <summary>The ground just in front of a body's feet, or failing
@@ -1137,7 +1137,7 @@ namespace Husk.Items
             // the thing.
             look = sub == LitCigaretteSub
                 ? ThingLooks.Cigarette(hand)
-                : ThingLooks.Make(held, hand);
+                : ThingLooks.Make(held, hand, false);
             look.name = "Held: " + (sub == LitCigaretteSub
                                         ? "a cigarette" : ThingNames.ShortEnglish(kind));
 

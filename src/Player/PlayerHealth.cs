@@ -71,7 +71,7 @@ namespace Husk.Player
             if (!GameManager.IsPlaying || Value.IsDead) return;
             if (DebugCheats.Invincible) return;
             // A safe seat protects the player.
-            if (SafeSeat.IsSafe()) return;
+            if (SafeSeat.IsSafe(0ul)) return;
             // Don't let a horror kill the player while they're already escaping.
             if (GameManager.Instance != null && GameManager.Instance.IsEscaping) return;
 

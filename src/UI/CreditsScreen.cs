@@ -90,7 +90,7 @@ namespace Husk.UI
         {
             // A closed screen reports that the player has already gone back.
             if (!IsOpen) return true;
-            if (UiStyle.BackPressed() || UiStyle.ClickedButton(backTop, 1, playClick: false) == 0
+            if (UiStyle.BackPressed() || UiStyle.ClickedButton(backTop, 1) == 0
                 || UiStyle.EnterPressed() || UiStyle.PadConfirm()) { Close(); return true; }
 
             float step = 46f * S, page = Area.height * 0.85f;

@@ -208,7 +208,7 @@ namespace Husk.UI
                     UpdateMenu();
                     break;
                 case Page.HowToPlay:
-                    if (UiStyle.ClickedButton(Screen.height * BackButtonTop) == 0 || UiStyle.EnterPressed() || escape)
+                    if (UiStyle.ClickedButton(Screen.height * BackButtonTop, 1) == 0 || UiStyle.EnterPressed() || escape)
                         Showing = Page.Menu;
                     break;
                 case Page.PatchNotes:
@@ -352,7 +352,7 @@ namespace Husk.UI
 
         private void UpdatePatchNotes(bool escape)
         {
-            if (UiStyle.ClickedButton(Screen.height * BackButtonTop) == 0 || escape)
+            if (UiStyle.ClickedButton(Screen.height * BackButtonTop, 1) == 0 || escape)
             {
                 Showing = Page.Menu;
                 return;
@@ -405,7 +405,7 @@ namespace Husk.UI
                     else if (pressed == 1 || escape) Showing = Page.Menu;
                     break;
                 case UpdateState.Downloading:
-                    if (UiStyle.ClickedButton(Screen.height * CancelButtonTop) == 0 || escape)
+                    if (UiStyle.ClickedButton(Screen.height * CancelButtonTop, 1) == 0 || escape)
                         updater.CancelDownload();
                     break;
                 case UpdateState.ReadyToRestart:
@@ -413,7 +413,7 @@ namespace Husk.UI
                     break;
                 // Every other state, such as a failed check, shows only Back.
                 default:
-                    if (UiStyle.ClickedButton(Screen.height * UpdateButtonsTop) == 0
+                    if (UiStyle.ClickedButton(Screen.height * UpdateButtonsTop, 1) == 0
                         || UiStyle.EnterPressed() || escape)
                         Showing = Page.Menu;
                     break;
@@ -437,7 +437,7 @@ namespace Husk.UI
                 case Page.PlayTogether: playTogether.Draw(); break;
                 case Page.Tests: tests.Draw(); break;
                 default:
-                    UiStyle.Vignette(0.92f);
+                    UiStyle.Vignette(0.92f, Color.black);
                     DrawTitle(s);
                     UiStyle.DrawButtons(Screen.height * ButtonsTop, MenuButtons);
                     Rect vRect = VersionLabelRect();
