@@ -588,7 +588,7 @@ namespace Husk.UI
 			var caret = editing && Mathf.Repeat(Time.unscaledTime, 1f) < 0.5f;
 			var shown = hidden ? new string('*', text.Length) : text;
 			GUI.Label(new Rect(box.x + 18f * scale, box.y, box.width - 36f * scale, box.height),
-				shown + (caret ? "|" : ""), UiStyle.Text(UiStyle.Face.Typed, 25, Connecting ? UiStyle.Muted : UiStyle.Pale));
+				shown + (caret ? "|" : ""), UiStyle.Text(UiStyle.Face.Typed, 25, Connecting ? UiStyle.Muted : UiStyle.Pale, TextAnchor.MiddleLeft));
 		}
 
 		/// <summary>
@@ -636,7 +636,7 @@ namespace Husk.UI
 				var why = GameServers.WhyNotJoin(game, installed);
 				var open = why == null && UiStyle.MouseIsOver(row);
 				UiStyle.Plate(row, UiStyle.Glow(row, open), why == null);
-				var name = UiStyle.Text(UiStyle.Face.Heading, 27, why != null ? UiStyle.Muted : open ? UiStyle.Bright : UiStyle.Pale);
+				var name = UiStyle.Text(UiStyle.Face.Heading, 27, why != null ? UiStyle.Muted : open ? UiStyle.Bright : UiStyle.Pale, TextAnchor.MiddleLeft);
 				// No wrap: the width the name's own line takes is where the padlock goes.
 				name.wordWrap = false;
 				var nameX = row.x + 24f * scale;
@@ -650,7 +650,7 @@ namespace Husk.UI
 				// Where the game stands, always, whether or not this install could join it.
 				GUI.Label(new Rect(nameX, row.y + 40f * scale, row.width - 240f * scale, 28f * scale),
 					GameServers.Describe(game) + (game.locked ? Texts.T(", password") : ""),
-					UiStyle.Text(UiStyle.Face.Italic, 19, UiStyle.Muted));
+					UiStyle.Text(UiStyle.Face.Italic, 19, UiStyle.Muted, TextAnchor.MiddleLeft));
 				var join = JoinRect(i);
 				if (why == null)
 					UiStyle.DrawButton(join, Texts.T("Join"), UiStyle.MouseIsOver(join));

@@ -1242,12 +1242,12 @@ namespace Husk.UI
             float x = r.x + 18f * s;
             float w = r.width - 36f * s;
             float y = CompareRect.yMax + 34f * s;
-            GUIStyle head = UiStyle.Text(UiStyle.Face.Heading ,20, UiStyle.Bright);
+            GUIStyle head = UiStyle.Text(UiStyle.Face.Heading ,20, UiStyle.Bright, TextAnchor.MiddleLeft);
             head.wordWrap = false;
             string usageWord = Texts.T("What these settings use");
             UiStyle.ShrinkToFit(head, usageWord, w * 0.44f);
             GUI.Label(new Rect(x, y, w * 0.6f, 26f * s), usageWord, head);
-            GUIStyle model = UiStyle.Text(UiStyle.Face.Typed, 14, UiStyle.Muted);
+            GUIStyle model = UiStyle.Text(UiStyle.Face.Typed, 14, UiStyle.Muted, TextAnchor.MiddleRight);
             model.wordWrap = false;
             model.clipping = TextClipping.Clip;
             PcDescription machine = ThisPc;
@@ -1260,7 +1260,7 @@ namespace Husk.UI
             float each = Mathf.Max(40f * s, (r.yMax - y - 34f * s) / 4f);
             foreach (GraphicsBudget.Bar b in UsageBars())
             {
-                GUIStyle label = UiStyle.Text(18, UiStyle.Pale);
+                GUIStyle label = UiStyle.Text(18, UiStyle.Pale, TextAnchor.MiddleLeft);
                 label.wordWrap = false;
                 GUI.Label(new Rect(x, y, w * 0.62f, 22f * s),
                     b.estimate ? Texts.F("{0} (estimate)", new object[] { Texts.T(b.label)}) : Texts.T(b.label), label);
@@ -1398,7 +1398,7 @@ namespace Husk.UI
             // Which side is the setting in use, and which one is chosen.
             bool same = setting.LevelOf(GameSettings.Graphics) == setting.LevelOf(GraphicsStaging.Staged.renderScale > 0
                 ? GraphicsStaging.Staged : GameSettings.Graphics);
-            GUIStyle tag = UiStyle.Text(UiStyle.Face.Typed, 15, UiStyle.Bright);
+            GUIStyle tag = UiStyle.Text(UiStyle.Face.Typed, 15, UiStyle.Bright, TextAnchor.MiddleLeft);
             GUIStyle tagRight = UiStyle.Text(UiStyle.Face.Typed, 15, UiStyle.Amber, TextAnchor.MiddleRight);
             tag.wordWrap = tagRight.wordWrap = false;
             GUI.Label(new Rect(r.x, r.yMax + 2f * s, r.width * 0.5f, 22f * s),
@@ -1927,7 +1927,7 @@ namespace Husk.UI
                 {
                     UiStyle.Diamond(new Vector2(r.x + 14f * s, r.center.y), (small ? 6f : 8f) * s, UiStyle.Amber);
                 }
-                GUIStyle name = UiStyle.Text(small ? 20 : 25, selected ? UiStyle.Bright : UiStyle.Pale);
+                GUIStyle name = UiStyle.Text(small ? 20 : 25, selected ? UiStyle.Bright : UiStyle.Pale, TextAnchor.MiddleLeft);
                 name.wordWrap = false;
                 Rect nameRect = new Rect(r.x + (small ? 28f : 34f) * S, r.y, r.width * (small ? 0.48f : 0.4f), r.height);
                 string label = Texts.T(row.Label);
@@ -1939,7 +1939,7 @@ namespace Husk.UI
                     string words = row.Value();
                     // The colour is chosen from the untranslated words, before Texts.Show turns
                     // them into what is drawn.
-                    GUIStyle line = UiStyle.Text(UiStyle.Face.Typed, 22, words.StartsWith("Playtester: yes") ? UiStyle.Sage : UiStyle.Pale);
+                    GUIStyle line = UiStyle.Text(UiStyle.Face.Typed, 22, words.StartsWith("Playtester: yes") ? UiStyle.Sage : UiStyle.Pale, TextAnchor.MiddleLeft);
                     line.wordWrap = false;
                     Rect lineRect = new Rect(LeftArrow(r).x + 12f * s, r.y, r.xMax - LeftArrow(r).x - 20f * s, r.height);
                     GUI.Label(lineRect, Texts.Show(words), line);
@@ -1954,7 +1954,7 @@ namespace Husk.UI
                     bool started = codeTyped.Length > 0 || typingCode;
                     // A placeholder is shown until typing starts or something has been typed.
                     string words = started ? codeTyped + (caret ? "|" : "") : "HUSK-XXXX-XXXX";
-                    GUIStyle code = UiStyle.Text(UiStyle.Face.Typed, 22, started ? UiStyle.Bright : UiStyle.Muted);
+                    GUIStyle code = UiStyle.Text(UiStyle.Face.Typed, 22, started ? UiStyle.Bright : UiStyle.Muted, TextAnchor.MiddleLeft);
                     code.wordWrap = false;
                     GUI.Label(new Rect(box.x + 14f * s, box.y, box.width - 20f * s, box.height), words, code);
                     bool checkOver = UiStyle.MouseIsOver(check);
@@ -2028,7 +2028,7 @@ namespace Husk.UI
             }
             // "Reset to defaults", underlined while the pointer is on it.
             bool resetOver = UiStyle.MouseIsOver(ResetRect);
-            GUIStyle reset = UiStyle.Text(UiStyle.Face.Heading ,22, resetOver ? UiStyle.Bright : UiStyle.Muted);
+            GUIStyle reset = UiStyle.Text(UiStyle.Face.Heading ,22, resetOver ? UiStyle.Bright : UiStyle.Muted, TextAnchor.MiddleLeft);
             reset.wordWrap = false;
             string resetWords = Texts.T("Reset to defaults");
             UiStyle.ShrinkToFit(reset, resetWords, ResetRect.width);
@@ -2094,7 +2094,7 @@ namespace Husk.UI
                              new Color(UiStyle.Amber.r, UiStyle.Amber.g, UiStyle.Amber.b, 0.7f));
             }
 
-            GUIStyle action = UiStyle.Text(17, UiStyle.Pale);
+            GUIStyle action = UiStyle.Text(17, UiStyle.Pale, TextAnchor.MiddleLeft);
             action.wordWrap = false;
             for (int i = 0; i < KeyCount; i++)
             {
@@ -2109,7 +2109,7 @@ namespace Husk.UI
                 string actionWords = Texts.T(info.Words);
                 // The style is shared across the loop, and ShrinkToFit may have made it smaller
                 // for the previous entry. The size is reset before each entry is fitted.
-                action.fontSize = UiStyle.Text(17, UiStyle.Pale).fontSize;
+                action.fontSize = UiStyle.Text(17, UiStyle.Pale, TextAnchor.MiddleLeft).fontSize;
                 UiStyle.ShrinkToFit(action, actionWords, cell.width * 0.44f);
                 GUI.Label(new Rect(cell.x + 10f * s, cell.y, cell.width * 0.44f, cell.height), actionWords, action);
                 // Each binding sits in a keycap, not flat text.

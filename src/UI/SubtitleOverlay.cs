@@ -87,8 +87,8 @@ namespace Husk.UI
                 float alpha = Mathf.Clamp01((e.until - Time.unscaledTime) / 0.35f)
                     * Mathf.Clamp01((Time.unscaledTime - e.since) / 0.12f + 0.3f);
                 GUIStyle style = e.caption
-                    ? UiStyle.Text(UiStyle.Face.Italic, Mathf.RoundToInt(25f * size), Color.white)
-                    : UiStyle.Text(UiStyle.Face.Body, Mathf.RoundToInt(26f * size), Color.white);
+                    ? UiStyle.Text(UiStyle.Face.Italic, Mathf.RoundToInt(25f * size), Color.white, TextAnchor.MiddleCenter)
+                    : UiStyle.Text(UiStyle.Face.Body, Mathf.RoundToInt(26f * size), Color.white, TextAnchor.MiddleCenter);
                 // These are needed for the colour tags in the line and for wrapping at lineWidth.
                 style.richText = true;
                 style.wordWrap = true;

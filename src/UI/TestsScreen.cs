@@ -459,11 +459,11 @@ namespace Husk.UI
             TestItem it = items[Selected];
 
             // Shrunk until the text fits its place.
-            var style = UiStyle.Text(28, UiStyle.Bright);
+            var style = UiStyle.Text(28, UiStyle.Bright, TextAnchor.UpperLeft);
             GUIContent text = new GUIContent(it.Text);
             // Steps down from 26 to 16, allowing the text to run 16 past the bottom of its place.
             for (int size = 26; size >= 16 && style.CalcHeight(text, ItemText.width) > ItemText.height + 16 * s; size -= 2)
-                style = UiStyle.Text(size, UiStyle.Bright);
+                style = UiStyle.Text(size, UiStyle.Bright, TextAnchor.UpperLeft);
             GUI.Label(ItemText, text, style);
 
             // What others said, down the left.
@@ -531,7 +531,7 @@ namespace Husk.UI
             GUI.Label(new Rect(NoteBox.x, NoteBox.y - 40 * s, NoteBox.width, 38 * s),
                 Texts.T("What happened? (optional)"), UiStyle.Text(20, UiStyle.Pale, TextAnchor.LowerLeft));
             Box(NoteBox, field == 0);
-            var typed = UiStyle.Text(UiStyle.Face.Typed, 21, UiStyle.Pale);
+            var typed = UiStyle.Text(UiStyle.Face.Typed, 21, UiStyle.Pale, TextAnchor.UpperLeft);
             typed.wordWrap = true;
             Rect inset = Inset(NoteBox, 12 * s);
             string line = Note + (field == 0 && blink ? "|" : "");
