@@ -593,9 +593,9 @@ namespace Husk.Player
             if (!LadderPath.InReach(target.Foot, target.Top, at, 1.3f)) return;
 
             // Near the top, take the full length rather than the nearest point.
-            float along = at.y > target.Top.y - 0.3f ? target.Length
+            float grabAt = at.y > target.Top.y - 0.3f ? target.Length
                        : LadderPath.Nearest(target.Foot, target.Top, at);
-            StartLadderOn(target, along);
+            StartLadderOn(target, grabAt);
         }
 
         /// <summary>
