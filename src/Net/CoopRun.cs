@@ -91,7 +91,7 @@ namespace Husk.Net
 
             Outcome.OnValueChanged += (_, now) =>
             {
-                // Only a finished outcome ends the run locally; changes back to InProgress are
+                // Only a finished outcome ends the run locally; changes back to None are
                 // ignored.
                 if (now == RunOutcome.None) return;
                 if (Husk.Core.GameManager.Instance != null)
