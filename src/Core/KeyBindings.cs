@@ -39,18 +39,36 @@ namespace Husk.Core
         // defaults are the long-standing keys.
         public static readonly Info[] Table = new Info[]
         {
-            new Info(GameKey.Interact, "Interact", "<Keyboard>/e", "<Gamepad>/buttonSouth"),
-            new Info(GameKey.Light, "Light the lighter", "<Keyboard>/f", "<Gamepad>/leftTrigger"),
-            new Info(GameKey.Crouch, "Crouch", "<Keyboard>/slash", "<Gamepad>/rightTrigger"),
-            new Info(GameKey.Shadow, "Make a shadow", "<Keyboard>/c", "<Gamepad>/buttonWest"),
-            new Info(GameKey.Flashlight, "Flashlight", "<Keyboard>/t", "<Gamepad>/rightStickButton"),
-            new Info(GameKey.Jump, "Jump", "<Keyboard>/space", ""),
+            new Info(GameKey.Forward, "Walk forward", "<Keyboard>/w", ""),
+            new Info(GameKey.Back, "Back up a step", "<Keyboard>/s", ""),
             new Info(GameKey.Left, "Move left", "<Keyboard>/a", ""),
             new Info(GameKey.Right, "Move right", "<Keyboard>/d", ""),
-            new Info(GameKey.Walk, "Walk", "<Keyboard>/shift", "<Gamepad>/leftShoulder"),
-            new Info(GameKey.Back, "Back up a step", "<Keyboard>/w", ""),
-            new Info(GameKey.Run, "Run", "<Keyboard>/s", ""),
-            new Info(GameKey.Inventory, "Your pockets", "<Keyboard>/tab", "<Gamepad>/buttonEast"),
+            new Info(GameKey.Sprint, "Run", "<Keyboard>/shift", "<Gamepad>/leftStickButton"),
+            new Info(GameKey.Crouch, "Crouch", "<Keyboard>/ctrl", "<Gamepad>/buttonEast"),
+            new Info(GameKey.Lighter, "Light the lighter", "<Mouse>/leftButton", "<Gamepad>/leftTrigger"),
+            new Info(GameKey.Burn, "Burn the corn", "<Mouse>/rightButton", "<Gamepad>/rightTrigger"),
+            new Info(GameKey.Interact, "Open, pick up, help up", "<Keyboard>/e", "<Gamepad>/buttonSouth"),
+            new Info(GameKey.Bag, "Open the bag", "<Keyboard>/tab", "<Gamepad>/leftShoulder"),
+            new Info(GameKey.Use, "Use what is in your hand", "<Keyboard>/f", "<Gamepad>/buttonWest"),
+            new Info(GameKey.PutAway, "Put it in the bag", "<Keyboard>/q", "<Gamepad>/dpad/up"),
+            new Info(GameKey.Drop, "Drop it", "<Keyboard>/x", "<Gamepad>/dpad/down"),
+            new Info(GameKey.RadioPrevious, "Radio: back", "<Keyboard>/1", ""),
+            new Info(GameKey.RadioRewind, "Radio: rewind", "<Keyboard>/2", ""),
+            new Info(GameKey.RadioPlay, "Radio: play", "<Keyboard>/3", ""),
+            new Info(GameKey.RadioPause, "Radio: pause", "<Keyboard>/4", ""),
+            new Info(GameKey.RadioStop, "Radio: stop", "<Keyboard>/5", ""),
+            new Info(GameKey.RadioFastForward, "Radio: forward", "<Keyboard>/6", ""),
+            new Info(GameKey.RadioNext, "Radio: next", "<Keyboard>/7", ""),
+            new Info(GameKey.RadioTuneDown, "Radio: tune down", "<Keyboard>/8", ""),
+            new Info(GameKey.RadioTuneUp, "Radio: tune up", "<Keyboard>/9", ""),
+            new Info(GameKey.PushToTalk, "Push to talk", "<Keyboard>/b", "<Gamepad>/rightShoulder"),
+            new Info(GameKey.Yuki, "Ask Yuki", "<Keyboard>/y", "<Gamepad>/dpad/left"),
+            new Info(GameKey.Trade, "Trade", "<Keyboard>/r", "<Gamepad>/dpad/right"),
+            new Info(GameKey.Lamp, "Miner's lamp", "<Keyboard>/l", "<Gamepad>/rightStickButton"),
+            new Info(GameKey.Map, "Map", "<Keyboard>/m", "<Gamepad>/select"),
+            new Info(GameKey.Jump, "Jump", "<Keyboard>/space", "<Gamepad>/buttonNorth"),
+            new Info(GameKey.WatchFriend, "Watch a friend", "<Keyboard>/rightArrow", ""),
+            new Info(GameKey.OwnEyes, "Your own eyes", "<Keyboard>/leftArrow", ""),
         };
 
         // Only what has been changed: anything left out is asked of Table.
@@ -58,10 +76,51 @@ namespace Husk.Core
         private static readonly Dictionary<GameKey, string> pad = new Dictionary<GameKey, string>();
 
         // Button paths with a name of their own, looked up through Texts.T.
-        private static readonly Dictionary<string, string> Names = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> Names = new Dictionary<string, string>
+        {
+            { "<Keyboard>/escape", "Esc" },
+            { "<Keyboard>/slash", "/" },
+            { "<Keyboard>/backslash", "\\" },
+            { "<Keyboard>/backquote", "`" },
+            { "<Keyboard>/quote", "'" },
+            { "<Keyboard>/semicolon", ";" },
+            { "<Keyboard>/comma", "," },
+            { "<Keyboard>/period", "." },
+            { "<Keyboard>/minus", "-" },
+            { "<Keyboard>/equals", "=" },
+            { "<Keyboard>/leftBracket", "[" },
+            { "<Keyboard>/rightBracket", "]" },
+            { "<Mouse>/leftButton", "Left click" },
+            { "<Mouse>/rightButton", "Right click" },
+            { "<Mouse>/middleButton", "Middle click" },
+            { "<Mouse>/backButton", "Mouse back" },
+            { "<Mouse>/forwardButton", "Mouse forward" },
+            { "<Gamepad>/buttonSouth", "A" },
+            { "<Gamepad>/buttonEast", "B" },
+            { "<Gamepad>/buttonWest", "X" },
+            { "<Gamepad>/buttonNorth", "Y" },
+            { "<Gamepad>/leftShoulder", "LB" },
+            { "<Gamepad>/rightShoulder", "RB" },
+            { "<Gamepad>/leftTrigger", "LT" },
+            { "<Gamepad>/rightTrigger", "RT" },
+            { "<Gamepad>/leftStickButton", "LS" },
+            { "<Gamepad>/rightStickButton", "RS" },
+            { "<Gamepad>/dpad/up", "D-pad up" },
+            { "<Gamepad>/dpad/down", "D-pad down" },
+            { "<Gamepad>/dpad/left", "D-pad left" },
+            { "<Gamepad>/dpad/right", "D-pad right" },
+            { "<Gamepad>/select", "View" },
+            { "<Gamepad>/start", "Menu" },
+        };
 
-        public static readonly string[] PadButtons = new string[0];
-        public static readonly string[] MouseButtons = new string[0];
+        // The buttons a rebind can capture, by their control names; the pad's Menu button stays pause.
+        public static readonly string[] PadButtons =
+        {
+            "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder",
+            "leftTrigger", "rightTrigger", "leftStickButton", "rightStickButton",
+            "dpad/up", "dpad/down", "dpad/left", "dpad/right", "select",
+        };
+        public static readonly string[] MouseButtons = { "leftButton", "rightButton", "middleButton", "backButton", "forwardButton" };
 
         /// <summary>
         /// Every GameKey handed to the lookups below needs a row in Table, or this throws.
@@ -116,7 +175,7 @@ namespace Husk.Core
         public static bool CanUsePad(GameKey key)
         {
             // Bind refuses any gamepad button for these four keys.
-            return key != GameKey.Jump && key != GameKey.Back && key != GameKey.Left && key != GameKey.Right;
+            return key != GameKey.Forward && key != GameKey.Back && key != GameKey.Left && key != GameKey.Right;
         }
 
         /// <summary>
@@ -210,7 +269,7 @@ namespace Husk.Core
 
             Notice = "";
             // A swap: whoever held the new button takes the changed key's old one. For example,
-            // giving Interact "/" moves Crouch onto E. If more than one row held it, each gets the
+            // giving Interact Ctrl moves Crouch onto E. If more than one row held it, each gets the
             // old button and Notice keeps only the last.
             foreach (var row in Table)
             {
@@ -305,7 +364,7 @@ namespace Husk.Core
         }
 
         // One string, so a player's setup can be stored like any other setting: a changed
-        // button is "Crouch=<Keyboard>/x;pad.Light=<Gamepad>/buttonNorth;", and a button
+        // button is "Crouch=<Keyboard>/x;pad.Lighter=<Gamepad>/buttonNorth;", and a button
         // changed back to its own is simply left out.
         public static string Save()
         {
@@ -322,7 +381,7 @@ namespace Husk.Core
 
                 if (pad.TryGetValue(row.Key, out var pb))
                 {
-                    // A cleared gamepad button saves as "pad.Light=;", with nothing after the '='.
+                    // A cleared gamepad button saves as "pad.Lighter=;", with nothing after the '='.
                     sb.Append("pad.").Append(row.Key).Append('=').Append(pb).Append(';');
                 }
             }

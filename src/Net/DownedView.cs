@@ -9,8 +9,8 @@ namespace Husk.Net
     /// <summary>
     /// Downed is not dead, and it is not spectating, so a downed player can see what their friends see
     /// (owner, code pass 2026-11-11).
-    /// One teammate at a time, looked at from over their shoulder, with the others to switch between: E goes on to the
-    /// next friend, Q goes back to the player's own view.
+    /// One teammate at a time, looked at from over their shoulder, with the others to switch between: one key goes on to the
+    /// next friend, another goes back to the player's own view.
     /// The player's own camera is switched off while a friend is watched, and the player's own head is hidden from the
     /// watching camera while it draws.
     /// </summary>
@@ -179,11 +179,11 @@ namespace Husk.Net
             watch.Check(downed, friendIds);
 
             CanWatch = downed && friendIds.Count > 0;
-            // E goes on to the next friend, and so does the lighter key while a friend is already being watched;
-            // Q goes back to the player's own eyes.
+            // The watch key goes on to the next friend, and so does the lighter key while a friend is already being watched;
+            // The own-eyes key goes back to the player's own eyes.
             if (downed && GameManager.IsPlaying && input != null && Cursor.lockState == CursorLockMode.Locked)
             {
-                // Within one frame, E (or the lighter key while watching) wins over Q.
+                // Within one frame, the watch key (or the lighter key while watching) wins over own eyes.
                 if (input.WatchFriendPressedThisFrame
                     || (watch.Watching != DownedWatch.Nobody && input.LighterTogglePressedThisFrame))
                     watch.Next(friendIds);
