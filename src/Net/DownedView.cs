@@ -180,7 +180,7 @@ namespace Husk.Net
 
             CanWatch = downed && friendIds.Count > 0;
             // The watch key goes on to the next friend, and so does the lighter key while a friend is already being watched;
-            // The own-eyes key goes back to the player's own eyes.
+            // the own-eyes key goes back to the player's own eyes.
             if (downed && GameManager.IsPlaying && input != null && Cursor.lockState == CursorLockMode.Locked)
             {
                 // Within one frame, the watch key (or the lighter key while watching) wins over own eyes.
