@@ -71,8 +71,8 @@ namespace Husk.Audio
             library = director != null ? director.Library : null;
 
             // Both schedules draw from the same generator, so their rolls interleave.
-            schedule = new GunfireSchedule(tuning, random, appointed: false);
-            barrages = new GunfireSchedule(tuning, random, appointed: true);
+            schedule = new GunfireSchedule(tuning, random, barrages: false);
+            barrages = new GunfireSchedule(tuning, random, barrages: true);
             BurstsPlayed = 0;
         }
 
@@ -88,7 +88,7 @@ namespace Husk.Audio
             get
             {
                 var run = CoopRun.Instance;
-                return run != null && run.IsSpawned && run.Outcome.Value != RunOutcome.Undecided;
+                return run != null && run.IsSpawned && run.Outcome.Value != RunOutcome.None;
             }
         }
 

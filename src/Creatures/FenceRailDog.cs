@@ -247,7 +247,7 @@ namespace Husk.Creatures
             ThingTuning tt = ThingTuning.Load();
             foreach (NetPlayer np in NetPlayer.All)
             {
-                if (!np.IsSpawned || np.State != LifeState.Alive) continue;
+                if (!np.IsSpawned || np.State != RunPlayerState.Up) continue;
                 if (HouseZone.IsNear(np.transform.position)) continue;
 
                 // The head, not the feet.
@@ -743,6 +743,10 @@ namespace Husk.Creatures
         /// </summary>
         bool CanGoFor(Vector3 feet)
             => Moonlit(feet) && (Hunt.IsOn || OnTheFarm(feet));
+
+        /// <summary>Whether the feet stand on the farm's own ground.</summary>
+        static bool OnTheFarm(Vector3 feet)
+            => Husk.Audio.ZoneSoundMap.FarmGround.Contains(new Vector2(feet.x, feet.z));
 
         /// <summary>
         /// A cone from the torch head with a clear line at the end of it. Static because the dog is

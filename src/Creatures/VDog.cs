@@ -420,7 +420,7 @@ TellTheOthers();
             ItemSpawner spawner = Object.FindAnyObjectByType<ItemSpawner>();
             if (spawner != null)
             {
-                if (kind == YukiKind.Things)
+                if (kind == YukiKind.ThingsToFind)
                     foreach (ItemPickup it in spawner.Items)
                         if (it != null && it.isActiveAndEnabled) spots.Add(it.transform.position);
                 if (kind == YukiKind.LighterFluid)
@@ -430,7 +430,7 @@ TellTheOthers();
                     foreach (SprayPickup s in spawner.SprayCans)
                         if (s != null && s.isActiveAndEnabled) spots.Add(s.transform.position);
             }
-            if (kind == YukiKind.Things)
+            if (kind == YukiKind.ThingsToFind)
                 foreach (ThingPickup t in ThingPickup.DroppedHouseItems)
                     if (t != null && t.isActiveAndEnabled) spots.Add(t.transform.position);
             ComfortSpawner comforts = ComfortSpawner.Instance;
@@ -561,7 +561,7 @@ TellTheOthers();
 
             float s = UiStyle.Scale;
             Rect box = new Rect(Screen.width * 0.25f, Screen.height * 0.12f, Screen.width * 0.5f, 44f * s);
-            UiStyle.Plate(box, opaque: 0.94f);
+            UiStyle.Plate(box, 0f, alpha: 0.94f);
             UiStyle.ShadowedLabel(new Rect(box.x, box.y - 1f * s, box.width, box.height),
                 text, UiStyle.Text(24, UiStyle.Pale, TextAnchor.MiddleCenter));
         }

@@ -16,16 +16,16 @@ namespace Husk.Figure
         Name,
         /// <summary>"Stay." — from a distance as it arrives.</summary>
         Stay,
-        /// <summary>"Come closer." — as it starts to walk toward you.</summary>
-        ComeCloser,
         /// <summary>You are at the front door.</summary>
         DontGo,
+        /// <summary>"Come closer." — as it starts to walk toward you.</summary>
+        ComeCloser,
         /// <summary>You ran while it was stalking you.</summary>
         WhereAreYouGoing,
-        /// <summary>It is close, out of sight behind something.</summary>
-        Breath,
         /// <summary>It has you.</summary>
         FoundYou,
+        /// <summary>It is close, out of sight behind something.</summary>
+        Breath,
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ namespace Husk.Figure
             bool approaching = f.phase == FigurePhase.Approaching || f.phase == FigurePhase.Watching;
 
             // At the front door.
-            bool atExit = f.playerNearExit && f.phase != FigurePhase.Hidden
+            bool atExit = f.playerNearExit && f.phase != FigurePhase.Away
                           && f.phase != FigurePhase.Burned;
             // At most one line per frame, in this order of priority: door, running, breath.
             if (Once(ref exitRolled, atExit, now, dontGoReadyAt, s.dontGoChance))

@@ -420,7 +420,7 @@ namespace Husk.Items
                 GameManager.Instance.LoseItem((ItemId)thing.sub);
 
             ThingPickup.Make(thing, spot, yaw, Net.PickupKind.Dropped,
-                ThingPickup.NextSoloId());
+                ThingPickup.NextSoloId(), null);
         }
 
         /// <summary>The ground just in front of a body's feet, or failing
@@ -648,7 +648,7 @@ namespace Husk.Items
             }
 
             // Runs every LateUpdate, so the radio's place always follows the held slot.
-            radio.MoveTo(bag.Held == slot ? RadioPlace.LeftHand : RadioPlace.InTheBag);
+            radio.MoveTo(bag.Held == slot ? RadioPlace.InHand : RadioPlace.InPocket);
         }
 
         // — pressing with it —
@@ -713,7 +713,7 @@ namespace Husk.Items
 
             var bag = Bag.Mine;
             var gs  = Core.GameManager.Instance != null
-                    ? Core.GameManager.Instance.State : Core.GameState.Explore;
+                    ? Core.GameManager.Instance.State : Core.GameState.Playing;
 
             // Holding the same thing somewhere else is the same action:
             // take it out of the new slot and carry on.
@@ -1137,7 +1137,7 @@ namespace Husk.Items
             // the thing.
             look = sub == LitCigaretteSub
                 ? ThingLooks.Cigarette(hand)
-                : ThingLooks.Make(held, hand);
+                : ThingLooks.Make(held, hand, false);
             look.name = "Held: " + (sub == LitCigaretteSub
                                         ? "a cigarette" : ThingNames.ShortEnglish(kind));
 

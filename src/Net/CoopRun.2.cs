@@ -355,7 +355,7 @@ namespace Husk.Net
             ServerLoganTick();
             ServerTableTick();
 
-            if (Outcome.Value != RunOutcome.Ongoing)
+            if (Outcome.Value != RunOutcome.None)
             {
                 // lobbyAt is set to -1 on firing, so the return to the lobby is asked for only
                 // once. It runs on real time, not scaled game time.
@@ -448,7 +448,7 @@ namespace Husk.Net
                 }
 
                 PlayerController body = held != null ? held.GetComponent<PlayerController>() : null;
-                if (body == null || body.Tuning == null || player.state != RunPlayerState.Alive
+                if (body == null || body.Tuning == null || player.state != RunPlayerState.Up
                     || player.health >= rules.maxHealth)
                 {
                     continue;
@@ -473,7 +473,7 @@ namespace Husk.Net
 
             // Checked after the sync, so the last health and states go out before the run is
             // ended.
-            if (rules.Outcome != RunOutcome.Ongoing)
+            if (rules.Outcome != RunOutcome.None)
             {
                 ServerEndRun();
             }
@@ -483,7 +483,7 @@ namespace Husk.Net
         /// on anyone else.</summary>
         public void ServerEscapeEveryone()
         {
-            if (!IsSpawned || !IsServer || rules == null || Outcome.Value != RunOutcome.Ongoing)
+            if (!IsSpawned || !IsServer || rules == null || Outcome.Value != RunOutcome.None)
             {
                 return;
             }
@@ -492,14 +492,14 @@ namespace Husk.Net
             // they are.
             foreach (RunRules.Player player in new List<RunRules.Player>(rules.Players))
             {
-                if (player.state == RunPlayerState.Alive)
+                if (player.state == RunPlayerState.Up)
                 {
                     rules.Escape(player.id);
                 }
             }
 
             SyncAll();
-            if (rules.Outcome != RunOutcome.Ongoing)
+            if (rules.Outcome != RunOutcome.None)
             {
                 ServerEndRun();
             }
@@ -590,7 +590,7 @@ namespace Husk.Net
             // One carrier at a time, and the asker must be seated, alive and close enough to where
             // the radio lies.
             if (now.carrier != ulong.MaxValue || asking == null
-                || asking.state != RunPlayerState.Alive || !CloseEnough(who, now.position))
+                || asking.state != RunPlayerState.Up || !CloseEnough(who, now.position))
             {
                 return; // taken, out of reach, or gone
             }
@@ -602,7 +602,7 @@ namespace Husk.Net
             }
             now.carrier = who;
             now.controller = who;
-            now.place = (byte)RadioPlace.Carried;
+            now.place = (byte)RadioPlace.InHand;
             now.version++;
             Radio.Value = now;
         }
@@ -620,7 +620,7 @@ namespace Husk.Net
             {
                 return; // a state the machine doesn't know is dropped, not clamped to carried
             }
-            if (place == (byte)RadioPlace.Down)
+            if (place == (byte)RadioPlace.PutDown)
             {
                 NetPlayer holder = NetPlayer.Of(who);
                 // Puts down more than 6 units from the holder, or at a non-finite spot, are moved
@@ -644,7 +644,7 @@ namespace Husk.Net
             // Only a put-down clears the carrier; any other known place leaves the radio with
             // whoever holds it.
             now.place = place;
-            if (place == (byte)RadioPlace.Down)
+            if (place == (byte)RadioPlace.PutDown)
             {
                 ServerRadioOutOfBag(who);
                 now.carrier = ulong.MaxValue;

@@ -26,9 +26,9 @@ namespace Husk.Net
             if (radio.carrier == ulong.MaxValue) return;
 
             var carrier = rules.Find(radio.carrier);
-            // The carrier keeps the radio only while present, AllFine and not away. Any other
+            // The carrier keeps the radio only while present, up and not away. Any other
             // case, including having left, puts it down.
-            if (carrier != null && carrier.state == PlayerCondition.AllFine && !carrier.away) return;
+            if (carrier != null && carrier.state == RunPlayerState.Up && !carrier.away) return;
 
             var spot = LastSeen(radio.carrier, radio.position);
             // Within 1.5 units only. Otherwise the radio stays at the last-seen spot, even off the
@@ -171,7 +171,7 @@ namespace Husk.Net
             var result = CatchEscape.TryCatch(health, new CatchReply(this), damage, DeathCause.Figure);
             // When held, nothing is answered here.
             if (result == CatchResult.Held) return;
-            CatchAnswerRpc(result == CatchResult.Slipped ? CatchAnswer.Slipped : CatchAnswer.Killed);
+            CatchAnswerRpc(result == CatchResult.Slipped ? CatchAnswer.Slipped : CatchAnswer.NotUsed);
         }
 
         public void ServerSendGrowth(ushort[] cells, byte[] states)
@@ -288,7 +288,7 @@ namespace Husk.Net
             var who = rpcParams.Receive.SenderClientId;
             var p = rules != null ? rules.Find(who) : null;
             // Drops are accepted only while the run is still running.
-            if (p == null || (int)Outcome.Value != (int)RunOutcome.Running) return;
+            if (p == null || (int)Outcome.Value != (int)RunOutcome.None) return;
             // Only a real kind.
             if (kind == 0 || !System.Enum.IsDefined(typeof(Husk.Items.ThingKind), kind)) return;
 
@@ -296,9 +296,9 @@ namespace Husk.Net
             if (whoNp == null) return;   // no player to drop it beside
 
             var aboard = GameManager.Instance != null && GameManager.Instance.Plane.IsAboard(who);
-            // Refused while not AllFine or aboard the plane. Their bag is re-sent, undoing any
+            // Refused while not up or aboard the plane. Their bag is re-sent, undoing any
             // removal they made locally.
-            if (p.state != PlayerCondition.AllFine || aboard)
+            if (p.state != RunPlayerState.Up || aboard)
             {
                 ServerSyncBag(who);   // put their copy right
                 return;

@@ -91,9 +91,9 @@ namespace Husk.Net
 
             Outcome.OnValueChanged += (_, now) =>
             {
-                // Only a finished outcome ends the run locally; changes back to InProgress are
+                // Only a finished outcome ends the run locally; changes back to None are
                 // ignored.
-                if (now == RunOutcome.InProgress) return;
+                if (now == RunOutcome.None) return;
                 if (Husk.Core.GameManager.Instance != null)
                     Husk.Core.GameManager.Instance.CoopRunOver(now);
                 if (CoopNetwork.Instance != null)
@@ -218,7 +218,7 @@ namespace Husk.Net
         void YukiLeadRpc(Vector3 target, RpcParams rpcParams = default)
         {
             var who = rpcParams.Receive.SenderClientId;
-            if (rules == null || Outcome.Value != RunOutcome.InProgress) return;
+            if (rules == null || Outcome.Value != RunOutcome.None) return;
             // This cooldown is shared by everyone: one lead per 5 seconds for the whole run.
             if (Time.time < yukiLeadAllowedAt) return;
             var body = NetPlayer.Of(who);
@@ -245,9 +245,9 @@ namespace Husk.Net
         void PetDogRpc(RpcParams rpcParams = default)
         {
             var who = rpcParams.Receive.SenderClientId;
-            if (rules == null || Outcome.Value != RunOutcome.InProgress) return;
+            if (rules == null || Outcome.Value != RunOutcome.None) return;
             var player = rules.Find(who);
-            if (player == null || player.state != RunRules.State.Up) return;
+            if (player == null || player.state != RunPlayerState.Up) return;
             // One pet at a time for the whole run, until petSeconds have passed.
             if (Time.time < dogPettedUntil) return;
 
@@ -289,9 +289,9 @@ namespace Husk.Net
 
         void ServerTake(ulong who, PickupKind kind, int index, bool checkReach)
         {
-            if (rules == null || Outcome.Value != RunOutcome.InProgress) return;
+            if (rules == null || Outcome.Value != RunOutcome.None) return;
             var player = rules.Find(who);
-            if (player == null || player.state != RunRules.State.Up) return;
+            if (player == null || player.state != RunPlayerState.Up) return;
 
             var thing = Find(kind, index);
             if (thing == null) return;
@@ -337,7 +337,7 @@ namespace Husk.Net
             if (index < 0 || index >= doors.Length || rules == null) return;
 
             var player = rules.Find(who);
-            if (player == null || player.state != RunRules.State.Up) return;
+            if (player == null || player.state != RunPlayerState.Up) return;
 
             var door = doors[index];
             // The client's index has been range-checked above; locked doors and doors out of reach

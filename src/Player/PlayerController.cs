@@ -372,7 +372,7 @@ namespace Husk.Player
             bool cannotStand = currentHeight < tuning.standHeight - 0.05f;
             LastJumpRefusal = JumpRules.CanJump(
                 IsGrounded, IsCrouching || cannotStand, LookOnly, input.Held, motion != Motion.Walk, sinceJump, tuning.jumpCooldown);
-            if (LastJumpRefusal != JumpRules.Refusal.Allowed) return false;
+            if (LastJumpRefusal != JumpRules.Refusal.None) return false;
 
             // Standing at a wall that can be vaulted turns the jump into a vault.
             if (FindVault(out Vector3 landing, out float top))
@@ -593,9 +593,9 @@ namespace Husk.Player
             if (!LadderPath.InReach(target.Foot, target.Top, at, 1.3f)) return;
 
             // Near the top, take the full length rather than the nearest point.
-            float along = at.y > target.Top.y - 0.3f ? target.Length
+            float grabAt = at.y > target.Top.y - 0.3f ? target.Length
                        : LadderPath.Nearest(target.Foot, target.Top, at);
-            StartLadderOn(target, along);
+            StartLadderOn(target, grabAt);
         }
 
         /// <summary>
