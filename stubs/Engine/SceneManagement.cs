@@ -75,9 +75,9 @@ namespace UnityEngine.SceneManagement
         static int nextHandle;
         static int active;
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
+        public static event UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
+        public static event UnityEngine.Events.UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static Data Get(int handle) => handle == 0 ? null : handle == dontDestroy?.handle ? dontDestroy : scenes.FirstOrDefault(s => s.handle == handle);
         internal static Scene DontDestroyScene()

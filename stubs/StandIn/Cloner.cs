@@ -59,17 +59,15 @@ namespace StandIn
                 root = Tree(source, map);
                 foreach (var pair in map.ToArray()) if (pair.Key is Component c && !(c is Transform)) Copy(c, (Component)pair.Value, map);
                 root.name = source.name + "(Clone)";
-                if (position.HasValue)
+                bool local = parent != null && !worldStays && !position.HasValue;
+                if (!local && source.transform.parent != null)
                 {
-                    if (parent != null) root.transform.SetParent(parent, false);
-                    root.transform.SetPositionAndRotation(position.Value, rotation ?? Quaternion.identity);
+                    root.transform.localPosition = source.transform.position;
+                    root.transform.localRotation = source.transform.rotation;
+                    root.transform.localScale = source.transform.lossyScale;
                 }
-                else
-                {
-                    if (parent != null) root.transform.SetParent(parent, worldStays);
-                    else { root.transform.localPosition = source.transform.position; root.transform.localRotation = source.transform.rotation; }
-                }
-                if (parent == null) root.sceneHandle = UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
+                if (parent != null) root.transform.SetParent(parent, !local);
+                if (position.HasValue) root.transform.SetPositionAndRotation(position.Value, rotation ?? Quaternion.identity);
             }
             finally { World.Quiet--; World.BuildingPrefab = wasPrefab; }
             if (World.Quiet == 0) World.Activate(root);

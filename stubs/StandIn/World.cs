@@ -54,7 +54,7 @@ namespace StandIn
             var list = new List<Component>();
             void Walk(GameObject g)
             {
-                if (activeOnly && !g.activeSelf) return;
+                if (activeOnly && !g.activeSelf && g != go) return;
                 list.AddRange(g.components);
                 foreach (var t in g.transform.children) Walk(t.gameObject);
             }
