@@ -12,9 +12,7 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static event Action<bool> focusChanged;
 
         public static bool isEditor => false;
         public static bool isPlaying => true;
@@ -49,9 +47,8 @@ namespace UnityEngine
         internal static void Raise(string message, string stack, LogType type)
         {
             logMessageReceived?.Invoke(message, stack, type);
-            logMessageReceivedThreaded?.Invoke(message, stack, type);
         }
         internal static void RaiseQuitting() => quitting?.Invoke();
-        internal static void ResetEvents() { logMessageReceived = null; logMessageReceivedThreaded = null; quitting = null; focusChanged = null; targetFrameRate = -1; runInBackground = true; }
+        internal static void ResetEvents() { logMessageReceived = null; quitting = null; targetFrameRate = -1; runInBackground = true; }
     }
 }

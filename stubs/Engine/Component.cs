@@ -42,7 +42,6 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>() => go.GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => go.GetComponentsInParent<T>(includeInactive);
         public void SendMessage(string methodName, object value = null) => go.SendMessage(methodName, value);
-        public void BroadcastMessage(string methodName, object value = null) => go.BroadcastMessage(methodName, value);
     }
 
     public partial class Behaviour : Component
@@ -63,9 +62,6 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout = true;
-
-        public static void print(object message) => Debug.Log(message);
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

@@ -11,46 +11,39 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
     [Serializable]
-    public abstract partial class UnityEventBase
-    {
-        public int GetPersistentEventCount() => 0;
-        public abstract void RemoveAllListeners();
-    }
-
-    [Serializable]
-    public partial class UnityEvent : UnityEventBase
+    public partial class UnityEvent
     {
         [NonSerialized] readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
         public void RemoveListener(UnityAction call) => calls.Remove(call);
-        public override void RemoveAllListeners() => calls.Clear();
+        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
     }
     [Serializable]
-    public partial class UnityEvent<T0> : UnityEventBase
+    public partial class UnityEvent<T0>
     {
         [NonSerialized] readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-        public override void RemoveAllListeners() => calls.Clear();
+        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
     }
     [Serializable]
-    public partial class UnityEvent<T0, T1> : UnityEventBase
+    public partial class UnityEvent<T0, T1>
     {
         [NonSerialized] readonly List<UnityAction<T0, T1>> calls = new List<UnityAction<T0, T1>>();
         public void AddListener(UnityAction<T0, T1> call) => calls.Add(call);
         public void RemoveListener(UnityAction<T0, T1> call) => calls.Remove(call);
-        public override void RemoveAllListeners() => calls.Clear();
+        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0, T1 arg1) { foreach (var c in calls.ToArray()) c(arg0, arg1); }
     }
     [Serializable]
-    public partial class UnityEvent<T0, T1, T2> : UnityEventBase
+    public partial class UnityEvent<T0, T1, T2>
     {
         [NonSerialized] readonly List<UnityAction<T0, T1, T2>> calls = new List<UnityAction<T0, T1, T2>>();
         public void AddListener(UnityAction<T0, T1, T2> call) => calls.Add(call);
         public void RemoveListener(UnityAction<T0, T1, T2> call) => calls.Remove(call);
-        public override void RemoveAllListeners() => calls.Clear();
+        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (var c in calls.ToArray()) c(arg0, arg1, arg2); }
     }
 }

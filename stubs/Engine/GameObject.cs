@@ -42,7 +42,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public bool isStatic { get; set; }
         public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
@@ -116,10 +115,6 @@ namespace UnityEngine
         {
             foreach (var c in components.ToArray()) if (c is MonoBehaviour mb && !mb.destroyed) Messages.Call(mb, methodName, value);
         }
-        public void BroadcastMessage(string methodName, object value = null)
-        {
-            foreach (var g in SelfAndDescendants(false)) g.SendMessage(methodName, value);
-        }
 
         // Find: an active object by name, or by path "a/b/c" from a root.
         public static GameObject Find(string name)
@@ -140,9 +135,5 @@ namespace UnityEngine
                 if (!go.destroyed && !go.template && go.name == name && go.activeInHierarchy && go.scene.IsValid()) return go;
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            World.Objects.Where(g => !g.destroyed && !g.template && g.tag == tag && g.activeInHierarchy && g.scene.IsValid()).ToArray();
     }
 }

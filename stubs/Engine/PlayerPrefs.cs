@@ -37,9 +37,10 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue) => Get(key, 's') ?? defaultValue;
         public static bool HasKey(string key) => Prefs.ContainsKey(key);
         public static void DeleteKey(string key) => Prefs.Remove(key);
-        public static void DeleteAll() => Prefs.Clear();
         public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(Prefs, new JsonSerializerOptions { WriteIndented = true }));
 
+        // The engine writes the prefs when the application quits.
+        internal static void SaveIfLoaded() { if (prefs != null) Save(); }
         internal static void Reset() => prefs = null;
     }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes, string name) { data = bytes; objName = name; }
         public string text => Encoding.UTF8.GetString(data).TrimStart('\uFEFF');
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 

@@ -33,13 +33,11 @@ namespace UnityEngine
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
 
     public partial struct LoadSceneParameters
     {
         public LoadSceneMode loadSceneMode;
-        public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
+        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; }
     }
 
     public partial struct Scene : IEquatable<Scene>
@@ -50,11 +48,8 @@ namespace UnityEngine.SceneManagement
 
         public int handle => h;
         public string name => data?.name;
-        public string path => data == null ? "" : data.buildIndex >= 0 ? $"Assets/Scenes/{data.name}.unity" : "";
         public int buildIndex => data?.buildIndex ?? -1;
         public bool isLoaded => data?.loaded ?? false;
-        public bool isDirty => false;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => data != null;
         public GameObject[] GetRootGameObjects() { int me = h; return World.Objects.Where(g => !g.destroyed && !g.template && g.transform.parent == null && g.sceneHandle == me).ToArray(); }
         public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
@@ -87,7 +82,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static int sceneCount => scenes.Count;
-        public static int sceneCountInBuildSettings => Scenes.Table.Count;
         public static Scene GetActiveScene()
         {
             if (active == 0) { var d = new Data { handle = ++nextHandle, name = "Untitled", loaded = true }; scenes.Add(d); active = d.handle; }
@@ -112,7 +106,6 @@ namespace UnityEngine.SceneManagement
             scenes.Add(d);
             return new Scene(d.handle);
         }
-        public static Scene CreateScene(string sceneName, CreateSceneParameters parameters) => CreateScene(sceneName);
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
@@ -219,11 +212,5 @@ namespace UnityEngine.SceneManagement
             scenes.Clear(); dontDestroy = null; active = 0;
             sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null;
         }
-    }
-
-    public partial struct CreateSceneParameters
-    {
-        public LocalPhysicsMode localPhysicsMode;
-        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
     }
 }

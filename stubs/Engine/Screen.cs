@@ -24,7 +24,6 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRateRatio = Hz60 };
         public static Resolution[] resolutions => new[]
         {

@@ -27,7 +27,15 @@ namespace UnityEngine
         public static bool supportsInstancing => false;
         public static int processorCount => Environment.ProcessorCount;
         public static string processorType => CpuInfo("model name") ?? RuntimeInformation.ProcessArchitecture.ToString();
-        public static int processorFrequency => int.TryParse((CpuInfo("cpu MHz") ?? "").Split('.')[0], out var mhz) ? mhz : 0;
+        public static int processorFrequency
+        {
+            get
+            {
+                if (int.TryParse((CpuInfo("cpu MHz") ?? "").Split('.')[0], out var mhz)) return mhz;
+                try { return int.Parse(File.ReadAllText("/sys/devices/system/cpu/cpu0/cpufreq/cpuinfo_max_freq").Trim()) / 1000; }
+                catch (Exception) { return 0; }
+            }
+        }
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static string operatingSystem => RuntimeInformation.OSDescription;
     }

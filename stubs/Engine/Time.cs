@@ -11,20 +11,13 @@ namespace UnityEngine
         static float scale = 1f;
 
         public static float time => inFixed ? (float)fixedNow : (float)now;
-        public static double timeAsDouble => inFixed ? fixedNow : now;
         public static float deltaTime => inFixed ? fixedDeltaTime : dt;
-        public static float smoothDeltaTime => dt;
         public static float unscaledTime => (float)unscaledNow;
-        public static double unscaledTimeAsDouble => unscaledNow;
         public static float unscaledDeltaTime => Frame;
         public static float realtimeSinceStartup => (float)unscaledNow;
         public static double realtimeSinceStartupAsDouble => unscaledNow;
         public static float timeSinceLevelLoad => (float)(now - levelLoadAt);
-        public static float fixedTime => (float)fixedNow;
-        public static float fixedUnscaledTime => (float)fixedNow;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static bool inFixedTimeStep => inFixed;
         public static int frameCount => frames;
         public static float timeScale { get => scale; set => scale = value < 0 ? 0 : value; }
 

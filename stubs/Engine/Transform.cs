@@ -15,12 +15,11 @@ namespace UnityEngine
         Vector3 lp;
         Quaternion lr = Quaternion.identity;
         Vector3 ls = Vector3.one;
-        public bool hasChanged { get; set; }
 
         // Local state.
-        public Vector3 localPosition { get => lp; set { lp = value; hasChanged = true; } }
-        public Quaternion localRotation { get => lr; set { lr = value; hasChanged = true; } }
-        public Vector3 localScale { get => ls; set { ls = value; hasChanged = true; } }
+        public Vector3 localPosition { get => lp; set => lp = value; }
+        public Quaternion localRotation { get => lr; set => lr = value; }
+        public Vector3 localScale { get => ls; set => ls = value; }
         public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // World state, through the parent chain.
@@ -43,8 +42,7 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { lp = localPosition; lr = localRotation; hasChanged = true; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { lp = localPosition; lr = localRotation; }
 
         static Vector3 Div(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
         public Vector3 TransformPoint(Vector3 p) { var v = lr * Vector3.Scale(ls, p) + lp; return par == null ? v : par.TransformPoint(v); }
@@ -56,7 +54,6 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 v) { var w = lr * Vector3.Scale(ls, v); return par == null ? w : par.TransformVector(w); }
-        public Vector3 InverseTransformVector(Vector3 v) { var w = par == null ? v : par.InverseTransformVector(v); return Div(Quaternion.Inverse(lr) * w, ls); }
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
@@ -96,10 +93,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.par) if (t == parent) return true; return false; }
         public int GetSiblingIndex() => par != null ? par.children.IndexOf(this) : World.RootIndex(gameObject);
-        public void SetSiblingIndex(int index) { if (par == null) return; par.children.Remove(this); par.children.Insert(Math.Clamp(index, 0, par.children.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -119,7 +112,7 @@ namespace UnityEngine
                 rotation = wr; position = wp;
                 localScale = par == null ? wsc : Div(wsc, par.lossyScale);
             }
-            hasChanged = true;
+           
             bool nowActive = gameObject.activeInHierarchy;
             if (!wasActive && nowActive) World.Activate(gameObject);
             else if (wasActive && !nowActive) World.Deactivate(gameObject);
@@ -141,6 +134,5 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
     }
 }

@@ -86,6 +86,7 @@ namespace StandIn
             quitRaised = true;
             foreach (var b in World.Behaviours.ToArray()) if (!b.destroyed) Messages.Call(b, "OnApplicationQuit");
             Application.RaiseQuitting();
+            PlayerPrefs.SaveIfLoaded();
         }
 
         internal static void Reset() { later.Clear(); Quitting = false; ExitCode = 0; quitRaised = false; InFrame = false; }
