@@ -43,15 +43,12 @@ namespace UnityEngine.Networking
         }
 
         readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        Dictionary<string, string> responseHeaders;
         long expected;
         Task<Outcome> task;
         CancellationTokenSource cancel;
         UnityWebRequestAsyncOperation operation;
         bool aborted, disposed;
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
@@ -66,9 +63,6 @@ namespace UnityEngine.Networking
             if (task != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its headers cannot be altered");
             headers[name] = value;
         }
-
-        public string GetResponseHeader(string name)
-            => responseHeaders != null && responseHeaders.TryGetValue(name, out string v) ? v : null;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -125,7 +119,6 @@ namespace UnityEngine.Networking
             result = o.result;
             responseCode = o.code;
             error = o.error;
-            responseHeaders = o.headers;
             downloadHandler?.Completed(aborted || o.result != Result.Success && o.result != Result.ProtocolError);
             isDone = true;
             operation.Finish();
@@ -134,9 +127,7 @@ namespace UnityEngine.Networking
         readonly struct Outcome
         {
             public readonly Result result; public readonly long code; public readonly string error;
-            public readonly Dictionary<string, string> headers;
-            public Outcome(Result result, long code, string error, Dictionary<string, string> headers = null)
-            { this.result = result; this.code = code; this.error = error; this.headers = headers; }
+            public Outcome(Result result, long code, string error) { this.result = result; this.code = code; this.error = error; }
         }
 
         Task<Outcome> Start(CancellationToken token)
@@ -184,21 +175,18 @@ namespace UnityEngine.Networking
                 foreach (var h in extra)
                     if (!message.Headers.TryAddWithoutValidation(h.Key, h.Value)) message.Content?.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 using HttpResponseMessage response = await Client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
-                var got = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var h in response.Headers) got[h.Key] = string.Join(", ", h.Value);
-                foreach (var h in response.Content.Headers) got[h.Key] = string.Join(", ", h.Value);
                 Interlocked.Exchange(ref expected, response.Content.Headers.ContentLength ?? 0);
                 using (Stream stream = await response.Content.ReadAsStreamAsync(token))
                 {
                     byte[] buffer = new byte[64 * 1024];
                     int n;
                     while ((n = await stream.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
-                        if (!Receive(buffer, n)) return new Outcome(Result.DataProcessingError, (long)response.StatusCode, "Failed to write the received data", got);
+                        if (!Receive(buffer, n)) return new Outcome(Result.DataProcessingError, (long)response.StatusCode, "Failed to write the received data");
                 }
                 int code = (int)response.StatusCode;
                 if (code >= 400)
-                    return new Outcome(Result.ProtocolError, code, $"HTTP/{response.Version.Major}.{response.Version.Minor} {code} {response.ReasonPhrase}", got);
-                return new Outcome(Result.Success, code, null, got);
+                    return new Outcome(Result.ProtocolError, code, $"HTTP/{response.Version.Major}.{response.Version.Minor} {code} {response.ReasonPhrase}");
+                return new Outcome(Result.Success, code, null);
             }
             catch (OperationCanceledException)
             {
