@@ -1,5 +1,6 @@
 // Stand-in hooks for IMGUI: the per-frame draw list, the OnGUI pass's Event.current and GUI state, and the
 // `screen` command.
+#pragma warning disable CA2255 // the module initializer hooks the frame loop
 using System;
 using System.Collections.Generic;
 using System.Globalization;

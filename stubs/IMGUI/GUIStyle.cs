@@ -36,7 +36,6 @@ namespace UnityEngine
         public TextAnchor alignment;
         public bool wordWrap, richText;
         public TextClipping clipping;
-        public string name = "";
 
         public GUIStyle() { }
 
@@ -47,7 +46,7 @@ namespace UnityEngine
             active = Copy(other.active); focused = Copy(other.focused);
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle;
             alignment = other.alignment; wordWrap = other.wordWrap; richText = other.richText;
-            clipping = other.clipping; name = other.name;
+            clipping = other.clipping;
         }
 
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { textColor = s.textColor };
@@ -96,21 +95,18 @@ namespace UnityEngine
 
     public partial class GUISkin
     {
-        public GUIStyle label = new GUIStyle { name = "label", wordWrap = true, richText = true, normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
-        public Font font;
+        public GUIStyle label = new GUIStyle { wordWrap = true, richText = true, normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
     }
 
     /// <summary>A font by name; no glyphs are kept (text is measured plainly by GUIStyle).</summary>
     public partial class Font : Object
     {
-        public int fontSize;
-
         public Font() { }
         public Font(string name) { this.name = name; }
 
         /// <summary>The stand-in has no fonts installed.</summary>
         public static string[] GetOSInstalledFontNames() => new string[0];
 
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
     }
 }

@@ -91,11 +91,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 leftStick, rightStick;
         public float leftTrigger, rightTrigger;
 
-        public GamepadState(params GamepadButton[] buttons) : this()
-        {
-            if (buttons != null) foreach (var b in buttons) this = WithButton(b);
-        }
-
         /// <summary>A copy with the button set; the triggers are set to 1 or 0.</summary>
         public GamepadState WithButton(GamepadButton button, bool value = true)
         {

@@ -1,6 +1,7 @@
 // Stand-in hooks for the Input System: the input update at the start of each frame, the helpers tests use
 // to drive the keyboard, mouse and gamepad, and the commands click/mouse/look/scroll/press/hold/release/
 // type/pad.
+#pragma warning disable CA2255 // the module initializer hooks the frame loop
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,15 +30,16 @@ namespace StandIn
         public static Mouse Mouse => Mouse.current;
         public static Gamepad Gamepad => Gamepad.current;
 
-        /// <summary>Key down on the next frame, up on the one after. KEY is a control name ("e", "leftShift", "1") or a Key name.</summary>
+        /// <summary>Key down on the next frame, up on the one after. KEY is a control name ("e", "leftShift", "1") or a Key
+        /// name. Enter, Backspace, Tab and Escape also send '\r', '\b', '\t', '\x1b' through onTextInput.</summary>
         public static void Press(string key)
         {
             var c = KeyOf(key);
-            Queue(0, () => Set(c, 1f));
+            Queue(0, () => Down(c));
             Queue(1, () => Set(c, 0f));
         }
 
-        public static void Hold(string key) { var c = KeyOf(key); Queue(0, () => Set(c, 1f)); }
+        public static void Hold(string key) { var c = KeyOf(key); Queue(0, () => Down(c)); }
 
         public static void Release(string key) { var c = KeyOf(key); Queue(0, () => Set(c, 0f)); }
 
@@ -119,6 +121,18 @@ namespace StandIn
             if (c == null || !c.device.added) return;
             c.now = value;
             Touch(c.device);
+        }
+
+        // As a keyboard does, Enter, Backspace, Tab and Escape also send their character as text.
+        static void Down(KeyControl c)
+        {
+            bool was = c.now >= 0.5f;
+            Set(c, 1f);
+            char ch = c.keyCode switch
+            {
+                Key.Enter or Key.NumpadEnter => '\r', Key.Backspace => '\b', Key.Tab => '\t', Key.Escape => '\u001b', _ => '\0',
+            };
+            if (!was && ch != '\0' && c.device.added) ((Keyboard)c.device).SendText(ch);
         }
 
         static KeyControl KeyOf(string key)
