@@ -100,7 +100,7 @@ namespace StandIn
         [Command("screen")]
         static void ScreenCommand(string rest)
         {
-            foreach (var item in Last) Console.WriteLine(item.ToString());
+            foreach (var item in Last) Commands.Output.WriteLine(item.ToString());
         }
     }
 }

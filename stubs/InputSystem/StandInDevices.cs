@@ -198,26 +198,20 @@ namespace StandIn
             return n;
         }
 
-        // A command's mistake (an unknown key, a bad number) is printed as one error line.
-        static void Run(string command, Action act)
-        {
-            try { act(); }
-            catch (ArgumentException e) { Console.WriteLine(command + ": " + e.Message); }
-        }
-
+        // A mistake (an unknown key, a bad number) is thrown; the command reader prints it as an error line.
         [Command("click")]
         static void ClickCommand(string rest)
         {
-            if (!Click(rest ?? "")) Console.WriteLine("click: no label \"" + rest + "\" on the last frame");
+            if (!Click(rest ?? "")) throw new ArgumentException("no label \"" + rest + "\" on the last frame");
         }
 
-        [Command("mouse")] static void MouseCommand(string rest) => Run("mouse", () => { var n = Numbers(rest, 2, "mouse X Y"); MoveMouse(n[0], n[1]); });
-        [Command("look")] static void LookCommand(string rest) => Run("look", () => { var n = Numbers(rest, 2, "look DX DY"); Look(n[0], n[1]); });
-        [Command("scroll")] static void ScrollCommand(string rest) => Run("scroll", () => Scroll(Numbers(rest, 1, "scroll N")[0]));
-        [Command("press")] static void PressCommand(string rest) => Run("press", () => Press(rest));
-        [Command("hold")] static void HoldCommand(string rest) => Run("hold", () => Hold(rest));
-        [Command("release")] static void ReleaseCommand(string rest) => Run("release", () => Release(rest));
+        [Command("mouse")] static void MouseCommand(string rest) { var n = Numbers(rest, 2, "mouse X Y"); MoveMouse(n[0], n[1]); }
+        [Command("look")] static void LookCommand(string rest) { var n = Numbers(rest, 2, "look DX DY"); Look(n[0], n[1]); }
+        [Command("scroll")] static void ScrollCommand(string rest) => Scroll(Numbers(rest, 1, "scroll N")[0]);
+        [Command("press")] static void PressCommand(string rest) => Press(rest);
+        [Command("hold")] static void HoldCommand(string rest) => Hold(rest);
+        [Command("release")] static void ReleaseCommand(string rest) => Release(rest);
         [Command("type")] static void TypeCommand(string rest) => Type(rest ?? "");
-        [Command("pad")] static void PadCommand(string rest) => Run("pad", () => Pad((rest ?? "").Trim()));
+        [Command("pad")] static void PadCommand(string rest) => Pad((rest ?? "").Trim());
     }
 }
