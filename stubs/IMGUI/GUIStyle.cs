@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's IMGUI styles: GUIStyle (plain text measurement), GUIStyleState, GUISkin,
 // GUIContent, Font and the text enums.
 using System;
+using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
@@ -74,7 +75,15 @@ namespace UnityEngine
             return count * 1.2f * Size;
         }
 
-        static string[] Lines(GUIContent content) => (content?.text ?? "").Replace("\r\n", "\n").Split('\n');
+        // With richText the tags (<b>, <i>, <color=..>, <size=..>) take no room.
+        string[] Lines(GUIContent content)
+        {
+            string text = (content?.text ?? "").Replace("\r\n", "\n");
+            if (richText) text = Tags.Replace(text, "");
+            return text.Split('\n');
+        }
+
+        static readonly Regex Tags = new Regex("</?(b|i|size|color|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
 
         // Greedy word wrap: a word longer than a line is broken across lines.
         static int WrappedLines(string line, int perLine)
