@@ -43,7 +43,7 @@ namespace Husk.Core
             new Info(GameKey.Back, "Back up a step", "<Keyboard>/s", ""),
             new Info(GameKey.Left, "Move left", "<Keyboard>/a", ""),
             new Info(GameKey.Right, "Move right", "<Keyboard>/d", ""),
-            new Info(GameKey.Sprint, "Run", "<Keyboard>/shift", "<Gamepad>/leftStickButton"),
+            new Info(GameKey.Sprint, "Run", "<Keyboard>/shift", "<Gamepad>/leftStickPress"),
             new Info(GameKey.Crouch, "Crouch", "<Keyboard>/ctrl", "<Gamepad>/buttonEast"),
             new Info(GameKey.Lighter, "Light the lighter", "<Mouse>/leftButton", "<Gamepad>/leftTrigger"),
             new Info(GameKey.Burn, "Burn the corn", "<Mouse>/rightButton", "<Gamepad>/rightTrigger"),
@@ -64,7 +64,7 @@ namespace Husk.Core
             new Info(GameKey.PushToTalk, "Push to talk", "<Keyboard>/b", "<Gamepad>/rightShoulder"),
             new Info(GameKey.Yuki, "Ask Yuki", "<Keyboard>/y", "<Gamepad>/dpad/left"),
             new Info(GameKey.Trade, "Trade", "<Keyboard>/r", "<Gamepad>/dpad/right"),
-            new Info(GameKey.Lamp, "Miner's lamp", "<Keyboard>/l", "<Gamepad>/rightStickButton"),
+            new Info(GameKey.Lamp, "Miner's lamp", "<Keyboard>/l", "<Gamepad>/rightStickPress"),
             new Info(GameKey.Map, "Map", "<Keyboard>/m", "<Gamepad>/select"),
             new Info(GameKey.Jump, "Jump", "<Keyboard>/space", "<Gamepad>/buttonNorth"),
             new Info(GameKey.WatchFriend, "Watch a friend", "<Keyboard>/rightArrow", ""),
@@ -103,8 +103,8 @@ namespace Husk.Core
             { "<Gamepad>/rightShoulder", "RB" },
             { "<Gamepad>/leftTrigger", "LT" },
             { "<Gamepad>/rightTrigger", "RT" },
-            { "<Gamepad>/leftStickButton", "LS" },
-            { "<Gamepad>/rightStickButton", "RS" },
+            { "<Gamepad>/leftStickPress", "LS" },
+            { "<Gamepad>/rightStickPress", "RS" },
             { "<Gamepad>/dpad/up", "D-pad up" },
             { "<Gamepad>/dpad/down", "D-pad down" },
             { "<Gamepad>/dpad/left", "D-pad left" },
@@ -117,7 +117,7 @@ namespace Husk.Core
         public static readonly string[] PadButtons =
         {
             "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder",
-            "leftTrigger", "rightTrigger", "leftStickButton", "rightStickButton",
+            "leftTrigger", "rightTrigger", "leftStickPress", "rightStickPress",
             "dpad/up", "dpad/down", "dpad/left", "dpad/right", "select",
         };
         public static readonly string[] MouseButtons = { "leftButton", "rightButton", "middleButton", "backButton", "forwardButton" };
