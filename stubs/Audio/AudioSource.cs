@@ -19,7 +19,7 @@ namespace UnityEngine
         bool playing, paused, heldByListener;
         double anchorClock, anchorTime;       // play position anchorTime (seconds) at clock anchorClock
         double oneShotsEnd = double.NegativeInfinity;
-        readonly Dictionary<AudioSourceCurveType, AnimationCurve> curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
+        readonly AnimationCurve[] curves = new AnimationCurve[4];
 
         internal static double Clock => Time.unscaledTime;
 
@@ -56,8 +56,8 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
 
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out var c) ? c : null;
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[(int)type] = curve;
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves[(int)type];
 
         // The play position in seconds, before wrapping or ending; frozen while paused.
         double RawTime()

@@ -107,10 +107,6 @@ namespace UnityEngine
 
         public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
 
-        public Matrix4x4 projectionMatrix =>
-            orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
-                         : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-
         public void Render() { }
     }
 }

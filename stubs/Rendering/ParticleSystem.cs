@@ -105,91 +105,217 @@ namespace UnityEngine
             internal bool HasLifetime => hasLifetime;
         }
 
-        // Module settings live on the system: each module reads and writes them here.
-        public partial class MainModule
+        // Module settings live on the system as plain values (so Instantiate copies them); each module is a view
+        // onto them, as in the engine.
+        internal struct MainValues
         {
-            public float duration { get; set; } = 5f;
-            public bool loop { get; set; } = true;
-            public bool prewarm { get; set; }
-            public bool playOnAwake { get; set; } = true;
-            public MinMaxCurve startDelay { get; set; } = 0f;
-            public MinMaxCurve startLifetime { get; set; } = 5f;
-            public MinMaxCurve startSpeed { get; set; } = 5f;
-            public MinMaxCurve startSize { get; set; } = 1f;
-            public MinMaxCurve startRotation { get; set; } = 0f;
-            public MinMaxGradient startColor { get; set; } = Color.white;
-            public MinMaxCurve gravityModifier { get; set; } = 0f;
-            public float simulationSpeed { get; set; } = 1f;
-            public ParticleSystemSimulationSpace simulationSpace { get; set; }
-            public ParticleSystemScalingMode scalingMode { get; set; } = ParticleSystemScalingMode.Local;
-            public int maxParticles { get; set; } = 1000;
+            public float _duration;
+            public bool _loop;
+            public bool _prewarm;
+            public bool _playOnAwake;
+            public MinMaxCurve _startDelay;
+            public MinMaxCurve _startLifetime;
+            public MinMaxCurve _startSpeed;
+            public MinMaxCurve _startSize;
+            public MinMaxCurve _startRotation;
+            public MinMaxGradient _startColor;
+            public MinMaxCurve _gravityModifier;
+            public float _simulationSpeed;
+            public ParticleSystemSimulationSpace _simulationSpace;
+            public ParticleSystemScalingMode _scalingMode;
+            public int _maxParticles;
+        }
+        internal MainValues MainData = new MainValues { _duration = 5f, _loop = true, _playOnAwake = true, _startDelay = 0f, _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _startRotation = 0f, _startColor = Color.white, _gravityModifier = 0f, _simulationSpeed = 1f, _scalingMode = ParticleSystemScalingMode.Local, _maxParticles = 1000 };
+        public partial struct MainModule
+        {
+            readonly ParticleSystem ps;
+            internal MainModule(ParticleSystem ps) { this.ps = ps; }
+            public float duration { get => ps.MainData._duration; set => ps.MainData._duration = value; }
+            public bool loop { get => ps.MainData._loop; set => ps.MainData._loop = value; }
+            public bool prewarm { get => ps.MainData._prewarm; set => ps.MainData._prewarm = value; }
+            public bool playOnAwake { get => ps.MainData._playOnAwake; set => ps.MainData._playOnAwake = value; }
+            public MinMaxCurve startDelay { get => ps.MainData._startDelay; set => ps.MainData._startDelay = value; }
+            public MinMaxCurve startLifetime { get => ps.MainData._startLifetime; set => ps.MainData._startLifetime = value; }
+            public MinMaxCurve startSpeed { get => ps.MainData._startSpeed; set => ps.MainData._startSpeed = value; }
+            public MinMaxCurve startSize { get => ps.MainData._startSize; set => ps.MainData._startSize = value; }
+            public MinMaxCurve startRotation { get => ps.MainData._startRotation; set => ps.MainData._startRotation = value; }
+            public MinMaxGradient startColor { get => ps.MainData._startColor; set => ps.MainData._startColor = value; }
+            public MinMaxCurve gravityModifier { get => ps.MainData._gravityModifier; set => ps.MainData._gravityModifier = value; }
+            public float simulationSpeed { get => ps.MainData._simulationSpeed; set => ps.MainData._simulationSpeed = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => ps.MainData._simulationSpace; set => ps.MainData._simulationSpace = value; }
+            public ParticleSystemScalingMode scalingMode { get => ps.MainData._scalingMode; set => ps.MainData._scalingMode = value; }
+            public int maxParticles { get => ps.MainData._maxParticles; set => ps.MainData._maxParticles = value; }
         }
 
-        public partial class EmissionModule
+        internal struct EmissionValues
         {
-            public bool enabled { get; set; } = true;
-            public MinMaxCurve rateOverTime { get; set; } = 10f;
-            public MinMaxCurve rateOverDistance { get; set; } = 0f;
+            public bool _enabled;
+            public MinMaxCurve _rateOverTime;
+            public MinMaxCurve _rateOverDistance;
+        }
+        internal EmissionValues EmissionData = new EmissionValues { _enabled = true, _rateOverTime = 10f, _rateOverDistance = 0f };
+        public partial struct EmissionModule
+        {
+            readonly ParticleSystem ps;
+            internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.EmissionData._enabled; set => ps.EmissionData._enabled = value; }
+            public MinMaxCurve rateOverTime { get => ps.EmissionData._rateOverTime; set => ps.EmissionData._rateOverTime = value; }
+            public MinMaxCurve rateOverDistance { get => ps.EmissionData._rateOverDistance; set => ps.EmissionData._rateOverDistance = value; }
         }
 
-        public partial class ShapeModule
+        internal struct ShapeValues
         {
-            public bool enabled { get; set; } = true;
-            public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
-            public float angle { get; set; } = 25f;
-            public float radius { get; set; } = 1f;
-            public float radiusThickness { get; set; } = 1f;
-            public float arc { get; set; } = 360f;
-            public Vector3 position { get; set; }
-            public Vector3 rotation { get; set; }
-            public Vector3 scale { get; set; } = Vector3.one;
+            public bool _enabled;
+            public ParticleSystemShapeType _shapeType;
+            public float _angle;
+            public float _radius;
+            public float _radiusThickness;
+            public float _arc;
+            public Vector3 _position;
+            public Vector3 _rotation;
+            public Vector3 _scale;
+        }
+        internal ShapeValues ShapeData = new ShapeValues { _enabled = true, _shapeType = ParticleSystemShapeType.Cone, _angle = 25f, _radius = 1f, _radiusThickness = 1f, _arc = 360f, _scale = Vector3.one };
+        public partial struct ShapeModule
+        {
+            readonly ParticleSystem ps;
+            internal ShapeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.ShapeData._enabled; set => ps.ShapeData._enabled = value; }
+            public ParticleSystemShapeType shapeType { get => ps.ShapeData._shapeType; set => ps.ShapeData._shapeType = value; }
+            public float angle { get => ps.ShapeData._angle; set => ps.ShapeData._angle = value; }
+            public float radius { get => ps.ShapeData._radius; set => ps.ShapeData._radius = value; }
+            public float radiusThickness { get => ps.ShapeData._radiusThickness; set => ps.ShapeData._radiusThickness = value; }
+            public float arc { get => ps.ShapeData._arc; set => ps.ShapeData._arc = value; }
+            public Vector3 position { get => ps.ShapeData._position; set => ps.ShapeData._position = value; }
+            public Vector3 rotation { get => ps.ShapeData._rotation; set => ps.ShapeData._rotation = value; }
+            public Vector3 scale { get => ps.ShapeData._scale; set => ps.ShapeData._scale = value; }
         }
 
-        public partial class SizeOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve size { get; set; } = 1f; }
-        public partial class ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } = Color.white; }
-        public partial class RotationOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve x { get; set; } = 0f; public MinMaxCurve y { get; set; } = 0f; public MinMaxCurve z { get; set; } = 0.7853982f; }
-
-        public partial class NoiseModule
+        internal struct SizeOverLifetimeValues
         {
-            public bool enabled { get; set; }
-            public MinMaxCurve strength { get; set; } = 1f;
-            public float frequency { get; set; } = 0.5f;
-            public MinMaxCurve scrollSpeed { get; set; } = 0f;
-            public int octaveCount { get; set; } = 1;
-            public bool damping { get; set; } = true;
-            public ParticleSystemNoiseQuality quality { get; set; } = ParticleSystemNoiseQuality.High;
+            public bool _enabled;
+            public MinMaxCurve _size;
+        }
+        internal SizeOverLifetimeValues SizeOverLifetimeData = new SizeOverLifetimeValues { _size = 1f };
+        public partial struct SizeOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal SizeOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.SizeOverLifetimeData._enabled; set => ps.SizeOverLifetimeData._enabled = value; }
+            public MinMaxCurve size { get => ps.SizeOverLifetimeData._size; set => ps.SizeOverLifetimeData._size = value; }
         }
 
-        public partial class LimitVelocityOverLifetimeModule
+        internal struct ColorOverLifetimeValues
         {
-            public bool enabled { get; set; }
-            public MinMaxCurve limit { get; set; } = 1f;
-            public MinMaxCurve drag { get; set; } = 0f;
-            public float dampen { get; set; }
-            public bool multiplyDragByParticleSize { get; set; } = true;
-            public bool multiplyDragByParticleVelocity { get; set; } = true;
+            public bool _enabled;
+            public MinMaxGradient _color;
+        }
+        internal ColorOverLifetimeValues ColorOverLifetimeData = new ColorOverLifetimeValues { _color = Color.white };
+        public partial struct ColorOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal ColorOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.ColorOverLifetimeData._enabled; set => ps.ColorOverLifetimeData._enabled = value; }
+            public MinMaxGradient color { get => ps.ColorOverLifetimeData._color; set => ps.ColorOverLifetimeData._color = value; }
         }
 
-        public partial class TextureSheetAnimationModule
+        internal struct RotationOverLifetimeValues
         {
-            public bool enabled { get; set; }
-            public int numTilesX { get; set; } = 1;
-            public int numTilesY { get; set; } = 1;
-            public ParticleSystemAnimationType animation { get; set; }
-            public MinMaxCurve frameOverTime { get; set; } = 0f;
-            public MinMaxCurve startFrame { get; set; } = 0f;
-            public int cycleCount { get; set; } = 1;
+            public bool _enabled;
+            public MinMaxCurve _x;
+            public MinMaxCurve _y;
+            public MinMaxCurve _z;
+        }
+        internal RotationOverLifetimeValues RotationOverLifetimeData = new RotationOverLifetimeValues { _x = 0f, _y = 0f, _z = 0.7853982f };
+        public partial struct RotationOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal RotationOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.RotationOverLifetimeData._enabled; set => ps.RotationOverLifetimeData._enabled = value; }
+            public MinMaxCurve x { get => ps.RotationOverLifetimeData._x; set => ps.RotationOverLifetimeData._x = value; }
+            public MinMaxCurve y { get => ps.RotationOverLifetimeData._y; set => ps.RotationOverLifetimeData._y = value; }
+            public MinMaxCurve z { get => ps.RotationOverLifetimeData._z; set => ps.RotationOverLifetimeData._z = value; }
         }
 
-        public MainModule main { get; } = new MainModule();
-        public EmissionModule emission { get; } = new EmissionModule();
-        public ShapeModule shape { get; } = new ShapeModule();
-        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
-        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
-        public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
-        public NoiseModule noise { get; } = new NoiseModule();
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
-        public TextureSheetAnimationModule textureSheetAnimation { get; } = new TextureSheetAnimationModule();
+        internal struct NoiseValues
+        {
+            public bool _enabled;
+            public MinMaxCurve _strength;
+            public float _frequency;
+            public MinMaxCurve _scrollSpeed;
+            public int _octaveCount;
+            public bool _damping;
+            public ParticleSystemNoiseQuality _quality;
+        }
+        internal NoiseValues NoiseData = new NoiseValues { _strength = 1f, _frequency = 0.5f, _scrollSpeed = 0f, _octaveCount = 1, _damping = true, _quality = ParticleSystemNoiseQuality.High };
+        public partial struct NoiseModule
+        {
+            readonly ParticleSystem ps;
+            internal NoiseModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.NoiseData._enabled; set => ps.NoiseData._enabled = value; }
+            public MinMaxCurve strength { get => ps.NoiseData._strength; set => ps.NoiseData._strength = value; }
+            public float frequency { get => ps.NoiseData._frequency; set => ps.NoiseData._frequency = value; }
+            public MinMaxCurve scrollSpeed { get => ps.NoiseData._scrollSpeed; set => ps.NoiseData._scrollSpeed = value; }
+            public int octaveCount { get => ps.NoiseData._octaveCount; set => ps.NoiseData._octaveCount = value; }
+            public bool damping { get => ps.NoiseData._damping; set => ps.NoiseData._damping = value; }
+            public ParticleSystemNoiseQuality quality { get => ps.NoiseData._quality; set => ps.NoiseData._quality = value; }
+        }
+
+        internal struct LimitVelocityOverLifetimeValues
+        {
+            public bool _enabled;
+            public MinMaxCurve _limit;
+            public MinMaxCurve _drag;
+            public float _dampen;
+            public bool _multiplyDragByParticleSize;
+            public bool _multiplyDragByParticleVelocity;
+        }
+        internal LimitVelocityOverLifetimeValues LimitVelocityOverLifetimeData = new LimitVelocityOverLifetimeValues { _limit = 1f, _drag = 0f, _multiplyDragByParticleSize = true, _multiplyDragByParticleVelocity = true };
+        public partial struct LimitVelocityOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal LimitVelocityOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.LimitVelocityOverLifetimeData._enabled; set => ps.LimitVelocityOverLifetimeData._enabled = value; }
+            public MinMaxCurve limit { get => ps.LimitVelocityOverLifetimeData._limit; set => ps.LimitVelocityOverLifetimeData._limit = value; }
+            public MinMaxCurve drag { get => ps.LimitVelocityOverLifetimeData._drag; set => ps.LimitVelocityOverLifetimeData._drag = value; }
+            public float dampen { get => ps.LimitVelocityOverLifetimeData._dampen; set => ps.LimitVelocityOverLifetimeData._dampen = value; }
+            public bool multiplyDragByParticleSize { get => ps.LimitVelocityOverLifetimeData._multiplyDragByParticleSize; set => ps.LimitVelocityOverLifetimeData._multiplyDragByParticleSize = value; }
+            public bool multiplyDragByParticleVelocity { get => ps.LimitVelocityOverLifetimeData._multiplyDragByParticleVelocity; set => ps.LimitVelocityOverLifetimeData._multiplyDragByParticleVelocity = value; }
+        }
+
+        internal struct TextureSheetAnimationValues
+        {
+            public bool _enabled;
+            public int _numTilesX;
+            public int _numTilesY;
+            public ParticleSystemAnimationType _animation;
+            public MinMaxCurve _frameOverTime;
+            public MinMaxCurve _startFrame;
+            public int _cycleCount;
+        }
+        internal TextureSheetAnimationValues TextureSheetAnimationData = new TextureSheetAnimationValues { _numTilesX = 1, _numTilesY = 1, _frameOverTime = 0f, _startFrame = 0f, _cycleCount = 1 };
+        public partial struct TextureSheetAnimationModule
+        {
+            readonly ParticleSystem ps;
+            internal TextureSheetAnimationModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.TextureSheetAnimationData._enabled; set => ps.TextureSheetAnimationData._enabled = value; }
+            public int numTilesX { get => ps.TextureSheetAnimationData._numTilesX; set => ps.TextureSheetAnimationData._numTilesX = value; }
+            public int numTilesY { get => ps.TextureSheetAnimationData._numTilesY; set => ps.TextureSheetAnimationData._numTilesY = value; }
+            public ParticleSystemAnimationType animation { get => ps.TextureSheetAnimationData._animation; set => ps.TextureSheetAnimationData._animation = value; }
+            public MinMaxCurve frameOverTime { get => ps.TextureSheetAnimationData._frameOverTime; set => ps.TextureSheetAnimationData._frameOverTime = value; }
+            public MinMaxCurve startFrame { get => ps.TextureSheetAnimationData._startFrame; set => ps.TextureSheetAnimationData._startFrame = value; }
+            public int cycleCount { get => ps.TextureSheetAnimationData._cycleCount; set => ps.TextureSheetAnimationData._cycleCount = value; }
+        }
+
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ShapeModule shape => new ShapeModule(this);
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
+        public NoiseModule noise => new NoiseModule(this);
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
+        public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
 
         // Drops the particles whose lifetime is over, and ends a system that does not loop after its duration.
         void Settle()

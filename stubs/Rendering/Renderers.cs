@@ -58,7 +58,7 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { block = null; return; }
-            block ??= new MaterialPropertyBlock();
+            block = new MaterialPropertyBlock();   // a fresh block: a copied renderer must not share it
             block.CopyFrom(properties);
         }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
