@@ -5,8 +5,10 @@ namespace StandIn
 {
     static class RenderAreaReset
     {
+#pragma warning disable CA2255 // the stand-in registers its reset when the assembly loads
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Register() => Engine.OnReset += Reset;
+#pragma warning restore CA2255
 
         static void Reset()
         {
