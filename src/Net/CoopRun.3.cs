@@ -246,7 +246,7 @@ namespace Husk.Net
         public void AskCharge(int slot, float charge) => ChargeRpc(slot, charge);
 
         /// <summary>Put something into a player's bag, here on the server's copy.</summary>
-        bool ServerIntoBag(ulong who, BagThing thing)
+        bool ServerTakeInto(ulong who, BagThing thing)
         {
             // A negative result means it did not fit.
             if (ServerBagOf(who).Add(thing) >= 0)
