@@ -2,6 +2,7 @@
 // state (set by Play), whose normalized time advances with game time at the Animator's speed (a state lasts 1 s).
 // It moves no bones: there is no avatar, so isHuman is false and GetBoneTransform gives null.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace UnityEngine
@@ -28,14 +29,42 @@ namespace UnityEngine
     {
         internal const float StateLength = 1f;
 
-        readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-        readonly Dictionary<int, int> ints = new Dictionary<int, int>();
-        readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
-        readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
-        // Per layer: the current state's hash and its normalized time as of lastTime.
-        readonly Dictionary<int, int> states = new Dictionary<int, int>();
-        readonly Dictionary<int, float> stateTimes = new Dictionary<int, float>();
-        float lastTime = float.NaN;
+        // What it plays, kept beside the component so that a copy (Instantiate) starts afresh from its
+        // controller's defaults, as in Unity, rather than sharing the original's tables.
+        sealed class Playing
+        {
+            internal readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+            internal readonly Dictionary<int, int> ints = new Dictionary<int, int>();
+            internal readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+            internal readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
+            // Per layer: the current state's hash and its normalized time as of lastTime.
+            internal readonly Dictionary<int, int> states = new Dictionary<int, int>();
+            internal readonly Dictionary<int, float> stateTimes = new Dictionary<int, float>();
+            internal float lastTime = Time.time;
+
+            internal Playing(RuntimeAnimatorController c)
+            {
+                if (c == null) return;
+                foreach (var p in c.m_Parameters)
+                {
+                    if (p.type == AnimatorControllerParameterType.Float) floats[p.nameHash] = p.defaultFloat;
+                    else if (p.type == AnimatorControllerParameterType.Int) ints[p.nameHash] = p.defaultInt;
+                    else bools[p.nameHash] = p.defaultBool;
+                }
+                for (int l = 0; l < c.m_States.Count; l++)
+                    if (c.m_States[l].Count > 0) { states[l] = c.m_States[l][0]; stateTimes[l] = 0f; }
+            }
+        }
+
+        static readonly ConditionalWeakTable<Animator, Playing> playing = new ConditionalWeakTable<Animator, Playing>();
+        Playing P => playing.GetValue(this, a => new Playing(a.m_Controller));
+        Dictionary<int, float> floats => P.floats;
+        Dictionary<int, int> ints => P.ints;
+        Dictionary<int, bool> bools => P.bools;
+        Dictionary<int, float> layerWeights => P.layerWeights;
+        Dictionary<int, int> states => P.states;
+        Dictionary<int, float> stateTimes => P.stateTimes;
+
         float m_Speed = 1f;
         RuntimeAnimatorController m_Controller;
 
@@ -56,17 +85,7 @@ namespace UnityEngine
             set
             {
                 m_Controller = value;
-                floats.Clear(); ints.Clear(); bools.Clear(); states.Clear(); stateTimes.Clear();
-                lastTime = Time.time;
-                if (value == null) return;
-                foreach (var p in value.m_Parameters)
-                {
-                    if (p.type == AnimatorControllerParameterType.Float) floats[p.nameHash] = p.defaultFloat;
-                    else if (p.type == AnimatorControllerParameterType.Int) ints[p.nameHash] = p.defaultInt;
-                    else bools[p.nameHash] = p.defaultBool;
-                }
-                for (int l = 0; l < value.m_States.Count; l++)
-                    if (value.m_States[l].Count > 0) { states[l] = value.m_States[l][0]; stateTimes[l] = 0f; }
+                playing.AddOrUpdate(this, new Playing(value));
             }
         }
 
@@ -152,14 +171,15 @@ namespace UnityEngine
         /// <summary>Brings every layer's state time up to now; an Animator that is off stands still.</summary>
         void Advance()
         {
+            var p = P;
             float now = Time.time;
-            if (!float.IsNaN(lastTime) && now > lastTime && this != null && isActiveAndEnabled && states.Count > 0)
+            if (now > p.lastTime && this != null && isActiveAndEnabled && p.states.Count > 0)
             {
-                float step = (now - lastTime) * m_Speed / StateLength;
-                foreach (var l in new List<int>(states.Keys))
-                    stateTimes[l] = (stateTimes.TryGetValue(l, out var t) ? t : 0f) + step;
+                float step = (now - p.lastTime) * m_Speed / StateLength;
+                foreach (var l in new List<int>(p.states.Keys))
+                    p.stateTimes[l] = (p.stateTimes.TryGetValue(l, out var t) ? t : 0f) + step;
             }
-            lastTime = now;
+            p.lastTime = now;
         }
     }
 }
