@@ -159,7 +159,7 @@ namespace Unity.Netcode
         private void OnDestroy()
         {
             if (IsListening || ShutdownInProgress) ShutdownInternal();
-            if (Singleton == this) Singleton = null;
+            if (Singleton == this) Singleton = StandIn.Net.live.Count > 0 ? StandIn.Net.live[0] : null;
         }
 
         public void AddNetworkPrefab(GameObject prefab)
@@ -186,7 +186,8 @@ namespace Unity.Netcode
             var t = Transport;
             if (t == null) { Debug.LogError("No transport has been selected!"); return false; }
             StandIn.Net.Hook();
-            if (Singleton == null) Singleton = this;
+            // The one that starts becomes the singleton, unless another one is running.
+            if (Singleton == null || (!Singleton.IsListening && !Singleton.ShutdownInProgress)) Singleton = this;
             t.Initialize(this);
             if (!(asServer ? t.StartServer() : t.StartClient()))
             {
@@ -255,7 +256,7 @@ namespace Unity.Netcode
                 foreach (var o in new List<NetworkObject>(spawned.Values))
                 {
                     o.DespawnInternal();
-                    if (!o.IsSceneObject && o != null && !quiet) Destroy(o.gameObject);
+                    if (o != null && !o.IsSceneObject && !quiet) Destroy(o.gameObject);
                 }
             }
             else if (server != null && server.remotes.ContainsKey(LocalClientId))
@@ -336,8 +337,8 @@ namespace Unity.Netcode
             server = null;
             DisconnectReason = reason;
             IsConnectedClient = false;
-            OnClientDisconnectCallback?.Invoke(LocalClientId);
-            ShutdownInternal();
+            try { OnClientDisconnectCallback?.Invoke(LocalClientId); } catch (Exception e) { Debug.LogException(e); }
+            if (IsListening) ShutdownInternal();
         }
 
         void MakePlayer(ulong id, ConnectionApprovalResponse answer)

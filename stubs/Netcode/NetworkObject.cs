@@ -9,15 +9,16 @@ namespace Unity.Netcode
 {
     public sealed partial class NetworkObject : MonoBehaviour
     {
-        NetworkManager owner;
-        internal bool everSpawned;
+        // Run-time state only: a copy made by Instantiate starts unspawned.
+        [NonSerialized] NetworkManager owner;
+        [NonSerialized] internal bool everSpawned;
 
-        public ulong NetworkObjectId { get; internal set; }
-        public ulong OwnerClientId { get; internal set; }
-        public bool IsSpawned { get; internal set; }
-        public bool IsPlayerObject { get; internal set; }
-        public bool IsSceneObject { get; internal set; }
-        public bool DestroyWithScene { get; set; }
+        [field: NonSerialized] public ulong NetworkObjectId { get; internal set; }
+        [field: NonSerialized] public ulong OwnerClientId { get; internal set; }
+        [field: NonSerialized] public bool IsSpawned { get; internal set; }
+        [field: NonSerialized] public bool IsPlayerObject { get; internal set; }
+        [field: NonSerialized] public bool IsSceneObject { get; internal set; }
+        [field: NonSerialized] public bool DestroyWithScene { get; set; }
         public bool DontDestroyWithOwner;
         public NetworkManager NetworkManager => owner != null ? owner : NetworkManager.Singleton;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
@@ -127,16 +128,17 @@ namespace Unity.Netcode
 
         /// <summary>One entry of the RPC table: what a real wire would dispatch to. Nothing in this process calls it.</summary>
         internal struct RpcEntry { public RpcReceiveHandler Handler; public string Name; public RpcInvokePermission Permission; }
-        internal readonly Dictionary<uint, RpcEntry> rpcTable = new Dictionary<uint, RpcEntry>();
-        bool rpcsReady;
-        NetworkObject networkObject;
+        [NonSerialized] internal Dictionary<uint, RpcEntry> rpcTable = new Dictionary<uint, RpcEntry>();
+        [NonSerialized] NetworkObject networkObject;
 
+        /// <summary>The NetworkObject on this GameObject or the nearest parent.</summary>
         public NetworkObject NetworkObject
         {
             get
             {
-                if (networkObject == null)
-                    for (var t = transform; t != null && networkObject == null; t = t.parent) networkObject = t.GetComponent<NetworkObject>();
+                if (networkObject != null && networkObject.gameObject == gameObject) return networkObject;
+                networkObject = null;
+                for (var t = transform; t != null && networkObject == null; t = t.parent) networkObject = t.GetComponent<NetworkObject>();
                 return networkObject;
             }
         }
@@ -169,7 +171,7 @@ namespace Unity.Netcode
         /// <summary>Before the first spawn: fill the RPC table; at each spawn, bind the network variables to this behaviour.</summary>
         internal void Prepare()
         {
-            if (!rpcsReady) { rpcsReady = true; __initializeRpcs(); }
+            if (rpcTable == null || rpcTable.Count == 0) { rpcTable = new Dictionary<uint, RpcEntry>(); __initializeRpcs(); }
             for (var t = GetType(); t != null && t != typeof(NetworkBehaviour); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {

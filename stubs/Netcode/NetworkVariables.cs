@@ -51,7 +51,7 @@ namespace Unity.Netcode
         public virtual void ResetDirty() => dirty = false;
         public virtual void Dispose() { }
 
-        /// <summary>A copy with the same value and no listeners, for a behaviour that shares this one.</summary>
+        /// <summary>A new one as first made (no listeners), for a behaviour that shares this one through a shallow copy.</summary>
         internal abstract NetworkVariableBase Fresh();
     }
 
@@ -61,11 +61,12 @@ namespace Unity.Netcode
         public delegate void OnValueChangedDelegate(T previousValue, T newValue);
         [NonSerialized] public OnValueChangedDelegate OnValueChanged;
         T m_InternalValue;
+        readonly T initial;
 
         public NetworkVariable(T value = default,
             NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
             NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
-            : base(readPerm, writePerm) { m_InternalValue = value; }
+            : base(readPerm, writePerm) { m_InternalValue = initial = value; }
 
         public virtual T Value
         {
@@ -81,7 +82,7 @@ namespace Unity.Netcode
             }
         }
 
-        internal override NetworkVariableBase Fresh() => new NetworkVariable<T>(m_InternalValue, ReadPerm, WritePerm);
+        internal override NetworkVariableBase Fresh() => new NetworkVariable<T>(initial, ReadPerm, WritePerm);
     }
 
     public struct NetworkListEvent<T>
@@ -166,6 +167,6 @@ namespace Unity.Netcode
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < list.Count; i++) yield return list[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        internal override NetworkVariableBase Fresh() => new NetworkList<T>(list, ReadPerm, WritePerm);
+        internal override NetworkVariableBase Fresh() => new NetworkList<T>(null, ReadPerm, WritePerm);
     }
 }
