@@ -112,7 +112,7 @@ namespace Unity.Netcode
             if (value > BitPackedULongMax) throw new ArgumentException("BitPacked ulongs must be <= 61 bits");
             value <<= 3;
             int n = UsedBytes(value);
-            writer.WritePartialValue(value | (ulong)(n - 1), n);
+            writer.WritePartialValue(value | (uint)(n - 1), n);
         }
     }
 

@@ -249,14 +249,15 @@ namespace Unity.Netcode
         {
             bool wasServer = IsServer, wasClient = IsClient;
             ShutdownInProgress = true;
-            if (wasServer)
+            if (quiet) foreach (var o in spawned.Values) o.IsSpawned = false;
+            else if (wasServer)
             {
                 foreach (var r in new List<Remote>(remotes.Values))
                     Drop(r.Id, "[Disconnect Event][Client-" + r.Id + "] The server has shut down.", true);
                 foreach (var o in new List<NetworkObject>(spawned.Values))
                 {
                     o.DespawnInternal();
-                    if (o != null && !o.IsSceneObject && !quiet) Destroy(o.gameObject);
+                    if (o != null && !o.IsSceneObject) Destroy(o.gameObject);
                 }
             }
             else if (server != null && server.remotes.ContainsKey(LocalClientId))

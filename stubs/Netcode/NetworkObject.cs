@@ -114,6 +114,16 @@ namespace Unity.Netcode
 
         public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
 
+        // A copy of a spawned object (Instantiate copies every field) starts unspawned.
+        private void Awake()
+        {
+            if (IsSpawned && (owner == null || !owner.spawned.TryGetValue(NetworkObjectId, out var o) || o != this))
+            {
+                IsSpawned = everSpawned = IsPlayerObject = IsSceneObject = false;
+                owner = null; NetworkObjectId = 0; OwnerClientId = 0;
+            }
+        }
+
         private void OnDestroy() => DespawnInternal();
     }
 
@@ -128,7 +138,8 @@ namespace Unity.Netcode
 
         /// <summary>One entry of the RPC table: what a real wire would dispatch to. Nothing in this process calls it.</summary>
         internal struct RpcEntry { public RpcReceiveHandler Handler; public string Name; public RpcInvokePermission Permission; }
-        [NonSerialized] internal Dictionary<uint, RpcEntry> rpcTable = new Dictionary<uint, RpcEntry>();
+        [NonSerialized] internal Dictionary<uint, RpcEntry> rpcTable;
+        [NonSerialized] int rpcTableOf;
         [NonSerialized] NetworkObject networkObject;
 
         /// <summary>The NetworkObject on this GameObject or the nearest parent.</summary>
@@ -164,14 +175,15 @@ namespace Unity.Netcode
         protected virtual void __initializeRpcs() { }
 
         protected void __registerRpc(uint hash, RpcReceiveHandler handler, string rpcMethodName, RpcInvokePermission permission = RpcInvokePermission.Everyone)
-            => rpcTable[hash] = new RpcEntry { Handler = handler, Name = rpcMethodName, Permission = permission };
+            => (rpcTable ??= new Dictionary<uint, RpcEntry>())[hash] = new RpcEntry { Handler = handler, Name = rpcMethodName, Permission = permission };
 
         protected virtual string __getTypeName() => nameof(NetworkBehaviour);
 
         /// <summary>Before the first spawn: fill the RPC table; at each spawn, bind the network variables to this behaviour.</summary>
         internal void Prepare()
         {
-            if (rpcTable == null || rpcTable.Count == 0) { rpcTable = new Dictionary<uint, RpcEntry>(); __initializeRpcs(); }
+            // Each instance fills its own table once (a copy made by Instantiate gets a new one).
+            if (rpcTable == null || rpcTableOf != GetInstanceID()) { rpcTable = new Dictionary<uint, RpcEntry>(); rpcTableOf = GetInstanceID(); __initializeRpcs(); }
             for (var t = GetType(); t != null && t != typeof(NetworkBehaviour); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {

@@ -1,6 +1,7 @@
 // Stand-in for Unity.Netcode.NetworkSceneManager: the server loads a scene for everyone through
-// UnityEngine.SceneManagement.SceneManager; once loaded it spawns the scene's NetworkObjects and, on the
-// next step, raises OnLoadComplete for each client (the server as id 0) and OnLoadEventCompleted once.
+// UnityEngine.SceneManagement.SceneManager (spawned objects not destroyed with their scene are kept); once
+// loaded it spawns the scene's NetworkObjects and raises OnLoadComplete for each client (the server as id 0)
+// and OnLoadEventCompleted once, on the step after the load.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -30,6 +31,7 @@ namespace Unity.Netcode
         AsyncOperation loading;
         string loadingName;
         LoadSceneMode loadingMode;
+        readonly List<GameObject> kept = new List<GameObject>();
 
         internal NetworkSceneManager(NetworkManager manager) { this.manager = manager; }
 
@@ -38,17 +40,23 @@ namespace Unity.Netcode
             if (!manager.IsServer) { Debug.LogError("Only the server can start a scene event!"); return SceneEventProgressStatus.ServerOnlyAction; }
             if (!manager.NetworkConfig.EnableSceneManagement) return SceneEventProgressStatus.SceneManagementNotEnabled;
             if (loading != null) return SceneEventProgressStatus.SceneEventInProgress;
-            if (string.IsNullOrEmpty(sceneName) || !StandIn.Scenes.Table.ContainsKey(sceneName))
-            {
-                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it is not in the scene table.");
-                return SceneEventProgressStatus.InvalidSceneName;
-            }
-            if (VerifySceneBeforeLoading != null && !VerifySceneBeforeLoading(-1, sceneName, loadSceneMode))
+            if (VerifySceneBeforeLoading != null && !VerifySceneBeforeLoading(StandIn.Scenes.IndexOf(sceneName), sceneName, loadSceneMode))
                 return SceneEventProgressStatus.SceneFailedVerification;
+            // An unknown name is logged by the SceneManager, as the engine does.
             loading = UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(sceneName, loadSceneMode);
-            if (loading == null) return SceneEventProgressStatus.InternalNetcodeError;
+            if (loading == null) return SceneEventProgressStatus.InvalidSceneName;
             loadingName = sceneName;
             loadingMode = loadSceneMode;
+            // Spawned objects that do not go with their scene wait out a single load in DontDestroyOnLoad.
+            kept.Clear();
+            if (loadSceneMode == LoadSceneMode.Single)
+                foreach (var o in manager.spawned.Values)
+                {
+                    var go = o.gameObject;
+                    if (o.DestroyWithScene || go.transform.parent != null || go.scene.name == "DontDestroyOnLoad") continue;
+                    UnityEngine.Object.DontDestroyOnLoad(go);
+                    kept.Add(go);
+                }
             return SceneEventProgressStatus.Started;
         }
 
@@ -60,6 +68,8 @@ namespace Unity.Netcode
             string name = loadingName;
             LoadSceneMode mode = loadingMode;
             loading = null;
+            foreach (var go in kept) if (go != null) UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(go, UnityEngine.SceneManagement.SceneManager.GetActiveScene());
+            kept.Clear();
             manager.SpawnSceneObjects(name);
             // Every client of this process (and each test client) has the scene as soon as the server does.
             var done = new List<ulong> { NetworkManager.ServerClientId };
