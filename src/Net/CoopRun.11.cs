@@ -501,5 +501,635 @@ namespace Husk.Net
             if (e.Type != NetworkListEvent<byte>.EventType.Value) { ApplyShutPlacesFromServer(); return; }
             if (e.Index >= 0 && e.Index < places.Count) places[e.Index].SetFromServer(e.Value != 0);
         }
+
+        #region The RPC handlers
+
+        // The handlers CoopRun.9.cs registers, in the form of the ones there: read the arguments in
+        // the order they were written (integers bit-packed, an array or a string behind a flag that
+        // says it is there), switch to the Execute stage, call, and switch back to Send.
+
+        private static void __rpc_handler_907458166(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out PickupKind kind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int index);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TakeRpc(kind, index, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_395390913(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out PickupKind kind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int index);
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong who);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TakenRpc(kind, index, who);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_144175022(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out Cheat cheat);
+            ByteUnpacker.ReadValueBitPacked(reader, out int index);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).CheatRpc(cheat, index, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2963228010(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out FigureSound sound);
+            reader.ReadValueSafe(out Vector3 at);
+            reader.ReadValueSafe(out float pitch);
+            ByteUnpacker.ReadValueBitPacked(reader, out int variant);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).FigureSoundRpc(sound, at, pitch, variant);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1287385623(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out Vector3 source);
+            ByteUnpacker.ReadValueBitPacked(reader, out int seed);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).DistantGunfireRpc(source, seed);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1535000713(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).LetGoRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1347141275(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out float damage);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).CatchRpc(damage, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1768332468(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out CatchAnswer answer);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).CatchAnswerRpc(answer, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_4179548771(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasCells);
+            ushort[] cells = null;
+            if (hasCells) reader.ReadValueSafe(out cells);
+            reader.ReadValueSafe(out bool hasStates);
+            byte[] states = null;
+            if (hasStates) reader.ReadValueSafe(out states);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).GrowthRpc(cells, states);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_877689245(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int slot);
+            reader.ReadValueSafe(out byte kind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int sub);
+            reader.ReadValueSafe(out Vector3 position);
+            reader.ReadValueSafe(out float yaw);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).DropRpc(slot, kind, sub, position, yaw, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_911572300(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int from);
+            ByteUnpacker.ReadValueBitPacked(reader, out int to);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).MoveRpc(from, to, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2360499539(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int from);
+            ByteUnpacker.ReadValueBitPacked(reader, out int to);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).CombineRpc(from, to, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2085122208(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int slot);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).SplitRpc(slot, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2068434637(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int slot);
+            reader.ReadValueSafe(out byte kind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int sub);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).UsedRpc(slot, kind, sub, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1937497481(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int batteries);
+            ByteUnpacker.ReadValueBitPacked(reader, out int flashlight);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).LoadRpc(batteries, flashlight, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_686839025(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int slot);
+            reader.ReadValueSafe(out float charge);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).ChargeRpc(slot, charge, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1950875530(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasKinds);
+            byte[] kinds = null;
+            if (hasKinds) reader.ReadValueSafe(out kinds);
+            reader.ReadValueSafe(out bool hasSubs);
+            int[] subs = null;
+            if (hasSubs) reader.ReadValueSafe(out subs);
+            reader.ReadValueSafe(out bool hasAmounts);
+            float[] amounts = null;
+            if (hasAmounts) reader.ReadValueSafe(out amounts);
+            reader.ReadValueSafe(out bool hasParts);
+            int[] parts = null;
+            if (hasParts) reader.ReadValueSafe(out parts);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).BagSyncRpc(kinds, subs, amounts, parts, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_712444870(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).BagFullRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1481858270(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out byte kind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int sub);
+            reader.ReadValueSafe(out float left);
+            reader.ReadValueSafe(out float sanity);
+            reader.ReadValueSafe(out float stamina);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).UsedDoneRpc(kind, sub, left, sanity, stamina, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2420473153(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int n);
+            reader.ReadValueSafe(out byte kind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int sub);
+            reader.ReadValueSafe(out float amount);
+            reader.ReadValueSafe(out Vector3 position);
+            reader.ReadValueSafe(out float yaw);
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong who);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).DroppedRpc(n, kind, sub, amount, position, yaw, who);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2312276507(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out PickupKind kind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int number);
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong who);
+            reader.ReadValueSafe(out byte thingKind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int sub);
+            reader.ReadValueSafe(out float amount);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).ThingTakenRpc(kind, number, who, thingKind, sub, amount);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3889790896(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasItemsTaken);
+            int[] itemsTaken = null;
+            if (hasItemsTaken) reader.ReadValueSafe(out itemsTaken);
+            reader.ReadValueSafe(out bool hasThingsTaken);
+            int[] thingsTaken = null;
+            if (hasThingsTaken) reader.ReadValueSafe(out thingsTaken);
+            reader.ReadValueSafe(out bool hasNumbers);
+            int[] numbers = null;
+            if (hasNumbers) reader.ReadValueSafe(out numbers);
+            reader.ReadValueSafe(out bool hasKinds);
+            byte[] kinds = null;
+            if (hasKinds) reader.ReadValueSafe(out kinds);
+            reader.ReadValueSafe(out bool hasSubs);
+            int[] subs = null;
+            if (hasSubs) reader.ReadValueSafe(out subs);
+            reader.ReadValueSafe(out bool hasAmounts);
+            float[] amounts = null;
+            if (hasAmounts) reader.ReadValueSafe(out amounts);
+            reader.ReadValueSafe(out bool hasPositions);
+            Vector3[] positions = null;
+            if (hasPositions) reader.ReadValueSafe(out positions);
+            reader.ReadValueSafe(out bool hasYaws);
+            float[] yaws = null;
+            if (hasYaws) reader.ReadValueSafe(out yaws);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).BagCatchUpRpc(itemsTaken, thingsTaken, numbers, kinds, subs, amounts, positions, yaws, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3140945770(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out float amount);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).DogSanityRpc(amount, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2728876550(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out float harm);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).FallRpc(harm, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2828854391(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong logan);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).LoganWarnRpc(logan);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1287125413(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out float share);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).LoganCuredRpc(share, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2102816697(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out Vector3 at);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).MimicLetGoRpc(at, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3286839816(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out byte kind);
+            ByteUnpacker.ReadValueBitPacked(reader, out int sub);
+            reader.ReadValueSafe(out float amount);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).FitRpc(kind, sub, amount, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3233727783(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool holding);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).RepairRpc(holding, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1285572441(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).BoardRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1504271372(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).LeaveNowRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3693378907(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).GetOutRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2897818131(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).DebugFitAllRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2503181597(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasLine);
+            string line = null;
+            if (hasLine) reader.ReadValueSafe(out line);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).PlaneNewsRpc(line);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1739752908(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasLine);
+            string line = null;
+            if (hasLine) reader.ReadValueSafe(out line);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).PlaneNoticeRpc(line);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1587153760(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasLine);
+            string line = null;
+            if (hasLine) reader.ReadValueSafe(out line);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).PlaneNewsForRpc(line, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_4230397417(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int index);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).OpenOrShutRpc(index, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2091736529(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasBytes);
+            byte[] bytes = null;
+            if (hasBytes) reader.ReadValueSafe(out bytes);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).RunSummaryRpc(bytes);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3456905370(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out byte seat);
+            ByteUnpacker.ReadValueBitPacked(reader, out int cents);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).SitAtTableRpc(seat, cents, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_4286261176(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).LeaveTableRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_643225073(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out byte action);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TableActionRpc(action, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2013084285(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).AskForTableRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3155577920(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasBytes);
+            byte[] bytes = null;
+            if (hasBytes) reader.ReadValueSafe(out bytes);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TableViewRpc(bytes);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3193372638(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasBytes);
+            byte[] bytes = null;
+            if (hasBytes) reader.ReadValueSafe(out bytes);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TableViewToRpc(bytes, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_2609634119(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong to);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeAskRpc(to, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_573007437(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong from);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeAcceptInviteRpc(from, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_777722202(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasPackIndices);
+            int[] packIndices = null;
+            if (hasPackIndices) reader.ReadValueSafe(out packIndices);
+            reader.ReadValueSafe(out bool hasBottleIndices);
+            int[] bottleIndices = null;
+            if (hasBottleIndices) reader.ReadValueSafe(out bottleIndices);
+            reader.ReadValueSafe(out bool hasOtherSlots);
+            int[] otherSlots = null;
+            if (hasOtherSlots) reader.ReadValueSafe(out otherSlots);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeOfferRpc(packIndices, bottleIndices, otherSlots, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1629214091(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool accept);
+            ByteUnpacker.ReadValueBitPacked(reader, out int revision);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeAcceptRpc(accept, revision, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1490566746(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeCancelRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3836362505(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong from);
+            reader.ReadValueSafe(out bool hasName);
+            string name = null;
+            if (hasName) reader.ReadValueSafe(out name);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeInvitedRpc(from, name, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1826296259(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong other);
+            reader.ReadValueSafe(out bool hasName);
+            string name = null;
+            if (hasName) reader.ReadValueSafe(out name);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeOpenRpc(other, name, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1958230395(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasKinds);
+            byte[] kinds = null;
+            if (hasKinds) reader.ReadValueSafe(out kinds);
+            reader.ReadValueSafe(out bool hasSubs);
+            int[] subs = null;
+            if (hasSubs) reader.ReadValueSafe(out subs);
+            reader.ReadValueSafe(out bool hasAmounts);
+            float[] amounts = null;
+            if (hasAmounts) reader.ReadValueSafe(out amounts);
+            reader.ReadValueSafe(out bool iAccepted);
+            reader.ReadValueSafe(out bool theyAccepted);
+            ByteUnpacker.ReadValueBitPacked(reader, out int revision);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeStateRpc(kinds, subs, amounts, iAccepted, theyAccepted, revision, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_3708933281(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            ByteUnpacker.ReadValueBitPacked(reader, out int got);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeDoneRpc(got, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1838099471(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out bool hasWhy);
+            string why = null;
+            if (hasWhy) reader.ReadValueSafe(out why);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TradeClosedRpc(why, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_438487557(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out byte trick);
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong aimedAt);
+            reader.ReadValueSafe(out Vector3 point);
+            reader.ReadValueSafe(out float landsIn);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).WillieTrickRpc(trick, aimedAt, point, landsIn);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1499608507(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            reader.ReadValueSafe(out byte effect);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).WillieEffectRpc(effect, rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+        private static void __rpc_handler_1844170009(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            var networkManager = target.NetworkManager;
+            if (networkManager is null || !networkManager.IsListening) return;
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
+            ((CoopRun)target).TakeWhistleRpc(rpcParams.Ext);
+            target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
+        }
+
+        #endregion
     }
 }
