@@ -60,7 +60,7 @@ namespace UnityEngine
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
             if (go == null) return;
             if (go.transform.parent != null) { Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects."); return; }
-            go.sceneHandle = SceneManagement.SceneManager.DontDestroyScene().handle;
+            go.sceneHandle = SceneManagement.SceneManager.DontDestroyScene().h;
         }
 
         // Instantiate copies the object tree (or the ScriptableObject) with its fields.

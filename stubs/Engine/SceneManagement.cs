@@ -40,13 +40,27 @@ namespace UnityEngine.SceneManagement
         public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; }
     }
 
+    /// <summary>A scene's handle: converts to and from its number.</summary>
+    public partial struct SceneHandle : IEquatable<SceneHandle>
+    {
+        readonly int value;
+        internal SceneHandle(int v) { value = v; }
+        public static implicit operator int(SceneHandle h) => h.value;
+        public static explicit operator SceneHandle(int v) => new SceneHandle(v);
+        public static bool operator ==(SceneHandle a, SceneHandle b) => a.value == b.value;
+        public static bool operator !=(SceneHandle a, SceneHandle b) => a.value != b.value;
+        public bool Equals(SceneHandle o) => value == o.value;
+        public override bool Equals(object o) => o is SceneHandle s && Equals(s);
+        public override int GetHashCode() => value;
+    }
+
     public partial struct Scene : IEquatable<Scene>
     {
         internal readonly int h;
         internal Scene(int handle) { h = handle; }
         internal SceneManager.Data data => SceneManager.Get(h);
 
-        public int handle => h;
+        public SceneHandle handle => new SceneHandle(h);
         public string name => data?.name;
         public int buildIndex => data?.buildIndex ?? -1;
         public bool isLoaded => data?.loaded ?? false;

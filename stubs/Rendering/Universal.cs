@@ -55,7 +55,7 @@ namespace UnityEngine.Rendering.Universal
 
     public partial class UniversalAdditionalLightData : MonoBehaviour
     {
-        public uint renderingLayers { get; set; } = 1;
+        public RenderingLayerMask renderingLayers { get; set; } = (RenderingLayerMask)1u;
         public bool usePipelineSettings { get; set; } = true;
     }
 

@@ -22,7 +22,7 @@ namespace StandIn
         {
             Objects.Add(go);
             go.template = BuildingPrefab;
-            go.sceneHandle = BuildingScene != 0 ? BuildingScene : SceneManager.GetActiveScene().handle;
+            go.sceneHandle = BuildingScene != 0 ? BuildingScene : SceneManager.GetActiveScene().h;
         }
 
         internal static int RootIndex(GameObject go)
