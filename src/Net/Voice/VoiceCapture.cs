@@ -147,7 +147,7 @@ namespace Husk.Net.Voice
                 {
                     // One warning, then ADPCM for the rest of the session.
                     opusFailed = true;
-                    Debug.LogWarning($"[HUSK co-op] Cannot send Opus voice on this PC, sending ADPCM: {ex.Message}");
+                    Debug.LogWarning($"[co-op voice] Cannot send Opus voice on this PC, sending ADPCM: {ex.Message}");
                 }
             }
             tag = AdpcmTag;

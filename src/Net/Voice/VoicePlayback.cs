@@ -150,7 +150,7 @@ namespace Husk.Net.Voice
             {
                 // After one failure this talker's Opus frames are ignored, with one warning.
                 opusFailed = true;
-                Debug.LogWarning($"[HUSK co-op] Cannot play Opus voice on this PC: {ex.Message}");
+                Debug.LogWarning($"[co-op voice] Cannot play Opus voice on this PC: {ex.Message}");
                 return null;
             }
         }
