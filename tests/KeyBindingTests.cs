@@ -39,5 +39,31 @@ namespace Tests
             Assert.True(reader.InteractHeld);
             Assert.False(reader.CrouchHeld);
         }
+    
+        [Fact]
+        public void WhileListeningAReservedKeyIsRefusedAndEscapeOnlyStopsListening()
+        {
+            MenuTests.ThroughFirstLaunch();
+            Devices.Click("Settings");
+            Frames(10);
+            Devices.Click("Controls");
+            Frames(10);
+            Devices.Click("Ctrl");
+            Frames(5);
+            var settings = Object.FindAnyObjectByType<Husk.UI.MainMenuScreen>();
+            Assert.Equal(GameKey.Crouch, settings.Settings.Listening);
+
+            Devices.Press("k");
+            Frames(3);
+            Assert.NotNull(DrawList.FindLabel("K is kept for debug mode."));
+            Assert.Equal(GameKey.Crouch, settings.Settings.Listening);
+
+            Devices.Press("escape");
+            Frames(3);
+            Assert.Null(settings.Settings.Listening);
+            Assert.Equal(Husk.UI.MainMenuScreen.Page.Settings, settings.Showing);
+            Assert.Equal("<Keyboard>/ctrl", KeyBindings.KeyPath(GameKey.Crouch));
+            Assert.False(KeyBindings.AnyChanged);
+        }
     }
 }

@@ -48,5 +48,29 @@ namespace Tests
             Frames(5);
             Assert.Equal(MainMenuScreen.Page.Menu, UnityEngine.Object.FindAnyObjectByType<MainMenuScreen>().Showing);
         }
+    
+        [Fact]
+        public void TheTickedWarningAndTheAnsweredQuestionStayAwayOnTheNextLaunch()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_WEB", null);
+            Boot();
+            Frames(60);
+            // The click on the tick box ticks it and does not go on.
+            Assert.True(Devices.Click("Don't show this again"));
+            Frames(5);
+            Assert.NotNull(DrawList.FindLabel("Photosensitivity warning"));
+            Devices.Press("space");
+            Frames(30);
+            Assert.True(Devices.Click("Yes, share"));
+            Frames(30);
+
+            Engine.Reset();
+            Start.Tables.Install();
+            Boot();
+            Frames(60);
+            Assert.Null(DrawList.FindLabel("Photosensitivity warning"));
+            Assert.Null(DrawList.FindLabel("Before you play"));
+            Assert.True(StartChoices.MaySendPerformance);
+        }
     }
 }
