@@ -99,7 +99,7 @@ namespace Start
             radio.transform.position = new Vector3(1.5f, 0.8f, 0f);
             radio.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.2f, 0.15f);
             radio.AddComponent<AudioSource>();
-            Set(radio.AddComponent<Radio>(), "records", Asset<RadioRecords>());
+            radio.AddComponent<Radio>();
 
             CardTable(new Vector3(0f, 0.8f, 2f));
             Player("Player", sounds);
