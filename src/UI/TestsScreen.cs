@@ -19,7 +19,7 @@ namespace Husk.UI
         public bool IsOpen { get; private set; }
         public Page Showing { get; private set; }
         public TestItem[] Items => items;
-        public TestAnswer[] Answers => answers;
+        public TestAnswer[] Answers { get => answers; private set => answers = value; }
         /// <summary>
         /// -1 while no item is open.
         /// </summary>
