@@ -16,7 +16,7 @@ namespace Tests
         {
             Boot();
             Frames(5);
-            CoopNetwork.StartHost(7861);
+            CoopNetwork.StartHost(FreePort());
             Frames(10);
             CoopLobby.Instance.PickRpc(0);
             CoopLobby.Instance.ReadyRpc(true);
@@ -24,6 +24,13 @@ namespace Tests
             Frames(30);
             Assert.True(CoopRun.Instance != null && CoopRun.Instance.IsSpawned);
             return NetPlayer.Of(0);
+        }
+
+        /// <summary>A UDP port no one holds now, so runs of these tests side by side don't collide.</summary>
+        static ushort FreePort()
+        {
+            using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            return (ushort)((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;
         }
 
         static ThingPickup FoodLyingAt(Vector3 at)
