@@ -66,6 +66,10 @@ namespace Start
             front.transform.localPosition = new Vector3(0f, 0f, -3f);
             front.isExit = true;
             front.locked = true;
+            // One floor under everything at y 0, so the player has ground to stand on.
+            var ground = new GameObject("Ground");
+            ground.transform.position = Vector3.down * 0.5f;
+            ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
 
             var spawner = new GameObject("Item Spawner").AddComponent<ItemSpawner>();
             Set(spawner, "tuning", items);

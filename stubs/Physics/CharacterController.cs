@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.CharacterController and CollisionFlags: a capsule collider whose Move
-// moves the transform by the motion (it collides with nothing) and is grounded when not rising.
+// moves the transform by the motion (it collides with nothing, but a fall stops on a solid top
+// under it, so a floor holds) and is grounded when not rising.
 using System;
 
 namespace UnityEngine
@@ -25,11 +26,27 @@ namespace UnityEngine
         {
             if (!Live) return CollisionFlags.None;
             transform.position += motion;
+            if (motion.y < 0f) Land(-motion.y);
             float dt = Time.deltaTime;
             velocity = dt > 0f ? motion / dt : Vector3.zero;
             isGrounded = motion.y <= 0f;
             collisionFlags = isGrounded ? CollisionFlags.Below : CollisionFlags.None;
             return collisionFlags;
+        }
+
+        // Lifts the capsule onto the highest solid top that its feet passed in this move.
+        void Land(float fall)
+        {
+            WorldBox(out Vector3 min, out Vector3 max);
+            float top = float.NegativeInfinity;
+            foreach (var c in All)
+            {
+                if (c == this || !c.Live || c.isTrigger || c.transform.IsChildOf(transform)) continue;
+                c.WorldBox(out Vector3 cmin, out Vector3 cmax);
+                if (cmax.x <= min.x || cmin.x >= max.x || cmax.z <= min.z || cmin.z >= max.z) continue;
+                if (cmax.y >= min.y && cmax.y <= min.y + fall + 1e-4f && cmax.y > top) top = cmax.y;
+            }
+            if (top > float.NegativeInfinity) transform.position += Vector3.up * (top - min.y);
         }
 
         internal override void WorldBox(out Vector3 min, out Vector3 max) => CapsuleBox(center, radius, height, 1, out min, out max);

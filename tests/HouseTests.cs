@@ -1,0 +1,91 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Husk.Core;
+using Husk.Items;
+using Husk.Net;
+using Husk.Player;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The single-player run in the Mansion: taking what the player looks at, the item
+    /// card, death and Retry.</summary>
+    public class HouseTests : GameTest
+    {
+        /// <summary>Boots, then loads the Mansion as the menu's Play does.</summary>
+        static GameManager StartRun()
+        {
+            Boot();
+            SceneManager.LoadScene(GameManager.MansionScene);
+            Frames(30);
+            Assert.Equal(GameState.Playing, GameManager.Instance.State);
+            return GameManager.Instance;
+        }
+
+        /// <summary>A house item from the game's own factory, just ahead of the player's eyes.</summary>
+        static ThingPickup PutInFrontOfEyes(ItemId id, float distance)
+        {
+            Transform eyes = Camera.main.transform;
+            return ThingPickup.Make(BagThing.Item(id), eyes.position + eyes.forward * distance, 0f,
+                PickupKind.Thing, ThingPickup.NextSoloId(), null);
+        }
+
+        [Fact]
+        public void EOnTheThingLookedAtTakesIt()
+        {
+            var game = StartRun();
+            // Out of reach first: E takes nothing.
+            var far = PutInFrontOfEyes(ItemId.Hammer, 4f);
+            Frames(2);
+            var interactor = LocalPlayer.Controller.GetComponent<PlayerInteractor>();
+            Assert.Null(interactor.Target);
+            StandIn.Devices.Press("e");
+            Frames(3);
+            Assert.False(game.Has(ItemId.Hammer));
+            Object.Destroy(far.gameObject);
+
+            var near = PutInFrontOfEyes(ItemId.Key, 1.2f);
+            Frames(2);
+            Assert.Same(near, interactor.Target);
+            StandIn.Devices.Press("e");
+            Frames(3);
+            Assert.True(game.Has(ItemId.Key));
+            Assert.True(near == null);
+            Assert.Equal(GameState.Reading, game.State);
+        }
+
+        [Fact]
+        public void TheItemCardShowsTheFoundTextAndEPutsItAway()
+        {
+            var game = StartRun();
+            Assert.True(game.CollectItem(ItemId.Lantern));
+            Frames(2);
+            Assert.NotNull(StandIn.DrawList.FindLabel(game.Catalog.Name(ItemId.Lantern)));
+            Assert.NotNull(StandIn.DrawList.FindLabel(game.Catalog.FoundText(ItemId.Lantern)));
+            Assert.Equal(0f, Time.timeScale);
+
+            StandIn.Devices.Press("e");
+            Frames(3);
+            Assert.Equal(GameState.Playing, game.State);
+            Assert.Null(StandIn.DrawList.FindLabel(game.Catalog.FoundText(ItemId.Lantern)));
+        }
+
+        [Fact]
+        public void DeathLeadsToTheDeadScreenAndRetryStartsANewRun()
+        {
+            var game = StartRun();
+            LocalPlayer.Controller.GetComponent<PlayerHealth>().Damage(1000f, DeathCause.Figure);
+            Assert.Equal(GameState.Dying, game.State);
+            StandIn.Loop.Wait(3f);
+            Assert.Equal(GameState.Dead, game.State);
+            Assert.NotNull(StandIn.DrawList.FindLabel("You did not get out."));
+
+            Assert.True(StandIn.Devices.Click("Retry"));
+            Frames(30);
+            Assert.True(game == null);
+            Assert.Equal(GameManager.MansionScene, SceneManager.GetActiveScene().name);
+            Assert.Equal(GameState.Playing, GameManager.Instance.State);
+            Assert.Equal(1f, Time.timeScale);
+        }
+    }
+}
