@@ -5,7 +5,8 @@ namespace Husk.Cards
 {
     /// <summary>
     /// The table's shapes, made in code: a card is a thin quad lying flat with its top towards
-    /// local -z, mapped to its tile of <see cref="CardFaces"/>; a chip is a low cylinder.
+    /// local +z (CardTable turns +z away from the reader), mapped to its tile of
+    /// <see cref="CardFaces"/>; a chip is a low cylinder.
     /// </summary>
     public static class CardMeshes
     {
@@ -25,9 +26,9 @@ namespace Husk.Cards
             if (cards.TryGetValue(card, out var made) && made != null) return made;
             float w = CardWidth * 0.5f, l = CardLength * 0.5f;
             var uv = CardFaces.UvOf(card);
-            // Seen by a player looking along -z: bottom left, bottom right, top left, top right.
+            // Seen from above by a player looking along +z: bottom left, bottom right, top left, top right.
             var mesh = new Mesh { name = "Card " + Card.Short(card) };
-            mesh.SetVertices(new List<Vector3> { new Vector3(w, 0f, l), new Vector3(-w, 0f, l), new Vector3(w, 0f, -l), new Vector3(-w, 0f, -l) });
+            mesh.SetVertices(new List<Vector3> { new Vector3(-w, 0f, -l), new Vector3(w, 0f, -l), new Vector3(-w, 0f, l), new Vector3(w, 0f, l) });
             mesh.SetUVs(0, new List<Vector2> { new Vector2(uv.xMin, uv.yMin), new Vector2(uv.xMax, uv.yMin), new Vector2(uv.xMin, uv.yMax), new Vector2(uv.xMax, uv.yMax) });
             mesh.SetTriangles(new List<int> { 0, 2, 1, 1, 2, 3 }, 0);
             mesh.normals = new[] { Vector3.up, Vector3.up, Vector3.up, Vector3.up };
