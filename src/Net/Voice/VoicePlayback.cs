@@ -232,10 +232,7 @@ namespace Husk.Net.Voice
             // Searched at most once a second, so a machine with no listener does not search every frame.
             if (Time.unscaledTime < lookAgainAt) return null;
             lookAgainAt = Time.unscaledTime + 1f;
-            foreach (var l in FindObjectsByType<AudioListener>(FindObjectsSortMode.None))
-            {
-                if (l.isActiveAndEnabled) { ears = l; break; }
-            }
+            ears = Ears.Active();
             return ears;
         }
     }
