@@ -63,9 +63,19 @@ namespace Start
             var house = new GameObject("Mansion");
             var front = new GameObject("Front Door").AddComponent<Door>();
             front.transform.SetParent(house.transform, false);
-            front.transform.localPosition = new Vector3(0f, 0f, -3f);
+            // Turned so its leaf runs along the wall at z -3, the hinge half a metre to the left.
+            front.transform.localPosition = new Vector3(-0.5f, 0f, -3f);
+            front.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
             front.isExit = true;
             front.locked = true;
+            // The leaf: a metre wide and two high, for the interactor to find.
+            var leaf = front.gameObject.AddComponent<BoxCollider>();
+            leaf.center = new Vector3(0f, 1f, 0.5f);
+            leaf.size = new Vector3(0.05f, 2f, 1f);
+            // The ground-floor rooms around the player's start, which the figure and the scares read.
+            Room(house.transform, "Entry Hall", new Vector3(0f, 0f, 0f), new Vector2(6f, 6f));
+            Room(house.transform, "Parlor", new Vector3(-7f, 0f, 3f), new Vector2(7f, 6f));
+            Room(house.transform, "Kitchen", new Vector3(7f, 0f, 5f), new Vector2(6f, 5f));
             // One floor under everything at y 0, so the player has ground to stand on.
             var ground = new GameObject("Ground");
             ground.transform.position = Vector3.down * 0.5f;
@@ -166,7 +176,9 @@ namespace Start
             Set(lighter, "flame", flame);
             Set(lighter, "input", input);
             Set(lighter, "player", controller);
-            Set(hand.gameObject.AddComponent<FlameJet>(), "lighter", lighter);
+            var jet = hand.gameObject.AddComponent<FlameJet>();
+            Set(jet, "lighter", lighter);
+            Set(jet, "fireMaterial", new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Fire" });
             hand.gameObject.AddComponent<HandClearance>();
             var lighterAudio = hand.gameObject.AddComponent<LighterAudio>();
             Set(lighterAudio, "lighter", lighter);
@@ -204,6 +216,15 @@ namespace Start
             go.AddComponent<NetworkObject>();
             go.AddComponent<T>();
             return go;
+        }
+
+        static void Room(Transform house, string name, Vector3 at, Vector2 size)
+        {
+            var room = new GameObject(name).AddComponent<RoomMarker>();
+            room.transform.SetParent(house, false);
+            room.transform.localPosition = at;
+            room.roomName = name;
+            room.size = size;
         }
 
         static T Asset<T>() where T : ScriptableObject => ScriptableObject.CreateInstance<T>();

@@ -1,9 +1,11 @@
 // Co-op runs hosted in this one process, as the game hosts them: the host is also a player.
 using System.Linq;
 using UnityEngine;
+using Husk.Creatures;
 using Husk.Items;
 using Husk.Net;
 using Husk.UI;
+using Husk.World;
 using Xunit;
 
 namespace Tests
@@ -12,9 +14,10 @@ namespace Tests
     {
         /// <summary>Hosts a game as the game does, readies the host in the lobby and starts the
         /// run there, so the Mansion loads with CoopRun spawned. Gives the host's own body.</summary>
-        static NetPlayer HostARun()
+        static NetPlayer HostARun(System.Action beforeTheRun = null)
         {
             Boot();
+            beforeTheRun?.Invoke();
             Frames(5);
             CoopNetwork.StartHost(FreePort());
             Frames(10);
@@ -105,6 +108,15 @@ namespace Tests
             Assert.StartsWith("Your bag is full.", PlayerNotice.Current);
             Assert.Equal(things, bag.Things);
             Assert.True(near != null && run.DroppedHere.Values.Contains(near));
+        }
+
+        [Fact]
+        public void TheMimicIsMadeStandingOnTheGroundUnderItsSpot()
+        {
+            // A dense-forest region over the start's floor; the game samples its spot from 50 m up.
+            HostARun(() => DenseForest.OverrideForTests(new[] { new Rect(-60f, -60f, 20f, 20f) }));
+            Assert.NotNull(Mimic.Instance);
+            Assert.Equal(0f, Mimic.Instance.transform.position.y, 3);
         }
     }
 }

@@ -2,14 +2,16 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Husk.Core;
 using Husk.Items;
+using Husk.Lighter;
 using Husk.Net;
 using Husk.Player;
+using Husk.World;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>The single-player run in the Mansion: taking what the player looks at, the item
-    /// card, death and Retry.</summary>
+    /// card, death and Retry, the front door, the lighter's burn.</summary>
     public class HouseTests : GameTest
     {
         /// <summary>Boots, then loads the Mansion as the menu's Play does.</summary>
@@ -86,6 +88,71 @@ namespace Tests
             Assert.Equal(GameManager.MansionScene, SceneManager.GetActiveScene().name);
             Assert.Equal(GameState.Playing, GameManager.Instance.State);
             Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
+        public void TheFrontDoorSaysWhatItWaitsForAndOpensOnceTheEightAreFound()
+        {
+            var game = StartRun();
+            var interactor = LocalPlayer.Controller.GetComponent<PlayerInteractor>();
+            // Turn round to the door behind the start and walk up to it.
+            StandIn.Devices.Look(2000f, 0f);
+            Frames(2);
+            StandIn.Devices.Hold("w");
+            StandIn.Loop.Wait(0.6f);
+            StandIn.Devices.Release("w");
+            Frames(2);
+            var door = Assert.IsType<Door>(interactor.Target);
+            Assert.True(door.isExit);
+            Assert.Equal(game.Catalog.DoorSays(game.Has), door.Prompt);
+            bool tried = false;
+            door.TriedWhileLocked += () => tried = true;
+            StandIn.Devices.Press("e");
+            Frames(3);
+            Assert.True(tried);
+            Assert.False(door.IsOpen);
+
+            // The eight things, each card put away with E.
+            foreach (ItemId id in System.Enum.GetValues(typeof(ItemId)))
+            {
+                Assert.True(game.CollectItem(id));
+                StandIn.Devices.Press("e");
+                Frames(3);
+            }
+            Assert.Equal("E: open", door.Prompt);
+            StandIn.Devices.Press("e");
+            Frames(3);
+            Assert.True(door.IsOpen);
+            Assert.True(game.FrontDoorOpened);
+        }
+
+        [Fact]
+        public void HoldingTheRightButtonBurnsTheLitLighterFasterUntilLetGoAndSpraysFromTheCan()
+        {
+            StartRun();
+            var lighter = LocalPlayer.Lighter;
+            Assert.True(lighter.IsLit);
+            float start = lighter.Fuel.Current;
+            StandIn.Devices.Hold("rightButton");
+            StandIn.Loop.Wait(1f);
+            Assert.True(lighter.IsBurning);
+            float burnt = start - lighter.Fuel.Current;
+            Assert.InRange(burnt, 3.5f, 4.5f);
+
+            StandIn.Devices.Release("rightButton");
+            Frames(2);
+            Assert.False(lighter.IsBurning);
+            float idle = lighter.Fuel.Current;
+            StandIn.Loop.Wait(1f);
+            Assert.InRange(idle - lighter.Fuel.Current, 0.9f, 1.1f);
+
+            // With spray in the can the same hold fires the flame jet.
+            var jet = lighter.GetComponent<FlameJet>();
+            lighter.AddSpray(5f);
+            StandIn.Devices.Hold("rightButton");
+            StandIn.Loop.Wait(0.5f);
+            Assert.True(lighter.IsSpraying);
+            Assert.True(jet.IsFiring);
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.AI.NavMesh and its query types: everywhere is walkable, so a sample is the
-// point itself, a path is the straight line, and a NavMesh raycast meets no edge.
+// highest solid top under the point (else the point itself), a path is the straight line, and a
+// NavMesh raycast meets no edge.
 using System;
 
 namespace UnityEngine.AI
@@ -56,9 +57,13 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
+        /// <summary>The highest solid top under the point within maxDistance, as the NavMesh lies on walkable tops;
+        /// where there is none, the point itself.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1, hit = true };
+            float top = Collider.HighestTop(sourcePosition, sourcePosition, sourcePosition.y - maxDistance, sourcePosition.y, null);
+            var at = top > float.NegativeInfinity ? new Vector3(sourcePosition.x, top, sourcePosition.z) : sourcePosition;
+            hit = new NavMeshHit { position = at, normal = Vector3.up, distance = sourcePosition.y - at.y, mask = 1, hit = true };
             return true;
         }
 

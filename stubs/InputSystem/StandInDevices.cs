@@ -39,9 +39,16 @@ namespace StandIn
             Queue(1, () => Set(c, 0f));
         }
 
-        public static void Hold(string key) { var c = KeyOf(key); Queue(0, () => Down(c)); }
+        /// <summary>A key, or a mouse button by its control name ("leftButton", "rightButton", "middleButton"), down
+        /// from the next frame until released.</summary>
+        public static void Hold(string key)
+        {
+            if (MouseButtonOf(key) is ButtonControl b) { Queue(0, () => Set(b, 1f)); return; }
+            var c = KeyOf(key);
+            Queue(0, () => Down(c));
+        }
 
-        public static void Release(string key) { var c = KeyOf(key); Queue(0, () => Set(c, 0f)); }
+        public static void Release(string key) { var c = MouseButtonOf(key) ?? KeyOf(key); Queue(0, () => Set(c, 0f)); }
 
         /// <summary>Moves the pointer to a GUI point (top-left origin); the movement is also the next frame's delta.</summary>
         public static void MoveMouse(float x, float y)
@@ -134,6 +141,8 @@ namespace StandIn
             };
             if (!was && ch != '\0' && c.device.added) ((Keyboard)c.device).SendText(ch);
         }
+
+        static ButtonControl MouseButtonOf(string name) => Mouse.current?.Find((name ?? "").Trim()) as ButtonControl;
 
         static KeyControl KeyOf(string key)
         {

@@ -38,14 +38,7 @@ namespace UnityEngine
         void Land(float fall)
         {
             WorldBox(out Vector3 min, out Vector3 max);
-            float top = float.NegativeInfinity;
-            foreach (var c in All)
-            {
-                if (c == this || !c.Live || c.isTrigger || c.transform.IsChildOf(transform)) continue;
-                c.WorldBox(out Vector3 cmin, out Vector3 cmax);
-                if (cmax.x <= min.x || cmin.x >= max.x || cmax.z <= min.z || cmin.z >= max.z) continue;
-                if (cmax.y >= min.y && cmax.y <= min.y + fall + 1e-4f && cmax.y > top) top = cmax.y;
-            }
+            float top = HighestTop(min, max, min.y, min.y + fall + 1e-4f, transform);
             if (top > float.NegativeInfinity) transform.position += Vector3.up * (top - min.y);
         }
 

@@ -44,6 +44,21 @@ namespace UnityEngine
         /// <summary>Enabled, not destroyed and on an active object.</summary>
         internal bool Live => this != null && enabled && gameObject != null && gameObject.activeInHierarchy;
 
+        /// <summary>The highest top of a solid collider over the x-z box min..max whose height lies from low to high;
+        /// negative infinity where there is none. Colliders under `skip` are passed over.</summary>
+        internal static float HighestTop(Vector3 min, Vector3 max, float low, float high, Transform skip)
+        {
+            float top = float.NegativeInfinity;
+            foreach (var c in All)
+            {
+                if (!c.Live || c.isTrigger || (skip != null && c.transform.IsChildOf(skip))) continue;
+                c.WorldBox(out Vector3 cmin, out Vector3 cmax);
+                if (cmax.x <= min.x || cmin.x >= max.x || cmax.z <= min.z || cmin.z >= max.z) continue;
+                if (cmax.y >= low && cmax.y <= high && cmax.y > top) top = cmax.y;
+            }
+            return top;
+        }
+
         /// <summary>The shape's box in its own space (before the transform).</summary>
         internal virtual void LocalBox(out Vector3 center, out Vector3 size) { center = Vector3.zero; size = Vector3.one; }
 
