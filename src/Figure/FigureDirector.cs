@@ -193,16 +193,7 @@ namespace Husk.Figure
             }
             else
             {
-                // On a client, the player, health and eyes are its own local ones.
-                lighter = LocalPlayer.Lighter;
-
-                var controller = LocalPlayer.Controller;
-                if (controller != null)
-                {
-                    player = controller.transform;
-                    playerHealth = controller.GetComponent<PlayerHealth>();
-                }
-                if (Camera.main != null) eyes = Camera.main.transform;
+                TakeLocalPlayer();
             }
             rooms = FindObjectsByType<RoomMarker>(FindObjectsSortMode.None);
             doors = FindObjectsByType<Door>(FindObjectsSortMode.None);
@@ -1665,8 +1656,24 @@ namespace Husk.Figure
         /// <summary>True on a client, which only shows what the host sends.</summary>
         private bool following;
 
+        /// <summary>On a client, the player, health and eyes are its own local ones.</summary>
+        private void TakeLocalPlayer()
+        {
+            lighter = LocalPlayer.Lighter;
+
+            var controller = LocalPlayer.Controller;
+            if (controller != null)
+            {
+                player = controller.transform;
+                playerHealth = controller.GetComponent<PlayerHealth>();
+            }
+            if (Camera.main != null) eyes = Camera.main.transform;
+        }
+
         private void Follow()
         {
+            // The client's own body spawns after Start, so it is taken once it is there.
+            if (player == null || lighter == null) TakeLocalPlayer();
             var run = CoopRun.Instance;
             if (run != null) ShowFromServer(run.Figure.Value);
         }
