@@ -12,30 +12,6 @@ namespace Tests
 {
     public class CoopTests : GameTest
     {
-        /// <summary>Hosts a game as the game does, readies the host in the lobby and starts the
-        /// run there, so the Mansion loads with CoopRun spawned. Gives the host's own body.</summary>
-        static NetPlayer HostARun(System.Action beforeTheRun = null)
-        {
-            Boot();
-            beforeTheRun?.Invoke();
-            Frames(5);
-            CoopNetwork.StartHost(FreePort());
-            Frames(10);
-            CoopLobby.Instance.PickRpc(0);
-            CoopLobby.Instance.ReadyRpc(true);
-            CoopLobby.Instance.StartRpc();
-            Frames(30);
-            Assert.True(CoopRun.Instance != null && CoopRun.Instance.IsSpawned);
-            return NetPlayer.Of(0);
-        }
-
-        /// <summary>A UDP port no one holds now, so runs of these tests side by side don't collide.</summary>
-        static ushort FreePort()
-        {
-            using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
-            return (ushort)((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;
-        }
-
         static ThingPickup FoodLyingAt(Vector3 at)
         {
             var run = CoopRun.Instance;

@@ -1,7 +1,11 @@
 // The base of every test: a fresh engine and its own STANDIN_DATA folder, then the game booted
-// through the start's own tables, as `dotnet run --project start` does.
+// through the start's own tables, as `dotnet run --project start` does; a single-player run, or a
+// co-op run hosted in this one process.
 using System;
 using System.IO;
+using UnityEngine.SceneManagement;
+using Husk.Core;
+using Husk.Net;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -25,6 +29,40 @@ namespace Tests
             StandIn.Boot.Run(typeof(Husk.Core.GameManager).Assembly, Start.Tables.FirstScene, args);
 
         protected static void Frames(int n) => StandIn.Loop.Frames(n);
+
+        /// <summary>Boots, then loads the Mansion as the menu's Play does.</summary>
+        protected static GameManager StartRun()
+        {
+            Boot();
+            SceneManager.LoadScene(GameManager.MansionScene);
+            Frames(30);
+            Assert.Equal(GameState.Playing, GameManager.Instance.State);
+            return GameManager.Instance;
+        }
+
+        /// <summary>Hosts a game as the game does, readies the host in the lobby and starts the
+        /// run there, so the Mansion loads with CoopRun spawned. Gives the host's own body.</summary>
+        protected static NetPlayer HostARun(System.Action beforeTheRun = null)
+        {
+            Boot();
+            beforeTheRun?.Invoke();
+            Frames(5);
+            CoopNetwork.StartHost(FreePort());
+            Frames(10);
+            CoopLobby.Instance.PickRpc(0);
+            CoopLobby.Instance.ReadyRpc(true);
+            CoopLobby.Instance.StartRpc();
+            Frames(30);
+            Assert.True(CoopRun.Instance != null && CoopRun.Instance.IsSpawned);
+            return NetPlayer.Of(0);
+        }
+
+        /// <summary>A UDP port no one holds now, so runs of these tests side by side don't collide.</summary>
+        static ushort FreePort()
+        {
+            using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            return (ushort)((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
 
         public virtual void Dispose()
         {

@@ -14,16 +14,6 @@ namespace Tests
     /// card, death and Retry, the front door, the lighter's burn.</summary>
     public class HouseTests : GameTest
     {
-        /// <summary>Boots, then loads the Mansion as the menu's Play does.</summary>
-        static GameManager StartRun()
-        {
-            Boot();
-            SceneManager.LoadScene(GameManager.MansionScene);
-            Frames(30);
-            Assert.Equal(GameState.Playing, GameManager.Instance.State);
-            return GameManager.Instance;
-        }
-
         /// <summary>A house item from the game's own factory, just ahead of the player's eyes.</summary>
         static ThingPickup PutInFrontOfEyes(ItemId id, float distance)
         {
