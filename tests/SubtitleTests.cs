@@ -1,7 +1,4 @@
-using System.Linq;
-using Husk.World;
 using StandIn;
-using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -29,9 +26,15 @@ namespace Tests
             Frames(60);
             Assert.Null(DrawList.FindLabel("[a locked door rattling]"));
 
-            // The front door has no collider in the start's Mansion, so it is tried by its own call.
-            Object.FindObjectsByType<Door>(FindObjectsSortMode.None).Single(d => d.isExit).Interact();
+            // Turn round to the front door behind the start, walk up to it and try it.
+            Devices.Look(2000f, 0f);
             Frames(2);
+            Devices.Hold("w");
+            Loop.Wait(0.6f);
+            Devices.Release("w");
+            Frames(2);
+            Devices.Press("e");
+            Frames(3);
             Assert.NotNull(DrawList.FindLabel("[a locked door rattling]"));
         }
     }
