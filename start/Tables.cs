@@ -57,6 +57,7 @@ namespace Start
             Set(manager, "catalog", Asset<ItemCatalog>());
             Set(manager, "diary", Asset<DiaryBook>());
             game.AddComponent<HudOverlay>();
+            game.AddComponent<EscapePanel>();
             game.AddComponent<GameScreens>();
 
             // The house: the culler finds it by name; the front door is the way out.

@@ -223,7 +223,8 @@ public class CatchEscape : MonoBehaviour
     /// <summary>Called by the HUD once a verdict has been shown for long enough, or by a test.</summary>
     public void Release()
     {
-        if (!IsHeld) return;
+        // Also after the challenge has ended, so the HUD can put its verdict away.
+        if (Challenge == null) return;
         // Unlike ending the challenge, this is not a verdict to leave on screen: it
         // is being called because the hold itself is over, and the HUD should be
         // back to playing rather than showing a box after it has.
