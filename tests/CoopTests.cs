@@ -107,10 +107,7 @@ namespace Tests
         {
             Boot();
             Frames(5);
-            ushort port;
-            using (var u = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
-                port = (ushort)((System.Net.IPEndPoint)u.Client.LocalEndPoint).Port;
-            var co = CoopNetwork.StartHost(port);
+            var co = CoopNetwork.StartHost(FreeUdpPort());
             Frames(10);
             friend = StandIn.Net.ConnectClient(Encoding.UTF8.GetBytes(JoinCheck.MakeRequest(PatchNotes.Current, "", "friend")));
             Frames(10);

@@ -47,7 +47,7 @@ namespace Tests
             Boot();
             beforeTheRun?.Invoke();
             Frames(5);
-            CoopNetwork.StartHost(FreePort());
+            CoopNetwork.StartHost(FreeUdpPort());
             Frames(10);
             CoopLobby.Instance.PickRpc(0);
             CoopLobby.Instance.ReadyRpc(true);
@@ -58,7 +58,7 @@ namespace Tests
         }
 
         /// <summary>A UDP port no one holds now, so runs of these tests side by side don't collide.</summary>
-        static ushort FreePort()
+        protected static ushort FreeUdpPort()
         {
             using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
             return (ushort)((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;

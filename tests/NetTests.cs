@@ -10,18 +10,12 @@ namespace Tests
 {
     public class NetTests : GameTest
     {
-        static int FreeUdpPort()
-        {
-            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-        }
-
         /// <summary>Boots and opens a server with this join code, as CoopBoot does for `-server` (the game reads its
         /// switches from the process's own command line, which a test cannot set).</summary>
         static void StartServer(string joinCode)
         {
             Boot();
-            CoopNetwork.StartServer((ushort)FreeUdpPort(), "0.0.0.0", 4, joinCode);
+            CoopNetwork.StartServer(FreeUdpPort(), "0.0.0.0", 4, joinCode);
             Frames(10);
             Assert.True(CoopNetwork.Instance.IsServer);
         }

@@ -3,8 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Husk.Core;
 using Husk.Net;
@@ -34,9 +32,7 @@ namespace Tests
         {
             // A hosted game with a friend in it, and the run started, as the lobby starts it.
             Boot();
-            ushort port;
-            using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = (ushort)((IPEndPoint)u.Client.LocalEndPoint).Port;
-            var co = CoopNetwork.StartHost(port);
+            var co = CoopNetwork.StartHost(FreeUdpPort());
             Frames(10);
             var friend = StandIn.Net.ConnectClient(Encoding.UTF8.GetBytes(JoinCheck.MakeRequest(PatchNotes.Current, "", "friend")));
             Frames(10);
