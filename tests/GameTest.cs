@@ -40,6 +40,15 @@ namespace Tests
             return GameManager.Instance;
         }
 
+        /// <summary>The run as StartRun begins it, with pieces of the level the start's Mansion
+        /// lacks built into the scene with it (so before its Awake, Start and sceneLoaded).</summary>
+        protected static GameManager StartRunWith(Action level)
+        {
+            var mansion = StandIn.Scenes.Table[GameManager.MansionScene];
+            StandIn.Scenes.Table[GameManager.MansionScene] = () => { mansion(); level(); };
+            return StartRun();
+        }
+
         /// <summary>Hosts a game as the game does, readies the host in the lobby and starts the
         /// run there, so the Mansion loads with CoopRun spawned. Gives the host's own body.</summary>
         protected static NetPlayer HostARun(System.Action beforeTheRun = null)

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Husk.Core;
 using Husk.Items;
 using Husk.Player;
@@ -171,10 +170,10 @@ namespace Tests
         public void ThePlaneIsFittedRepairedBoardedAndFlownAway()
         {
             CessnaFitting cessna = null;
-            var mansion = Scenes.Table[GameManager.MansionScene];
-            Scenes.Table[GameManager.MansionScene] = () =>
+            var game = StartRunWith(() =>
             {
-                mansion();
+                // The repair's length from the plane's tuning asset, short for the test.
+                PlaneTuning.Load().repairSecondsBySeats = new[] { 1f };
                 var shelf = new Vector3(0f, 1.65f, 1.2f);
                 Marker(ZoneMarker.Kind.PlanePart, "Battery", 0, shelf);
                 Marker(ZoneMarker.Kind.PlanePart, "Battery", 1, shelf);
@@ -188,13 +187,7 @@ namespace Tests
                     g.transform.SetParent(cessna.transform, false);
                     g.SetActive(group.StartsWith("Broken_"));
                 }
-            };
-            Boot();
-            // The repair's length from the plane's tuning asset, short for the test.
-            PlaneTuning.Load().repairSecondsBySeats = new[] { 1f };
-            SceneManager.LoadScene(GameManager.MansionScene);
-            Frames(30);
-            var game = GameManager.Instance;
+            });
             Assert.Equal(1, game.Plane.PartsNeeded);
 
             for (int i = 0; i < 4; i++) { Devices.Press("e"); Frames(3); }

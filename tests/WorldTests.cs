@@ -16,15 +16,6 @@ namespace Tests
     /// schedule, footsteps by the floor under them, the distant gunfire.</summary>
     public class WorldTests : GameTest
     {
-        /// <summary>The run as StartRun begins it, with pieces of the level the start's Mansion
-        /// lacks built into the scene with it (so before its Awake, Start and sceneLoaded).</summary>
-        static GameManager StartRunWith(Action level)
-        {
-            var mansion = StandIn.Scenes.Table[GameManager.MansionScene];
-            StandIn.Scenes.Table[GameManager.MansionScene] = () => { mansion(); level(); };
-            return StartRun();
-        }
-
         /// <summary>A ground-floor patch of the Entry Hall, a metre square, as the level's grid has them.</summary>
         static GrowthCell Patch(float x, float z) =>
             new GrowthCell { centre = new Vector3(x, 0f, z), halfX = 0.5f, halfZ = 0.5f, floor = 0, room = "Entry Hall" };
