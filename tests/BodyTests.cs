@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Husk.Core;
-using Husk.Creatures;
 using Husk.Player;
 using Husk.UI;
 using Husk.World;
@@ -11,7 +10,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The player's body in the Mansion: the pause menu, walking, sprinting, crouching and
-    /// jumping, a ladder, a fall, sanity at a sighting, and the map.</summary>
+    /// jumping, a ladder, a fall, sanity's caps, and the map.</summary>
     public class BodyTests : GameTest
     {
         /// <summary>A solid box whose top is at the given height, as the level's floors are.</summary>
@@ -169,22 +168,14 @@ namespace Tests
             Assert.InRange(health.Current, 100f - 3f * 8f, 100f - 2.8f * 8f);
         }
 
-        /// <summary>The fence rail dog seen costs sanity; with none left, health and stamina are held at half.</summary>
+        /// <summary>With sanity gone (a sighting's loss is in CreatureTests), health and stamina are held at
+        /// half until some comes back.</summary>
         [Fact]
-        public void ADogSightingCostsSanityAndEmptySanityHoldsHealthAndStaminaAtHalf()
+        public void EmptySanityHoldsHealthAndStaminaAtHalf()
         {
             StartRun();
             var player = LocalPlayer.Controller;
             var sanity = player.GetComponent<PlayerSanity>();
-            var dog = FenceRailDog.Instance;
-            Assert.NotNull(dog);
-            // The player out in the yard, facing the dog's home past the house.
-            player.transform.position = new Vector3(dog.transform.position.x, 0f, dog.transform.position.z - 15f);
-            Loop.Wait(1.5f);
-            Assert.Equal(DogState.Staring, dog.State);
-            Assert.Equal(100f - dog.Tuning.sanityLoss, sanity.Value.Current);
-
-            // The rest of it gone: health and stamina are cut to half and held there.
             sanity.Lose(sanity.Value.Current);
             Frames(2);
             var health = LocalPlayer.Health;

@@ -3,7 +3,6 @@
 // hooks at scene load, Yuki from his keeper and the Mimic from the dense forest in a co-op run.
 using System.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Husk.Core;
 using Husk.Creatures;
 using Husk.Figure;
@@ -41,27 +40,6 @@ namespace Tests
         static bool Shown(string text) =>
             StandIn.DrawList.Last.Any(item => item.Kind == "Label" && item.Text == text);
 
-        /// <summary>Hosts a game, picks V in the lobby and starts the run there.</summary>
-        static NetPlayer HostAsV()
-        {
-            Boot();
-            Frames(5);
-            CoopNetwork.StartHost(FreeUdpPort());
-            Frames(10);
-            CoopLobby.Instance.PickRpc(VDogKeeper.VIndex());
-            CoopLobby.Instance.ReadyRpc(true);
-            CoopLobby.Instance.StartRpc();
-            Frames(30);
-            Assert.True(CoopRun.Instance != null && CoopRun.Instance.IsSpawned);
-            return NetPlayer.Of(0);
-        }
-
-        static ushort FreeUdpPort()
-        {
-            using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
-            return (ushort)((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;
-        }
-
         /// <summary>The figure sleeps through the first find; the second wakes it, it crawls up
         /// through the cellar wall and, out of it, walks towards the player.</summary>
         [Fact]
@@ -94,16 +72,13 @@ namespace Tests
         [Fact]
         public void NoScareComesInTheQuietStartAndOneComesAfterIt()
         {
-            Boot();
-            SceneManager.sceneLoaded += (scene, mode) =>
+            StartRunWith(() =>
             {
                 var pacing = Object.FindAnyObjectByType<ScareDirector>().Tuning;
                 pacing.quietStartSeconds = 3f;
                 pacing.thinkEverySeconds = new Vector2(0.02f, 0.02f);
                 pacing.chanceAtFullTension = 1f;
-            };
-            SceneManager.LoadScene(GameManager.MansionScene);
-            Frames(1);
+            });
             var scares = Object.FindAnyObjectByType<ScareDirector>();
             while (scares.RunSeconds < scares.Tuning.quietStartSeconds)
             {
@@ -224,7 +199,7 @@ namespace Tests
         [Fact]
         public void YukiFollowsVAndYAsksHimWhatToFind()
         {
-            var v = HostAsV();
+            var v = HostARun(character: VDogKeeper.VIndex());
             Frames(30);
             var yuki = Object.FindAnyObjectByType<VDog>();
             Assert.NotNull(yuki);

@@ -49,16 +49,17 @@ namespace Tests
             return StartRun();
         }
 
-        /// <summary>Hosts a game as the game does, readies the host in the lobby and starts the
-        /// run there, so the Mansion loads with CoopRun spawned. Gives the host's own body.</summary>
-        protected static NetPlayer HostARun(System.Action beforeTheRun = null)
+        /// <summary>Hosts a game as the game does, picks the character and readies the host in the
+        /// lobby and starts the run there, so the Mansion loads with CoopRun spawned. Gives the
+        /// host's own body.</summary>
+        protected static NetPlayer HostARun(System.Action beforeTheRun = null, int character = 0)
         {
             Boot();
             beforeTheRun?.Invoke();
             Frames(5);
             CoopNetwork.StartHost(FreeUdpPort());
             Frames(10);
-            CoopLobby.Instance.PickRpc(0);
+            CoopLobby.Instance.PickRpc(character);
             CoopLobby.Instance.ReadyRpc(true);
             CoopLobby.Instance.StartRpc();
             Frames(30);
