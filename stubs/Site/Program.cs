@@ -87,8 +87,10 @@ app.MapGet("/servers.json", () =>
     return File.Exists(path) ? Results.File(path, "application/json") : Results.Json(new { servers = new object[0] });
 });
 
+// Said once it listens, so whoever started it may send at once.
+app.Start();
 Console.WriteLine($"Site on http://127.0.0.1:{port}/ (updates {updates}, data {data})");
-app.Run();
+app.WaitForShutdown();
 return 0;
 
 /// <summary>What the site keeps, in files under its data folder.</summary>
