@@ -1,7 +1,6 @@
 // The creatures and the house's frights, each made as the game makes it: the figure and the scares
 // from the Mansion's table, the window stare, Willie, the dog and the river creature from their own
 // hooks at scene load, Yuki from his keeper and the Mimic from the dense forest in a co-op run.
-using System.Linq;
 using UnityEngine;
 using Husk.Core;
 using Husk.Creatures;
@@ -17,14 +16,6 @@ namespace Tests
 {
     public class CreatureTests : GameTest
     {
-        /// <summary>Finds an item as the game does and puts its card away with E.</summary>
-        static void Find(GameManager game, ItemId id)
-        {
-            Assert.True(game.CollectItem(id));
-            StandIn.Devices.Press("e");
-            Frames(3);
-        }
-
         /// <summary>Puts the player somewhere outside, facing a way, as the game's own debug go-to
         /// does (the controller off for the move): the farm and the creek are too far to walk.</summary>
         static void StandAt(Vector3 feet, Vector3 facing)
@@ -35,10 +26,6 @@ namespace Tests
             player.transform.SetPositionAndRotation(feet, Quaternion.LookRotation(facing));
             body.enabled = true;
         }
-
-        /// <summary>Whether the last frame drew a label with exactly this text.</summary>
-        static bool Shown(string text) =>
-            StandIn.DrawList.Last.Any(item => item.Kind == "Label" && item.Text == text);
 
         /// <summary>The figure sleeps through the first find; the second wakes it, it crawls up
         /// through the cellar wall and, out of it, walks towards the player.</summary>

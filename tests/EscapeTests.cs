@@ -24,10 +24,6 @@ namespace Tests
             return CatchEscape.Showing;
         }
 
-        /// <summary>Whether the last frame drew a label with exactly this text.</summary>
-        static bool Shown(string text) =>
-            StandIn.DrawList.Last.Any(item => item.Kind == "Label" && item.Text == text);
-
         [Fact]
         public void TheCaughtPlayerSeesTheLineAndTypingItAllFreesThem()
         {

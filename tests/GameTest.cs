@@ -49,6 +49,29 @@ namespace Tests
             return StartRun();
         }
 
+        /// <summary>Finds an item as the game does and puts its card away with E.</summary>
+        protected static void Find(GameManager game, Husk.Items.ItemId id)
+        {
+            Assert.True(game.CollectItem(id));
+            StandIn.Devices.Press("e");
+            Frames(3);
+        }
+
+        /// <summary>Turns round to the front door behind the start and walks up to it.</summary>
+        protected static void WalkUpToTheFrontDoor()
+        {
+            StandIn.Devices.Look(2000f, 0f);
+            Frames(2);
+            StandIn.Devices.Hold("w");
+            StandIn.Loop.Wait(0.6f);
+            StandIn.Devices.Release("w");
+            Frames(2);
+        }
+
+        /// <summary>Whether the last frame drew a label with exactly this text.</summary>
+        protected static bool Shown(string text) =>
+            System.Linq.Enumerable.Any(StandIn.DrawList.Last, item => item.Kind == "Label" && item.Text == text);
+
         /// <summary>Hosts a game as the game does, picks the character and readies the host in the
         /// lobby and starts the run there, so the Mansion loads with CoopRun spawned. Gives the
         /// host's own body.</summary>

@@ -85,13 +85,7 @@ namespace Tests
         {
             var game = StartRun();
             var interactor = LocalPlayer.Controller.GetComponent<PlayerInteractor>();
-            // Turn round to the door behind the start and walk up to it.
-            StandIn.Devices.Look(2000f, 0f);
-            Frames(2);
-            StandIn.Devices.Hold("w");
-            StandIn.Loop.Wait(0.6f);
-            StandIn.Devices.Release("w");
-            Frames(2);
+            WalkUpToTheFrontDoor();
             var door = Assert.IsType<Door>(interactor.Target);
             Assert.True(door.isExit);
             Assert.Equal(game.Catalog.DoorSays(game.Has), door.Prompt);
@@ -103,12 +97,7 @@ namespace Tests
             Assert.False(door.IsOpen);
 
             // The eight things, each card put away with E.
-            foreach (ItemId id in System.Enum.GetValues(typeof(ItemId)))
-            {
-                Assert.True(game.CollectItem(id));
-                StandIn.Devices.Press("e");
-                Frames(3);
-            }
+            foreach (ItemId id in System.Enum.GetValues(typeof(ItemId))) Find(game, id);
             Assert.Equal("E: open", door.Prompt);
             StandIn.Devices.Press("e");
             Frames(3);

@@ -26,13 +26,8 @@ namespace Tests
             Frames(60);
             Assert.Null(DrawList.FindLabel("[a locked door rattling]"));
 
-            // Turn round to the front door behind the start, walk up to it and try it.
-            Devices.Look(2000f, 0f);
-            Frames(2);
-            Devices.Hold("w");
-            Loop.Wait(0.6f);
-            Devices.Release("w");
-            Frames(2);
+            // The front door behind the start, tried.
+            WalkUpToTheFrontDoor();
             Devices.Press("e");
             Frames(3);
             Assert.NotNull(DrawList.FindLabel("[a locked door rattling]"));
