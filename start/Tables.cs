@@ -33,6 +33,11 @@ namespace Start
             StandIn.Prefabs.Table["Net/NetPlayer"] = NetPlayerPrefab;
             StandIn.Prefabs.Table["Net/CoopLobby"] = () => NetPrefab<CoopLobby>("CoopLobby");
             StandIn.Prefabs.Table["Net/CoopRun"] = () => NetPrefab<CoopRun>("CoopRun");
+            // The spawner's blank pickups: one per ItemId, and the two cans.
+            foreach (ItemId id in Enum.GetValues(typeof(ItemId)))
+                StandIn.Prefabs.Table["Items/" + id] = () => { var item = Pickup<ItemPickup>(id.ToString()); item.id = id; return item.gameObject; };
+            StandIn.Prefabs.Table["Items/Fuel Can"] = () => Pickup<FuelPickup>("Fuel Can").gameObject;
+            StandIn.Prefabs.Table["Items/Spray Can"] = () => Pickup<SprayPickup>("Spray Can").gameObject;
         }
 
         static void MainMenu()
@@ -77,6 +82,11 @@ namespace Start
             Room(house.transform, "Entry Hall", new Vector3(0f, 0f, 0f), new Vector2(6f, 6f));
             Room(house.transform, "Parlor", new Vector3(-7f, 0f, 3f), new Vector2(7f, 6f));
             Room(house.transform, "Kitchen", new Vector3(7f, 0f, 5f), new Vector2(6f, 5f));
+            Room(house.transform, "Study", new Vector3(0f, 0f, 7f), new Vector2(6f, 6f));
+            Room(house.transform, "Library", new Vector3(-7f, 0f, 10f), new Vector2(7f, 6f));
+            Room(house.transform, "Dining Room", new Vector3(7f, 0f, 11f), new Vector2(6f, 6f));
+            Room(house.transform, "Pantry", new Vector3(12f, 0f, 5f), new Vector2(3f, 4f));
+            Room(house.transform, "Sitting Room", new Vector3(-14f, 0f, 3f), new Vector2(6f, 6f));
             // One floor under everything at y 0, so the player has ground to stand on.
             var ground = new GameObject("Ground");
             ground.transform.position = Vector3.down * 0.5f;
@@ -84,7 +94,9 @@ namespace Start
 
             var spawner = new GameObject("Item Spawner").AddComponent<ItemSpawner>();
             Set(spawner, "tuning", items);
-            Set(spawner, "itemPrefabs", new GameObject[0]);
+            Set(spawner, "itemPrefabs", Array.ConvertAll((ItemId[])Enum.GetValues(typeof(ItemId)), id => StandIn.Prefabs.Template("Items/" + id)));
+            Set(spawner, "fuelCanPrefab", StandIn.Prefabs.Template("Items/Fuel Can"));
+            Set(spawner, "sprayCanPrefab", StandIn.Prefabs.Template("Items/Spray Can"));
 
             var growth = new GameObject("Growth");
             // The grid is the level's; only the cell the growth begins in (the cellar) is here.
@@ -226,6 +238,22 @@ namespace Start
             room.transform.localPosition = at;
             room.roomName = name;
             room.size = size;
+            // Four spawn points on the floor by the room's west wall, a metre apart: the items take
+            // one a room; the cans, the comforts and the new finds what is left.
+            for (int i = 0; i < 4; i++)
+            {
+                var point = Child(room.transform, name + " Spawn Point " + i, new Vector3(0.5f - size.x / 2f, 0f, i - 1.5f)).gameObject.AddComponent<ItemSpawnPoint>();
+                point.roomName = name;
+            }
+        }
+
+        /// <summary>A blank pickup: the part, and a small box on the spot for the interactor to find.</summary>
+        static T Pickup<T>(string name) where T : Component
+        {
+            var box = new GameObject(name).AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, 0.1f, 0f);
+            box.size = new Vector3(0.2f, 0.2f, 0.2f);
+            return box.gameObject.AddComponent<T>();
         }
 
         static T Asset<T>() where T : ScriptableObject => ScriptableObject.CreateInstance<T>();

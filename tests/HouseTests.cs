@@ -47,6 +47,40 @@ namespace Tests
         }
 
         [Fact]
+        public void AnItemTheSpawnerPutOutIsWalkedUpToAndTakenWithE()
+        {
+            var game = StartRun();
+            Transform body = LocalPlayer.Controller.transform;
+            // The nearest of the eight: the one in the Entry Hall, around the start.
+            ItemPickup item = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(ItemSpawner.Instance.Items,
+                i => Vector3.Distance(i.transform.position, body.position)));
+            ItemId id = item.id;
+            Vector3 to = item.transform.position - body.position;
+            // Turned with the mouse (0.09 degrees a count), then walked up to a metre from it.
+            float turn = Mathf.DeltaAngle(body.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+            StandIn.Devices.Look(turn / 0.09f, 0f);
+            Frames(2);
+            StandIn.Devices.Hold("w");
+            for (int frame = 0; frame < 600 && Vector3.Distance(Flat(item.transform.position), Flat(body.position)) > 1f; frame++) Frames(1);
+            StandIn.Devices.Release("w");
+            Frames(2);
+            Transform eyes = Camera.main.transform;
+            float down = Mathf.Atan2(eyes.position.y - item.transform.position.y - 0.1f,
+                Vector3.Distance(Flat(item.transform.position), Flat(eyes.position))) * Mathf.Rad2Deg;
+            StandIn.Devices.Look(0f, -down / 0.09f);
+            Frames(2);
+
+            Assert.Same(item, LocalPlayer.Controller.GetComponent<PlayerInteractor>().Target);
+            StandIn.Devices.Press("e");
+            Frames(3);
+            Assert.True(game.Has(id));
+            Assert.True(item == null);
+            Assert.NotNull(StandIn.DrawList.FindLabel(game.Catalog.Name(id)));
+        }
+
+        static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
+
+        [Fact]
         public void TheItemCardShowsTheFoundTextAndEPutsItAway()
         {
             var game = StartRun();

@@ -63,7 +63,7 @@ namespace Tests
             Frames(2);
             Choose(0, "Drop");
             Assert.Equal(1f, bag[0].amount);
-            var dropped = Assert.Single(Object.FindObjectsByType<ThingPickup>(FindObjectsSortMode.None));
+            var dropped = Assert.Single(Object.FindObjectsByType<ThingPickup>(FindObjectsSortMode.None), t => t.source == Husk.Net.PickupKind.Dropped);
             Assert.Equal(new BagThing(ThingKind.Food, 0, 1f), dropped.thing);
             Assert.InRange(Vector3.Distance(dropped.transform.position, LocalPlayer.Controller.transform.position), 0f, 1f);
         }

@@ -23,11 +23,12 @@ namespace Tests
         [Fact]
         public void TheCornSpreadsOnceItemsAreFoundHurtsWhoStandsInItAndBurnsUnderTheFlame()
         {
-            // The cellar cell 0 leads up to the patches west of the player: 1 at x -2, 2 at x -1, 3 under him.
+            // The cellar cell 0 leads up to the patches east of the player: 1 at x 2, 2 at x 1, 3 under him
+            // (west of him is the Entry Hall's item, whose patch the corn keeps clear).
             var game = StartRunWith(() =>
             {
                 var grid = UnityEngine.Object.FindAnyObjectByType<GrowthGrid>();
-                grid.cells.AddRange(new[] { Patch(-2f, 0f), Patch(-1f, 0f), Patch(0f, 0f) });
+                grid.cells.AddRange(new[] { Patch(2f, 0f), Patch(1f, 0f), Patch(0f, 0f) });
                 grid.links.AddRange(new[] { new GrowthLink { a = 0, b = 1 }, new GrowthLink { a = 1, b = 2 }, new GrowthLink { a = 2, b = 3 } });
                 // The tuning's own knob for watching it quickly.
                 grid.GetComponent<GrowthDirector>().Tuning.testSpeedMultiplier = 10f;
@@ -51,19 +52,22 @@ namespace Tests
             Assert.Equal(CellState.Empty, corn.Sim.State(3));
             Assert.Equal(0f, hurt);
 
-            // A step west into it hurts; back out again.
-            StandIn.Devices.Hold("a");
-            StandIn.Loop.Wait(0.4f);
-            StandIn.Devices.Release("a");
-            Frames(2);
-            Assert.Equal(corn.Tuning.damagePerHit, hurt);
+            // A step east into it hurts; back out again.
             StandIn.Devices.Hold("d");
             StandIn.Loop.Wait(0.4f);
             StandIn.Devices.Release("d");
             Frames(2);
+            Assert.Equal(corn.Tuning.damagePerHit, hurt);
+            StandIn.Devices.Hold("a");
+            StandIn.Loop.Wait(0.4f);
+            StandIn.Devices.Release("a");
+            Frames(2);
             Assert.Equal(3, corn.Grid.CellAt(LocalPlayer.Controller.transform.position));
 
-            // The lighter's burn held at the patch beside him burns it, and not the one past it.
+            // The lighter's burn held at the patch beside him burns it, and not the one past it
+            // (turned round, the lighter in his right hand is on his side away from them).
+            StandIn.Devices.Look(2000f, 0f);
+            Frames(2);
             var burnt = new List<int>();
             corn.Sim.Burned += burnt.Add;
             StandIn.Devices.Hold("rightButton");
