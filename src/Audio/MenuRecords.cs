@@ -138,6 +138,7 @@ namespace Husk.Audio
                     NowPlaying = "";
                     yield return new WaitForSecondsRealtime(gapSeconds);
                 }
+                yield return null;
             }
         }
 
