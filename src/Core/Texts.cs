@@ -326,7 +326,11 @@ namespace Husk.Core
             // their slots differently, so the fix has to ride in with the line it fixes.
             var line = Plurals.Apply(T(englishFormat), args);
             try { return string.Format(line, args); }
-            catch (FormatException) { return string.Format(englishFormat, args); }
+            catch (FormatException)
+            {
+                try { return string.Format(englishFormat, args); }
+                catch (FormatException) { return englishFormat; }
+            }
         }
 
         // Sent over the network between peers that may not share a language: the English
