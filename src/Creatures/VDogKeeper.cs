@@ -29,9 +29,12 @@ namespace Husk.Creatures
             hooked = true;
             // Every later scene load is checked here. The scene already open when this runs gets
             // no sceneLoaded call, so it is checked directly below.
-            SceneManager.sceneLoaded += (scene, mode) => MaybeMake(scene);
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+            SceneManager.sceneLoaded += OnSceneLoaded;
             MaybeMake(SceneManager.GetActiveScene());
         }
+
+        static void OnSceneLoaded(Scene scene, LoadSceneMode mode) => MaybeMake(scene);
 
         static void MaybeMake(Scene scene)
         {
