@@ -73,6 +73,8 @@ namespace Husk.Items
         static void MaybeMake(Scene scene)
         {
             if (scene.name != "Mansion") return;
+            // The first scene is reached both by Hook's own call and by sceneLoaded; set up once.
+            if (Instance != null && Instance.gameObject.scene == scene) return;
 
             // What a run is carrying is taken away with a run.
             ComfortStash.StartNewRun();
