@@ -91,6 +91,7 @@ namespace Husk.Items
             // Pruning only runs once the map has passed 256 entries.
             if (holder.Count > 256) Prune();
             // A thing put twice maps to the latest place.
+            var was = Of(thing);
             holder[thing] = this;
 
             Vector3 at = transform.position;
@@ -109,6 +110,7 @@ namespace Husk.Items
             // The world pose is kept, so the local place under Inside is set with the container
             // shut.
             if (container != null) thing.transform.SetParent(container.Inside, true);
+            else if (was != null && was.container != null && thing.transform.parent == was.container.Inside) thing.transform.SetParent(null, true);
             if (open > 0f) container.PoseAt(open);
 
             // A zero fit leaves the colliders as they are.
