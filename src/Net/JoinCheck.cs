@@ -63,6 +63,7 @@ namespace Husk.Net
                     if (address.AddressFamily == AddressFamily.InterNetwork) return address.ToString();
             }
             catch (SocketException) { }       // could not be looked up
+            catch (ArgumentException) { }     // not a whole one to look up at all
             return null;
         }
 
