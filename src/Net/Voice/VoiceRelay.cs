@@ -374,6 +374,7 @@ namespace Husk.Net.Voice
         // One voice frame from the server: a friend's or a Mimic's.
         private static void OnDown(ulong from, FastBufferReader reader)
         {
+            if (from != 0UL) return; // voice frames come from the server only
             if (!reader.TryBeginRead(12)) return;
             reader.ReadValue(out ulong talker);
             reader.ReadValue(out ushort sequence);
