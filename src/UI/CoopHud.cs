@@ -61,7 +61,7 @@ namespace Husk.UI
             int index = UiStyle.ClickedButton(Screen.height * ButtonsTop, labels.Length);
             if (index < 0) return;
 
-            if (labels[index] == "Leave") net.Leave(null);
+            if (labels[index] == Texts.T("Leave")) net.Leave(null);
             else if (CoopLobby.Instance != null) CoopLobby.Instance.BackToLobbyRpc();
         }
 
