@@ -147,8 +147,8 @@ namespace Husk.World
         {
             if (takes <= 1) return 0;
             var h = Math.Max(0f, Math.Min(1f, heat));
-            // With 4 takes, heat 0.5 gives (int)2.5 = 2, and heat 1 gives 4, clamped to take 3.
-            return Math.Min(takes - 1, (int)(h * takes + 0.5f));
+            // With 4 takes, heat 0.5 gives (int)2.0 = 2, and heat 1 gives (int)3.5 = take 3.
+            return Math.Min(takes - 1, (int)(h * (takes - 1) + 0.5f));
         }
     }
 }
