@@ -504,7 +504,7 @@ namespace Husk.Net
 
         #region The RPC handlers
 
-        // The handlers CoopRun.9.cs registers, in the form of the ones there: read the arguments in
+        // The handlers CoopRun.RpcTable.cs registers, in the form of the ones there: read the arguments in
         // the order they were written (integers bit-packed, an array or a string behind a flag that
         // says it is there), switch to the Execute stage, call, and switch back to Send.
 
