@@ -85,9 +85,9 @@ namespace Husk.Net
             // Away or downed players cannot sit.
             var p = rules.Find(who); if (p == null || p.state != RunPlayerState.Up || p.away) return false;
             if (seat < 0 || seat >= 4) return false;
-            var box = Husk.Cards.CardTable.Instance;
+            var cardTable = Husk.Cards.CardTable.Instance;
             // The reach check is skipped when the scene has no card table or that chair is empty.
-            if (checkReach && box != null && box.chairs[seat] != null && !CloseEnough(who, box.chairs[seat].transform.position)) return false;
+            if (checkReach && cardTable != null && cardTable.chairs[seat] != null && !CloseEnough(who, cardTable.chairs[seat].transform.position)) return false;
             // Example: a stake of -5 becomes 0, and 150000000 becomes 100000000.
             if (cents < 0 || cents > 100000000) cents = Mathf.Clamp(cents, 0, 100000000);
             bool ok = serverTable.Sit(seat, who, cents, TableClock);
@@ -118,7 +118,7 @@ namespace Husk.Net
         {
             if (serverTable == null) return;
             float t = TableClock;
-            var box = Husk.Cards.CardTable.Instance;
+            var cardTable = Husk.Cards.CardTable.Instance;
             // Seat holders are gathered first, so Leave can free seats without changing the seats
             // being walked.
             seatedNow.Clear();
@@ -134,7 +134,7 @@ namespace Husk.Net
                 var np = NetPlayer.Of(id);
                 int chair = serverTable.SeatOf(id);
                 // Walking more than 2.5 units from your chair gives up the seat.
-                if (!leaving && np != null && box != null && chair >= 0 && box.chairs[chair] != null && Vector3.Distance(np.transform.position, box.chairs[chair].transform.position) > 2.5f) leaving = true;
+                if (!leaving && np != null && cardTable != null && chair >= 0 && cardTable.chairs[chair] != null && Vector3.Distance(np.transform.position, cardTable.chairs[chair].transform.position) > 2.5f) leaving = true;
                 if (leaving) serverTable.Leave(id, t, out _);
             }
 

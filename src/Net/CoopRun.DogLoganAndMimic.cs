@@ -379,14 +379,14 @@ namespace Husk.Net
         [Rpc(SendTo.SpecifiedInParams, InvokePermission = RpcInvokePermission.Server)]
         private void MimicLetGoRpc(Vector3 at, RpcParams rpcParams)
         {
-            NetPlayer hand = NetPlayer.Mine();
-            if (hand == null) return;
+            NetPlayer mine = NetPlayer.Mine();
+            if (mine == null) return;
 
-            CharacterController body = hand.GetComponent<CharacterController>();
+            CharacterController body = mine.GetComponent<CharacterController>();
             if (body != null) body.enabled = false;
             // The CharacterController is off while the transform moves, so it does not put the
             // body back where it was. The body is set 0.05 above the given point.
-            hand.transform.position = at + Vector3.up * 0.05f;
+            mine.transform.position = at + Vector3.up * 0.05f;
             if (body != null) body.enabled = true;
 
             PlayerNotice.Show("It let you go. Your friends can help you up.", 3.0f);

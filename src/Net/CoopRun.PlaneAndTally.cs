@@ -36,7 +36,7 @@ namespace Husk.Net
             if (at < 0) { ServerSyncBag(who); return; }
             // Read before fitting, so the warning is said only on the fit that starts the hunt,
             // never on later ones.
-            bool prelude = plane.HuntStarted;
+            bool huntHadStarted = plane.HuntStarted;
             bool fitted = AtThePlane(who)
                 && (thing.kind == ThingKind.PlanePart ? plane.FitPart(thing.sub) : plane.FitSeat());
             if (!fitted) { ServerSyncBag(who); return; }
@@ -49,7 +49,7 @@ namespace Husk.Net
                 NameOf(who), ThingNames.TheEnglish(thing)));
             ServerTallyPart(who);
             // the warning, said to everyone
-            if (!prelude && plane.HuntStarted) PlaneNoticeRpc(
+            if (!huntHadStarted && plane.HuntStarted) PlaneNoticeRpc(
                 "Something out there knows. Everything is coming for you now.");
         }
 
@@ -64,7 +64,7 @@ namespace Husk.Net
             if (!holding) { if (plane.StopRepair(who)) PushPlane(); return; }
             if (!AtThePlane(who) || plane.IsRepaired || !plane.ReadyToRepair) return;
             // the first to hold it is the one who repairs it — the rest stay off it
-            if (plane.HoldRepair(who, 0f, tuningPlane.repairSecondsBySeats) || plane.Repairer == who) PushPlane();
+            if (plane.HoldRepair(who, 0f, planeTuning.repairSecondsBySeats) || plane.Repairer == who) PushPlane();
         }
 
         [Rpc(SendTo.Server)]
@@ -202,7 +202,7 @@ namespace Husk.Net
                     plane.StopRepair(repairer);
                     PushPlane();
                 }
-                else if (plane.HoldRepair(repairer, Time.deltaTime, tuningPlane.repairSecondsBySeats))
+                else if (plane.HoldRepair(repairer, Time.deltaTime, planeTuning.repairSecondsBySeats))
                 {
                     PushPlane();
                     PlaneNewsRpc(Texts.Pack("{0} repaired the plane. Get in with E.", NameOf(repairer)));
@@ -258,7 +258,7 @@ namespace Husk.Net
         void PlaneNoticeRpc(string line) { if (!IsServerOnly) PlayerNotice.Show(line, 6f); }
 
         /// <summary>The plane's tuning.</summary>
-        PlaneTuning tuningPlane => PlaneTuning.Load();
+        PlaneTuning planeTuning => PlaneTuning.Load();
 
         #endregion
 

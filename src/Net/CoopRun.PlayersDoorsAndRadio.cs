@@ -417,29 +417,29 @@ namespace Husk.Net
 
             foreach (RunRules.Player player in rules.Players)
             {
-                NetPlayer held = NetPlayer.Of(player.id);
-                if (held != null)
+                NetPlayer netPlayer = NetPlayer.Of(player.id);
+                if (netPlayer != null)
                 {
-                    lastSeen[player.id] = held.transform.position;
+                    lastSeen[player.id] = netPlayer.transform.position;
                 }
                 // A negative x is never recorded, so lastCarried keeps the last value with x >= 0
                 // until a rejoin moves it.
-                if (held != null && held.Carried.x >= 0f)
+                if (netPlayer != null && netPlayer.Carried.x >= 0f)
                 {
-                    lastCarried[player.id] = held.Carried;
+                    lastCarried[player.id] = netPlayer.Carried;
                 }
-                if (held != null)
+                if (netPlayer != null)
                 {
-                    WatchUses(player.id, held);
+                    WatchUses(player.id, netPlayer);
                 }
 
                 // An empty sanity caps how much health they can hold.
-                if (held != null)
+                if (netPlayer != null)
                 {
                     // 1 leaves health uncapped; an empty sanity caps it at capWhenEmpty instead.
-                    float pressure = held.SanityEmpty ? SanityTuning.Load().capWhenEmpty : 1f;
+                    float cap = netPlayer.SanityEmpty ? SanityTuning.Load().capWhenEmpty : 1f;
                     float before = player.health;
-                    rules.SetCap(player.id, pressure);
+                    rules.SetCap(player.id, cap);
                     // SetCap may lower health to the new cap; only a real change forces a sync.
                     if (player.health != before)
                     {
@@ -447,7 +447,7 @@ namespace Husk.Net
                     }
                 }
 
-                PlayerController body = held != null ? held.GetComponent<PlayerController>() : null;
+                PlayerController body = netPlayer != null ? netPlayer.GetComponent<PlayerController>() : null;
                 if (body == null || body.Tuning == null || player.state != RunPlayerState.Up
                     || player.health >= rules.maxHealth)
                 {

@@ -144,9 +144,9 @@ namespace Husk.Net
             // ReadValueSafe would read the wrong number of bytes and misalign the bool that
             // follows.
             ByteUnpacker.ReadValueBitPacked(reader, out ulong petterID);
-            reader.ReadValueSafe(out bool yes);
+            reader.ReadValueSafe(out bool byV);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).DogPettedRpc(petterID, yes);
+            ((CoopRun)target).DogPettedRpc(petterID, byV);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_2576970436(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
@@ -155,20 +155,20 @@ namespace Husk.Net
             if (networkManager is null || !networkManager.IsListening) return;
             // The int is bit-packed, while the Vector3 after it is read at full width. Both reads
             // must mirror the sender's writer exactly.
-            ByteUnpacker.ReadValueBitPacked(reader, out int choose);
-            reader.ReadValueSafe(out Vector3 heading);
+            ByteUnpacker.ReadValueBitPacked(reader, out int index);
+            reader.ReadValueSafe(out Vector3 from);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).DoorRpc(choose, heading, rpcParams.Ext);
+            ((CoopRun)target).DoorRpc(index, from, rpcParams.Ext);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_2500723407(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
         {
             var networkManager = target.NetworkManager;
             if (networkManager is null || !networkManager.IsListening) return;
-            ByteUnpacker.ReadValueBitPacked(reader, out ulong helper);
-            reader.ReadValueSafe(out bool yes);
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong downedPlayer);
+            reader.ReadValueSafe(out bool holding);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).HelpRpc(helper, yes, rpcParams.Ext);
+            ((CoopRun)target).HelpRpc(downedPlayer, holding, rpcParams.Ext);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_3845071722(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
@@ -177,9 +177,9 @@ namespace Husk.Net
             if (networkManager is null || !networkManager.IsListening) return;
             // All four components arrive together as one value. Their meaning is decided by
             // CarriedBackRpc, not by this handler.
-            reader.ReadValueSafe(out Vector4 state);
+            reader.ReadValueSafe(out Vector4 carried);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).CarriedBackRpc(state, rpcParams.Ext);
+            ((CoopRun)target).CarriedBackRpc(carried, rpcParams.Ext);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_2942078384(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
@@ -190,49 +190,49 @@ namespace Husk.Net
             // they must be read in exactly this order. A flag of false means no array follows and
             // the argument reaches CatchUpRpc as null. A flag of true followed by a zero-length
             // array arrives as an empty array, not null, so the method can tell "nothing sent"
-            // from "sent but empty". For example, if only the dog array is present, the stream
-            // holds five false flags, then true and a bool[], then two more false flags.
-            reader.ReadValueSafe(out bool hasGrowth);
+            // from "sent but empty". For example, if only the doorsLocked array is present, the
+            // stream holds five false flags, then true and a bool[], then two more false flags.
+            reader.ReadValueSafe(out bool hasFoundItems);
             // Each array starts as null so that a false flag leaves it null when it is passed on.
-            int[] growth = null;
-            if (hasGrowth)
-                reader.ReadValueSafe(out growth);
-            reader.ReadValueSafe(out bool hasCombine);
-            int[] combine = null;
-            if (hasCombine)
-                reader.ReadValueSafe(out combine);
-            reader.ReadValueSafe(out bool hasUsed);
-            int[] used = null;
-            if (hasUsed)
-                reader.ReadValueSafe(out used);
-            reader.ReadValueSafe(out bool hasLoad);
-            int[] load = null;
-            if (hasLoad)
-                reader.ReadValueSafe(out load);
-            reader.ReadValueSafe(out bool hasCharge);
-            bool[] charge = null;
-            if (hasCharge)
-                reader.ReadValueSafe(out charge);
-            reader.ReadValueSafe(out bool hasDog);
-            bool[] dog = null;
-            if (hasDog)
-                reader.ReadValueSafe(out dog);
-            reader.ReadValueSafe(out bool hasHead);
-            Vector3[] head = null;
-            if (hasHead)
-                reader.ReadValueSafe(out head);
-            reader.ReadValueSafe(out bool hasFigure);
-            ushort[] figure = null;
-            if (hasFigure)
-                reader.ReadValueSafe(out figure);
-            reader.ReadValueSafe(out bool hasSans);
-            byte[] sansTrigger = null;
-            if (hasSans)
-                reader.ReadValueSafe(out sansTrigger);
+            int[] foundItems = null;
+            if (hasFoundItems)
+                reader.ReadValueSafe(out foundItems);
+            reader.ReadValueSafe(out bool hasFuelTaken);
+            int[] fuelTaken = null;
+            if (hasFuelTaken)
+                reader.ReadValueSafe(out fuelTaken);
+            reader.ReadValueSafe(out bool hasSprayTaken);
+            int[] sprayTaken = null;
+            if (hasSprayTaken)
+                reader.ReadValueSafe(out sprayTaken);
+            reader.ReadValueSafe(out bool hasComfortsTaken);
+            int[] comfortsTaken = null;
+            if (hasComfortsTaken)
+                reader.ReadValueSafe(out comfortsTaken);
+            reader.ReadValueSafe(out bool hasDoorsOpen);
+            bool[] doorsOpen = null;
+            if (hasDoorsOpen)
+                reader.ReadValueSafe(out doorsOpen);
+            reader.ReadValueSafe(out bool hasDoorsLocked);
+            bool[] doorsLocked = null;
+            if (hasDoorsLocked)
+                reader.ReadValueSafe(out doorsLocked);
+            reader.ReadValueSafe(out bool hasOpeners);
+            Vector3[] openers = null;
+            if (hasOpeners)
+                reader.ReadValueSafe(out openers);
+            reader.ReadValueSafe(out bool hasCells);
+            ushort[] cells = null;
+            if (hasCells)
+                reader.ReadValueSafe(out cells);
+            reader.ReadValueSafe(out bool hasStates);
+            byte[] states = null;
+            if (hasStates)
+                reader.ReadValueSafe(out states);
             // Every optional field is consumed before the stage changes, so the method only runs
             // once the whole payload has been read.
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).CatchUpRpc(growth, combine, used, load, charge, dog, head, figure, sansTrigger, rpcParams.Ext);
+            ((CoopRun)target).CatchUpRpc(foundItems, fuelTaken, sprayTaken, comfortsTaken, doorsOpen, doorsLocked, openers, cells, states, rpcParams.Ext);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_1983050731(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
@@ -247,13 +247,13 @@ namespace Husk.Net
         {
             var networkManager = target.NetworkManager;
             if (networkManager is null || !networkManager.IsListening) return;
-            // The fields are read in the order choose, right, heading. This differs from DoorRpc,
+            // The fields are read in the order index, open, from. This differs from DoorRpc,
             // which has no bool in the middle.
-            ByteUnpacker.ReadValueBitPacked(reader, out int choose);
-            reader.ReadValueSafe(out bool right);
-            reader.ReadValueSafe(out Vector3 heading);
+            ByteUnpacker.ReadValueBitPacked(reader, out int index);
+            reader.ReadValueSafe(out bool open);
+            reader.ReadValueSafe(out Vector3 from);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).DoorSwungRpc(choose, right, heading);
+            ((CoopRun)target).DoorSwungRpc(index, open, from);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_2897910873(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
@@ -270,37 +270,37 @@ namespace Husk.Net
             if (networkManager is null || !networkManager.IsListening) return;
             // The field is a single byte, so any value above 255 on the sending side cannot be
             // represented here.
-            reader.ReadValueSafe(out byte model);
-            reader.ReadValueSafe(out Vector3 pos);
+            reader.ReadValueSafe(out byte place);
+            reader.ReadValueSafe(out Vector3 position);
             reader.ReadValueSafe(out float yaw);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).RadioPlaceRpc(model, pos, yaw, rpcParams.Ext);
+            ((CoopRun)target).RadioPlaceRpc(place, position, yaw, rpcParams.Ext);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_2017722001(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
         {
             var networkManager = target.NetworkManager;
             if (networkManager is null || !networkManager.IsListening) return;
-            // index is bit-packed, and the four fields after it use fixed widths. selected and
-            // volIcon each carry one byte, from 0 to 255.
-            ByteUnpacker.ReadValueBitPacked(reader, out int index);
-            reader.ReadValueSafe(out float pos);
-            reader.ReadValueSafe(out byte selected);
-            reader.ReadValueSafe(out byte volIcon);
-            reader.ReadValueSafe(out bool mute);
+            // track is bit-packed, and the four fields after it use fixed widths. state and
+            // station each carry one byte, from 0 to 255.
+            ByteUnpacker.ReadValueBitPacked(reader, out int track);
+            reader.ReadValueSafe(out float position);
+            reader.ReadValueSafe(out byte state);
+            reader.ReadValueSafe(out byte station);
+            reader.ReadValueSafe(out bool recordsOn);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).RadioSongRpc(index, pos, selected, volIcon, mute, rpcParams.Ext);
+            ((CoopRun)target).RadioSongRpc(track, position, state, station, recordsOn, rpcParams.Ext);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_3577683330(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
         {
             var networkManager = target.NetworkManager;
             if (networkManager is null || !networkManager.IsListening) return;
-            // delay is read as a bit-packed int and passed on unchanged. This handler does no
+            // index is read as a bit-packed int and passed on unchanged. This handler does no
             // range check on it.
-            ByteUnpacker.ReadValueBitPacked(reader, out int delay);
+            ByteUnpacker.ReadValueBitPacked(reader, out int index);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
-            ((CoopRun)target).ScareSlamRpc(delay, rpcParams.Ext);
+            ((CoopRun)target).ScareSlamRpc(index, rpcParams.Ext);
             target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send;
         }
         private static void __rpc_handler_4259732254(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)

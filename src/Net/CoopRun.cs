@@ -119,9 +119,9 @@ namespace Husk.Net
 
         public static float MaxHealth()
         {
-            float c;
-            PlayerTuningNumbers(out c);
-            return c;
+            float maxHealth;
+            PlayerTuningNumbers(out maxHealth);
+            return maxHealth;
         }
 
         static void PlayerTuningNumbers(out float maxHealth)
@@ -252,12 +252,12 @@ namespace Husk.Net
             if (Time.time < dogPettedUntil) return;
 
             int vIndex = Husk.Creatures.VDogKeeper.VIndex();
-            var backOfHand = NetPlayer.Of(who);
+            var petter = NetPlayer.Of(who);
             NetPlayer vOwner = null;
             foreach (var p in FindObjectsByType<NetPlayer>(FindObjectsSortMode.None))
                 if (p.IsSpawned && p.Character.Value == vIndex) { vOwner = p; break; }
 
-            if (backOfHand == null || vOwner == null) return;
+            if (petter == null || vOwner == null) return;
             var tune = Husk.Creatures.VDogTuning.Load();
             var yuki = vOwner.Yuki;
             var dogAt = yuki.present ? yuki.position : vOwner.transform.position;
@@ -265,10 +265,10 @@ namespace Husk.Net
             // follow gap. For example, with petReach 1.5 and followDistance 3, the reach is 2.5
             // near the dog and 6.5 near the owner.
             float reach = yuki.present ? tune.petReach + 1f : tune.followDistance + tune.petReach + 2f;
-            if (Vector3.Distance(backOfHand.transform.position, dogAt) > reach) return;
+            if (Vector3.Distance(petter.transform.position, dogAt) > reach) return;
 
             dogPettedUntil = Time.time + tune.petSeconds;
-            DogPettedRpc(who, backOfHand.Character.Value == vIndex);
+            DogPettedRpc(who, petter.Character.Value == vIndex);
         }
 
         [Rpc(SendTo.Everyone, InvokePermission = RpcInvokePermission.Server)]

@@ -90,7 +90,7 @@ namespace Husk.Net.Steam
             if (joinWhenOnTheMenu != 0
                 && SceneManager.GetActiveScene().name == "MainMenu"
                 && CoopNetwork.Instance == null)
-            { ulong first = joinWhenOnTheMenu; joinWhenOnTheMenu = 0; Join(first); }
+            { ulong launchLobby = joinWhenOnTheMenu; joinWhenOnTheMenu = 0; Join(launchLobby); }
 
             // A game that ends by itself must let go of its lobby too, or the lobby stays open with nobody behind
             // it and friends still Join into it.

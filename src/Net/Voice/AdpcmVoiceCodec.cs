@@ -59,16 +59,16 @@ namespace Husk.Net.Voice
         {
             if (data == null || offset < 0 || count <= HeaderBytes || offset + count > data.Length) return null;
             int value = (short)(data[offset] | (data[offset + 1] << 8));
-            int step = data[offset + 2];
+            int stepIndex = data[offset + 2];
             // An index off the table can only come from a damaged frame.
-            if (step >= Steps.Length) return null;
+            if (stepIndex >= Steps.Length) return null;
             float[] pcm = new float[Samples];
             int codes = Math.Min(Samples, (count - HeaderBytes) * 2);
             for (int i = 0; i < codes; i++)
             {
                 byte b = data[offset + HeaderBytes + i / 2];
                 int code = (i & 1) == 0 ? b & 0x0f : b >> 4;
-                value = Step(value, ref step, code);
+                value = Step(value, ref stepIndex, code);
                 pcm[i] = value / 32768f;
             }
             return pcm;

@@ -312,10 +312,10 @@ namespace Husk.Net.Voice
             w.WriteBytesSafe(frame);
             foreach (ulong client in server.ConnectedClientsIds)
             {
-                NetPlayer npc = NetPlayer.Of(client);
+                NetPlayer listener = NetPlayer.Of(client);
                 // No sender to skip: every connected player within reach hears it, the host's own
                 // player included.
-                if (npc == null || Vector3.Distance(npc.transform.position, from) > reach) continue;
+                if (listener == null || Vector3.Distance(listener.transform.position, from) > reach) continue;
                 if (client == server.LocalClientId) Deliver(id, sequence, frame);
                 else server.CustomMessagingManager.SendNamedMessage(Down, client, w, NetworkDelivery.UnreliableSequenced);
             }
@@ -344,8 +344,8 @@ namespace Husk.Net.Voice
             w.WriteBytesSafe(packed);
             foreach (ulong client in server.ConnectedClientsIds)
             {
-                NetPlayer npc = NetPlayer.Of(client);
-                if (npc == null || Vector3.Distance(npc.transform.position, from) > reach) continue;
+                NetPlayer listener = NetPlayer.Of(client);
+                if (listener == null || Vector3.Distance(listener.transform.position, from) > reach) continue;
                 // Remote players get it reliable and fragmented, because it is sent once and can
                 // run to 60,000 bytes.
                 if (client == server.LocalClientId) DeliverPhrase(which, packed);

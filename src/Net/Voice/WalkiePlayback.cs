@@ -17,7 +17,7 @@ namespace Husk.Net.Voice
         private float lastHeardAt = -99f;
 
         // The walkie-talkie filter this speaker's voice passes through.
-        private WalkieSound radio;
+        private WalkieSound filter;
         private VoiceTuning tuning;
 
         // Your walkie speaker: a friend's voice out of your walkie-talkie is the same loudness
@@ -41,7 +41,7 @@ namespace Husk.Net.Voice
             // Holds one frame more than bufferFrames: the default 3 gives 4.
             buffer = new VoiceJitterBuffer(adpcm.FrameSamples, tuning.bufferFrames + 1);
             // A random seed per friend, so two friends' hiss and crackle differ.
-            radio = new WalkieSound(adpcm.SampleRate, Random.Range(1, int.MaxValue));
+            filter = new WalkieSound(adpcm.SampleRate, Random.Range(1, int.MaxValue));
 
             // Non-spatial: a friend on the other side of the ship comes out at the same level.
             GameObject child = new GameObject("Walkie-talkie voice");
@@ -64,7 +64,7 @@ namespace Husk.Net.Voice
             int got = buffer.Read(data, 0, data.Length);
             // A callback with nothing buffered counts as not talking, which starts the let-go
             // burst.
-            if (radio.Process(data, 0, data.Length, got > 0)) heardSamples += data.Length;
+            if (filter.Process(data, 0, data.Length, got > 0)) heardSamples += data.Length;
         }
 
         // Main thread, once per received frame; tolerant of frames from any side.
