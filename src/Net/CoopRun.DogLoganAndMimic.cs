@@ -295,8 +295,7 @@ namespace Husk.Net
         [Rpc(SendTo.Everyone, InvokePermission = RpcInvokePermission.Server)]
         private void LoganWarnRpc(ulong logan)
         {
-            NetPlayer q = NetPlayer.Of(logan);
-            LoganTell.Warn(q);
+            LoganTell.Warn(NetPlayer.Of(logan));
         }
 
         [Rpc(SendTo.SpecifiedInParams, InvokePermission = RpcInvokePermission.Server)]

@@ -288,7 +288,7 @@ namespace Husk.Net
             var who = rpcParams.Receive.SenderClientId;
             var p = rules != null ? rules.Find(who) : null;
             // Drops are accepted only while the run is still running.
-            if (p == null || (int)Outcome.Value != (int)RunOutcome.None) return;
+            if (p == null || Outcome.Value != RunOutcome.None) return;
             // Only a real kind.
             if (kind == 0 || !System.Enum.IsDefined(typeof(Husk.Items.ThingKind), kind)) return;
 
@@ -321,7 +321,7 @@ namespace Husk.Net
         {
             // Checked again here because this is public and can be called without DropRpc's
             // checks.
-            if (kind == Husk.Items.ThingKind.Radio || (byte)kind == 0) return false;
+            if (kind == Husk.Items.ThingKind.Radio || kind == Husk.Items.ThingKind.None) return false;
 
             var bag = ServerBagOf(who);
             // Negative when the slot no longer holds this kind and sub.
