@@ -84,12 +84,12 @@ namespace Husk.Net
             if (!IsServer || serverTable == null || rules == null || Outcome.Value != RunOutcome.None) return false;
             // Away or downed players cannot sit.
             var p = rules.Find(who); if (p == null || p.state != RunPlayerState.Up || p.away) return false;
-            if (seat < 0 || seat >= 4) return false;
+            if (seat < 0 || seat >= Husk.Cards.BlackjackTable.Seats) return false;
             var cardTable = Husk.Cards.CardTable.Instance;
             // The reach check is skipped when the scene has no card table or that chair is empty.
             if (checkReach && cardTable != null && cardTable.chairs[seat] != null && !CloseEnough(who, cardTable.chairs[seat].transform.position)) return false;
             // Example: a stake of -5 becomes 0, and 150000000 becomes 100000000.
-            if (cents < 0 || cents > 100000000) cents = Mathf.Clamp(cents, 0, 100000000);
+            if (cents < 0 || cents > Husk.Cards.BlackjackTable.MostMoney) cents = Mathf.Clamp(cents, 0, Husk.Cards.BlackjackTable.MostMoney);
             bool ok = serverTable.Sit(seat, who, cents, TableClock);
             if (ok) Debug.Log($"[HUSK co-op] Player {who} sits at the card table (seat {seat}, {Husk.Cards.BlackjackRules.Money(cents)}).");
             ServerPushTable();
@@ -122,7 +122,7 @@ namespace Husk.Net
             // Seat holders are gathered first, so Leave can free seats without changing the seats
             // being walked.
             seatedNow.Clear();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Husk.Cards.BlackjackTable.Seats; i++)
             {
                 var s = serverTable.SeatAt(i);
                 if (s.Taken) seatedNow.Add(s.Id);

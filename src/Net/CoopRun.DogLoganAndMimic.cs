@@ -410,7 +410,7 @@ namespace Husk.Net
         {
             PlaneRules plane = GamePlane;
             // Pilot returns ulong.MaxValue when nobody aboard holds the keys.
-            return plane != null && plane.Pilot(ServerHasKeys) != ulong.MaxValue;
+            return plane != null && plane.Pilot(ServerHasKeys) != PlaneRules.Nobody;
         }
 
         /// <summary>A test's way in: the server comes to hold a player, their

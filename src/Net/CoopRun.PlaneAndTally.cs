@@ -116,7 +116,7 @@ namespace Husk.Net
         {
             PlaneRules plane = GamePlane;
             if (plane == null || !DebugAllowed.Value || Outcome.Value != RunOutcome.None) return;
-            if (plane.AllPartsOn && plane.SeatsFound >= 4) plane.RepairAtOnce();
+            if (plane.AllPartsOn && plane.SeatsFound >= PlaneRules.TotalSeats) plane.RepairAtOnce();
             else
             {
                 for (int part = 0; part < plane.PartsNeeded; part++) plane.FitPart(part);
@@ -193,7 +193,7 @@ namespace Husk.Net
             PlaneRules plane = GamePlane;
             if (plane == null || rules == null || Outcome.Value != RunOutcome.None) return;
             // ulong.MaxValue stands for no one repairing.
-            if (plane.Repairer != ulong.MaxValue)
+            if (plane.Repairer != PlaneRules.Nobody)
             {
                 ulong repairer = plane.Repairer;
                 // A repairer who is no longer at the plane loses the repair.

@@ -66,7 +66,7 @@ namespace Husk.Net
         /// </summary>
         public readonly NetworkVariable<MimicNet> Mimic = new NetworkVariable<MimicNet>(new MimicNet { skinOf = ulong.MaxValue, lookOf = ulong.MaxValue, lookCharacter = -1 });
         public readonly NetworkVariable<MimicNet> MimicTwo = new NetworkVariable<MimicNet>(new MimicNet { skinOf = ulong.MaxValue, lookOf = ulong.MaxValue, lookCharacter = -1 });
-        public readonly NetworkVariable<PlaneNet> PlaneState = new NetworkVariable<PlaneNet>(new PlaneNet { repairer = ulong.MaxValue });
+        public readonly NetworkVariable<PlaneNet> PlaneState = new NetworkVariable<PlaneNet>(new PlaneNet { repairer = Husk.Core.PlaneRules.Nobody });
         public readonly NetworkVariable<RiverNet> River = new NetworkVariable<RiverNet>();
         private readonly Dictionary<ulong, Vector3> lastStep = new Dictionary<ulong, Vector3>();
         private int tableSentVersion = int.MinValue;

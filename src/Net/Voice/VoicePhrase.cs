@@ -55,7 +55,7 @@ namespace Husk.Net.Voice
                 at += FrameHeaderBytes + frame.Length;
             }
             uint crc = Crc(packed, at);
-            for (int b = 0; b < 4; b++) packed[at + b] = (byte)(crc >> (8 * b));
+            for (int b = 0; b < ChecksumBytes; b++) packed[at + b] = (byte)(crc >> (8 * b));
             return packed;
         }
 

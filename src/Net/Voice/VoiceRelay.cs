@@ -261,7 +261,7 @@ namespace Husk.Net.Voice
 
         // A walkie frame from the server -> the talker's walkie playback.
         private static void OnWalkie(ulong from, FastBufferReader reader)
-        { if (from != 0UL) return; // walkie frames come from the server only
+        { if (from != NetworkManager.ServerClientId) return; // walkie frames come from the server only
             // The 12-byte header written by ForwardOnTheWalkies: talker id, sequence, length.
             if (!reader.TryBeginRead(12)) return;
             reader.ReadValue(out ulong talker);
@@ -355,7 +355,7 @@ namespace Husk.Net.Voice
         }
 
         private static void OnPhrase(ulong from, FastBufferReader reader)
-        { if (from != 0UL) return;
+        { if (from != NetworkManager.ServerClientId) return;
             // 1-byte Mimic number and 4-byte length, as written by ServerMimicPhrase.
             if (!reader.TryBeginRead(5)) return;
             reader.ReadValue(out byte which);
@@ -374,7 +374,7 @@ namespace Husk.Net.Voice
         // One voice frame from the server: a friend's or a Mimic's.
         private static void OnDown(ulong from, FastBufferReader reader)
         {
-            if (from != 0UL) return; // voice frames come from the server only
+            if (from != NetworkManager.ServerClientId) return; // voice frames come from the server only
             if (!reader.TryBeginRead(12)) return;
             reader.ReadValue(out ulong talker);
             reader.ReadValue(out ushort sequence);

@@ -74,8 +74,8 @@ namespace Husk.Net.Voice
             if (!Husk.Core.GameSettings.VoiceChat || frame == null || frame.Length < 2) return;
             float[] pcm = null;
             // Tag 1 is ADPCM and tag 2 is Opus. Any other tag is dropped.
-            if (frame[0] == 1) pcm = adpcm.Decode(frame, 1, frame.Length - 1);
-            else if (frame[0] == 2 && !opusFailed)
+            if (frame[0] == VoiceCapture.AdpcmTag) pcm = adpcm.Decode(frame, 1, frame.Length - 1);
+            else if (frame[0] == VoiceCapture.OpusTag && !opusFailed)
             {
                 try
                 {

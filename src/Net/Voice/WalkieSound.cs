@@ -27,7 +27,7 @@ namespace Husk.Net.Voice
         private int burstLength;
         private float crackle;    // a little pop riding the message for its duration
 
-        public WalkieSound(int sampleRate = 16000, int seed = 1973)
+        public WalkieSound(int sampleRate = VoiceMicrophone.SampleRate, int seed = 1973)
         {
             rate = sampleRate;
             hp1 = Biquad.HighPass(LowCut, rate); hp2 = Biquad.HighPass(LowCut, rate);
