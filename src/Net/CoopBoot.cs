@@ -68,10 +68,10 @@ namespace Husk.Net
         /// <summary>The indices of the characters anyone may pick.</summary>
         public List<int> Released()
         {
-            List<int> out_ = new List<int>();
+            List<int> indices = new List<int>();
             for (int i = 0; i < characters.Count; i++)
-                if (characters[i].released) out_.Add(i);
-            return out_;
+                if (characters[i].released) indices.Add(i);
+            return indices;
         }
 
         /// <summary>The built-in roster, for when the asset does not exist.</summary>

@@ -594,18 +594,18 @@ namespace Husk.Net
                     {
                         wrongCodes.Clear();
                     }
-                    WrongCodes pinned;
-                    wrongCodes.TryGetValue(address, out pinned);
+                    WrongCodes record;
+                    wrongCodes.TryGetValue(address, out record);
                     // An address seen for the first time gets a default record (count 0, until 0),
                     // which counts as expired. Once the lockout runs out, the next wrong code
                     // starts counting again from 1.
-                    if (Time.realtimeSinceStartup >= pinned.until)
+                    if (Time.realtimeSinceStartup >= record.until)
                     {
-                        pinned.count = 0;
+                        record.count = 0;
                     }
-                    pinned.count++;
-                    pinned.until = Time.realtimeSinceStartup + WrongCodeLockoutSeconds;
-                    wrongCodes[address] = pinned;
+                    record.count++;
+                    record.until = Time.realtimeSinceStartup + WrongCodeLockoutSeconds;
+                    wrongCodes[address] = record;
                 }
                 else if (refusal == null)
                 {
@@ -640,12 +640,12 @@ namespace Husk.Net
             if (manager.IsServer)
             {
                 Debug.Log("[HUSK co-op] Player " + clientId + " joined (" + manager.ConnectedClientsIds.Count + " connected).");
-                string comingPlayer;
+                string token;
                 CoopNetwork.DroppedPlayer back;
                 // The lobby seat comes back on connect, and the kept place is only looked at, not
                 // taken. The body is spawned later, in OnClientSynchronized, once the client has
                 // the scene.
-                if (comingBack.TryGetValue(clientId, out comingPlayer) && rejoin.TryPeek(comingPlayer, out back) && CoopLobby.Instance != null)
+                if (comingBack.TryGetValue(clientId, out token) && rejoin.TryPeek(token, out back) && CoopLobby.Instance != null)
                 {
                     Debug.Log("[HUSK co-op] Player " + clientId + " is coming back into the run.");
                     CoopLobby.Instance.ServerRejoin(clientId, back.character, back.wasLeader);
@@ -895,8 +895,8 @@ namespace Husk.Net
         /// player may be spawned.</summary>
         private void OnClientSynchronized(ulong clientId)
         {
-            string comingPlayer;
-            if (!comingBack.TryGetValue(clientId, out comingPlayer))
+            string token;
+            if (!comingBack.TryGetValue(clientId, out token))
             {
                 return;
             }
@@ -904,7 +904,7 @@ namespace Husk.Net
             CoopNetwork.DroppedPlayer parked;
             // If no place is left for the token, nothing is spawned and the player stays without a
             // body.
-            if (!rejoin.TryTake(comingPlayer, out parked))
+            if (!rejoin.TryTake(token, out parked))
             {
                 return;
             }
@@ -1000,10 +1000,10 @@ namespace Husk.Net
             {
                 if (CoopLobby.Instance == null && (UnityEngine.Object)lobbyPrefab != (UnityEngine.Object)null)
                 {
-                    GameObject toy = UnityEngine.Object.Instantiate<GameObject>(lobbyPrefab);
+                    GameObject lobby = UnityEngine.Object.Instantiate<GameObject>(lobbyPrefab);
                     // The lobby object survives the house, so later lobby loads reuse it.
-                    UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)toy);
-                    toy.GetComponent<NetworkObject>().Spawn();
+                    UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)lobby);
+                    lobby.GetComponent<NetworkObject>().Spawn();
                 }
                 else if (CoopLobby.Instance != null)
                 {
@@ -1015,10 +1015,10 @@ namespace Husk.Net
                 // Clients who missed the load timeout get a fresh place and are sent away with
                 // LoadedTooSlowly only after everyone else and the run have been spawned. Their
                 // client then rejoins straight away.
-                HashSet<ulong> taker = new HashSet<ulong>(timedOut ?? new List<ulong>());
+                HashSet<ulong> tooSlow = new HashSet<ulong>(timedOut ?? new List<ulong>());
                 // Id 0 is the server's own id and is never sent away.
-                taker.Remove(0UL);
-                foreach (ulong id in taker)
+                tooSlow.Remove(0UL);
+                foreach (ulong id in tooSlow)
                 {
                     string token;
                     if (tokenOf.TryGetValue(id, out token))
@@ -1028,13 +1028,13 @@ namespace Husk.Net
                     Debug.Log("[HUSK co-op] Player " + id + " did not load the house in " + LoadWaitSeconds + " s; sending them away to come back in.");
                 }
                 int spawned = 0;
-                foreach (ulong id2 in manager.ConnectedClientsIds)
+                foreach (ulong id in manager.ConnectedClientsIds)
                 {
-                    if (!taker.Contains(id2))
+                    if (!tooSlow.Contains(id))
                     {
                         LobbySeat seat;
                         // Clients without a seat get no body.
-                        if (CoopLobby.Instance != null && !CoopLobby.Instance.TryGetSeat(id2, out seat))
+                        if (CoopLobby.Instance != null && !CoopLobby.Instance.TryGetSeat(id, out seat))
                         {
                             continue;
                         }
@@ -1042,8 +1042,8 @@ namespace Husk.Net
                         // counts 0 to 3 give offsets of -0.825, -0.275, 0.275 and 0.825 m.
                         Vector3 across = spawnTurn * new Vector3(((float)spawned - 1.5f) * 0.55f, 0f, 0f);
                         GameObject body = UnityEngine.Object.Instantiate<GameObject>(playerPrefab, SafeSpot(spawnPoint + across), spawnTurn);
-                        body.GetComponent<NetworkObject>().SpawnAsPlayerObject(id2, destroyWithScene: true);
-                        body.GetComponent<NetPlayer>().ServerSetCharacter(CoopLobby.Instance != null ? CoopLobby.Instance.CharacterOf(id2) : (-1));
+                        body.GetComponent<NetworkObject>().SpawnAsPlayerObject(id, destroyWithScene: true);
+                        body.GetComponent<NetPlayer>().ServerSetCharacter(CoopLobby.Instance != null ? CoopLobby.Instance.CharacterOf(id) : (-1));
                         spawned++;
                     }
                 }
@@ -1051,9 +1051,9 @@ namespace Husk.Net
                 {
                     UnityEngine.Object.Instantiate<GameObject>(runPrefab).GetComponent<NetworkObject>().Spawn(true);
                 }
-                foreach (ulong id3 in taker)
+                foreach (ulong id in tooSlow)
                 {
-                    manager.DisconnectClient(id3, LoadedTooSlowly);
+                    manager.DisconnectClient(id, LoadedTooSlowly);
                 }
             }
         }
@@ -1112,9 +1112,9 @@ namespace Husk.Net
             }
             if (scene.name == RunScene && manager != null && manager.IsClient)
             {
-                GameObject info = new GameObject("Co-op HUD");
-                SceneManager.MoveGameObjectToScene(info, scene);
-                info.AddComponent<CoopHud>();
+                GameObject hud = new GameObject("Co-op HUD");
+                SceneManager.MoveGameObjectToScene(hud, scene);
+                hud.AddComponent<CoopHud>();
             }
             // A scene's own non-networked player marks the spawn point and facing, and is then
             // removed. This runs for every scene except MainMenu.

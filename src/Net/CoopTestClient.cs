@@ -374,11 +374,11 @@ namespace Husk.Net {
         if (shotAt < 0f) {
           // Move this player to a clear place right beside the first other one and stand them
           // facing it, so the picture is of somebody in the run rather than of an empty room.
-          var me0 = NetPlayer.Mine();
+          var me = NetPlayer.Mine();
           NetPlayer other = null;
           foreach (NetPlayer p in players) if (!p.IsMine) { other = p; break; }
           if (other != null) {
-            Vector3 spot = me0.transform.position;
+            Vector3 spot = me.transform.position;
             // This tries 16 directions 22.5° apart, 3.2 m from the other player. A direction
             // counts only with navmesh within 0.4 m and a clear navmesh line back to that player;
             // if none does, the player stays where it is.
@@ -391,12 +391,12 @@ namespace Husk.Net {
             }
             Vector3 facing = other.transform.position - spot;
             facing.y = 0f;
-            var cc = me0.GetComponent<CharacterController>();
+            var cc = me.GetComponent<CharacterController>();
             cc.enabled = false;
-            me0.transform.position = spot + Vector3.up * 0.05f;
+            me.transform.position = spot + Vector3.up * 0.05f;
             // The rotation is skipped when closer than 10 cm, where the facing direction would be
             // meaningless.
-            if (facing.sqrMagnitude > 0.01f) me0.transform.rotation = Quaternion.LookRotation(facing.normalized);
+            if (facing.sqrMagnitude > 0.01f) me.transform.rotation = Quaternion.LookRotation(facing.normalized);
             cc.enabled = true;
           }
           // The picture waits 1.5 s after the move.

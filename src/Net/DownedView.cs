@@ -201,7 +201,7 @@ namespace Husk.Net
             Vector3 eyes = friend.head.position;
             Quaternion look = friend.head.rotation;
             Vector3 from = DownedWatch.Shoulder(eyes, look);
-            // Shoulder is the hip point itself, so this is the full pull-back, Behind metres
+            // Shoulder is the shoulder point itself, so this is the full pull-back, Behind metres
             // straight back along the look.
             Vector3 beyond = DownedWatch.OverTheShoulder(eyes, look, DownedWatch.Behind) - from;
             // Out to where the third person starts, but not through a wall: the camera is nudged up to the wall when the head
@@ -424,11 +424,11 @@ namespace Husk.Net
             if (right.sqrMagnitude < 1e-4f) right = look * Vector3.right;
             right.y = 0f;
             right.Normalize();
-            Vector3 hip = eyes + Vector3.up * Above + right * Aside;
+            Vector3 shoulder = eyes + Vector3.up * Above + right * Aside;
             // Room is held to 0.35–1.7 m, so the camera never sits on the eyes or further back
             // than Behind.
             float behind = Mathf.Clamp(room, Nearest, Behind);
-            return hip - forward * behind;
+            return shoulder - forward * behind;
         }
 
         /// <summary>The point over the shoulder that the camera is pulled back from, checked for walls from here.</summary>

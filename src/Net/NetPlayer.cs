@@ -61,8 +61,8 @@ namespace Husk.Net
         public void TellHeld(ThingKind kind, int sub, bool lit)
         {
             if (!IsSpawned || !IsOwner) return;
-            var was = (byte)kind;
-            if (heldKind.Value != was) heldKind.Value = was;
+            var set = (byte)kind;
+            if (heldKind.Value != set) heldKind.Value = set;
             if (heldSub.Value != sub) heldSub.Value = sub;
             if (heldLit.Value != lit) heldLit.Value = lit;
         }
@@ -103,21 +103,21 @@ namespace Husk.Net
         public static IReadOnlyList<NetPlayer> All => all;
 
         // each client's player, by client id.
-        private static readonly Dictionary<ulong, NetPlayer> byPlayer
+        private static readonly Dictionary<ulong, NetPlayer> byClientId
             = new Dictionary<ulong, NetPlayer>();
         /// <summary>
         /// Cleared for the same reason as the player list, so stale client ids never resolve.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        private static void ResetLookup() { byPlayer.Clear(); }
+        private static void ResetLookup() { byClientId.Clear(); }
 
         public static NetPlayer Of(ulong clientId)
         {
             // An entry can be stale: the object destroyed, despawned or owned by another client.
             // It is removed when it is found, and null is returned.
-            if (!byPlayer.TryGetValue(clientId, out var it)) return null;
+            if (!byClientId.TryGetValue(clientId, out var it)) return null;
             if (it != null && it.IsSpawned && it.OwnerClientId == clientId) return it;
-            byPlayer.Remove(clientId);
+            byClientId.Remove(clientId);
             return null;
         }
 
@@ -294,7 +294,7 @@ namespace Husk.Net
         private bool restKnown;
 
         /// <summary>
-        /// Also removed here in case the object is destroyed without a despawn. A byPlayer entry
+        /// Also removed here in case the object is destroyed without a despawn. A byClientId entry
         /// left behind is dropped later by Of.
         /// </summary>
         public override void OnDestroy()
@@ -308,7 +308,7 @@ namespace Husk.Net
             // The Contains check keeps a repeated spawn from adding the same player twice.
             if (!all.Contains(this)) all.Add(this);
             // The latest spawn for a client replaces any earlier entry.
-            byPlayer[OwnerClientId] = this;
+            byClientId[OwnerClientId] = this;
             if (IsOwner) BecomeMine();
             else BecomeSomeoneElse();
             Character.OnValueChanged += (_, __) => Paint();
@@ -320,8 +320,8 @@ namespace Husk.Net
             all.Remove(this);
             // Removed only while the entry still points here, so a newer player spawned for the
             // same client is kept.
-            if (byPlayer.TryGetValue(OwnerClientId, out var known) && known == this)
-                byPlayer.Remove(OwnerClientId);
+            if (byClientId.TryGetValue(OwnerClientId, out var known) && known == this)
+                byClientId.Remove(OwnerClientId);
             // Radios, inactive ones included, are set down upright at the player's position and
             // keep only the yaw.
             foreach (var radio in GetComponentsInChildren<Radio>(true))
