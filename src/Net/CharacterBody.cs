@@ -642,8 +642,7 @@ namespace Husk.Net
             {
                 float angle = full * step / 4f;
                 foot.rotation = Quaternion.AngleAxis(angle, axis) * start;
-                Vector3 ignored;
-                float d = Dip(i, floor, out ignored);
+                float d = Dip(i, floor, out _);
                 if (d < bestDip - 0.0001f)
                 {
                     bestDip = d;

@@ -111,7 +111,7 @@ namespace Husk.Net
         {
             get 
             {
-                return (UnityEngine.Object)manager != (UnityEngine.Object)null && manager.IsServer;
+                return manager != null && manager.IsServer;
             }
         }
         /// <summary>Connected as a player of the game, not just waiting to be.</summary>
@@ -119,36 +119,36 @@ namespace Husk.Net
         {
             get 
             {
-                return (UnityEngine.Object)manager != (UnityEngine.Object)null && manager.IsClient && manager.IsConnectedClient;
+                return manager != null && manager.IsClient && manager.IsConnectedClient;
             }
         }
         public ulong LocalId
         {
             get 
             {
-                return (UnityEngine.Object)manager == (UnityEngine.Object)null ? 0UL : manager.LocalClientId;
+                return manager == null ? 0UL : manager.LocalClientId;
             }
         }
         private static CoopNetwork Make(bool steam = false)
         {
-            if ((UnityEngine.Object)Instance != (UnityEngine.Object)null)
+            if (Instance != null)
             {
                 return Instance;
             }
             // An instance that is still closing is destroyed immediately, so its NetworkManager is
             // gone before the new one is added.
-            if ((UnityEngine.Object)closing != (UnityEngine.Object)null)
+            if (closing != null)
             {
                 CoopNetwork detached = closing;
                 closing = null;
-                if ((UnityEngine.Object)detached.manager != (UnityEngine.Object)null && detached.manager.ShutdownInProgress)
+                if (detached.manager != null && detached.manager.ShutdownInProgress)
                 {
                     Debug.Log("[HUSK co-op] A new connection before the last one had finished closing.");
                 }
-                UnityEngine.Object.DestroyImmediate((UnityEngine.Object)detached.gameObject);
+                UnityEngine.Object.DestroyImmediate(detached.gameObject);
             }
             GameObject holder = new GameObject("Co-op Network");
-            UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)holder);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
             Instance = holder.AddComponent<CoopNetwork>();
             Instance.Build(steam);
             return Instance;
@@ -190,19 +190,19 @@ namespace Husk.Net
             playerPrefab = Resources.Load<GameObject>("Net/NetPlayer");
             lobbyPrefab = Resources.Load<GameObject>("Net/CoopLobby");
             runPrefab = Resources.Load<GameObject>("Net/CoopRun");
-            if ((UnityEngine.Object)playerPrefab == (UnityEngine.Object)null || (UnityEngine.Object)lobbyPrefab == (UnityEngine.Object)null || (UnityEngine.Object)runPrefab == (UnityEngine.Object)null)
+            if (playerPrefab == null || lobbyPrefab == null || runPrefab == null)
             {
                 Debug.LogError("[HUSK co-op] The network prefabs are missing from Resources/Net. Run Tools > HUSK > Build Co-op.");
             }
-            if ((UnityEngine.Object)playerPrefab != (UnityEngine.Object)null)
+            if (playerPrefab != null)
             {
                 manager.AddNetworkPrefab(playerPrefab);
             }
-            if ((UnityEngine.Object)lobbyPrefab != (UnityEngine.Object)null)
+            if (lobbyPrefab != null)
             {
                 manager.AddNetworkPrefab(lobbyPrefab);
             }
-            if ((UnityEngine.Object)runPrefab != (UnityEngine.Object)null)
+            if (runPrefab != null)
             {
                 manager.AddNetworkPrefab(runPrefab);
             }
@@ -217,7 +217,7 @@ namespace Husk.Net
             // sceneLoaded is a static event, so the handler must be removed or it would outlive
             // this object.
             SceneManager.sceneLoaded -= new UnityEngine.Events.UnityAction<Scene, LoadSceneMode>(OnSceneLoaded);
-            if ((UnityEngine.Object)Instance == (UnityEngine.Object)this)
+            if (Instance == this)
             {
                 Instance = null;
             }
@@ -498,7 +498,7 @@ namespace Husk.Net
             }
             else
             {
-                UnityEngine.Object.Destroy((UnityEngine.Object)base.gameObject);
+                UnityEngine.Object.Destroy(base.gameObject);
             }
         }
         private bool ShutdownFinished
@@ -616,7 +616,7 @@ namespace Husk.Net
         /// <returns>Null if there is no valid address for the client, or it cannot be read.</returns>
         private string AddressOf(ulong clientId)
         {
-            if ((UnityEngine.Object)transport == (UnityEngine.Object)null)
+            if (transport == null)
             {
                 return null;
             }
@@ -633,7 +633,7 @@ namespace Husk.Net
         /// <summary>Who by Steam account is there, where there is a record of it.</summary>
         public ulong SteamIdOf(ulong clientId)
         {
-            return ((UnityEngine.Object)steamTransport == (UnityEngine.Object)null || steamTransport.Core == null) ? 0UL : steamTransport.Core.SteamIdOf(clientId);
+            return (steamTransport == null || steamTransport.Core == null) ? 0UL : steamTransport.Core.SteamIdOf(clientId);
         }
         private void OnClientConnected(ulong clientId)
         {
@@ -843,9 +843,8 @@ namespace Husk.Net
                 place.position = CoopRun.Instance.LastSeen(clientId, spawnPoint);
                 place.formerId = clientId;
             }
-            CoopNetwork.DroppedPlayer dropped = place;
-            dropped.wasLeader = CoopLobby.Instance.ServerIsLeader(clientId);
-            bool kept = rejoin.Keep(token, dropped);
+            place.wasLeader = CoopLobby.Instance.ServerIsLeader(clientId);
+            bool kept = rejoin.Keep(token, place);
             if (kept)
             {
                 Debug.Log("[HUSK co-op] Keeping player " + clientId + "'s place in case they come back.");
@@ -912,7 +911,7 @@ namespace Husk.Net
             {
                 CoopLobby.Instance.ServerRejoin(clientId, parked.character, parked.wasLeader);
             }
-            if (SceneManager.GetActiveScene().name != RunScene || CoopRun.Instance == null || (UnityEngine.Object)playerPrefab == (UnityEngine.Object)null)
+            if (SceneManager.GetActiveScene().name != RunScene || CoopRun.Instance == null || playerPrefab == null)
             {
                 return;
             }
@@ -998,11 +997,11 @@ namespace Husk.Net
             }
             if (sceneName == "Lobby")
             {
-                if (CoopLobby.Instance == null && (UnityEngine.Object)lobbyPrefab != (UnityEngine.Object)null)
+                if (CoopLobby.Instance == null && lobbyPrefab != null)
                 {
                     GameObject lobby = UnityEngine.Object.Instantiate<GameObject>(lobbyPrefab);
                     // The lobby object survives the house, so later lobby loads reuse it.
-                    UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)lobby);
+                    UnityEngine.Object.DontDestroyOnLoad(lobby);
                     lobby.GetComponent<NetworkObject>().Spawn();
                 }
                 else if (CoopLobby.Instance != null)
@@ -1047,7 +1046,7 @@ namespace Husk.Net
                         spawned++;
                     }
                 }
-                if ((UnityEngine.Object)runPrefab != (UnityEngine.Object)null)
+                if (runPrefab != null)
                 {
                     UnityEngine.Object.Instantiate<GameObject>(runPrefab).GetComponent<NetworkObject>().Spawn(true);
                 }
@@ -1179,24 +1178,24 @@ namespace Husk.Net
         }
         private void Update()
         {
-            if ((UnityEngine.Object)CoopNetwork.closing == (UnityEngine.Object)this)
+            if (CoopNetwork.closing == this)
             {
                 if (ShutdownFinished)
                 {
-                    if ((UnityEngine.Object)CoopNetwork.closing == (UnityEngine.Object)this)
+                    if (CoopNetwork.closing == this)
                     {
                         CoopNetwork.closing = null;
                     }
-                    UnityEngine.Object.Destroy((UnityEngine.Object)base.gameObject);
+                    UnityEngine.Object.Destroy(base.gameObject);
                 }
                 return;
             }
             // A dedicated server is held to 60 frames a second.
-            if ((UnityEngine.Object)manager != (UnityEngine.Object)null && manager.IsServer && !manager.IsHost && Application.targetFrameRate != 60)
+            if (manager != null && manager.IsServer && !manager.IsHost && Application.targetFrameRate != 60)
             {
                 Application.targetFrameRate = 60;
             }
-            if (closeForTakeover.Count > 0 && (UnityEngine.Object)manager != (UnityEngine.Object)null && manager.IsServer)
+            if (closeForTakeover.Count > 0 && manager != null && manager.IsServer)
             {
                 foreach (ulong old in closeForTakeover)
                 {
@@ -1208,7 +1207,7 @@ namespace Husk.Net
                 }
                 closeForTakeover.Clear();
             }
-            if (everyoneGoneSince >= 0f && (UnityEngine.Object)manager != (UnityEngine.Object)null && manager.IsServer)
+            if (everyoneGoneSince >= 0f && manager != null && manager.IsServer)
             {
                 // A host counts itself, so "anyone out" means more than one connected.
                 bool anyoneOut = manager.ConnectedClientsIds.Count > (manager.IsHost ? 1 : 0);
@@ -1230,7 +1229,7 @@ namespace Husk.Net
             {
                 goingBackToLobby = false;
             }
-            if (backToLobbyOwed && (UnityEngine.Object)manager != (UnityEngine.Object)null && manager.IsServer && Time.unscaledTime >= nextLobbyTryAt)
+            if (backToLobbyOwed && manager != null && manager.IsServer && Time.unscaledTime >= nextLobbyTryAt)
             {
                 nextLobbyTryAt = Time.unscaledTime + 0.5f;
                 int othersHere = manager.ConnectedClientsIds.Count - (manager.IsHost ? 1 : 0);
@@ -1272,7 +1271,7 @@ namespace Husk.Net
         /// written in full to the status file, if one was given.</summary>
         private void WriteStatus()
         {
-            if ((UnityEngine.Object)manager == (UnityEngine.Object)null || !manager.IsServer || manager.IsHost || Time.unscaledTime < nextStatusAt)
+            if (manager == null || !manager.IsServer || manager.IsHost || Time.unscaledTime < nextStatusAt)
             {
                 return;
             }

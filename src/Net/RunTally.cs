@@ -23,7 +23,7 @@ namespace Husk.Net
         {
             // A known player keeps their start time and counts. A negative character leaves their
             // old one.
-            if (counts.TryGetValue(id, out var have)) { SetCharacter(id, character); return; }
+            if (counts.TryGetValue(id, out _)) { SetCharacter(id, character); return; }
 
             var c = new Count { started = now };
             c.line.id = id;
