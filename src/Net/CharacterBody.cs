@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using Husk.Items;
 using Husk.World;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -148,19 +149,19 @@ namespace Husk.Net
 
         public static readonly UseClip[] UseClips = new[]
         {
-            new UseClip { action = 1, clip = "UseSmoke",     tip = 0.07f, goesTo = UseGoesTo.Mouth,
+            new UseClip { action = (int)PlayerAction.Smoking,          clip = "UseSmoke",     tip = 0.07f, goesTo = UseGoesTo.Mouth,
                           headBack = 2f },
-            new UseClip { action = 2, clip = "UseDrink",     tip = 0.16f, goesTo = UseGoesTo.Mouth,
+            new UseClip { action = (int)PlayerAction.Drinking,         clip = "UseDrink",     tip = 0.16f, goesTo = UseGoesTo.Mouth,
                           headPerTilt = 0.62f },
-            new UseClip { action = 3, clip = "UseMedKit",    look = true },
-            new UseClip { action = 4, clip = "UseEat",       tip = 0.07f, goesTo = UseGoesTo.Mouth,
+            new UseClip { action = (int)PlayerAction.MedKit,           clip = "UseMedKit",    look = true },
+            new UseClip { action = (int)PlayerAction.Eating,           clip = "UseEat",       tip = 0.07f, goesTo = UseGoesTo.Mouth,
                           headBack = 2f, headPerTilt = 0.18f },
-            new UseClip { action = 5, clip = "UseWater",     tip = 0.11f, goesTo = UseGoesTo.Mouth,
+            new UseClip { action = (int)PlayerAction.DrinkingWater,    clip = "UseWater",     tip = 0.11f, goesTo = UseGoesTo.Mouth,
                           headPerTilt = 0.5f },
-            new UseClip { action = 6, clip = "UseInhaler",   tip = 0.05f, goesTo = UseGoesTo.Mouth,
+            new UseClip { action = (int)PlayerAction.Inhaler,          clip = "UseInhaler",   tip = 0.05f, goesTo = UseGoesTo.Mouth,
                           headBack = 9f },
-            new UseClip { action = 7, clip = "UseBatteries", look = true },
-            new UseClip { action = 8, clip = "UseLampFuel",  tip = 0.12f, goesTo = UseGoesTo.Lamp,
+            new UseClip { action = (int)PlayerAction.LoadingBatteries, clip = "UseBatteries", look = true },
+            new UseClip { action = (int)PlayerAction.FuellingLamp,     clip = "UseLampFuel",  tip = 0.12f, goesTo = UseGoesTo.Lamp,
                           headDown = 13f },
         };
 

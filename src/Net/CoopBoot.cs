@@ -187,7 +187,7 @@ namespace Husk.Net
                 // A missing or non-numeric value, a negative number or one above 65535 all fail to
                 // parse, and 0 is refused too. Each of these gives 7777, while "-port 9000" gives
                 // 9000.
-                return ushort.TryParse(Value("-port"), out p) && p > 0 ? p : (ushort)7777;
+                return ushort.TryParse(Value("-port"), out p) && p > 0 ? p : JoinCheck.DefaultPort;
             }
         }
 
@@ -210,7 +210,7 @@ namespace Husk.Net
                 int n;
                 // A missing or non-numeric value becomes 4 before clamping. A number that is given
                 // is still clamped.
-                return LobbyRules.ClampCapacity(int.TryParse(Value("-maxPlayers"), out n) ? n : 4);
+                return LobbyRules.ClampCapacity(int.TryParse(Value("-maxPlayers"), out n) ? n : LobbyRules.MaxPlayers);
             }
         }
 

@@ -12,7 +12,7 @@ namespace Husk.Net
         public readonly NetworkVariable<bool> RunGoing = new NetworkVariable<bool>();
         public readonly NetworkVariable<FixedString128Bytes> WhyNotStart =
             new NetworkVariable<FixedString128Bytes>();
-        public readonly NetworkVariable<int> Capacity = new NetworkVariable<int>(4);
+        public readonly NetworkVariable<int> Capacity = new NetworkVariable<int>(LobbyRules.MaxPlayers);
         /// <summary>the host's room code, cut to 30 characters</summary>
         public readonly NetworkVariable<FixedString64Bytes> JoinCode = new NetworkVariable<FixedString64Bytes>();
         /// <summary>how many players were present when the house load began</summary>
@@ -229,7 +229,7 @@ namespace Husk.Net
                 number = e.number, sender = sender, character = e.character, seat = e.seat,
                 text = e.text
             });
-            while (Chat.Count > 20) Chat.RemoveAt(0);
+            while (Chat.Count > LobbyChatRules.HistorySize) Chat.RemoveAt(0);
             return true;
         }
 

@@ -93,7 +93,7 @@ namespace Husk.Net
             closing = null;
             LastMessage = null;
             SteamHostName = "";
-            ServerCapacity = 4;
+            ServerCapacity = LobbyRules.MaxPlayers;
             ServerJoinCode = "";
             RejoinAfterDrop = false;
             RejoinNotBefore = 0f;
@@ -234,7 +234,7 @@ namespace Husk.Net
         /// machine can connect. Set it to the address of one network card and
         /// only that card is listened on.
         /// </param>
-        public static CoopNetwork StartServer(ushort port, string listenAddress = "0.0.0.0", int maxPlayers = 4, string joinCode = "")
+        public static CoopNetwork StartServer(ushort port, string listenAddress = "0.0.0.0", int maxPlayers = LobbyRules.MaxPlayers, string joinCode = "")
         {
             // The capacity is clamped by LobbyRules before anything else uses it.
             ServerCapacity = LobbyRules.ClampCapacity(maxPlayers);
@@ -277,7 +277,7 @@ namespace Husk.Net
         /// <summary>Host a game and play it, on this machine.</summary>
         public static CoopNetwork StartHost(ushort port)
         {
-            ServerCapacity = 4;
+            ServerCapacity = LobbyRules.MaxPlayers;
             ServerJoinCode = "";
             CoopNetwork co = Make();
             // Listening only on loopback means that only clients on this machine can reach the
@@ -294,7 +294,7 @@ namespace Husk.Net
         }
         public static CoopNetwork StartSteamHost()
         {
-            ServerCapacity = 4;
+            ServerCapacity = LobbyRules.MaxPlayers;
             ServerJoinCode = "";
             ulong me = SteamPlatform.MySteamId;
             if (me != 0UL)
@@ -440,7 +440,7 @@ namespace Husk.Net
         private bool Connect(string ip, string host, ushort port)
         {
             transport.SetConnectionData(true, ip, port, null);
-            Status = Husk.Core.Texts.Wire("Connecting to {0}...", new object[] { host + ((port != 7777) ? (":" + port) : "") });
+            Status = Husk.Core.Texts.Wire("Connecting to {0}...", new object[] { host + ((port != JoinCheck.DefaultPort) ? (":" + port) : "") });
             if (!manager.StartClient())
             {
                 CoopNetwork.LastMessage = "Could not start connecting.";
@@ -519,7 +519,7 @@ namespace Husk.Net
             version = JoinCheck.Printable(version, 24);
             // Network id 0 is this machine's own host player. It gets no address and no refusal
             // check, so a host can always join its own game.
-            string address = ((request.ClientNetworkId != 0) ? AddressOf(request.ClientNetworkId) : null);
+            string address = ((request.ClientNetworkId != NetworkManager.ServerClientId) ? AddressOf(request.ClientNetworkId) : null);
             WrongCodes recorded;
             // Lockout rule: five wrong codes from one address, each less than 60 s after the one
             // before it, block that address until 60 s have passed since the last one. For
@@ -547,7 +547,7 @@ namespace Husk.Net
                 notIn = (goingBackToLobby ? "That game has just ended. The lobby opens in a few seconds..." : StillLoading);
             }
             bool holdingPlace = going && notIn == null;
-            string refusal = ((request.ClientNetworkId == 0) ? null : JoinCheck.Refusal(version, PatchNotes.Current, count, ServerCapacity, going, joinCode, ServerJoinCode, holdingPlace, notIn));
+            string refusal = ((request.ClientNetworkId == NetworkManager.ServerClientId) ? null : JoinCheck.Refusal(version, PatchNotes.Current, count, ServerCapacity, going, joinCode, ServerJoinCode, holdingPlace, notIn));
             if (refusal == null)
             {
                 // Tokens are recorded only for approved clients and are removed when the client
@@ -976,7 +976,7 @@ namespace Husk.Net
         {
             // A dedicated server's own load (id 0) is not counted as a player having loaded the
             // house. A host's load is counted.
-            if (sceneName == RunScene && CoopLobby.Instance != null && CoopRun.Instance == null && (clientId != 0 || manager.IsHost))
+            if (sceneName == RunScene && CoopLobby.Instance != null && CoopRun.Instance == null && (clientId != NetworkManager.ServerClientId || manager.IsHost))
             {
                 CoopLobby.Instance.ServerOneLoadedTheHouse();
             }
@@ -1016,7 +1016,7 @@ namespace Husk.Net
                 // client then rejoins straight away.
                 HashSet<ulong> tooSlow = new HashSet<ulong>(timedOut ?? new List<ulong>());
                 // Id 0 is the server's own id and is never sent away.
-                tooSlow.Remove(0UL);
+                tooSlow.Remove(NetworkManager.ServerClientId);
                 foreach (ulong id in tooSlow)
                 {
                     string token;
@@ -1311,7 +1311,7 @@ namespace Husk.Net
         private readonly HashSet<ulong> closeForTakeover = new HashSet<ulong>();
         private readonly Dictionary<string, CoopNetwork.WrongCodes> wrongCodes = new Dictionary<string, CoopNetwork.WrongCodes>();
         private float everyoneGoneSince = -1f;
-        public static int ServerCapacity = 4;
+        public static int ServerCapacity = LobbyRules.MaxPlayers;
         public static string ServerJoinCode = "";
         public static string PlayerToken
         {

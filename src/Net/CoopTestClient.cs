@@ -251,9 +251,9 @@ namespace Husk.Net {
       // is 20 ms. So 50 frames, one per Update, make 1 s. The phase carries on across frames
       // through FramesSent * 320.
       if (mineCapture != null && mineCapture.FramesSent < 50) {
-        var frame = new float[320];
+        var frame = new float[VoiceMicrophone.FrameSamples];
         for (int i = 0; i < frame.Length; i++)
-          frame[i] = 0.3f * Mathf.Sin(300f * 2f * Mathf.PI * (mineCapture.FramesSent * 320 + i) / 16000f);
+          frame[i] = 0.3f * Mathf.Sin(300f * 2f * Mathf.PI * (mineCapture.FramesSent * VoiceMicrophone.FrameSamples + i) / VoiceMicrophone.SampleRate);
         mineCapture.SendTestFrame(frame);
       }
       int heard = 0;

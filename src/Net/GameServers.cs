@@ -15,7 +15,7 @@ namespace Husk.Net
         /// <summary>what it calls itself. The same cleaning is run here over anything read back out.</summary>
         public string name = "";
         public int players;
-        public int maxPlayers = 4;
+        public int maxPlayers = LobbyRules.MaxPlayers;
         public bool locked;
         public string state = "starting";
         public string version = "";
@@ -301,7 +301,7 @@ namespace Husk.Net
                     g.name = CleanName(g.name);
                     // A name that is empty after cleaning still gets a label to click.
                     if (g.name.Length == 0) g.name = "A game";
-                    if (g.maxPlayers <= 0) g.maxPlayers = 4;
+                    if (g.maxPlayers <= 0) g.maxPlayers = LobbyRules.MaxPlayers;
                     // Example: 7 players of 4 reads 4, and −1 reads 0.
                     g.players = Mathf.Clamp(g.players, 0, g.maxPlayers);
                     // Any unknown state is treated as "starting", so it gets no join button.
