@@ -187,9 +187,9 @@ namespace Husk.Net
             // This is a default request with no join code. Join and the Steam paths rebuild it
             // before connecting, because the token or code may differ.
             manager.NetworkConfig.ConnectionData = Encoding.UTF8.GetBytes(JoinCheck.MakeRequest(PatchNotes.Current, "", CoopNetwork.PlayerToken));
-            playerPrefab = Resources.Load<GameObject>("Net/NetPlayer");
-            lobbyPrefab = Resources.Load<GameObject>("Net/CoopLobby");
-            runPrefab = Resources.Load<GameObject>("Net/CoopRun");
+            playerPrefab = Resources.Load<GameObject>(PlayerPrefabPath);
+            lobbyPrefab = Resources.Load<GameObject>(LobbyPrefabPath);
+            runPrefab = Resources.Load<GameObject>(RunPrefabPath);
             if (playerPrefab == null || lobbyPrefab == null || runPrefab == null)
             {
                 Debug.LogError("[HUSK co-op] The network prefabs are missing from Resources/Net. Run Tools > HUSK > Build Co-op.");
@@ -272,7 +272,7 @@ namespace Husk.Net
             manager.SceneManager.OnLoadEventCompleted += new NetworkSceneManager.OnEventCompletedDelegateHandler(OnServerSceneLoaded);
             manager.SceneManager.OnSynchronizeComplete += new NetworkSceneManager.OnSynchronizeCompleteDelegateHandler(OnClientSynchronized);
             manager.SceneManager.OnLoadComplete += new NetworkSceneManager.OnLoadCompleteDelegateHandler(OnClientLoadedScene);
-            ServerLoad("Lobby");
+            ServerLoad(LobbyScene);
         }
         /// <summary>Host a game and play it, on this machine.</summary>
         public static CoopNetwork StartHost(ushort port)
@@ -473,9 +473,9 @@ namespace Husk.Net
                 CoopRun.Instance.TellQuitting();
             }
             Close();
-            if (SceneManager.GetActiveScene().name != "MainMenu")
+            if (SceneManager.GetActiveScene().name != GameManager.MainMenuScene)
             {
-                SceneManager.LoadScene("MainMenu");
+                SceneManager.LoadScene(GameManager.MainMenuScene);
             }
         }
         /// <remarks>A shutdown still settling is finished in Update before the
@@ -544,7 +544,7 @@ namespace Husk.Net
             // to try again.
             if (going && notIn == null && CoopRun.Instance == null)
             {
-                notIn = (goingBackToLobby ? "That game has just ended. The lobby opens in a few seconds..." : StillLoading);
+                notIn = (goingBackToLobby ? RejoinRules<DroppedPlayer>.JustEnded : StillLoading);
             }
             bool holdingPlace = going && notIn == null;
             string refusal = ((request.ClientNetworkId == NetworkManager.ServerClientId) ? null : JoinCheck.Refusal(version, PatchNotes.Current, count, ServerCapacity, going, joinCode, ServerJoinCode, holdingPlace, notIn));
@@ -561,8 +561,8 @@ namespace Husk.Net
             // A second connection with a token that is already connected takes that player's
             // place. The old connection is only queued here, and Update closes it after approval
             // has returned.
-            if (refusal == "Your last connection to that game is still open. Closing it and getting you back in..."
-                || refusal == "That game has just ended. The lobby opens in a few seconds..." & comingBackAlready && token.Length > 0)
+            if (refusal == RejoinRules<DroppedPlayer>.StillClosing
+                || refusal == RejoinRules<DroppedPlayer>.JustEnded & comingBackAlready && token.Length > 0)
             {
                 foreach (KeyValuePair<ulong, string> pair in tokenOf)
                 {
@@ -654,7 +654,7 @@ namespace Husk.Net
                 {
                     bool runGoing = CoopLobby.Instance.RunGoing.Value;
                     Debug.Log("[HUSK co-op] No seat for player " + clientId + "; sending them away.");
-                    manager.DisconnectClient(clientId, runGoing ? "A game has already started on that server. Only the players who started it can come back in. Try again when it is over." : Husk.Core.Texts.Wire("The server is full ({0} players).", new object[] { CoopNetwork.ServerCapacity }));
+                    manager.DisconnectClient(clientId, runGoing ? RejoinRules<DroppedPlayer>.NotAStarter : Husk.Core.Texts.Wire("The server is full ({0} players).", new object[] { CoopNetwork.ServerCapacity }));
                 }
             }
             if (clientId == manager.LocalClientId)
@@ -749,7 +749,7 @@ namespace Husk.Net
                 Leave(reason);
                 return;
             }
-            if (reason == "Your last connection to that game is still open. Closing it and getting you back in...")
+            if (reason == RejoinRules<DroppedPlayer>.StillClosing)
             {
                 // The count is static, so it survives the new instance made for the rejoin. It is
                 // reset only on a successful connect. The fifth try in a row gives up.
@@ -758,7 +758,7 @@ namespace Husk.Net
                 Leave(RejoinAfterDrop ? reason : "Could not get back into that game. Try Join again in a minute.");
                 return;
             }
-            if (reason == "That game has just ended. The lobby opens in a few seconds...")
+            if (reason == RejoinRules<DroppedPlayer>.JustEnded)
             {
                 takeoverTries++;
                 RejoinAfterDrop = LastAddress.Length > 0 && takeoverTries <= MaxTakeoverTries;
@@ -963,7 +963,7 @@ namespace Husk.Net
             {
                 CoopLobby.Instance.ServerHouseLoading(tokens.Count);
             }
-            bool loading = ServerLoad("Mansion");
+            bool loading = ServerLoad(RunScene);
             // The starter list is undone when the house load did not start.
             if (!loading)
             {
@@ -984,18 +984,18 @@ namespace Husk.Net
         public void ServerBackToLobby(bool onlyIfEmpty = false)
         {
             // If the load could not start, Update retries it every 0.5 s.
-            backToLobbyOwed = ServerLoad("Lobby") == false;
+            backToLobbyOwed = ServerLoad(LobbyScene) == false;
             backToLobbyOnlyIfEmpty = onlyIfEmpty;
             goingBackToLobby = true;
         }
         private void OnServerSceneLoaded(string sceneName, LoadSceneMode mode, List<ulong> done, List<ulong> timedOut)
         {
             // Places kept for the run end once the lobby has loaded for everyone.
-            if (sceneName == "Lobby")
+            if (sceneName == LobbyScene)
             {
                 rejoin.End();
             }
-            if (sceneName == "Lobby")
+            if (sceneName == LobbyScene)
             {
                 if (CoopLobby.Instance == null && lobbyPrefab != null)
                 {
@@ -1009,7 +1009,7 @@ namespace Husk.Net
                     CoopLobby.Instance.ServerBackInLobby();
                 }
             }
-            else if (sceneName == "Mansion")
+            else if (sceneName == RunScene)
             {
                 // Clients who missed the load timeout get a fresh place and are sent away with
                 // LoadedTooSlowly only after everyone else and the run have been spawned. Their
@@ -1096,7 +1096,7 @@ namespace Husk.Net
         }
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            if (scene.name == "MainMenu")
+            if (scene.name == GameManager.MainMenuScene)
             {
                 return;
             }
@@ -1202,7 +1202,7 @@ namespace Husk.Net
                     if (IsConnected(old))
                     {
                         Debug.Log("[HUSK co-op] Closing player " + old + "'s old connection: they came back in from a new start of the game.");
-                        manager.DisconnectClient(old, "You joined this game again from another start of HUSK, so this one has been closed.");
+                        manager.DisconnectClient(old, RejoinRules<DroppedPlayer>.TakenOver);
                     }
                 }
                 closeForTakeover.Clear();
@@ -1242,7 +1242,7 @@ namespace Husk.Net
                 }
                 else
                 {
-                    backToLobbyOwed = manager.SceneManager.LoadScene("Lobby", LoadSceneMode.Single) != SceneEventProgressStatus.Started;
+                    backToLobbyOwed = manager.SceneManager.LoadScene(LobbyScene, LoadSceneMode.Single) != SceneEventProgressStatus.Started;
                 }
             }
             WriteStatus();

@@ -119,7 +119,7 @@ namespace Husk.Net {
           return;
         }
         if (CoopNetwork.Instance == null && !saidMenu &&
-            UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu") {
+            UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == GameManager.MainMenuScene) {
           saidMenu = true;
           Log("on the menu after the drop: \"" + CoopNetwork.LastMessage + "\", getting back in: " +
               CoopNetwork.RejoinAfterDrop);
