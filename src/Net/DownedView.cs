@@ -7,8 +7,7 @@ using UnityEngine.Rendering.Universal;
 namespace Husk.Net
 {
     /// <summary>
-    /// Downed is not dead, and it is not spectating, so a downed player can see what their friends see
-    /// (owner, code pass 2026-11-11).
+    /// Downed is not dead, and it is not spectating, so a downed player can see what their friends see.
     /// One teammate at a time, looked at from over their shoulder, with the others to switch between: one key goes on to the
     /// next friend, another goes back to the player's own view.
     /// The player's own camera is switched off while a friend is watched, and the player's own head is hidden from the
