@@ -108,7 +108,7 @@ namespace Husk.Core
                     return "Help a downed friend back to their feet.";
                 case AchievementId.TheHunt:
                     // This count is written into the text and does not follow t.
-                    return "Fit " + 8 + " parts to the plane.";
+                    return "Fit " + PlaneRules.HuntAfterParts + " parts to the plane.";
                 case AchievementId.Whistle:
                     return "Pick up the brass steam whistle on the prairie.";
                 case AchievementId.WheelsUp:

@@ -109,7 +109,7 @@ namespace Husk.Core
                             bool stale = false;
                             // StartTime can throw for a process this user cannot inspect. Stale
                             // then stays false, and the copy counts as running.
-                            try { stale = (DateTime.Now - p.StartTime).TotalSeconds > 60
+                            try { stale = (DateTime.Now - p.StartTime).TotalSeconds > SingleCopy.StuckAfterSeconds
                                           && StartupTrace.NeverShowedAPicture(p.Id); }
                             catch (Exception) { }
                             if (!stale) found = true;

@@ -182,7 +182,7 @@ namespace Husk.Core
 
             var sb = new StringBuilder(256);
             sb.Append("[HUSK spike] ").Append((dt * 1000f).ToString("0")).Append(" ms")
-              .Append(dt > 2f ? " (a stall, or the window was in the background)" : "")
+              .Append(dt > WindowGap ? " (a stall, or the window was in the background)" : "")
               .Append(", frame ").Append(Time.frameCount)
               .Append(", ").Append((now - startedAt).ToString("0.0")).Append(" s into the run");
 

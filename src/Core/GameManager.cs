@@ -26,7 +26,7 @@ namespace Husk.Core
         /// <summary>
         /// The count of distinct items needed is fixed at 8, here and in the co-op news line.
         /// </summary>
-        public bool AllItemsFound => ItemsFound >= 8;
+        public bool AllItemsFound => ItemsFound >= GameInfo.TotalItems;
         public bool Has(ItemId id) => found.Contains(id);
         public bool Discovered(ItemId id) => discovered.Contains(id);
 
@@ -366,7 +366,7 @@ namespace Husk.Core
             if (!mine)
             {
                 news = Texts.F(first ? "{0} found {1}. ({2} / {3})" : "{0} picked up {1}. ({2} / {3})",
-                    finder, catalog != null ? catalog.The(id) : thing, ItemsFound, 8);
+                    finder, catalog != null ? catalog.The(id) : thing, ItemsFound, GameInfo.TotalItems);
                 newsAt = Time.unscaledTime;
                 return;
             }

@@ -132,7 +132,7 @@ namespace Husk.Core
 
             // 50 ms per frame is 20 fps; only frames slower than that are offered to the spike
             // log.
-            if (dt * 1000f > 50f)
+            if (dt * 1000f > LongFrameLog.ThresholdMs)
                 spikes.Consider(dt, where, Time.unscaledTime - sceneLoadedAt, garbageWasCollected, lastRtt, FrameSpikeLog.RecentMarks());
 
             // Round-trip is only asked for once a second. It does not change inside one, and asking it

@@ -147,7 +147,7 @@ namespace Husk.Core
                 item = item,
                 verdict = Word(verdict),
                 note = note.Length > NoteLimit ? note.Substring(0, NoteLimit) : note,
-                name = name.Length > 60 ? name.Substring(0, 60) : name,
+                name = name.Length > ProblemReports.NameLimit ? name.Substring(0, ProblemReports.NameLimit) : name,
                 clientId = ProblemReports.ClientId()
             };
         }
