@@ -110,7 +110,7 @@ namespace Husk.Core
         void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             // Only the house scene starts a run.
-            if (scene.name != "Mansion") return;
+            if (scene.name != GameManager.MansionScene) return;
             NewRun();
         }
 

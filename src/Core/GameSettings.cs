@@ -39,7 +39,7 @@ namespace Husk.Core
         public static bool Subtitles = true;                       // the line spoken over a radio or in a cutscene, on screen
         public static int SubtitleSize = 1;                        // 0 small, 1 medium, 2 large, 3 huge
         public static bool Captions;
-        public static string Language = "en";                      // a language code; a fresh start takes the system's language
+        public static string Language = Languages.English;         // a language code; a fresh start takes the system's language
 
         // -- Controls.
         public static float MouseSensitivity = 1f;

@@ -549,11 +549,11 @@ namespace Husk.Core
             List<string> folders = new List<string>();
             try
             {
-                string recordFile = Path.Combine(installFolder, "husk-files.txt");
+                string recordFile = Path.Combine(installFolder, UpdateCleanup.ListName);
                 List<string> recorded =
                     File.Exists(recordFile) ? UpdateCleanup.Parse(File.ReadAllText(recordFile)) : null;
                 List<string> incoming = UpdateCleanup.FilesUnder(stagingFolder, stagingFolder);
-                string incomingRecord = Path.Combine(stagingFolder, "husk-files.txt");
+                string incomingRecord = Path.Combine(stagingFolder, UpdateCleanup.ListName);
                 if (File.Exists(incomingRecord))
                 {
                     // Names in the new version's own record count as incoming, alongside the files

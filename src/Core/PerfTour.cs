@@ -131,7 +131,7 @@ namespace Husk.Core
                 Application.targetFrameRate = -1;
 
                 // Scene "Mansion" must be in the build's scene list.
-                yield return SceneManager.LoadSceneAsync("Mansion");
+                yield return SceneManager.LoadSceneAsync(GameManager.MansionScene);
                 yield return new WaitForSecondsRealtime(3f);
 
                 yield return new WaitForSecondsRealtime(0.5f);

@@ -52,7 +52,7 @@ namespace Husk.Core
         static void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene,
                                   UnityEngine.SceneManagement.LoadSceneMode mode)
         {
-            if (scene.name != "Mansion" || !Wanted()) return;
+            if (scene.name != GameManager.MansionScene || !Wanted()) return;
             new GameObject("Pipeline Warm-up").AddComponent<PipelineWarmup>();
         }
 

@@ -179,7 +179,7 @@ namespace Husk.Core
             settleUntil = Time.unscaledTime + SettleSeconds;
             // Arriving in "Mansion" keeps the counts going (only the settle pause restarts); every
             // other scene ends the play.
-            if (to.name == "Mansion") return;
+            if (to.name == GameManager.MansionScene) return;
             Finish(true);
         }
 

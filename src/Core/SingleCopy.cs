@@ -30,7 +30,7 @@ namespace Husk.Core
             if (Application.isEditor || !StartupTrace.NormalLaunch) return;
 
             bool waited = Array.Exists(Environment.GetCommandLineArgs(),
-                argument => string.Equals(argument, "-huskApiRelaunch", StringComparison.OrdinalIgnoreCase));
+                argument => string.Equals(argument, GraphicsApi.RelaunchFlag, StringComparison.OrdinalIgnoreCase));
             try
             {
                 using (var self = System.Diagnostics.Process.GetCurrentProcess())

@@ -306,7 +306,7 @@ namespace Husk.Core
         public static string Get(string key, string english)
         {
             // English never loads a table.
-            if (Language == "en") return english;
+            if (Language == Languages.English) return english;
             return Current.Get(key, english);
         }
 
@@ -314,7 +314,7 @@ namespace Husk.Core
         // so an unfinished pack never shows a blank line.
         public static string T(string english)
         {
-            if (string.IsNullOrEmpty(english) || Language == "en") return english;
+            if (string.IsNullOrEmpty(english) || Language == Languages.English) return english;
             return Current.Phrase(english);
         }
 
@@ -355,7 +355,7 @@ namespace Husk.Core
             if (string.IsNullOrEmpty(line)) return line;
             if (line[0] != PackStart)
             {
-                if (Language == "en") return line;
+                if (Language == Languages.English) return line;
                 var t = Current;
                 // the whole line when there is one -- the usual case, toasts being sentences
                 if (t.HasPhrase(line)) return t.Phrase(line);
@@ -417,7 +417,7 @@ namespace Husk.Core
         {
             var t = new TextTable();
             // English gives an empty table without touching Resources.
-            if (Languages.Clean(language) == "en") return t;
+            if (Languages.Clean(language) == Languages.English) return t;
 
             // Every asset in the folder, whatever it is called. Sorted, so two catalogues
             // naming the same key resolve the same way on every machine in a session.

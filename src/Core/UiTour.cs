@@ -155,8 +155,8 @@ namespace Husk.Core
             IEnumerator MenuTour()
             {
                 // Yielding on the load operation waits until the scene has finished loading.
-                if (SceneManager.GetActiveScene().name != "MainMenu")
-                    yield return SceneManager.LoadSceneAsync("MainMenu");
+                if (SceneManager.GetActiveScene().name != GameManager.MainMenuScene)
+                    yield return SceneManager.LoadSceneAsync(GameManager.MainMenuScene);
                 yield return Wait(2.5f);
                 MainMenuScreen menu = Object.FindAnyObjectByType<MainMenuScreen>();
                 if (menu == null) { Debug.LogError("[HUSK ui tour] no main menu in the scene"); yield break; }
@@ -460,7 +460,7 @@ namespace Husk.Core
                 // Gives leaving up to 15 seconds to shut the network down and get back to the main
                 // menu, then moves on either way.
                 until = Time.realtimeSinceStartup + 15f;
-                while ((Husk.Net.CoopNetwork.Instance != null || SceneManager.GetActiveScene().name != "MainMenu")
+                while ((Husk.Net.CoopNetwork.Instance != null || SceneManager.GetActiveScene().name != GameManager.MainMenuScene)
                     && Time.realtimeSinceStartup < until) yield return null;
                 yield return Wait(1f);
             }
@@ -468,7 +468,7 @@ namespace Husk.Core
             IEnumerator GameTour()
             {
                 // Loaded whatever scene is active, so a game-only tour still works.
-                yield return SceneManager.LoadSceneAsync("Mansion");
+                yield return SceneManager.LoadSceneAsync(GameManager.MansionScene);
                 yield return Wait(3.5f);   // start screens, intro
                 GameManager game = GameManager.Instance;
                 if (game == null) { Debug.LogError("[HUSK ui tour] no game manager in the house"); yield break; }
