@@ -195,9 +195,9 @@ namespace Husk.Core
                 if (now - steppedInAt < 20f) sb.Append(", stepped in ").Append((now - steppedInAt).ToString("0.0")).Append(" s ago");
             }
 
-            int i0 = GC.CollectionCount(0), i1 = GC.CollectionCount(1), i2 = GC.CollectionCount(2);
+            int gc0Now = GC.CollectionCount(0), gc1Now = GC.CollectionCount(1), gc2Now = GC.CollectionCount(2);
             // Collections of generations 0, 1 and 2 since the last remembered frame.
-            sb.Append(", GC +").Append(i0 - gc0).Append('/').Append(i1 - gc1).Append('/').Append(i2 - gc2);
+            sb.Append(", GC +").Append(gc0Now - gc0).Append('/').Append(gc1Now - gc1).Append('/').Append(gc2Now - gc2);
 
             long heap = GC.GetTotalMemory(false);
             // Whole megabytes, rounded down: 157,286,400 bytes shows as 150 MB. The change is

@@ -220,7 +220,7 @@ namespace Husk.Core
             Message = Texts.Wire("Downloading version {0}...", Offer.version);
             cancelRequested = false;
             UnityWebRequest request = null;
-            string file;
+            string hash;
             try
             {
                 // Starts from nothing, so a file from an earlier try cannot be taken for this one.
@@ -319,7 +319,7 @@ namespace Husk.Core
             }
             try
             {
-                file = Sha256OfFile(DownloadPath);
+                hash = Sha256OfFile(DownloadPath);
             }
             catch (Exception e)
             {
@@ -328,7 +328,7 @@ namespace Husk.Core
             }
             // The server's hash is trimmed and compared without case. "AB12..." with a trailing
             // newline still matches the lowercase hex from Sha256OfFile.
-            if (!string.Equals(file, Offer.sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(hash, Offer.sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(DownloadPath);
                 Fail(Texts.Wire(
@@ -435,7 +435,7 @@ namespace Husk.Core
             Directory.CreateDirectory(folder);
             // Ends in a separator, so a sibling such as "husk-update2" does not pass as being
             // inside "husk-update". The comparison ignores case, as Windows paths do.
-            string base_ = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string prefix = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using ZipArchive zip = ZipFile.OpenRead(zipPath);
             foreach (ZipArchiveEntry entry in zip.Entries)
             {
@@ -443,7 +443,7 @@ namespace Husk.Core
                 // fails the check. An absolute entry makes Combine discard folder, and fails the
                 // same way.
                 string target = Path.GetFullPath(Path.Combine(folder, entry.FullName));
-                if (!target.StartsWith(base_, StringComparison.OrdinalIgnoreCase))
+                if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new IOException("The update file is not safe to unpack.");
                 }

@@ -44,10 +44,10 @@ namespace Husk.Core
             GraphicsDeviceType inUse = SystemInfo.graphicsDeviceType;
             // Only Restart's command line adds this flag, so it marks a run this code started.
             bool relaunched = arguments.Any(a => string.Equals(a, GraphicsApi.RelaunchFlag, StringComparison.OrdinalIgnoreCase));
-            bool ableInterface = inUse == GraphicsDeviceType.Direct3D11 || inUse == GraphicsDeviceType.Direct3D12;
+            bool onDirectX = inUse == GraphicsDeviceType.Direct3D11 || inUse == GraphicsDeviceType.Direct3D12;
             // Only a relaunch can detect a refusal: it asked for wanted, and Unity started on
             // something else.
-            if (relaunched && ableInterface && inUse != wanted)
+            if (relaunched && onDirectX && inUse != wanted)
             {
                 // Recorded before anything else can go wrong at this moment, so the note survives.
                 GameSettings.DirectXRefused = wanted;
@@ -57,7 +57,7 @@ namespace Husk.Core
             }
             // Servers, test runs and other interfaces are neither asked nor prompted.
             bool decidedByOthers = CoopLaunch.IsDedicatedServer || CoopLaunch.TestClientAddress != null ||
-                GameSettings.MuteForTests || !ableInterface;
+                GameSettings.MuteForTests || !onDirectX;
             switch (GraphicsStaging.Decide(
                 GameSettings.PendingApiFrom >= 0, GameSettings.PendingApiTried, inUse, wanted,
                 GameSettings.DirectXRefused, decidedByOthers))

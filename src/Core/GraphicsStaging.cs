@@ -162,9 +162,9 @@ namespace Husk.Core
         /// is neither refused nor in use gives Nothing, and the change stays pending.
         /// </summary>
         public static StartDecision Decide(bool pending, bool tried, GraphicsDeviceType inUse,
-            GraphicsDeviceType wanted, GraphicsDeviceType refused, bool editorServerOrTests)
+            GraphicsDeviceType wanted, GraphicsDeviceType refused, bool decidedByOthers)
         {
-            if (!pending || editorServerOrTests) return StartDecision.Nothing;
+            if (!pending || decidedByOthers) return StartDecision.Nothing;
             if (tried) return StartDecision.Revert;
             // A draw control already refused is put back.
             if (wanted == refused) return StartDecision.Revert;

@@ -163,11 +163,11 @@ namespace Husk.Core
             if (builtFrom == KeyBindings.Version) return;
             // Read before the old actions go, so the rebuilt ones are only enabled if this reader
             // is active. Held is honoured, so a rebind while held does not free the character.
-            bool was = isActiveAndEnabled;
+            bool wasActive = isActiveAndEnabled;
             // Each old action is disabled before it is disposed, then replaced by Build.
             foreach (var a in All()) { a.Disable(); a.Dispose(); }
             Build();
-            if (was)
+            if (wasActive)
                 foreach (var a in All())
                     if (!Held || a == pause || a == pushToTalk) a.Enable();
         }

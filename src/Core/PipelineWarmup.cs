@@ -203,9 +203,9 @@ namespace Husk.Core
             go.transform.SetParent(null, true);
             // The lighter's own light may be off when unlit; the copy is always switched on.
             go.SetActive(true);
-            var l2 = go.GetComponent<Light>();
-            l2.enabled = true;
-            if (l2.intensity < 0.5f) l2.intensity = 1f; // an uncharged lamp is near-black and is not drawn
+            var copyLight = go.GetComponent<Light>();
+            copyLight.enabled = true;
+            if (copyLight.intensity < 0.5f) copyLight.intensity = 1f; // an uncharged lamp is near-black and is not drawn
             return go;
         }
 

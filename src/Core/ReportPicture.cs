@@ -171,21 +171,21 @@ namespace Husk.Core
         /// </summary>
         public static byte[] Jpeg()
         {
-            Texture2D jpeg = TestPicture;
+            Texture2D picture = TestPicture;
             bool ours = false;
-            if (jpeg == null)
+            if (picture == null)
             {
                 // Nothing frozen yet gives null.
                 if (instance == null || instance.frozen == null) return null;
                 // ReadPixels reads from the active render target, so the frozen one is made active
                 // and the previous one put back afterwards.
-                RenderTexture go = RenderTexture.active;
+                RenderTexture previous = RenderTexture.active;
                 RenderTexture.active = instance.frozen;
                 // RGB24 drops alpha, which a jpeg does not carry.
-                jpeg = new Texture2D(instance.frozen.width, instance.frozen.height, TextureFormat.RGB24, false);
-                jpeg.ReadPixels(new Rect(0, 0, instance.frozen.width, instance.frozen.height), 0, 0);
-                jpeg.Apply();
-                RenderTexture.active = go;
+                picture = new Texture2D(instance.frozen.width, instance.frozen.height, TextureFormat.RGB24, false);
+                picture.ReadPixels(new Rect(0, 0, instance.frozen.width, instance.frozen.height), 0, 0);
+                picture.Apply();
+                RenderTexture.active = previous;
                 ours = true;
             }
             byte[] data = null;
@@ -193,11 +193,11 @@ namespace Husk.Core
             // the check below turns it into null.
             foreach (int quality in Qualities)
             {
-                data = jpeg.EncodeToJPG(quality);
+                data = picture.EncodeToJPG(quality);
                 if (data.Length <= Largest) break;
             }
             // Only a texture made here is destroyed. A test's picture stays with the test.
-            if (ours) Destroy(jpeg);
+            if (ours) Destroy(picture);
             return (data != null && data.Length <= Largest) ? data : null;
         }
 

@@ -153,7 +153,7 @@ namespace Husk.Core
             // Only one-digit slots, {0} to {9}, become wildcards. Anything else in braces is
             // treated as literal text.
             var digit = new Regex(@"\{(\d)\}");
-            var known = new List<(string key, int wildcards)>();
+            var known = new List<(string key, int weight)>();
             foreach (var key in phrases.Keys)
             {
                 if (key.IndexOf('{') < 0 || !digit.IsMatch(key)) continue;
@@ -161,14 +161,14 @@ namespace Husk.Core
                 // trimmed. For example, "{0} notes left" weighs 10 ("notes left").
                 known.Add((key, digit.Replace(key, "").Trim().Length));
             }
-            known.Sort((a, b) => b.wildcards.CompareTo(a.wildcards));
+            known.Sort((a, b) => b.weight.CompareTo(a.weight));
 
             foreach (var pair in known)
             {
                 var key = pair.key;
                 // "{0}!" would become /^(.+?)!$/ and swallow every line ending in an
                 // exclamation mark. There has to be something solid to anchor to.
-                if (pair.wildcards < 3) continue;
+                if (pair.weight < 3) continue;
 
                 var sb = new StringBuilder("^");
                 int at = 0, highest = 0;

@@ -131,8 +131,8 @@ namespace Husk.Core
                 }
                 GameSettings.Subtitles = GameSettings.Captions = true;
                 // One line each in three tongues.
-                foreach (string language in new[] { "es", "pt", "ru" }) {
-                    GameSettings.Language = language;
+                foreach (string code in new[] { "es", "pt", "ru" }) {
+                    GameSettings.Language = code;
                     // Cleared before each language so lines from the one before do not stack up in
                     // the next picture.
                     Husk.Audio.Subtitles.Board.Clear();
@@ -144,7 +144,7 @@ namespace Husk.Core
                     yield return Wait(0.6f);
                     // Every language that is not es or pt gets the Russian file name, so a new
                     // entry in the list above needs its own name here.
-                    yield return Shoot(language == "es" ? "m06l_subtitles_spanish" : language == "pt" ? "m06m_subtitles_portuguese" : "m06n_subtitles_russian");
+                    yield return Shoot(code == "es" ? "m06l_subtitles_spanish" : code == "pt" ? "m06m_subtitles_portuguese" : "m06n_subtitles_russian");
                 }
                 Husk.Audio.Subtitles.Board.Clear();
                 GameSettings.Language = languageWas;
