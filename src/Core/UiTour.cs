@@ -7,9 +7,6 @@ using Husk.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
-using Pad = UnityEngine.InputSystem.Gamepad;
-using Keys = UnityEngine.InputSystem.Keyboard;
-using Sys = System.Environment;
 
 namespace Husk.Core
 {
@@ -24,7 +21,7 @@ namespace Husk.Core
     {
         static string Value(string name)
         {
-            string[] args = Sys.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             // Stops one short of the end so args[i + 1] always exists. A flag given as the last
             // argument, with no value after it, counts as absent. Matching ignores case, and the
             // first occurrence wins.
@@ -262,13 +259,13 @@ namespace Husk.Core
                 menu.Settings.ListenFor(GameKey.Drop);
                 yield return Wait(0.5f);
                 yield return Shoot("m06c_settings_key_waiting");
-                if (Keys.current != null) {
+                if (Keyboard.current != null) {
                     // Q goes down here and stays down until the empty keyboard state below
                     // releases every key. Without that release the input system would still see Q
                     // held.
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Q), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Q), -1);
                     yield return Wait(0.2f);
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
                 }
                 yield return Wait(0.5f);
                 yield return Shoot("m06d_settings_key_swapped");
@@ -523,34 +520,34 @@ namespace Husk.Core
                 yield return Wait(0.4f);
                 yield return Shoot("g05_hud_four_items");
                 // A torch coming up in the hand, then the bag.
-                if (Keys.current != null)
+                if (Keyboard.current != null)
                 {
                     PlayerHands hands = PlayerHands.Mine;
                     int torch = Bag.Mine.Find(ThingKind.Flashlight);
                     if (hands != null && torch >= 0) { hands.Hold(torch); hands.UseHeld(); }
                     yield return Wait(0.5f);
                     yield return Shoot("g05b_flashlight_in_hand");
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Tab), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Tab), -1);
                     yield return Wait(0.5f);
                     yield return Shoot("g06_bag");
                     // The bag with a thing chosen.
                     int med = Bag.Mine.Find(ThingKind.MedKit);
                     if (med >= 0) BagScreen.Click(med);
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Tab), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Tab), -1);
                     yield return Wait(0.4f);
                     yield return Shoot("g06b_bag_menu");
                     BagScreen.Click(-1);
                     // The bag with nothing free.
                     while (!Bag.Mine.IsFull) Bag.Mine.Add(BagThing.Of(ThingKind.Water, 1f));
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Tab), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Tab), -1);
                     yield return Wait(0.4f);
                     yield return Shoot("g06c_bag_full");
                     // The bag under a gamepad.
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
                     yield return Wait(0.3f);
                     // A pad made only for these shots and removed again below. MakeCurrent makes
                     // it the latest-used pad, so pad-only screens can react to it.
-                    Pad pad = InputSystem.AddDevice<Pad>();
+                    Gamepad pad = InputSystem.AddDevice<Gamepad>();
                     pad.MakeCurrent();
                     // Select stays held through every event that follows. Each other button goes
                     // down for one event and is let go by the next `press`, so it gets a single
@@ -591,14 +588,14 @@ namespace Husk.Core
                     };
                     // M down, then let go 0.1 seconds later. The second press further down closes
                     // the map before the friends are cleared.
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.M), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.M), -1);
                     yield return Wait(0.1f);
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
                     yield return Wait(0.6f);
                     yield return Shoot("g06f_map");
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.M), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.M), -1);
                     yield return Wait(0.1f);
-                    InputSystem.QueueStateEvent(Keys.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
+                    InputSystem.QueueStateEvent(Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
                     yield return Wait(0.4f);
                     MapScreen.TourFriends = null;
                 }
