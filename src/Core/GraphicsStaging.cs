@@ -19,7 +19,7 @@ namespace Husk.Core
         /// <summary>What the menu is editing.</summary>
         public static GraphicsChoices Staged;
 
-        /// <summary>The draw control staged the same way. It goes through the same keep-or-revert,
+        /// <summary>The graphics API (DirectX) choice staged the same way. It goes through the same keep-or-revert,
         /// and changing it means starting again too.</summary>
         public static GraphicsApiChoice StagedApi;
 
@@ -106,7 +106,7 @@ namespace Husk.Core
         {
             if (!Confirming) return;
             Confirming = false;
-            // A different draw control only takes effect after starting again, so keeping one
+            // A different graphics API only takes effect after starting again, so keeping one
             // records where it came from, marks it untried and asks for a restart.
             if (StagedApi != GameSettings.DirectX)
             {
@@ -127,7 +127,7 @@ namespace Husk.Core
             Confirming = false;
             GameSettings.Graphics = Previous;
             Staged = Previous;
-            // An unkept draw control change is dropped together with the graphics.
+            // An unkept graphics API change is dropped together with the graphics.
             StagedApi = GameSettings.DirectX;
             GameSettings.Apply();
         }
@@ -158,7 +158,7 @@ namespace Husk.Core
         public enum StartDecision { Nothing, AskToKeep, Revert }
 
         /// <summary>
-        /// Checked in order. Once tried, a pending change is always reverted. A draw control that
+        /// Checked in order. Once tried, a pending change is always reverted. A graphics API that
         /// is neither refused nor in use gives Nothing, and the change stays pending.
         /// </summary>
         public static StartDecision Decide(bool pending, bool tried, GraphicsDeviceType inUse,
@@ -166,7 +166,7 @@ namespace Husk.Core
         {
             if (!pending || decidedByOthers) return StartDecision.Nothing;
             if (tried) return StartDecision.Revert;
-            // A draw control already refused is put back.
+            // A graphics API already refused is put back.
             if (wanted == refused) return StartDecision.Revert;
             // In use already is proof, and the player is sat at a screen to answer.
             if (inUse == wanted) return StartDecision.AskToKeep;
