@@ -192,9 +192,7 @@ namespace Husk.Core
                     // passes it on once per run.
                     if (AchievementRules.WholeCrewDone(nights, AchievementRules.Crew(roster)))
                     {
-                        var whole = new List<AchievementId>();
-                        whole.Add(AchievementId.WholeCrew);
-                        Give(whole);
+                        Give(new List<AchievementId> { AchievementId.WholeCrew });
                     }
                 }
             }

@@ -98,9 +98,8 @@ namespace Husk.Core
             {
                 using (var mine = System.Diagnostics.Process.GetCurrentProcess())
                 {
-                    var all = System.Diagnostics.Process.GetProcessesByName(mine.ProcessName);
                     bool found = false;
-                    foreach (var p in all)
+                    foreach (var p in System.Diagnostics.Process.GetProcessesByName(mine.ProcessName))
                         using (p)
                         {
                             if (p.Id == mine.Id || p.HasExited) continue;

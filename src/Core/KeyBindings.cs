@@ -141,8 +141,7 @@ namespace Husk.Core
         /// <summary>What a key sounds like in a sentence.</summary>
         public static string Words(GameKey key)
         {
-            var row = InfoOf(key);
-            return Texts.T(row.Words);
+            return Texts.T(InfoOf(key).Words);
         }
 
         /// <summary>The keyboard key path, whether it is the default or one changed here.</summary>

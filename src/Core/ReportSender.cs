@@ -73,7 +73,7 @@ namespace Husk.Core
             }
             catch (Exception) { return; }
             // Made only for its Start, which sends what waits.
-            var sender = Instance;
+            _ = Instance;
         }
 
         private void Start()
