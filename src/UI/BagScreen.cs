@@ -296,15 +296,15 @@ namespace Husk.UI
             MenuFor = -1;
 
             Bag bag = Bag.Mine;
-            int from2 = bag.HeadOf(from);
-            int to2 = bag.HeadOf(to);
+            int fromHead = bag.HeadOf(from);
+            int toHead = bag.HeadOf(to);
 
-            if (from2 >= 0 && to2 >= 0 && from2 != to2 && ThingStacks.CanCombine(bag[to2], bag[from2])
-                && bag.Combine(from2, to2))
+            if (fromHead >= 0 && toHead >= 0 && fromHead != toHead && ThingStacks.CanCombine(bag[toHead], bag[fromHead])
+                && bag.Combine(fromHead, toHead))
             {
                 if (GameManager.Online && CoopRun.Instance != null && CoopRun.Instance.IsSpawned)
                 {
-                    CoopRun.Instance.AskCombine(from2, to2);
+                    CoopRun.Instance.AskCombine(fromHead, toHead);
                 }
                 return true;
             }
@@ -606,8 +606,8 @@ namespace Husk.UI
                 bool found = game.Has(item.id);
                 bool inPocket = Bag.Mine.Has(ThingKind.HouseItem, (int)item.id);
 
-                float box2 = 22f * s;
-                UiStyle.TickBox(new Rect(x, y + 4f * s, box2, box2), found, UiStyle.Sage);
+                float tickSize = 22f * s;
+                UiStyle.TickBox(new Rect(x, y + 4f * s, tickSize, tickSize), found, UiStyle.Sage);
 
                 // An undiscovered item shows only "?". Once the door is open, that note wins. A
                 // found item that is not in this bag is with another player, and one not found

@@ -194,14 +194,14 @@ namespace Husk.UI
             bool shown = cap.Sending || (input != null && input.PushToTalkHeld);
             if (!shown) return;
 
-            bool downed = cap.Silenced;
+            bool silenced = cap.Silenced;
             // Being silenced beats a capture problem, and a problem beats "Talking". A problem or
             // silence turns the text warm red.
-            string note = downed ? Texts.T("Nobody can hear you")
+            string note = silenced ? Texts.T("Nobody can hear you")
                         : cap.Problem.Length > 0 ? Texts.T(cap.Problem)
                         : Texts.T("Talking");
             UiStyle.ShadowedLabel(new Rect(Screen.width - 420f * s, Screen.height - 64f * s, 400f * s, 40f * s),
-                note, UiStyle.Text(24, downed || cap.Problem.Length > 0 ? new Color(0.95f, 0.6f, 0.45f) : UiStyle.Pale,
+                note, UiStyle.Text(24, silenced || cap.Problem.Length > 0 ? new Color(0.95f, 0.6f, 0.45f) : UiStyle.Pale,
                                    TextAnchor.MiddleRight));
         }
 

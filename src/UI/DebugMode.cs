@@ -781,8 +781,8 @@ namespace Husk.UI
             // panel has been closed.
             if (!On && GameManager.Instance != null && Time.unscaledTime - lastActionAt < 2.5f)
             {
-                float off = UiStyle.Scale;
-                UiStyle.ShadowedLabel(new Rect(16 * off, 16 * off, 740 * off, 30 * off), lastAction,
+                float scale = UiStyle.Scale;
+                UiStyle.ShadowedLabel(new Rect(16 * scale, 16 * scale, 740 * scale, 30 * scale), lastAction,
                     UiStyle.Text(17, new Color(0.9f, 1f, 0.85f), TextAnchor.UpperLeft), 1f);
             }
 
@@ -879,9 +879,9 @@ namespace Husk.UI
             }
 
             // Dropped things count towards what is still to be found.
-            int found = 0;
-            foreach (ThingPickup thing in droppedItems) if (thing != null) found++;
-            sb.Append("Still to find (").Append(items.Count + found).Append("):\n");
+            int droppedLeft = 0;
+            foreach (ThingPickup thing in droppedItems) if (thing != null) droppedLeft++;
+            sb.Append("Still to find (").Append(items.Count + droppedLeft).Append("):\n");
 
             // Dropped things first, then the items.
             foreach (ThingPickup thing in droppedItems)

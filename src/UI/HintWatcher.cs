@@ -267,7 +267,7 @@ namespace Husk.UI
         {
             float s = UiStyle.Scale;
             var (prefix, body) = FirstTimeHints.Text(id);
-            GUIStyle chat = UiStyle.Text(23, UiStyle.Pale, TextAnchor.MiddleLeft);
+            GUIStyle bodyStyle = UiStyle.Text(23, UiStyle.Pale, TextAnchor.MiddleLeft);
             float keySize = 38f * s;
             float keyWidth = prefix.Length > 0
                 ? UiStyle.KeyLabelWidth(keySize, prefix, 19, 360f * s) + 22f * s : 0f;
@@ -279,7 +279,7 @@ namespace Husk.UI
             // Tall enough for the key box or the wrapped words, so at scale 1 it is never under
             // 64.
             float height = Mathf.Max(keySize + 26f * s,
-                chat.CalcHeight(new GUIContent(body), wordWidth) + 28f * s);
+                bodyStyle.CalcHeight(new GUIContent(body), wordWidth) + 28f * s);
             var rect = new Rect((Screen.width - w) * 0.5f, Screen.height * 0.1f, w, height);
 
             // GUI.color is restored at the end so the fade does not leak into later drawing.
@@ -297,7 +297,7 @@ namespace Husk.UI
                 UiStyle.KeyLabel(left, rect.y + (height - keySize) * 0.5f, keySize, prefix, 19, 360f * s);
                 left += keyWidth;
             }
-            UiStyle.ShadowedLabel(new Rect(left, rect.y, rect.xMax - 30f * s - left, height), body, chat, alpha);
+            UiStyle.ShadowedLabel(new Rect(left, rect.y, rect.xMax - 30f * s - left, height), body, bodyStyle, alpha);
 
             GUI.color = prev;
         }

@@ -177,11 +177,11 @@ namespace Husk.UI
                 }
             }
             else UiStyle.Plate(plate, 0, true);
-            GUIStyle covenantWord = UiStyle.Text(UiStyle.Face.Typed, 26, UiStyle.Amber, TextAnchor.MiddleCenter);
-            covenantWord.wordWrap = false;
+            GUIStyle codeStyle = UiStyle.Text(UiStyle.Face.Typed, 26, UiStyle.Amber, TextAnchor.MiddleCenter);
+            codeStyle.wordWrap = false;
             // The code shows only outside Steam; the plate itself was drawn above either way.
             if (!SteamGameHere)
-                GUI.Label(plate, code.Length > 0 ? Texts.F("Join code:  {0}", code) : Texts.T("No join code"), covenantWord);
+                GUI.Label(plate, code.Length > 0 ? Texts.F("Join code:  {0}", code) : Texts.T("No join code"), codeStyle);
 
             CharacterRoster roster = CharacterRoster.Load();
             List<int> characters = roster.Released();

@@ -12,7 +12,7 @@ namespace Husk.UI
     /// </summary>
     public class MainMenuScreen : MonoBehaviour
     {
-        internal static string hj(GameKey k) => KeyBindings.Key(k);
+        internal static string KeyName(GameKey k) => KeyBindings.Key(k);
 
         /// <summary>
         /// UpdateMenu matches a clicked button by these exact strings, so a renamed entry must be
@@ -26,27 +26,27 @@ namespace Husk.UI
         /// DrawHowToPlay reads it once per draw and measures and draws from that same copy.
         /// </summary>
         public static string[,] Controls => new string[,] {
-            { hj(GameKey.Forward) + "  " + hj(GameKey.Left) + "  " + hj(GameKey.Back) + "  " + hj(GameKey.Right), Texts.T("Walk") },
+            { KeyName(GameKey.Forward) + "  " + KeyName(GameKey.Left) + "  " + KeyName(GameKey.Back) + "  " + KeyName(GameKey.Right), Texts.T("Walk") },
             { Texts.T("Mouse"), Texts.T("Look around") },
-            { Texts.F("{0} (hold)", hj(GameKey.Sprint)), Texts.T("Run. You tire quickly, and running can blow the flame out") },
-            { Texts.F("{0} (hold)", hj(GameKey.Crouch)), Texts.T("Crouch: slower and quieter") },
-            { hj(GameKey.Jump), Texts.T("Jump, or climb over a low fence in front of you. It tires you. Walk into a ladder to climb it") },
-            { hj(GameKey.Lighter), Texts.T("Flick the lighter on or off") },
-            { Texts.F("{0} (hold)", hj(GameKey.Burn)), Texts.T("Burn the corn back. With a spray can and an empty left hand: a flamethrower") },
-            { hj(GameKey.Interact), Texts.T("Open doors, pick things up into your bag, put a note away") },
-            { Texts.F("{0} (hold)", hj(GameKey.Bag)), Texts.T("Open your bag. Click a thing to hold it in your left hand, use it or drop it; drag it to move it") },
-            { hj(GameKey.Map), Texts.T("Open or close the map. You keep walking while you read it") },
-            { hj(GameKey.Use), Texts.T("Use what is in your left hand: smoke, drink, eat, a med kit, switch the flashlight") },
-            { hj(GameKey.PutAway), Texts.T("Put what is in your left hand back in your bag") },
-            { hj(GameKey.Drop), Texts.T("Drop what is in your left hand where you are looking") },
-            { hj(GameKey.RadioPrevious) + "  " + hj(GameKey.RadioRewind) + "  " + hj(GameKey.RadioPlay) + "  " + hj(GameKey.RadioPause) + "  " + hj(GameKey.RadioStop) + "  " + hj(GameKey.RadioFastForward) + "  " + hj(GameKey.RadioNext), Texts.T("Radio in your hand: back, rewind, play, pause, stop, forward, next") },
-            { hj(GameKey.RadioTuneDown) + "  " + hj(GameKey.RadioTuneUp), Texts.T("Radio in your hand: tune the dial down or up a station") },
-            { Texts.F("{0} (hold)", hj(GameKey.PushToTalk)), Texts.T("Playing together: talk. Nearby players hear you (open mic in Settings > Sound)") },
-            { Texts.F("{0} (hold)", hj(GameKey.Interact)), Texts.T("Playing together: help a downed friend up") },
-            { hj(GameKey.WatchFriend) + "  " + hj(GameKey.OwnEyes), Texts.T("Playing together, downed: watch a friend who is still up (press again for the next), or back to your own eyes") },
-            { hj(GameKey.Yuki), Texts.T("Playing as V: ask Yuki to find something (press again to choose what)") },
-            { hj(GameKey.Lamp), Texts.T("Playing as Raggy: put the lighter away and light the miner's lamp (it burns carbide), or back to the lighter") },
-            { hj(GameKey.Trade), Texts.T("Playing together: ask the friend in front of you to trade") },
+            { Texts.F("{0} (hold)", KeyName(GameKey.Sprint)), Texts.T("Run. You tire quickly, and running can blow the flame out") },
+            { Texts.F("{0} (hold)", KeyName(GameKey.Crouch)), Texts.T("Crouch: slower and quieter") },
+            { KeyName(GameKey.Jump), Texts.T("Jump, or climb over a low fence in front of you. It tires you. Walk into a ladder to climb it") },
+            { KeyName(GameKey.Lighter), Texts.T("Flick the lighter on or off") },
+            { Texts.F("{0} (hold)", KeyName(GameKey.Burn)), Texts.T("Burn the corn back. With a spray can and an empty left hand: a flamethrower") },
+            { KeyName(GameKey.Interact), Texts.T("Open doors, pick things up into your bag, put a note away") },
+            { Texts.F("{0} (hold)", KeyName(GameKey.Bag)), Texts.T("Open your bag. Click a thing to hold it in your left hand, use it or drop it; drag it to move it") },
+            { KeyName(GameKey.Map), Texts.T("Open or close the map. You keep walking while you read it") },
+            { KeyName(GameKey.Use), Texts.T("Use what is in your left hand: smoke, drink, eat, a med kit, switch the flashlight") },
+            { KeyName(GameKey.PutAway), Texts.T("Put what is in your left hand back in your bag") },
+            { KeyName(GameKey.Drop), Texts.T("Drop what is in your left hand where you are looking") },
+            { KeyName(GameKey.RadioPrevious) + "  " + KeyName(GameKey.RadioRewind) + "  " + KeyName(GameKey.RadioPlay) + "  " + KeyName(GameKey.RadioPause) + "  " + KeyName(GameKey.RadioStop) + "  " + KeyName(GameKey.RadioFastForward) + "  " + KeyName(GameKey.RadioNext), Texts.T("Radio in your hand: back, rewind, play, pause, stop, forward, next") },
+            { KeyName(GameKey.RadioTuneDown) + "  " + KeyName(GameKey.RadioTuneUp), Texts.T("Radio in your hand: tune the dial down or up a station") },
+            { Texts.F("{0} (hold)", KeyName(GameKey.PushToTalk)), Texts.T("Playing together: talk. Nearby players hear you (open mic in Settings > Sound)") },
+            { Texts.F("{0} (hold)", KeyName(GameKey.Interact)), Texts.T("Playing together: help a downed friend up") },
+            { KeyName(GameKey.WatchFriend) + "  " + KeyName(GameKey.OwnEyes), Texts.T("Playing together, downed: watch a friend who is still up (press again for the next), or back to your own eyes") },
+            { KeyName(GameKey.Yuki), Texts.T("Playing as V: ask Yuki to find something (press again to choose what)") },
+            { KeyName(GameKey.Lamp), Texts.T("Playing as Raggy: put the lighter away and light the miner's lamp (it burns carbide), or back to the lighter") },
+            { KeyName(GameKey.Trade), Texts.T("Playing together: ask the friend in front of you to trade") },
             { Texts.T("Esc"), Texts.T("Pause, or put an item card away") },
         };
 

@@ -30,7 +30,7 @@ namespace Husk.UI
 		private static MapSheet.Writing writing;
 		private static bool loaded;
 		private static Texture2D arrow;
-		private static Texture2D dot;
+		private static Texture2D ring;
 
 		/// <summary>
 		/// Runs before scene load on each play start, so statics left over from an earlier run
@@ -338,8 +338,8 @@ namespace Husk.UI
 					// An upright name close to the same name already placed is drawn once; the rest are moved off
 					// the names already placed.
 					bool dup = false;
-					foreach (var (rect1, w) in placed)
-					    if (w == label.Words && Vector2.Distance(rect1.center, rect.center) < 90f * s) { dup = true; break; }
+					foreach (var (placedRect, placedWords) in placed)
+					    if (placedWords == label.Words && Vector2.Distance(placedRect.center, rect.center) < 90f * s) { dup = true; break; }
 					if (dup) continue;
 					// The label is recorded even when no free spot is found, so later labels still
 					// avoid it.
@@ -440,10 +440,10 @@ namespace Husk.UI
 
 		private static void Ring(Vector2 centre, float radius, Color colour)
 		{
-			if (dot == null) dot = MakeRing();
+			if (ring == null) ring = MakeRing();
 			var was = GUI.color;
 			GUI.color = new Color(colour.r, colour.g, colour.b, colour.a * was.a);
-			GUI.DrawTexture(new Rect(centre.x - radius, centre.y - radius, radius * 2f, radius * 2f), dot, ScaleMode.StretchToFill, true);
+			GUI.DrawTexture(new Rect(centre.x - radius, centre.y - radius, radius * 2f, radius * 2f), ring, ScaleMode.StretchToFill, true);
 			GUI.color = was;
 		}
 

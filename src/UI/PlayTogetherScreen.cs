@@ -542,10 +542,10 @@ namespace Husk.UI
 						if (FirstBox.Contains(at.Value)) Focus = 0;
 						else if (SecondBox.Contains(at.Value)) Focus = 1;
 					}
-					var made = UiStyle.ClickedButton(Screen.height * ButtonsTop, 2);
-					if (made == 0 || UiStyle.EnterPressed())
+					var createButton = UiStyle.ClickedButton(Screen.height * ButtonsTop, 2);
+					if (createButton == 0 || UiStyle.EnterPressed())
 						CreateGame();
-					else if (made == 1 || back)
+					else if (createButton == 1 || back)
 						Go(View.List);
 					return false;
 
@@ -564,10 +564,10 @@ namespace Husk.UI
 						if (FirstBox.Contains(at.Value)) Focus = 0;
 						else if (SecondBox.Contains(at.Value)) Focus = 1;
 					}
-					var adjusting = UiStyle.ClickedButton(Screen.height * ButtonsTop, 2);
-					if (adjusting == 0 || UiStyle.EnterPressed())
+					var addressButton = UiStyle.ClickedButton(Screen.height * ButtonsTop, 2);
+					if (addressButton == 0 || UiStyle.EnterPressed())
 						Join();
-					else if (adjusting == 1 || back)
+					else if (addressButton == 1 || back)
 						Go(View.List);
 					return false;
 			}

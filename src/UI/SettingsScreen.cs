@@ -1723,10 +1723,10 @@ namespace Husk.UI
             KeepSelectedShown();
             // Gamepad: D-pad up/down moves, left/right (or A) changes the selected value, A also picks
             // the entry under the cursor, LB/RB cycles the pages.
-            int pdown = UiStyle.PadUpDown();
-            if (pdown != 0)
+            int padMove = UiStyle.PadUpDown();
+            if (padMove != 0)
             {
-                Selected = Mathf.Clamp(Selected + pdown, 0, Selectable - 1);
+                Selected = Mathf.Clamp(Selected + padMove, 0, Selectable - 1);
             }
             int ptab = UiStyle.PadTab();
             if (ptab != 0)
@@ -1902,9 +1902,9 @@ namespace Husk.UI
             {
                 Rect r = TabRect(i);
                 bool on = i == Tab;
-                bool pad = UiStyle.MouseIsOver(r);
-                UiStyle.Plate(r, on ? 1f : UiStyle.Glow(r, pad), true);
-                GUIStyle tab = UiStyle.Text(UiStyle.Face.Heading ,26, on ? UiStyle.Bright : (pad ? UiStyle.Bright : UiStyle.Pale), TextAnchor.MiddleCenter);
+                bool over = UiStyle.MouseIsOver(r);
+                UiStyle.Plate(r, on ? 1f : UiStyle.Glow(r, over), true);
+                GUIStyle tab = UiStyle.Text(UiStyle.Face.Heading ,26, on ? UiStyle.Bright : (over ? UiStyle.Bright : UiStyle.Pale), TextAnchor.MiddleCenter);
                 tab.wordWrap = false;
                 string name = Texts.T(Tabs[i]);
                 UiStyle.ShrinkToFit(tab, name, r.width - 12f * s);
@@ -1962,9 +1962,9 @@ namespace Husk.UI
                     UiStyle.Plate(check, UiStyle.Glow(check, checkOver), !Playtester.Checking);
                     GUIStyle go = UiStyle.Text(UiStyle.Face.Heading ,24, checkOver ? UiStyle.Bright : UiStyle.Pale, TextAnchor.MiddleCenter);
                     go.wordWrap = false;
-                    string check2 = Playtester.Checking ? "..." : Texts.T("Check");
-                    UiStyle.ShrinkToFit(go, check2, check.width - 10f * s);
-                    GUI.Label(check, check2, go);
+                    string checkWord = Playtester.Checking ? "..." : Texts.T("Check");
+                    UiStyle.ShrinkToFit(go, checkWord, check.width - 10f * s);
+                    GUI.Label(check, checkWord, go);
                 }
                 else
                 {

@@ -535,12 +535,12 @@ namespace Husk.UI
             typed.wordWrap = true;
             Rect inset = Inset(NoteBox, 12 * s);
             string line = Note + (field == 0 && blink ? "|" : "");
-            float height2 = typed.CalcHeight(new GUIContent(line), inset.width);
+            float textHeight = typed.CalcHeight(new GUIContent(line), inset.width);
             GUI.BeginGroup(inset);
             // When the text is taller than the box, it is moved up so the last lines and the caret
             // stay in view. For example, with a 200-high box and 260 of text, it sits at -60 and
             // the top 60 is hidden by the group.
-            GUI.Label(new Rect(0, Mathf.Min(0, inset.height - height2), inset.width, Mathf.Max(height2, inset.height)), line, typed);
+            GUI.Label(new Rect(0, Mathf.Min(0, inset.height - textHeight), inset.width, Mathf.Max(textHeight, inset.height)), line, typed);
             GUI.EndGroup();
 
             GUI.Label(new Rect(NameBox.x, NameBox.y - 40 * s, NameBox.width, 38 * s),

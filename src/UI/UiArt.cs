@@ -51,7 +51,7 @@ public static class UiArt
         var height = picture.height;
         // The drawn border is capped at half the rectangle so the corners never overlap. A border
         // of 40 on a rect 60 high draws at 30.
-        var lr = Mathf.Round(Mathf.Min(drawBorder, rect.width * 0.5f, rect.height * 0.5f));
+        var corner = Mathf.Round(Mathf.Min(drawBorder, rect.width * 0.5f, rect.height * 0.5f));
         // UVs are fractions of the picture. A border of 40 on a picture 128 wide gives 0.3125.
         var left = border / width;
         var right = 1f - border / width;
@@ -62,10 +62,10 @@ public static class UiArt
         var x3 = Mathf.Round(rect.xMax);
         var y0 = Mathf.Round(rect.y);
         var y3 = Mathf.Round(rect.yMax);
-        var x1 = x0 + lr;
-        var x2 = x3 - lr;
-        var y1 = y0 + lr;
-        var y2 = y3 - lr;
+        var x1 = x0 + corner;
+        var x2 = x3 - corner;
+        var y1 = y0 + corner;
+        var y2 = y3 - corner;
         // The screen's top row takes the picture's top band, with V running from top to 1.
         Piece(picture, x0, y0, x1, y1, 0f, top, left, 1f);
         Piece(picture, x1, y0, x2, y1, left, top, right, 1f);

@@ -908,13 +908,13 @@ namespace Husk.UI
         public static void Heading(string text, float y, int size = 58, float ruleWidth = 560f)
         {
             var s = Scale;
-            var text_rect = new Rect(0f, y, Screen.width, size * 1.3f * s);
+            var textRect = new Rect(0f, y, Screen.width, size * 1.3f * s);
             text = Husk.Core.Texts.T(text);
             var style = Text(Face.Heading, size, Pale, TextAnchor.MiddleCenter);
             style.wordWrap = false;
             ShrinkToFit(style, text, Screen.width * 0.86f);
-            ShadowedLabel(text_rect, text, style);
-            Rule(Screen.width * 0.5f, text_rect.yMax - 2f * s, ruleWidth * s);
+            ShadowedLabel(textRect, text, style);
+            Rule(Screen.width * 0.5f, textRect.yMax - 2f * s, ruleWidth * s);
         }
 
         /// <summary>
