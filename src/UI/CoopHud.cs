@@ -155,7 +155,7 @@ namespace Husk.UI
             }
             else
             {
-                UiStyle.Vignette(ButtonsTop, new Color(0.3f, 0.03f, 0.02f));
+                UiStyle.Vignette(0.45f, new Color(0.3f, 0.03f, 0.02f));
                 y = Screen.height * 0.08f + 44f * s;
                 // The shade covers the two 44/34 rows with margin, plus 36 when the silenced line
                 // shows.
