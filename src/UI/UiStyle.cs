@@ -698,7 +698,7 @@ namespace Husk.UI
             if (area.width >= 1f)
             {
                 GUI.color = new Color(fill.r, fill.g, fill.b, fill.a * alpha);
-                GUI.DrawTexture(area, bar != null ? (Texture)bar : Texture2D.whiteTexture);
+                GUI.DrawTexture(area, bar != null ? bar : Texture2D.whiteTexture);
             }
             GUI.color = previous;
         }
