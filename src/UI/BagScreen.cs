@@ -597,7 +597,7 @@ namespace Husk.UI
 
             GUI.Label(new Rect(x, y, width, 40f * s), Texts.T("For the front door"),
                       UiStyle.Text(UiStyle.Face.Heading, 24, UiStyle.Pale, TextAnchor.UpperLeft));
-            GUI.Label(new Rect(x, y + 4f * s, width, 30f * s), game.ItemsFound + " / " + 8,
+            GUI.Label(new Rect(x, y + 4f * s, width, 30f * s), game.ItemsFound + " / " + GameInfo.TotalItems,
                       UiStyle.Text(UiStyle.Face.Typed, 18, UiStyle.Muted, TextAnchor.UpperRight));
             y += 52f * s;
 

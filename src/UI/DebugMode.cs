@@ -631,7 +631,7 @@ namespace Husk.UI
             }
             PlaneRules rules = game.Plane;
             // A second press repairs only once every part is on and at least four seats are found.
-            if (rules.AllPartsOn && rules.SeatsFound >= 4)
+            if (rules.AllPartsOn && rules.SeatsFound >= PlaneRules.TotalSeats)
             {
                 rules.RepairAtOnce();
                 Say("The plane is repaired");

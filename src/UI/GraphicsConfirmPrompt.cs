@@ -34,7 +34,7 @@ namespace Husk.UI
         /// <summary>
         /// Unscaled time, so the ten seconds still run out while the game is paused.
         /// </summary>
-        void Awake() => deadline = Time.unscaledTime + 10f;
+        void Awake() => deadline = Time.unscaledTime + GraphicsStaging.ConfirmSeconds;
 
         /// <summary>
         /// Rounds up: 9.2 seconds left reads 10, and past the deadline it stays at 0.

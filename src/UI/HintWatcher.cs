@@ -70,7 +70,7 @@ namespace Husk.UI
         static void MaybeMake(Scene scene)
         {
             // Only one watcher at a time, and only in the Mansion scene.
-            if (scene.name != "Mansion" || Instance != null) return;
+            if (scene.name != GameManager.MansionScene || Instance != null) return;
             // No hints on a dedicated server or a test client.
             if (CoopLaunch.IsDedicatedServer || CoopLaunch.TestClientAddress != null) return;
             // The scene is the lifetime here: the watcher goes when the mansion does.

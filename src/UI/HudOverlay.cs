@@ -118,7 +118,7 @@ namespace Husk.UI
         /// </summary>
         public string ItemsLine => game == null ? "" : game.AllItemsFound
             ? Texts.T("All items: the front door")
-            : Texts.F("Items {0}/{1}", game.ItemsFound, 8);
+            : Texts.F("Items {0}/{1}", game.ItemsFound, GameInfo.TotalItems);
 
         void FindPlayer()
         {
@@ -170,9 +170,8 @@ namespace Husk.UI
             if (counterAlpha > 0f)
             {
                 var rect = new Rect(0, 60f * s, Screen.width - 70f * s, 60f * s);
-                // The count still shows once all items are found; the total of 8 is also written
-                // in ItemsLine and ItemBoxes and must change with them.
-                string line = Texts.F("Items {0}/{1}", game.ItemsFound, 8);
+                // The count still shows once all items are found.
+                string line = Texts.F("Items {0}/{1}", game.ItemsFound, GameInfo.TotalItems);
                 UiStyle.ShadowedLabel(rect, line,
                     UiStyle.Text(34, UiStyle.Pale, TextAnchor.MiddleRight), counterAlpha);
                 if (game.AllItemsFound)
@@ -315,7 +314,7 @@ namespace Husk.UI
         void ItemBoxes(float s, int row)
         {
             float w = 220f * s, h = 13f * s, rowHeight = 30f * s, gap = 5f * s;
-            int boxes = 8;
+            int boxes = GameInfo.TotalItems;
             int found = game.ItemsFound;
             // Eight boxes share the width less seven gaps: (220 - 35) / 8 = 23.125 at scale 1.
             float boxWidth = (w - gap * (boxes - 1)) / boxes;

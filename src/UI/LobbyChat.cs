@@ -101,12 +101,12 @@ namespace Husk.UI
             // Characters that arrive after typing has stopped are dropped.
             if (!Typing) return;
             // Ctrl+V: see TypingPaste, which holds the shared rules.
-            if (c == '\u0016') { TypingPaste.Paste(this, OnText, true); return; }
+            if (c == TypingPaste.CtrlV) { TypingPaste.Paste(this, OnText, true); return; }
             if (c == '\b') { if (Draft.Length > 0) Draft = Draft.Substring(0, Draft.Length - 1); return; }
             if (c == '\r' || c == '\n') { Send(); return; }
             if (char.IsControl(c)) return;
             // Past 200 characters, further input is dropped silently.
-            if (Draft.Length < 200) Draft += c;
+            if (Draft.Length < LobbyChatRules.MaxLength) Draft += c;
         }
 
         /// <summary>

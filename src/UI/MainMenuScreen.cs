@@ -159,7 +159,7 @@ namespace Husk.UI
                 CrashWatch.CrashAsked = true;
                 report.Open("crash", Texts.T("HUSK closed unexpectedly"),
                     Texts.T("The last time you played, the game did not close properly. Sending a report helps find out why."),
-                    "MainMenu");
+                    GameManager.MainMenuScene);
                 Showing = Page.Report;
                 return;
             }
@@ -170,7 +170,7 @@ namespace Husk.UI
                 CrashWatch.ErrorsAsked = true;
                 report.Open("error", Texts.T("Something went wrong"),
                     Texts.T("The game ran into an error during that game. Sending a report helps fix it."),
-                    "MainMenu");
+                    GameManager.MainMenuScene);
                 Showing = Page.Report;
                 return;
             }
@@ -747,7 +747,7 @@ namespace Husk.UI
         public void Play()
         {
             // The scene is loaded by name and must be in the build's scene list.
-            SceneManager.LoadScene("Mansion");
+            SceneManager.LoadScene(GameManager.MansionScene);
         }
 
         public void OpenHowToPlay() => Showing = Page.HowToPlay;
@@ -786,7 +786,7 @@ namespace Husk.UI
         {
             report.Open("feedback", Texts.T("Report a Problem"),
                 Texts.T("Tell us what went wrong, or anything that felt off. It goes straight to the people making the game."),
-                "MainMenu");
+                GameManager.MainMenuScene);
             Showing = Page.Report;
         }
 

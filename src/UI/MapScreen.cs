@@ -69,8 +69,8 @@ namespace Husk.UI
 			// Set before loading, so a missing resource is not looked up again every frame.
 			// Missing labels parse as empty text.
 			loaded = true;
-			picture = Resources.Load<Texture2D>("UI/map_paper");
-			var labels = Resources.Load<TextAsset>("UI/map_labels");
+			picture = Resources.Load<Texture2D>(MapSheet.PictureName);
+			var labels = Resources.Load<TextAsset>(MapSheet.LabelsName);
 			writing = MapSheet.Parse(labels != null ? labels.text : "");
 		}
 

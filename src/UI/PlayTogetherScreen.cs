@@ -206,7 +206,7 @@ namespace Husk.UI
 			if (!IsOpen || Connecting || making != Making.No || BoxCount == 0)
 				return;
 			// Control + V: paste rides the same text channel.
-			if (c == 0x16)
+			if (c == TypingPaste.CtrlV)
 			{
 				TypingPaste.Paste(this, OnText, true);
 				return;
@@ -225,7 +225,7 @@ namespace Husk.UI
 			var letters = Showing == View.Password || (Showing == View.Create && Focus == 1);
 			var longest = Showing == View.Advanced
 				? (Focus == 0 ? 80 : 32)
-				: (Showing == View.Create && Focus == 0) ? 24 : 32;
+				: (Showing == View.Create && Focus == 0) ? GameServers.NameMax : GameServers.PasswordMax;
 
 			var text = Current();
 			// A backspace on an empty box leaves it empty. Backspace is checked before the length
@@ -393,7 +393,7 @@ namespace Husk.UI
 			{
 				// 32 is the same limit OnText puts on the Create page's second box, so a typed
 				// password cannot pass it.
-				Problem = Texts.F("The password can be up to {0} letters, without quotes.", 32);
+				Problem = Texts.F("The password can be up to {0} letters, without quotes.", GameServers.PasswordMax);
 				return;
 			}
 			if (CreateOverride == null)

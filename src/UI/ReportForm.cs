@@ -149,19 +149,19 @@ namespace Husk.UI
             if (!IsOpen || sending || finished) return;
             // Paste feeds each character back through OnText, so pasted text is cut to the same
             // limits.
-            if (c == '\u0016') { TypingPaste.Paste(this, OnText, field == 1); return; }   // ctrl+v
+            if (c == TypingPaste.CtrlV) { TypingPaste.Paste(this, OnText, field == 1); return; }
             if (c == '\b') { if (field == 0 && Message.Length > 0) Message = Message.Substring(0, Message.Length - 1); if (field == 1 && Name.Length > 0) Name = Name.Substring(0, Name.Length - 1); return; }
             if (c == '\t') { field = 1 - field; return; }
             // In the message box, Enter adds a line break (within the 2000-character limit). In
             // the name box, or when the message is full, it moves focus to the message.
-            if (c == '\r' || c == '\n') { if (field == 0 && Message.Length < 2000) Message += "\n"; else field = 0; return; }
+            if (c == '\r' || c == '\n') { if (field == 0 && Message.Length < ProblemReports.MessageLimit) Message += "\n"; else field = 0; return; }
             // This must come after the backspace, tab and Enter checks, or those keys would be
             // dropped here too.
             if (char.IsControl(c)) return;
             // Limits: 2000 characters of message, 60 of name. Anything past that is dropped
             // silently.
-            if (field == 0 && Message.Length < 2000) Message += c;
-            if (field == 1 && Name.Length < 60) Name += c;
+            if (field == 0 && Message.Length < ProblemReports.MessageLimit) Message += c;
+            if (field == 1 && Name.Length < ProblemReports.NameLimit) Name += c;
         }
 
         // ---- layout --------------------------------------------------------

@@ -140,7 +140,7 @@ namespace Husk.UI
             // Ctrl+V reaches text input as this control character, not as a 'v'. Paste feeds each
             // pasted character back through this method, so pasted text meets the same filter,
             // upper-casing and length cap as typed text.
-            if (c == '\u0016')
+            if (c == TypingPaste.CtrlV)
             {
                 TypingPaste.Paste(this, OnCodeText, true);
                 return;
@@ -161,7 +161,7 @@ namespace Husk.UI
             // Characters that cannot be typed are dropped without a word, and so is anything past
             // 24 characters. The cap holds for pastes too, because they arrive one character at a
             // time.
-            if (!PlaytesterRules.Typeable(c) || codeTyped.Length >= 24)
+            if (!PlaytesterRules.Typeable(c) || codeTyped.Length >= PlaytesterRules.MaxTyped)
             {
                 return;
             }

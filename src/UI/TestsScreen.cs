@@ -259,7 +259,7 @@ namespace Husk.UI
             {
                 // The newline counts towards the 1000 limit. At the limit, Enter does nothing,
                 // since the note already has the field.
-                if (field == 0 && Note.Length < 1000) Note += "\n";  // A note can run to more than one line
+                if (field == 0 && Note.Length < TestChecklist.NoteLimit) Note += "\n";  // A note can run to more than one line
                 else field = 0;                                       // Enter in the name moves back to the note
                 return;
             }
@@ -268,7 +268,7 @@ namespace Husk.UI
 
             // Text past the limit is dropped a character at a time, so a long paste is cut to 1000
             // for the note and 60 for the name.
-            if (field == 0 && Note.Length < 1000) Note += c;
+            if (field == 0 && Note.Length < TestChecklist.NoteLimit) Note += c;
             if (field == 1 && Name.Length < 60) Name += c;
         }
 

@@ -587,7 +587,7 @@ namespace Husk.UI
             }
             var previous = GUI.color;
             GUI.color = new Color(1f, 1f, 1f, alpha);
-            UiArt.NineSlice(rect, texture, 40f, 40f * Scale);
+            UiArt.NineSlice(rect, texture, UiArt.PanelBorder, UiArt.PanelBorder * Scale);
             GUI.color = previous;
         }
 
@@ -600,7 +600,7 @@ namespace Husk.UI
                 Fill(rect, Paper);
                 return;
             }
-            UiArt.NineSlice(rect, texture, 48f, 48f * Scale);
+            UiArt.NineSlice(rect, texture, UiArt.PaperBorder, UiArt.PaperBorder * Scale);
         }
 
         /// <summary>The scan laid under the notebook's paper, behind the writing rather than
@@ -630,10 +630,10 @@ namespace Husk.UI
                 Fill(rect, hot > 0.5f ? new Color(0.30f, 0.27f, 0.22f, 0.95f * alpha) : new Color(0.13f, 0.12f, 0.10f, 0.9f * alpha));
                 return;
             }
-            var border = 16f;
+            var border = UiArt.PlateBorder;
             // The plate's 16-texel band, scaled by how much the plate is stretched. A 64-texel
             // plate drawn 128 high gets a band of 32.
-            var top = rect.height * 16f / plate.height; // the art's own band, at this size
+            var top = rect.height * UiArt.PlateBorder / plate.height; // the art's own band, at this size
             var previous = GUI.color;
             GUI.color = new Color(1f, 1f, 1f, (enabled ? 1f : 0.55f) * alpha);
             UiArt.NineSlice(rect, plate, border, top);
@@ -656,7 +656,7 @@ namespace Husk.UI
                 Fill(rect, new Color(0.06f, 0.06f, 0.06f, 0.95f));
                 return;
             }
-            UiArt.NineSlice(rect, field, 14f, Mathf.Min(14f * Scale, rect.height * 0.3f));
+            UiArt.NineSlice(rect, field, UiArt.FieldBorder, Mathf.Min(UiArt.FieldBorder * Scale, rect.height * 0.3f));
         }
 
         /// <summary>A key cap -- the way a binding's chord is drawn when it is shown rather than edited.</summary>
@@ -668,7 +668,7 @@ namespace Husk.UI
                 Fill(rect, new Color(0.17f, 0.13f, 0.09f, 0.95f));
                 return;
             }
-            UiArt.NineSlice(rect, key, 18f, rect.height * 18f / key.height);
+            UiArt.NineSlice(rect, key, UiArt.KeyBorder, rect.height * UiArt.KeyBorder / key.height);
         }
 
         /// <summary>
@@ -684,7 +684,7 @@ namespace Husk.UI
             GUI.color = new Color(1f, 1f, 1f, alpha);
             if (track != null)
             {
-                UiArt.ThreeSlice(rect, track, 6f);
+                UiArt.ThreeSlice(rect, track, UiArt.GaugeBorder);
             }
             else
             {
