@@ -26,11 +26,11 @@ namespace Husk.Items
     {
         readonly Bag bag;
 
-        public ComfortStash() : this(new Bag(12)) { }
+        public ComfortStash() : this(new Bag(Bag.DefaultSpaces)) { }
         /// <summary>
         /// A null bag gets a fresh twelve-space bag of its own, not Bag.Mine.
         /// </summary>
-        public ComfortStash(Bag bag) { this.bag = bag ?? new Bag(12); }
+        public ComfortStash(Bag bag) { this.bag = bag ?? new Bag(Bag.DefaultSpaces); }
 
         /// <summary>The stash over one's own bag.</summary>
         public static ComfortStash Mine => new ComfortStash(Bag.Mine);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Husk.Core;
 using Husk.Net;
 using UnityEngine;
 
@@ -147,10 +148,10 @@ namespace Husk.Items
 
             // Indexes into hiding, one per item; fewer than 8 come back when too few rooms
             // qualify.
-            List<int> item = HidingPlacePicker.PickItems(places, 8, random);
-            if (item.Count < 8)
+            List<int> item = HidingPlacePicker.PickItems(places, GameInfo.TotalItems, random);
+            if (item.Count < GameInfo.TotalItems)
                 Debug.LogError("[HUSK] Only " + item.Count + " rooms have a hiding place, but "
-                    + 8 + " items are needed.");
+                    + GameInfo.TotalItems + " items are needed.");
 
             // Capped by both the picks and the prefabs, so a short prefab array leaves picks
             // unused.
@@ -324,11 +325,11 @@ namespace Husk.Items
             string[] rooms = new string[spots.Length];
             for (int i = 0; i < spots.Length; i++) rooms[i] = spots[i].roomName;
 
-            List<int> item = ItemSpawnPicker.PickItemPoints(rooms, 8, random);
+            List<int> item = ItemSpawnPicker.PickItemPoints(rooms, GameInfo.TotalItems, random);
 
-            if (item.Count < 8)
+            if (item.Count < GameInfo.TotalItems)
                 Debug.LogError("[HUSK] Only " + item.Count + " rooms have a spawn point, but "
-                    + 8 + " items are needed.");
+                    + GameInfo.TotalItems + " items are needed.");
 
             // Side-table items get no Put call and add nothing to UsedPlaces.
             for (int i = 0; i < item.Count && i < itemPrefabs.Length; i++)

@@ -1202,7 +1202,7 @@ namespace Husk.Items
             float size = Mathf.Max(bounds.size.x, bounds.size.y, bounds.size.z);
             // The largest side is brought down to 0.2. Example: a 0.5 m model is scaled ×0.4. With
             // no renderers nothing is scaled.
-            if (any && !onTheirHand && size > 0.2f) go.transform.localScale *= 0.2f / size;
+            if (any && !onTheirHand && size > ThingLooks.HandSize) go.transform.localScale *= ThingLooks.HandSize / size;
         }
 
         // — what other people see you holding —

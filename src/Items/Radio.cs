@@ -1042,7 +1042,7 @@ namespace Husk.Items
             else if (!playlist.HasSongs)
             {
                 status = Texts.F("Your music: no songs. Put .wav, .ogg or .mp3 files in the {0} folder next to the game.",
-                    new object[] { "PlayerRadio" });
+                    new object[] { RadioSongs.FolderName });
             }
             else
             {

@@ -81,7 +81,7 @@ namespace Husk.Items
                 {
                     // This is an ordinal, case-sensitive match. A null id gets a line that names
                     // no one.
-                    if (characterId != "raggy")
+                    if (characterId != HeadLamp.Wearer)
                         return UsePlan.No(characterId == null ? Texts.T("Only Raggy has a lamp to fill.")
                             : Texts.F("{0} has no lamp to fill.", who));
                     if (thing.amount <= 0.001f) return UsePlan.No("The tin is empty.");

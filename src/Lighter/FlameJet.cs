@@ -329,7 +329,7 @@ namespace Husk.Lighter
             // Smooth the hold into an eased raise; the stream only runs once the can is up.
             raise = HeldPose.StepRaise(raise, spraying, Time.deltaTime);
             // The jet waits until the can is 80% of the way up.
-            var lit = raise >= 0.8f;
+            var lit = raise >= HeldPose.FireFromRaise;
             if (canVisual != null)
             {
                 // Hidden at rest; the small threshold keeps a leftover near-zero raise from
@@ -376,7 +376,7 @@ namespace Husk.Lighter
                 // Aims at a point 3 m along the parent's forward, so the jet converges there
                 // whatever the hand's tilt.
                 var anchor = transform.parent != null ? transform.parent : transform;
-                var toward = anchor.position + anchor.forward * 3f;
+                var toward = anchor.position + anchor.forward * HeldPose.JetAimDistance;
                 // World simulation space means moving this parent swings only new particles; old
                 // ones stay behind.
                 fire.transform.parent.SetPositionAndRotation(origin,

@@ -154,7 +154,7 @@ namespace Husk.Scares
             // there is no lighter.
             float darkness = lighter != null && lighter.IsLit ? 0f : 1f;
             // Items are measured out of 8, so with 4 found the items share is half of fromItems.
-            float target = picker.Tension(RunSeconds, items, 8, growthNearby, darkness);
+            float target = picker.Tension(RunSeconds, items, GameInfo.TotalItems, growthNearby, darkness);
             // Tension chases the target at 0.25 per second, so a jump from 0 to 1 takes four
             // seconds. The ambience gets the smoothed value.
             Tension = Mathf.MoveTowards(Tension, target, Time.deltaTime * 0.25f);
