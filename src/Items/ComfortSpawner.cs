@@ -276,9 +276,9 @@ namespace Husk.Items
                 // rather than assumed.
                 if (!SurfaceBelow(top, 2f,
                         c => c.transform.IsChildOf(t.root),
-                        out var ban) || ban.normal.y <= 0.9f) continue;
+                        out var surfaceHit) || surfaceHit.normal.y <= 0.9f) continue;
                 // A whisper above what it lands on.
-                spots.Add(ban.point + Vector3.up * 0.005f);
+                spots.Add(surfaceHit.point + Vector3.up * 0.005f);
             }
             return spots;
         }

@@ -144,11 +144,11 @@ namespace Husk.Items
         /// <summary>The beam, from a child transform so it turns with where the eyes look.</summary>
         public static Light MakeBeam(Transform from, Vector3 offset, ThingTuning tuning)
         {
-            var option = new GameObject("Carbide lamp beam");
-            option.transform.SetParent(from, false);
-            option.transform.localPosition = offset;
-            option.transform.localRotation = Quaternion.identity;
-            var light = option.AddComponent<Light>();
+            var beamObject = new GameObject("Carbide lamp beam");
+            beamObject.transform.SetParent(from, false);
+            beamObject.transform.localPosition = offset;
+            beamObject.transform.localRotation = Quaternion.identity;
+            var light = beamObject.AddComponent<Light>();
             light.type = LightType.Spot;
             light.shadows = LightShadows.None;
             light.renderMode = LightRenderMode.ForcePixel;

@@ -155,8 +155,8 @@ namespace Husk.Items
                 part.transform.localScale = size.Value;
             }
             part.AddComponent<MeshFilter>().sharedMesh = mesh;
-            MeshRenderer box = part.AddComponent<MeshRenderer>();
-            box.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
+            MeshRenderer meshRenderer = part.AddComponent<MeshRenderer>();
+            meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
             // One shared material for every part.
             if (baseMaterial == null)
             {
@@ -167,7 +167,7 @@ namespace Husk.Items
             }
             if (baseMaterial != null)
             {
-                box.sharedMaterial = baseMaterial;
+                meshRenderer.sharedMaterial = baseMaterial;
             }
             // Colour and smoothness go in a property block, so every piece keeps the one shared
             // material rather than each getting its own copy.
@@ -178,7 +178,7 @@ namespace Husk.Items
             }
             paint.SetColor("_BaseColor", picture != null ? Color.white : colour);
             paint.SetFloat("_Smoothness", shine);
-            box.SetPropertyBlock(paint);
+            meshRenderer.SetPropertyBlock(paint);
         }
 
         private static Material baseMaterial;

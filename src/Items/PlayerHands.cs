@@ -1042,15 +1042,15 @@ namespace Husk.Items
             // it the value falls off in a straight line. Example: lowCharge 0.2 and level 0.1 give
             // 0.5, so intensity ×0.65 and the colour halfway to orange. The 0.01 floor keeps a
             // zero tuning from dividing by zero.
-            float feeble = Mathf.Clamp01(level / Mathf.Max(0.01f, tuning.lowCharge));
+            float strength = Mathf.Clamp01(level / Mathf.Max(0.01f, tuning.lowCharge));
             // Flicker only shows while the charge is low, and moves between 0.75 and 1.
-            float flicker = feeble < 1f
+            float flicker = strength < 1f
                 ? 0.75f + 0.25f * Mathf.PerlinNoise(Time.time * 9f, 0.3f) : 1f;
             float near = NearShare(beam.transform);
 
-            beam.intensity = tuning.beamIntensity * Mathf.Lerp(0.3f, 1f, feeble) * flicker * near;
+            beam.intensity = tuning.beamIntensity * Mathf.Lerp(0.3f, 1f, strength) * flicker * near;
             // At zero charge the beam is warm orange; at full it takes the tuned colour.
-            beam.color     = Color.Lerp(new Color(1f, 0.7f, 0.4f), tuning.beamColour, feeble);
+            beam.color     = Color.Lerp(new Color(1f, 0.7f, 0.4f), tuning.beamColour, strength);
 
             // Dividing by near cancels the near-share dimming in this value. The Max(1, …) keeps a
             // beam intensity below 1 from inflating it.
@@ -1251,7 +1251,7 @@ namespace Husk.Items
 
             Husk.UI.UiStyle.Plate(r, 0f, true, 0.92f);
 
-            string who = ThingNames.Figure(held);
+            string figure = ThingNames.Figure(held);
 
             // The words are kept until what they say changes: the held
             // thing, the light, or the key bindings and texts.
@@ -1276,9 +1276,9 @@ namespace Husk.Items
             // The name, the figure beside it, and what you can do with it.
             GUI.Label(new Rect(r.x + 22f * scale, r.y + 6f * scale, r.width - 44f * scale, 38f * scale),
                       shownName, Husk.UI.UiStyle.Text(19, Husk.UI.UiStyle.Pale, TextAnchor.MiddleLeft));
-            if (!string.IsNullOrEmpty(who))
+            if (!string.IsNullOrEmpty(figure))
                 GUI.Label(new Rect(r.x + 22f * scale, r.y + 6f * scale, r.width - 44f * scale, 38f * scale),
-                          who, Husk.UI.UiStyle.Text(Husk.UI.UiStyle.Face.Typed, 16, Husk.UI.UiStyle.Muted, TextAnchor.MiddleRight));
+                          figure, Husk.UI.UiStyle.Text(Husk.UI.UiStyle.Face.Typed, 16, Husk.UI.UiStyle.Muted, TextAnchor.MiddleRight));
 
             // During a use the plan's line replaces the key hints.
             string keys = Busy ? Core.Texts.Show(plan.line) : shownKeys;

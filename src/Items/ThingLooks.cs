@@ -312,9 +312,9 @@ namespace Husk.Items
                         Vector3.zero, Tin, 0.6f);
                     string[] names = { "food_beans", "food_peaches", "food_cornedbeef", "food_soup" };
                     // A sub outside 0 to 3 falls back to entry 0.
-                    Texture2D cap = Label(names[sub >= 0 && sub < names.Length ? sub : 0]);
-                    if (cap != null)
-                        Part(root, Lathe("Can label", new Vector2[] { V(0.0383f, 0.012f), V(0.0383f, 0.098f) }), Vector3.zero, Color.white, 0.15f, null, cap);
+                    Texture2D canLabel = Label(names[sub >= 0 && sub < names.Length ? sub : 0]);
+                    if (canLabel != null)
+                        Part(root, Lathe("Can label", new Vector2[] { V(0.0383f, 0.012f), V(0.0383f, 0.098f) }), Vector3.zero, Color.white, 0.15f, null, canLabel);
                     else
                     {
                         Part(root, Lathe("Can label", new Vector2[] { V(0.0383f, 0.012f), V(0.0383f, 0.098f) }),

@@ -70,10 +70,10 @@ namespace Husk.Items
             plate.transform.SetParent(go.transform, false);
             plate.transform.localPosition = new Vector3(0f, 0.25f, 0f);
             plate.AddComponent<MeshFilter>().sharedMesh = Resources.GetBuiltinResource<Mesh>("Quad.fbx");
-            MeshRenderer r2 = plate.AddComponent<MeshRenderer>();
-            r2.sharedMaterial = glint;
-            r2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            r2.receiveShadows = false;
+            MeshRenderer glintRenderer = plate.AddComponent<MeshRenderer>();
+            glintRenderer.sharedMaterial = glint;
+            glintRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            glintRenderer.receiveShadows = false;
         }
 
         static Material glintMaterial;
@@ -294,19 +294,19 @@ namespace Husk.Items
             {
                 taken.AddRange(ComfortSpawner.Instance.UsedSpots);
             }
-            ItemSpawner house0 = FindAnyObjectByType<ItemSpawner>();
-            if (house0 != null)
+            ItemSpawner house = FindAnyObjectByType<ItemSpawner>();
+            if (house != null)
             {
-                taken.AddRange(house0.UsedSpots);
+                taken.AddRange(house.UsedSpots);
             }
             List<Vector3> houseSpots = Free(ComfortSpawner.HouseSpots(), taken);
             List<Vector3> farm = Free(ComfortSpawner.FarmSpots(0f, 0f), taken);
             // The second spots are added after Free, so they are filtered by the wider
             // HouseClearance checks below rather than the 0.4 m one.
             houseSpots.AddRange(HouseSecondSpots());
-            if (house0 != null)
+            if (house != null)
             {
-                houseSpots.RemoveAll(spot => NearAny(spot, house0.UsedSpots, HouseClearance));
+                houseSpots.RemoveAll(spot => NearAny(spot, house.UsedSpots, HouseClearance));
             }
             if (ComfortSpawner.Instance != null)
             {
@@ -318,11 +318,11 @@ namespace Husk.Items
             farm.AddRange(ComfortSpawner.FarmSpots(-0.27f, 0.8f));
             farm.AddRange(ComfortSpawner.FarmSpots(0.42f, 1.2f));
             farm.AddRange(ComfortSpawner.FarmSpots(-0.42f, 1.2f));
-            if (house0 != null)
+            if (house != null)
             {
                 // Farm spots near the house keep clear of what the house
                 // already put out.
-                farm.RemoveAll(spot => HouseZone.IsNear(spot) && NearAny(spot, house0.UsedSpots, HouseClearance));
+                farm.RemoveAll(spot => HouseZone.IsNear(spot) && NearAny(spot, house.UsedSpots, HouseClearance));
             }
             if (ComfortSpawner.Instance != null)
             {
@@ -465,7 +465,7 @@ namespace Husk.Items
         /// Spots a way past each dense forest's edge, on the navmesh and not
         /// inside the forest.
         /// </summary>
-        public static List<Vector3> DenseForestEdgeSpots(float out_)
+        public static List<Vector3> DenseForestEdgeSpots(float edgeOut)
         {
             List<Vector3> spots = new List<Vector3>();
             foreach (Rect rect in DenseForest.Regions)
@@ -474,14 +474,14 @@ namespace Husk.Items
                 // shifted 25 m or 22 m along it. The Rect's y is world z.
                 Vector2[] along =
                 {
-                    new Vector2(rect.center.x, rect.yMin - out_),
-                    new Vector2(rect.center.x, rect.yMax + out_),
-                    new Vector2(rect.xMin - out_, rect.center.y),
-                    new Vector2(rect.xMax + out_, rect.center.y),
-                    new Vector2(rect.center.x - 25f, rect.yMin - out_),
-                    new Vector2(rect.center.x + 25f, rect.yMax + out_),
-                    new Vector2(rect.xMin - out_, rect.center.y + 22f),
-                    new Vector2(rect.xMax + out_, rect.center.y - 22f),
+                    new Vector2(rect.center.x, rect.yMin - edgeOut),
+                    new Vector2(rect.center.x, rect.yMax + edgeOut),
+                    new Vector2(rect.xMin - edgeOut, rect.center.y),
+                    new Vector2(rect.xMax + edgeOut, rect.center.y),
+                    new Vector2(rect.center.x - 25f, rect.yMin - edgeOut),
+                    new Vector2(rect.center.x + 25f, rect.yMax + edgeOut),
+                    new Vector2(rect.xMin - edgeOut, rect.center.y + 22f),
+                    new Vector2(rect.xMax + edgeOut, rect.center.y - 22f),
                 };
                 foreach (Vector2 at in along)
                 {

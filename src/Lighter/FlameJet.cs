@@ -73,7 +73,7 @@ namespace Husk.Lighter
                 return copy;
             }
 
-            var stream = makeMaterial("Flame Jet Tongues", GeneratedTextures.FlameTongues());
+            var tongueMaterial = makeMaterial("Flame Jet Tongues", GeneratedTextures.FlameTongues());
             var coreMaterial = makeMaterial("Flame Jet Core", GeneratedTextures.SoftBlob());
             var smokeMaterial = makeMaterial("Flame Jet Smoke", GeneratedTextures.SoftBlob());
 
@@ -86,7 +86,7 @@ namespace Husk.Lighter
             smokeMaterial.renderQueue = fireMaterial.renderQueue - 1;
 
             // The tongues: the bulk of the flame.
-            fire = MakeSystem(parent.transform, "Tongues", stream, ParticleSystemRenderMode.Billboard);
+            fire = MakeSystem(parent.transform, "Tongues", tongueMaterial, ParticleSystemRenderMode.Billboard);
             var main = fire.main;
             main.startLifetime = new ParticleSystem.MinMaxCurve(0.32f, 0.55f);
             main.startSpeed = new ParticleSystem.MinMaxCurve(6.5f, 9f);

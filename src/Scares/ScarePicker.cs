@@ -12,13 +12,13 @@ namespace Husk.Scares
         public ScareId Id; public bool Big; public int MinItems; public float Cooldown; public float Weight;
 
         /// <summary>
-        /// minPages is stored as MinItems.
+        /// minItems is stored as MinItems.
         /// </summary>
-        public ScareRule(ScareId id, bool big, int minPages, float cooldown, float weight)
+        public ScareRule(ScareId id, bool big, int minItems, float cooldown, float weight)
         {
             Id = id;
             Big = big;
-            MinItems = minPages;
+            MinItems = minItems;
             Cooldown = cooldown;
             Weight = weight;
         }
@@ -84,10 +84,10 @@ namespace Husk.Scares
 
         /// <summary>0..1 - items found, time since the last scare, growth nearby
         /// and darkness, each weighted by the tuning.</summary>
-        public float Tension(float now, int itemsFound, int totalPages, float growthNearby, float darkness)
+        public float Tension(float now, int itemsFound, int totalItems, float growthNearby, float darkness)
         {
-            // A totalPages of zero or less gives no items share rather than dividing by it.
-            float items = totalPages <= 0 ? 0f : Clamp01((float)itemsFound / totalPages);
+            // A totalItems of zero or less gives no items share rather than dividing by it.
+            float items = totalItems <= 0 ? 0f : Clamp01((float)itemsFound / totalItems);
             float anticipation = Clamp01(SecondsSinceLastScare(now) / Math.Max(1f, tuning.secondsToFullAnticipation));
             // With the default weights, 4 of 8 items gives 0.225, 45 of 90 seconds gives 0.1,
             // growth 0.5 gives 0.125 and full darkness gives 0.1, for a tension of 0.55.

@@ -155,8 +155,8 @@ public class WindowStare : MonoBehaviour
     private bool Show(Collider window, Vector3 eye, ScareTuning tuning)
     {
         // The copy is of the figure's "Body" only, so no second figure with its behaviour is made.
-        var director = FindAnyObjectByType<FigureDirector>(FindObjectsInactive.Include);
-        var mesh = director != null ? director.transform.Find("Body") : null;
+        var figure = FindAnyObjectByType<FigureDirector>(FindObjectsInactive.Include);
+        var mesh = figure != null ? figure.transform.Find("Body") : null;
         if (mesh == null) return false;
 
         var c = window.bounds.center;
