@@ -58,7 +58,7 @@ namespace Husk.Items
         /// amount is left out of the hash because equality on it is only approximate; equal things
         /// therefore always hash alike.
         /// </summary>
-        public override int GetHashCode() => ((int)(byte)kind * 397) ^ sub;
+        public override int GetHashCode() => ((int)kind * 397) ^ sub;
 
         public override string ToString() => ThingNames.Name(this);
     }

@@ -1180,7 +1180,7 @@ namespace Husk.Items
         {
             // Only another body's grip takes it at its origin; the local
             // view holds it at the rest pose.
-            bool onTheirHand = !IsLocal && net != null && net.Body != null && hand != (lighter != null ? (Transform)lighter.transform : eyes);
+            bool onTheirHand = !IsLocal && net != null && net.Body != null && hand != (lighter != null ? lighter.transform : eyes);
             go.transform.localPosition = onTheirHand
                 ? Vector3.zero
                 : IsLocal ? HandOffset : new Vector3(-0.30f, -0.02f, 0.06f);
