@@ -133,7 +133,7 @@ namespace Husk.Items
         }
 
         /// <summary>
-        /// Loose items on the floor otherwise (version 0.22.0, owner answer 158): each one goes
+        /// Loose items on the floor otherwise (version 0.22.0): each one goes
         /// behind a sober closed door, in a kitchen cupboard, or on a shelf, by the rule table
         /// in <see cref="HidingPlacePicker"/>. Held ones are never put out.
         /// </summary>
@@ -233,7 +233,7 @@ namespace Husk.Items
 
         /// <summary>
         /// How tall a loose thing is: the height of everything in it apart from its glowing
-        /// core, so a tin and its glow count as one thing (increment 28).
+        /// core, so a tin and its glow count as one thing.
         /// </summary>
         public static float HeightOf(GameObject thing)
         {
@@ -264,7 +264,7 @@ namespace Husk.Items
         }
 
         /// <summary>
-        /// Which thing goes on which shelf (increment 28): every shelf with a height limit
+        /// Which thing goes on which shelf: every shelf with a height limit
         /// gets the first thing left that fits under it, or the smallest left if none fits;
         /// shelves without a limit take whatever is left, every shelf taken.
         /// Returns, for each shelf, the index of the thing to put on it.

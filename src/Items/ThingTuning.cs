@@ -11,7 +11,7 @@ namespace Husk.Items
     [CreateAssetMenu(menuName = "HUSK/Thing Tuning", fileName = "ThingTuning")]
     public class ThingTuning : ScriptableObject
     {
-        // The bag (owner, question 68: "a fixed number of spaces, about 12")
+        // The bag: a fixed number of spaces, about 12
         [Header("The bag (owner, question 68: \"a fixed number of spaces, about 12\")")]
         [Range(4, 30)] public int bagSpaces = 12;
 
@@ -49,7 +49,7 @@ namespace Husk.Items
         [Tooltip("How far outside the dense forest's edge those lie, in metres.")]
         [Min(1f)] public float denseForestEdgeOut = 6f;
 
-        // Walkie-talkies (owner, question 101: "Found items"; 0.22.0)
+        // Walkie-talkies (found items; 0.22.0)
         [Header("Walkie-talkies (owner, question 101: \"Found items\"; 0.22.0)")]
         [Tooltip("In the house, on a side table nothing else took.")]
         [Min(0)] public int walkieTalkiesInHouse = 1;
@@ -75,7 +75,7 @@ namespace Husk.Items
         [Min(0.1f)] public float inhalerSeconds = 1f;
         [Min(0.1f)] public float batterySeconds = 1.5f;
 
-        // The flashlight (question 69: far ahead, a narrow beam, on batteries)
+        // The flashlight: far ahead, a narrow beam, on batteries
         [Header("The flashlight (question 69: far ahead, a narrow beam, on batteries)")]
         [Tooltip("Seconds a fresh pair of batteries lasts with the flashlight on.")]
         [Min(10f)] public float flashlightSeconds = 300f;
@@ -108,7 +108,7 @@ namespace Husk.Items
         [Range(0f, 1f)] public float foundChargeLow = 0.25f;
         [Range(0f, 1f)] public float foundChargeHigh = 0.9f;
 
-        // Raggy's carbide lamp (owner, questions 60 and 62: its own fuel, both hands free)
+        // Raggy's carbide lamp: its own fuel, both hands free
         [Header("Raggy's carbide lamp (owner, questions 60 and 62: its own fuel, both hands free)")]
         [Min(0)] public int carbideInHouse = 1;
         [Min(0)] public int carbideOnFarm = 3;

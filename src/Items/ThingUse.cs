@@ -4,7 +4,7 @@ using Husk.World;
 
 namespace Husk.Items
 {
-    /// <summary>The plan for using what you hold, or why not (question 68)</summary>
+    /// <summary>The plan for using what you hold, or why not</summary>
     public struct UsePlan
     {
         public bool ok;
@@ -15,7 +15,7 @@ namespace Husk.Items
         public float stamina;
         /// <summary>The flashlight the batteries are put in, or -1</summary>
         public int flashlightSlot;
-        /// <summary>Carbide added to the lamp, 0 to 1 (owner, question 60: instead of batteries)</summary>
+        /// <summary>Carbide added to the lamp, 0 to 1 (instead of batteries)</summary>
         public float lampFuel;
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace Husk.Items
     }
 
     /// <summary>
-    /// Using a thing you hold (question 68): cigarettes and a bottle lift sanity, the kit
+    /// Using a thing you hold: cigarettes and a bottle lift sanity, the kit
     /// heals, food heals too, water and the inhaler build stamina back, loading the batteries
     /// fills the flashlight and carbide fills the lamp.
     /// </summary>
