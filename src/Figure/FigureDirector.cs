@@ -204,7 +204,7 @@ namespace Husk.Figure
                 // and doorways share indices.
                 doorways[i] = doors[i].transform.position + doors[i].transform.forward * 0.75f;
             }
-            brain = new FigureBrain(tuning, 8, new System.Random());
+            brain = new FigureBrain(tuning, GameInfo.TotalItems, new System.Random());
             voice = new FigureVoice(tuning.voice, new System.Random());
 
             CellarCracks.Build();
@@ -323,7 +323,7 @@ namespace Husk.Figure
             }
 
             // Within arm's reach, on roughly the same level.
-            bool vertical = Mathf.Abs(transform.position.y - player.position.y) < 1.2f;
+            bool vertical = Mathf.Abs(transform.position.y - player.position.y) < FigureTargetPicker.FloorGap;
             bool closeEnough = brain.Phase == FigurePhase.Approaching && !Flinching
                 && tuning.CanCatch(items) && sees && vertical
                 && Time.time >= noCatchUntil;
@@ -345,7 +345,7 @@ namespace Husk.Figure
                 bool strikes = brain.Phase != FigurePhase.Burned && brain.Phase != FigurePhase.Away
                     && !Flinching && sees && Time.time >= nextStrikeAt
                     && DistanceToPlayer <= tuning.strikeDistance
-                    && Mathf.Abs(transform.position.y - player.position.y) < 1.2f;
+                    && Mathf.Abs(transform.position.y - player.position.y) < FigureTargetPicker.FloorGap;
                 if (strikes) Hit(tuning.strikeDamage, items);
             }
 
@@ -854,7 +854,7 @@ namespace Husk.Figure
                     Vector3 offset = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
                     if (!NavMesh.SamplePosition(target + offset, out NavMeshHit floor, 0.5f, NavMesh.AllAreas)) continue;
                     // Not a floor above or below the player.
-                    if (Mathf.Abs(floor.position.y - target.y) > 1.2f) continue;
+                    if (Mathf.Abs(floor.position.y - target.y) > FigureTargetPicker.FloorGap) continue;
                     // Squared distances are compared here. best stays float.MaxValue until some
                     // probe passes both the height check and the line check, and the fallback
                     // below relies on that.

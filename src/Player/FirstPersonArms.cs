@@ -290,8 +290,7 @@ namespace Husk.Player
             // Casting 10 cm past the thing catches a wall just beyond it too.
             var limit = reach + 0.1f;
             // Every layer but 2, Unity's Ignore Raycast layer.
-            const int stuff = ~(1 << 2);
-            int n = Physics.SphereCastNonAlloc(eyes.position, 0.04f, along, hits, limit, stuff,
+            int n = Physics.SphereCastNonAlloc(eyes.position, 0.04f, along, hits, limit, Physics.DefaultRaycastLayers,
                                                QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {

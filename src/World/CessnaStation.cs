@@ -211,7 +211,7 @@ namespace Husk.World
                 // than four are found. Returns -1 when nothing in the bag can be fitted.
                 if (thing.kind == ThingKind.PlanePart && !Plane.HasPart(thing.sub)) return i;
                 // Seats are wanted until the cabin has four.
-                if (thing.kind == ThingKind.PlaneSeat && Plane.SeatsFound < 4) return i;
+                if (thing.kind == ThingKind.PlaneSeat && Plane.SeatsFound < PlaneRules.TotalSeats) return i;
             }
             return -1;
         }
@@ -316,7 +316,7 @@ namespace Husk.World
             PlaneRules plane = Plane;
             // ulong.MaxValue means nobody holds the repair. Any other id than ours means another
             // player has it.
-            if (plane.Repairer != ulong.MaxValue && plane.Repairer != Me) return;
+            if (plane.Repairer != PlaneRules.Nobody && plane.Repairer != Me) return;
 
             if (!repairing)
             {
@@ -481,7 +481,7 @@ namespace Husk.World
                 if ((model == null || !model.SetPartFitted(PlaneParts.PartId(part), on)) && on)
                     Lay(new BagThing(ThingKind.PlanePart, part, 1f), n++);
             }
-            for (int seat = 0; seat < 4; seat++)
+            for (int seat = 0; seat < PlaneRules.TotalSeats; seat++)
             {
                 // Seats are counted, not named: the first SeatsFound seats show as fitted.
                 bool found = seat < plane.SeatsFound;
@@ -538,7 +538,7 @@ namespace Husk.World
             float away = Vector3.Distance(player.transform.position, transform.position);
             // Within 40 units, the repair bar shows to everyone, even players who cannot act at
             // the plane.
-            if (plane.Repairer != ulong.MaxValue && away < 40f)
+            if (plane.Repairer != PlaneRules.Nobody && away < 40f)
             {
                 string who = plane.Repairer == Me
                     ? Texts.T("You are repairing the plane")
@@ -574,7 +574,7 @@ namespace Husk.World
 
             // The cabin always has four seats, matching the checks in NextToFit and ShowWhatIsOn.
             string progress = Texts.F("{0} of {1} parts    {2} of {3} seats",
-                plane.PartsFitted, plane.PartsNeeded, plane.SeatsFound, 4);
+                plane.PartsFitted, plane.PartsNeeded, plane.SeatsFound, PlaneRules.TotalSeats);
 
             UiStyle.ShadowedLabel(new Rect(0, Screen.height * 0.62f + 40 * k, Screen.width, 28 * k), progress,
                 UiStyle.Text(UiStyle.Face.Typed, 17, UiStyle.Muted, TextAnchor.MiddleCenter));
@@ -607,7 +607,7 @@ namespace Husk.World
             {
                 if (plane.ReadyToRepair)
                 {
-                    if (plane.Repairer != ulong.MaxValue && plane.Repairer != Me)
+                    if (plane.Repairer != PlaneRules.Nobody && plane.Repairer != Me)
                         return Texts.F("{0} is repairing it", NameOf(plane.Repairer));
                     return Texts.F("Hold {0}: repair the plane", KeyBindings.Key(GameKey.Interact));
                 }

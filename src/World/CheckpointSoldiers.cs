@@ -251,7 +251,7 @@ namespace Husk.World
                         {
                             // He faces the player for the length of the wave plus half a second. A
                             // man whose Wave returned false is not turned.
-                            man.FaceTowards(player, SoldierClips.Seconds("WaveBack") / SoldierReactions.WaveSpeed(reaction.heat) + 0.5f);
+                            man.FaceTowards(player, SoldierClips.Seconds(SoldierClips.WaveBack) / SoldierReactions.WaveSpeed(reaction.heat) + 0.5f);
                         }
                     }
 
@@ -259,7 +259,7 @@ namespace Husk.World
                 }
                 case SoldierDo.Aim:
                     // Each aim line restarts the nine seconds and makes its speaker the shooter.
-                    alert.aimUntil = now + 9f;
+                    alert.aimUntil = now + SoldierReactions.AimHoldSeconds;
                     alert.shooter = body;
                     foreach (SoldierBody man in alert.men)
                     {

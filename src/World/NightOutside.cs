@@ -39,8 +39,8 @@ namespace Husk.World
         /// are live. Unity keeps a global array's length from its first set.
         /// </summary>
         static readonly Vector4[] denseRects = new Vector4[4];
-        static readonly Vector4[] pocketA = new Vector4[4];
-        static readonly Vector4[] pocketB = new Vector4[4];
+        static readonly Vector4[] pocketA = new Vector4[MaxPockets];
+        static readonly Vector4[] pocketB = new Vector4[MaxPockets];
 
         /// <summary>
         /// Quality switches for the fog wisps and the clouds.

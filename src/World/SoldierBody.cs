@@ -19,14 +19,14 @@ namespace Husk.World
         /// <summary>
         /// Animator parameters.
         /// </summary>
-        static readonly int WaveHash = Animator.StringToHash("Wave");
+        static readonly int WaveHash = Animator.StringToHash(SoldierClips.WaveTrigger);
         /// <summary>
         /// These hashes must match the parameter names in SoldierClips and in the controller, or
         /// the calls set nothing.
         /// </summary>
-        static readonly int AimingHash = Animator.StringToHash("Aiming");
-        static readonly int ShootHash = Animator.StringToHash("Shoot");
-        static readonly int WaveSpeedHash = Animator.StringToHash("WaveSpeed");
+        static readonly int AimingHash = Animator.StringToHash(SoldierClips.AimingBool);
+        static readonly int ShootHash = Animator.StringToHash(SoldierClips.ShootTrigger);
+        static readonly int WaveSpeedHash = Animator.StringToHash(SoldierClips.WaveSpeed);
 
         [Tooltip("Which of the three men this is (soldier_a, soldier_b, soldier_c).")]
         public string id;
@@ -126,7 +126,7 @@ namespace Husk.World
             if (IsAiming) return false;
             // He is already waving: a second request while one is in
             // flight is not a second wave.
-            if (!InState("Guard")) return false;
+            if (!InState(SoldierClips.Guard)) return false;
             // Heat 0 plays at 0.85, heat 1 at 1.5 and heat 0.6 at 1.24.
             Animator.SetFloat(WaveSpeedHash, SoldierReactions.WaveSpeed(heat));
             Animator.ResetTrigger(WaveHash);
