@@ -323,9 +323,9 @@ namespace Husk.Figure
             }
 
             // Within arm's reach, on roughly the same level.
-            bool vertical = Mathf.Abs(transform.position.y - player.position.y) < FigureTargetPicker.FloorGap;
+            bool sameLevel = Mathf.Abs(transform.position.y - player.position.y) < FigureTargetPicker.FloorGap;
             bool closeEnough = brain.Phase == FigurePhase.Approaching && !Flinching
-                && tuning.CanCatch(items) && sees && vertical
+                && tuning.CanCatch(items) && sees && sameLevel
                 && Time.time >= noCatchUntil;
             if (closeEnough)
             {
@@ -867,9 +867,9 @@ namespace Husk.Figure
 
             // Nothing clear anywhere: the nearest floor spot, if there is one.
             if (best == float.MaxValue
-                && NavMesh.SamplePosition(target, out NavMeshHit froze, tuning.reachDistance, NavMesh.AllAreas))
+                && NavMesh.SamplePosition(target, out NavMeshHit nearestFloor, tuning.reachDistance, NavMesh.AllAreas))
             {
-                reachGoal = froze.position;
+                reachGoal = nearestFloor.position;
             }
 
             return reachGoal;
@@ -1020,7 +1020,7 @@ namespace Husk.Figure
             if (away.sqrMagnitude < 0.01f) away = -player.forward;
             away.Normalize();
 
-            float bestDistance = float.MinValue;
+            float bestScore = float.MinValue;
             bool found = false;
             foreach (float swing in new[] { 0f, 35f, -35f, 70f, -70f, 110f, -110f })
             {
@@ -1047,8 +1047,8 @@ namespace Husk.Figure
                     // example, 2 m gained, in sight, at a 70 degree swing scores 2 + 5 - 0.7 =
                     // 6.3.
                     float score = gained + (inSight ? 5f : 0f) - Mathf.Abs(swing) * 0.01f;
-                    if (score <= bestDistance) continue;
-                    bestDistance = score;
+                    if (score <= bestScore) continue;
+                    bestScore = score;
                     spot = candidate.position;
                     found = true;
                 }
@@ -1741,9 +1741,9 @@ namespace Husk.Figure
         private bool PlayerIsFacingMe()
         {
             if (eyes == null) return false;
-            Vector3 forward = transform.position + Vector3.up * 1.2f - eyes.position;
+            Vector3 toMe = transform.position + Vector3.up * 1.2f - eyes.position;
             // The same 0.3 dot and 1.2 m height as the host's spray check.
-            return Vector3.Dot(eyes.forward, forward.normalized) > 0.3f;
+            return Vector3.Dot(eyes.forward, toMe.normalized) > 0.3f;
         }
 
         /// <summary>True while nothing solid is between it and the player's eyes - furniture counts.</summary>

@@ -270,9 +270,9 @@ public class CatchEscape : MonoBehaviour
         if (pad == null) return false;
 
         // A device that is missing counts as time 0.
-        double device = Math.Max(Keyboard.current != null ? Keyboard.current.lastUpdateTime : 0, Mouse.current != null ? Mouse.current.lastUpdateTime : 0);
+        double keyboardOrMouseAt = Math.Max(Keyboard.current != null ? Keyboard.current.lastUpdateTime : 0, Mouse.current != null ? Mouse.current.lastUpdateTime : 0);
         // A tie goes to the keyboard.
-        return pad.lastUpdateTime > device;
+        return pad.lastUpdateTime > keyboardOrMouseAt;
     }
 }
 

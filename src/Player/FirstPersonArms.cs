@@ -142,10 +142,10 @@ namespace Husk.Player
             if (!root.gameObject.activeSelf) return;
 
             // The right hand holds the lighter whenever it is out.
-            bool dip = !lighter.Stowed && lighter.gameObject.activeInHierarchy && rightHand != null;
-            rightHand.gameObject.SetActive(dip);
-            rightForearm.gameObject.SetActive(dip);
-            if (dip)
+            bool lighterOut = !lighter.Stowed && lighter.gameObject.activeInHierarchy && rightHand != null;
+            rightHand.gameObject.SetActive(lighterOut);
+            rightForearm.gameObject.SetActive(lighterOut);
+            if (lighterOut)
             {
                 if (caseTurn != null) caseTurn.localRotation = Quaternion.Euler(0, 50, 0);
                 var t = lighter.transform;
@@ -201,14 +201,14 @@ namespace Husk.Player
 
             // After placing, because the offsets are read from the pieces' bounds where they now
             // stand.
-            LightFromFurtherAway();
+            LightFromFlame();
         }
 
         // They are lit from the flame: each piece is told its offset from the flame at the top of
         // the case and, while the lighter is lit, is filled with a share of the flame's colour.
         MaterialPropertyBlock block;
 
-        void LightFromFurtherAway()
+        void LightFromFlame()
         {
             if (block == null) block = new MaterialPropertyBlock();
             var flame = lighter.transform.TransformPoint(HeldPose.Flame);
@@ -243,9 +243,9 @@ namespace Husk.Player
             float bestYaw = 0;
             float bestDistance = float.MaxValue;
             // 24 steps of 15 degrees each; step 5 is 75 degrees.
-            for (int degrees = 0; degrees < 24; degrees++)
+            for (int step = 0; step < 24; step++)
             {
-                var yaw = degrees * 360 / 24f;
+                var yaw = step * 360 / 24f;
                 var tip = grip + (thing * Quaternion.Euler(0, yaw, 0) * spec.wrist);
                 var d = (tip - elbow).sqrMagnitude;
                 // Strict comparison keeps the lowest angle on a tie.

@@ -84,11 +84,11 @@ namespace Husk.Player
             float dt = Time.deltaTime;
 
             // Online his mood comes from his NetPlayer; offline nobody is near him.
-            NetPlayer netL = GameManager.Online ? GetComponent<NetPlayer>() : null;
+            NetPlayer net = GameManager.Online ? GetComponent<NetPlayer>() : null;
             LoganMood mood;
-            if (netL != null)
+            if (net != null)
             {
-                mood = netL.LoganMood;
+                mood = net.LoganMood;
             }
             else
             {
@@ -97,7 +97,7 @@ namespace Husk.Player
                 mood = localSolitude.Tick(dt, withinMetres, false, t);
             }
             // A player who is not up counts as together.
-            if (netL != null && netL.State != RunPlayerState.Up) mood = LoganMood.Together;
+            if (net != null && net.State != RunPlayerState.Up) mood = LoganMood.Together;
             Mood = mood;
 
             // The notice appears only on the frame his mood turns Isolated, and at most once until
@@ -121,7 +121,7 @@ namespace Husk.Player
             LastRate = rate;
 
             // Madness is the host's verdict. While mad his sanity is kept empty.
-            Mad = netL != null && netL.LoganInsane;
+            Mad = net != null && net.LoganInsane;
             if (Mad)
             {
                 LastRate = 0f;

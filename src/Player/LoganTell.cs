@@ -83,7 +83,7 @@ namespace Husk.Player
                 pitch[i] = 450 + (float)random.NextDouble() * 700;
             }
 
-            double phase = 0, lp = 0, r1 = 0, r2 = 0, smooth = 0;
+            double phase = 0, ring = 0, r1 = 0, r2 = 0, smooth = 0;
             float peak = 0;
 
             for (int s = 0; s < n; s++)
@@ -94,13 +94,13 @@ namespace Husk.Player
                 float f = pitch[0];
                 for (int i = 0; i < syllables; i++)
                 {
-                    // dt is the syllable's progress from 0 to 1. Jittered syllables may overlap:
+                    // progress runs from 0 to 1 over the syllable. Jittered syllables may overlap:
                     // the loudest envelope is kept and the later syllable's pitch wins.
-                    float dt = (t - start[i]) / (0.95f / syllables);
-                    if (dt < 0 || dt > 1) continue;
+                    float progress = (t - start[i]) / (0.95f / syllables);
+                    if (progress < 0 || progress > 1) continue;
                     // Reaches full level at one sixth of the syllable, then decays.
-                    float attack = Mathf.Min(1, dt * 6);
-                    env = Mathf.Max(env, attack * Mathf.Pow(1 - dt, 1.5f));
+                    float attack = Mathf.Min(1, progress * 6);
+                    env = Mathf.Max(env, attack * Mathf.Pow(1 - progress, 1.5f));
                     f = pitch[i];
                 }
 
@@ -109,10 +109,10 @@ namespace Husk.Player
                 phase += basePitch * wobble * drift / 44100f;
                 if (phase >= 1) phase -= 1;
                 // A half-sine over the first 40 % of each cycle and silence for the rest.
-                double rosso = phase < 0.4 ? Math.Sin(phase / 0.4 * Math.PI) : 0;
+                double pulse = phase < 0.4 ? Math.Sin(phase / 0.4 * Math.PI) : 0;
                 double noise = random.NextDouble() * 2 - 1;
 
-                double source = rosso * 0.9 + noise * 0.15;
+                double source = pulse * 0.9 + noise * 0.15;
                 smooth += (source - smooth) * 0.12;
 
                 // Two-pole resonator at the syllable's pitch.
@@ -122,9 +122,9 @@ namespace Husk.Player
                 // why the output is scaled by 0.02.
                 double res = source + 2 * rr * Math.Cos(w) * r1 - rr * rr * r2;
                 r2 = r1; r1 = res;
-                lp = res * 0.02;
+                ring = res * 0.02;
 
-                float value = (float)((smooth * 0.8 + lp) * env);
+                float value = (float)((smooth * 0.8 + ring) * env);
                 d[s] = value;
                 peak = Mathf.Max(peak, Mathf.Abs(value));
             }

@@ -48,12 +48,12 @@ namespace Husk.Player
         {
             until = UnityEngine.Time.time + seconds;
             enabled = true;
-            Animator sleeper = GetComponentInChildren<Animator>();
-            if (sleeper != null && sleeper.isHuman)
+            Animator animator = GetComponentInChildren<Animator>();
+            if (animator != null && animator.isHuman)
             {
-                head = sleeper.GetBoneTransform(HumanBodyBones.Head);
+                head = animator.GetBoneTransform(HumanBodyBones.Head);
                 // Falls back to the spine on rigs without a chest bone.
-                chest = sleeper.GetBoneTransform(HumanBodyBones.Chest) ?? sleeper.GetBoneTransform(HumanBodyBones.Spine);
+                chest = animator.GetBoneTransform(HumanBodyBones.Chest) ?? animator.GetBoneTransform(HumanBodyBones.Spine);
             }
 
             PlayerController body = GetComponent<PlayerController>();

@@ -485,10 +485,10 @@ namespace Husk.Player
             // standing at the landing. The controller's collider is switched off
             // so the checks don't find the player himself.
             float crouch = tuning.crouchHeight, stand = tuning.standHeight;
-            // The swept capsule starts 0.08 m above the crest. end stays level at that height, so
+            // The swept capsule starts 0.08 m above the crest. sweep stays level at that height, so
             // the sweep is purely horizontal.
             Vector3 foot = feet + Vector3.up * (top + 0.08f);
-            Vector3 end = new Vector3(landing.x, foot.y, landing.z) - foot;
+            Vector3 sweep = new Vector3(landing.x, foot.y, landing.z) - foot;
             // The collider is off only between here and the re-enable below, so the capsule tests
             // cannot find the player's own body. Nothing may return in between, or the controller
             // stays disabled.
@@ -498,8 +498,8 @@ namespace Husk.Player
                                                radius * 0.95f, ~0, QueryTriggerInteraction.Ignore)
                       && !Physics.CapsuleCast(foot + Vector3.up * radius,
                                               foot + Vector3.up * (crouch - radius),
-                                              radius * 0.95f, end.normalized,
-                                              end.magnitude,
+                                              radius * 0.95f, sweep.normalized,
+                                              sweep.magnitude,
                                               ~0, QueryTriggerInteraction.Ignore)
                       && !Physics.CheckCapsule(landing + Vector3.up * (radius + 0.06f),
                                                landing + Vector3.up * (stand - radius),
@@ -540,12 +540,12 @@ namespace Husk.Player
             Vector3 feet = transform.position;
             // A jump of more than two metres in one frame is a teleport, not
             // movement: it starts a fresh measurement and lands nothing.
-            bool slid = (feet - lastFeet).sqrMagnitude > 4f; lastFeet = feet;
+            bool teleported = (feet - lastFeet).sqrMagnitude > 4f; lastFeet = feet;
 
             if (!IsGrounded)
             {
                 // A new stretch, or a teleport, restarts the high point from here.
-                if (airborne <= 0f || slid) fallTop = feet.y;
+                if (airborne <= 0f || teleported) fallTop = feet.y;
                 fallTop = Mathf.Max(fallTop, feet.y);
 
                 airborne += Time.deltaTime;
@@ -554,7 +554,7 @@ namespace Husk.Player
             else
             {
                 // Stretches under 0.12 s, such as ground-check flicker on steps, report nothing.
-                if (airborne > 0.12f && !slid)
+                if (airborne > 0.12f && !teleported)
                 {
                     LastDrop = fallTop - feet.y;
                     // Landed fires only at 2.5 m/s or faster. FellFrom fires on any positive drop.
@@ -606,7 +606,7 @@ namespace Husk.Player
         /// </summary>
         private bool TryWalkOntoLadder(float push)
         {
-            Vector3 eye = transform.position;
+            Vector3 feet = transform.position;
             Vector3 look = transform.forward;
             look.y = 0f;
             if (look.sqrMagnitude < 0.0001f) return false;
@@ -620,10 +620,10 @@ namespace Husk.Player
                 if (target == lastLetGo && Time.time - letGoAt < 0.8f) continue;
 
                 // The feet must lie between 0.4 m below the ladder's foot and its top.
-                if (eye.y < target.Foot.y - 0.4f || eye.y > target.Top.y) continue;
+                if (feet.y < target.Foot.y - 0.4f || feet.y > target.Top.y) continue;
 
-                float at = LadderPath.Nearest(target.Foot, target.Top, eye);
-                if (LadderPath.TakesHoldWalking(at, LadderPath.Gap(target.Foot, target.Top, eye),
+                float at = LadderPath.Nearest(target.Foot, target.Top, feet);
+                if (LadderPath.TakesHoldWalking(at, LadderPath.Gap(target.Foot, target.Top, feet),
                         Vector3.Dot(look, target.Facing), push))
                 {
                     StartLadderOn(target, at);

@@ -192,7 +192,7 @@ namespace Husk.Player
             nearest = default;
             float solidAt = float.MaxValue;
             float interactableAt = float.MaxValue;
-            var what = default(RaycastHit);
+            var triggerHit = default(RaycastHit);
 
             int hits = Physics.RaycastNonAlloc(origin, direction, lineHits, distance, ~0,
                                                QueryTriggerInteraction.Collide);
@@ -215,7 +215,7 @@ namespace Husk.Player
                         hit.GetComponentInParent<IInteractable>() != null)
                     {
                         interactableAt = lineHits[i].distance;
-                        what = lineHits[i];
+                        triggerHit = lineHits[i];
                     }
 
                     continue;
@@ -235,7 +235,7 @@ namespace Husk.Player
                 solidAt - interactableAt <= TriggerGivesWayWithin &&
                 nearest.collider.GetComponentInParent<IInteractable>() != null))
             {
-                nearest = what;
+                nearest = triggerHit;
                 solidAt = interactableAt;
             }
 

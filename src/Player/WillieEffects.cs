@@ -111,18 +111,18 @@ namespace Husk.Player
             // to move.
             if (controller == null) { return; }
 
-            float ms = 1f;
+            float moveScale = 1f;
             if (slipLeft > 0f)
             {
                 // Full stop for the first two thirds of the slip, then speed ramps back to 1 over
                 // the last third. With slipSeconds 3, the player is held for 2 s; at slipLeft 0.5,
-                // ms = 1 - 0.5/0.99 ≈ 0.49. The 0.01 floor keeps a zero slipSeconds from dividing
+                // moveScale = 1 - 0.5/0.99 ≈ 0.49. The 0.01 floor keeps a zero slipSeconds from dividing
                 // by zero.
-                ms = Mathf.Clamp01(1f - slipLeft / Mathf.Max(0.01f, tuning.slipSeconds * 0.33f));
+                moveScale = Mathf.Clamp01(1f - slipLeft / Mathf.Max(0.01f, tuning.slipSeconds * 0.33f));
             }
             // Min, so standing in tacks never loosens a slip's hold.
-            if (Slowed) { ms = Mathf.Min(ms, tuning.tacksSlowShare); }
-            controller.MoveScale = ms;
+            if (Slowed) { moveScale = Mathf.Min(moveScale, tuning.tacksSlowShare); }
+            controller.MoveScale = moveScale;
 
             Vector3 off = Vector3.zero;
 

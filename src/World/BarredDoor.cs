@@ -96,9 +96,9 @@ namespace Husk.World
             var camera = Camera.main;
             // Only a camera above y = -1 gets 1400 for the sixth argument; with no main camera, or
             // a lower one, it gets 0.
-            bool louder = camera != null && camera.transform.position.y > -1f;
+            bool muffled = camera != null && camera.transform.position.y > -1f;
             OneShotAudio.Play(BarDropSound.Make("Bar Drop", 73), transform.position + Vector3.up,
-                1f, 1f, heardFrom, louder ? 1400f : 0f, 1f, SoundKind.Effects);
+                1f, 1f, heardFrom, muffled ? 1400f : 0f, 1f, SoundKind.Effects);
         }
 
         void DropTheBar()

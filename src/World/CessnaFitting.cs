@@ -80,16 +80,16 @@ namespace Husk.World
             Gather();
             // A part with only a Broken_ group returns false and its broken model is left as it
             // is.
-            if (!fits.TryGetValue(partId, out var worn)) return false;
+            if (!fits.TryGetValue(partId, out var fit)) return false;
 
-            worn.SetActive(fitted);
+            fit.SetActive(fitted);
             if (fitted)
             {
                 // Nested Fit_ groups are switched on here, but removing the part only hides the
                 // outer group, so they stay active inside it.
-                foreach (var child in worn.GetComponentsInChildren<Transform>(true))
+                foreach (var child in fit.GetComponentsInChildren<Transform>(true))
                 {
-                    if (child != worn.transform && child.name.StartsWith("Fit_")) child.gameObject.SetActive(true);
+                    if (child != fit.transform && child.name.StartsWith("Fit_")) child.gameObject.SetActive(true);
                 }
             }
             // The Broken_ group is optional; without one, only the fitted model changes.
@@ -109,7 +109,7 @@ namespace Husk.World
             Gather();
             // activeSelf is used, so a fitted part still counts while the whole aircraft is
             // inactive.
-            return fits.TryGetValue(partId, out var worn) && worn.activeSelf;
+            return fits.TryGetValue(partId, out var fit) && fit.activeSelf;
         }
 
         public bool IsSeatFitted(int seat)

@@ -264,7 +264,7 @@ namespace Husk.World
             if (plane == null) return false;
             // HuntStarted is read before fitting, so the hunt warning is shown only on the fit
             // that starts the hunt and never again.
-            bool worked = plane.HuntStarted;
+            bool huntWasOn = plane.HuntStarted;
 
             // Only parts and seats can be fitted; any other kind fits nothing and returns false.
             bool fitted = thing.kind == ThingKind.PlanePart
@@ -276,7 +276,7 @@ namespace Husk.World
                 GameManager.Instance.Say(Texts.F("{0} fitted {1}.", who, ThingNames.The(thing)) + " " + Progress(plane));
 
             // The first fit starts the hunt: say so once.
-            if (fitted && !worked && plane.HuntStarted)
+            if (fitted && !huntWasOn && plane.HuntStarted)
                 PlayerNotice.Show(HuntLine, 6f);
 
             return fitted;
@@ -555,8 +555,8 @@ namespace Husk.World
             if (!Active)
             {
                 // Seated still shows the prompt.
-                bool seated = Online && plane.IsAboard(Me);
-                if (!seated) return;
+                bool aboard = Online && plane.IsAboard(Me);
+                if (!aboard) return;
             }
 
             string prompt = Prompt();

@@ -164,13 +164,13 @@ namespace Husk.World
             }
 
             Transform wall = group.Find(WallName);
-            Vector3 across = wall.rotation * Vector3.forward;
-            Vector3 along = wall.rotation * Vector3.right;
+            Vector3 along = wall.rotation * Vector3.forward;
+            Vector3 across = wall.rotation * Vector3.right;
 
             // The road under the wall.
             Vector3 wanted = wall.position - Vector3.up * 0.7f;
 
-            foreach (SoldierPlan.Place place in SoldierPlan.PlacesFor(index, wanted, across, along))
+            foreach (SoldierPlan.Place place in SoldierPlan.PlacesFor(index, wanted, along, across))
             {
                 GameObject prefab = Resources.Load<GameObject>(ResourceFolder + "/" + place.id);
                 if (prefab == null)
@@ -189,7 +189,7 @@ namespace Husk.World
 
                 // A capsule check against everything solid: a man already there, another body,
                 // and the invisible wall all count.
-                if (!FindFreeSpot(place.position, wanted.y, across, along, out Vector3 feet))
+                if (!FindFreeSpot(place.position, wanted.y, along, across, out Vector3 feet))
                 {
                     Debug.LogWarning("[HUSK] No free spot for " + place.id + " at checkpoint " + index
                         + ": he is left out.");

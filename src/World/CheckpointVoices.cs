@@ -290,12 +290,12 @@ namespace Husk.World
                 // happen without one.
                 WarningShotsDue++;
                 AudioClip clip = SoundLibrary.Pick(library.warningShots);
-                Vector3? mouth = bodies != null ? bodies.ShotFired(index, player) : null;
+                Vector3? muzzle = bodies != null ? bodies.ShotFired(index, player) : null;
 
                 if (clip != null)
                 {
                     Subtitles.Caption("warning-shot",
-                        OneShotAudio.Play(clip, mouth ?? post.spot + Vector3.up * 0.5f, tuning.shotVolume,
+                        OneShotAudio.Play(clip, muzzle ?? post.spot + Vector3.up * 0.5f, tuning.shotVolume,
                             UnityEngine.Random.Range(0.97f, 1.03f),
                             160f, 0f, 1f, SoundKind.Effects), false, -1f);
                 }

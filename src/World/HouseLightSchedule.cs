@@ -146,13 +146,13 @@ namespace Husk.World
             // The number of whole slots. The tiny subtraction keeps an exact multiple from
             // counting one slot too many. Example: 1.0 s in 0.06 s slots gives 16, so slot 16
             // onward holds the new state.
-            int nOf = Mathf.FloorToInt(Mathf.Max(0f, length - 0.0001f) / slot);
+            int slotCount = Mathf.FloorToInt(Mathf.Max(0f, length - 0.0001f) / slot);
             bool lit;
             // Slot 0 shows the new state and slot 1 the old, so every change opens with a visible
             // blink.
             if (n == 0) lit = to;
             else if (n == 1) lit = !to;
-            else if (n >= nOf) lit = to;
+            else if (n >= slotCount) lit = to;
             else lit = Hash01(key, change, n) < (to ? 0.15f + 0.75f * f : 0.9f - 0.75f * f);
             // Lit slots vary from 0.45 to 1. The offset of 7919 gives brightness its own hash,
             // apart from the on/off hash.

@@ -249,10 +249,10 @@ namespace Husk.World
             // near wall or corner are passed over.
             float toWall = sides[5]; // the sixth of eight: not the corner's point-blank few
             // The ray points down, and 2.4 m is used when nothing is hit within 6 m.
-            float toCeiling = Physics.RaycastNonAlloc(at, Vector3.down, hits, 6f, ~0, QueryTriggerInteraction.Ignore) > 0
+            float toFloor = Physics.RaycastNonAlloc(at, Vector3.down, hits, 6f, ~0, QueryTriggerInteraction.Ignore) > 0
                 ? hits[0].distance : 2.4f;
             // Example: 4 m to the wall and 3 m down give 5 + 0.3 = 5.3, inside 3.5-8.
-            return Mathf.Clamp(Mathf.Sqrt(toWall * toWall + toCeiling * toCeiling) + 0.3f, limits.x, Mathf.Max(limits.x, limits.y));
+            return Mathf.Clamp(Mathf.Sqrt(toWall * toWall + toFloor * toFloor) + 0.3f, limits.x, Mathf.Max(limits.x, limits.y));
         }
 
         // every room's own schedule on one seed (the run's once it is known, a
@@ -281,17 +281,17 @@ namespace Husk.World
             foreach (var fitting in rooms)
             {
                 if (fitting.schedule == null || fitting.light == null) continue;
-                float x = fitting.schedule.Level(clock);
-                fitting.level = x;
+                float level = fitting.schedule.Level(clock);
+                fitting.level = level;
                 var at = fitting.light.transform.position - eye;
                 // Levels at or below 0.001 count as dark. The same floor means the light is
                 // between 1.6 m below and 3.2 m above the eye.
-                bool giveIt = x > 0.001f && at.y > SameFloorBelow && at.y < SameFloorAbove && at.sqrMagnitude <= near;
+                bool giveIt = level > 0.001f && at.y > SameFloorBelow && at.y < SameFloorAbove && at.sqrMagnitude <= near;
                 // enabled is written only when it changes.
                 if (fitting.light.enabled != giveIt) fitting.light.enabled = giveIt;
-                if (giveIt) { fitting.light.intensity = tuning.intensity * x; lit++; }
+                if (giveIt) { fitting.light.intensity = tuning.intensity * level; lit++; }
                 // The glass follows the level for every fitting, near or far, lit or not.
-                if (fitting.glass != null) fitting.glass.SetColor("_EmissionColor", tuning.colour * (tuning.glow * x));
+                if (fitting.glass != null) fitting.glass.SetColor("_EmissionColor", tuning.colour * (tuning.glow * level));
             }
             LitNow = lit;
         }

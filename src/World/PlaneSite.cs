@@ -119,14 +119,14 @@ namespace Husk.World
                 // The bounds start empty at the pivot and are replaced by the first renderer's
                 // bounds, so the pivot is not forced inside. With no renderers the spot is
                 // measured from the pivot.
-                Bounds wing = new Bounds(body.transform.position, Vector3.zero); bool first = false;
+                Bounds bodyBounds = new Bounds(body.transform.position, Vector3.zero); bool first = false;
                 foreach (Renderer r in body.GetComponentsInChildren<Renderer>(true))
-                { if (!first) { wing = r.bounds; first = true; } else wing.Encapsulate(r.bounds); }
+                { if (!first) { bodyBounds = r.bounds; first = true; } else bodyBounds.Encapsulate(r.bounds); }
                 // The spot is 1.6 m to the body's left of its bounds centre, at the pivot's
                 // height, facing back at the plane.
-                Vector3 step = -body.transform.right;
-                at = new Vector3(wing.center.x, body.transform.position.y, wing.center.z) + step * 1.6f;
-                rotation = Quaternion.LookRotation(-step, Vector3.up);
+                Vector3 left = -body.transform.right;
+                at = new Vector3(bodyBounds.center.x, body.transform.position.y, bodyBounds.center.z) + left * 1.6f;
+                rotation = Quaternion.LookRotation(-left, Vector3.up);
             }
             GameObject go = new GameObject("Cessna work spot");
             go.transform.SetPositionAndRotation(at, rotation);
@@ -160,8 +160,8 @@ namespace Husk.World
             Dictionary<string, List<ZoneMarker>> partMarkers = Group(this.partMarkers, m => m.id);
             Dictionary<string, List<ZoneMarker>> seatMarkers = Group(this.seatMarkers, SeatZoneOf);
             Dictionary<string, int> counts = new Dictionary<string, int>();
-            foreach (KeyValuePair<string, List<ZoneMarker>> word in partMarkers) counts[PartPrefix + word.Key] = word.Value.Count;
-            foreach (KeyValuePair<string, List<ZoneMarker>> word in seatMarkers) counts[SeatPrefix + word.Key] = word.Value.Count;
+            foreach (KeyValuePair<string, List<ZoneMarker>> group in partMarkers) counts[PartPrefix + group.Key] = group.Value.Count;
+            foreach (KeyValuePair<string, List<ZoneMarker>> group in seatMarkers) counts[SeatPrefix + group.Key] = group.Value.Count;
             // Each key maps to an index into that key's group, which Group sorts the same way on
             // every client. Every id in Ids has a group, because both come from the same markers.
             Dictionary<string, int> picked = PlaneSpotPicker.Pick(seed, counts);
@@ -221,8 +221,8 @@ namespace Husk.World
             Dictionary<string, List<ZoneMarker>> groups = new Dictionary<string, List<ZoneMarker>>();
             foreach (ZoneMarker m in markers)
             {
-                string word = key(m);
-                if (!groups.TryGetValue(word, out List<ZoneMarker> list)) groups[word] = list = new List<ZoneMarker>();
+                string groupKey = key(m);
+                if (!groups.TryGetValue(groupKey, out List<ZoneMarker> list)) groups[groupKey] = list = new List<ZoneMarker>();
                 list.Add(m);
             }
             foreach (List<ZoneMarker> list in groups.Values)

@@ -139,13 +139,13 @@ namespace Husk.World
             bool wasOnGround = NavMesh.SamplePosition(wish, out var here, 0.4f, NavMesh.AllAreas);
             // Rings step out by one body radius. Ring 0 is the wish itself, ring 0.35 has 8 points
             // and ring 2.1 has 15.
-            for (float rings = 0f; rings <= search; rings += Radius)
+            for (float ringRadius = 0f; ringRadius <= search; ringRadius += Radius)
             {
-                float count = rings < 0.01f ? 1 : Mathf.Max(8, Mathf.CeilToInt(rings * 7f));
+                float count = ringRadius < 0.01f ? 1 : Mathf.Max(8, Mathf.CeilToInt(ringRadius * 7f));
                 for (int i = 0; i < (int)count; i++)
                 {
                     float angle = i / count * Mathf.PI * 2f;
-                    var q = wish + new Vector3(Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * rings;
+                    var q = wish + new Vector3(Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * ringRadius;
                     if (!NavMesh.SamplePosition(q, out var hit, EdgeClear, NavMesh.AllAreas)) continue;
                     // The horizontal place is kept and the height is taken from the walkable
                     // ground.

@@ -126,8 +126,8 @@ namespace Husk.World
         {
             System.Random rnd = new System.Random(layer.seed * 7919 + 13);
             float spacing = Mathf.Max(0.3f, layer.spacing);
-            float nx = layer.seed * 31.7f;
-            float nz = layer.seed * 17.3f;
+            float noiseOffsetX = layer.seed * 31.7f;
+            float noiseOffsetZ = layer.seed * 17.3f;
             foreach (Rect area in layer.areas)
             {
                 for (float z = area.yMin + spacing * 0.5f; z < area.yMax; z += spacing)
@@ -143,7 +143,7 @@ namespace Husk.World
                             continue;
                         }
                         if (layer.noiseCut > 0f && layer.noiseScale > 0.1f &&
-                            Mathf.PerlinNoise(px / layer.noiseScale + nx, pz / layer.noiseScale + nz) < layer.noiseCut)
+                            Mathf.PerlinNoise(px / layer.noiseScale + noiseOffsetX, pz / layer.noiseScale + noiseOffsetZ) < layer.noiseCut)
                         {
                             continue;
                         }
