@@ -1213,7 +1213,7 @@ namespace Husk.Figure
             // Returns null where there is no sample for the surface, hence the procedural
             // fallback.
             AudioClip step = CreatureSteps.Pick(
-                "Figure", transform.position, false, out SurfaceType surface);
+                "Figure", transform.position, false, out _);
             if (step != null) return step;
             return steps[Random.Range(0, steps.Length)];
         }

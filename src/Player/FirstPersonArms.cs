@@ -392,8 +392,7 @@ namespace Husk.Player
                 }
 
             // And they are lit the way the rest of the body is.
-            var bl = copy.AddComponent<BodyLighting>();
-            bl.probeHeight = 0.25f;
+            copy.AddComponent<BodyLighting>().probeHeight = 0.25f;
         }
 
         string CharacterId()

@@ -194,7 +194,7 @@ namespace Husk.World
             unchecked
             {
                 uint u = (uint)((h ^ ((uint)h >> 16)) * 0x7FEB352D);
-                uint v = (uint)((u ^ (u >> 15)) * (uint)-2073254261);
+                uint v = (u ^ (u >> 15)) * (uint)-2073254261;
                 // The low 24 bits over 2^24 fit a float exactly, giving [0, 1).
                 return (float)((v ^ (v >> 16)) & 0xFFFFFF) / (1 << 24);
             }
