@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Husk.Figure
 {
     /// <summary>
-    /// Where the thing is and what it does about it (FAI-22). Pure logic: no scene, no timers from
+    /// Where the thing is and what it does about it. Pure logic: no scene, no timers from
     /// Unity, so the playtest balance can be reworked without touching it.
     /// </summary>
     public class FigureBrain
@@ -50,7 +50,7 @@ namespace Husk.Figure
                 case FigurePhase.Approaching:
                     // Any tick with a route resets this. Only more than 5 seconds in a row without
                     // one sends it away.
-                    noRoute = canReachPlayer ? 0f : noRoute + dt; // FAI-40
+                    noRoute = canReachPlayer ? 0f : noRoute + dt;
                     if (noRoute > 5f) { GoAway(items); break; }
 
                     if (tuning.CanCatch(items))
@@ -104,38 +104,38 @@ namespace Husk.Figure
                     if (fleeing > 20f) hiding = true; // it has reached its shelter somewhere
                     if (Hunt.IsOn) timer = Math.Min(timer, tuning.huntBurnedAwaySeconds);
                     // The burned countdown stays frozen until it is hiding.
-                    if (hiding) timer -= dt;           // FAI-60
+                    if (hiding) timer -= dt;
                     if (timer <= 0f) StartApproach();
                     break;
             }
         }
 
-        /// <summary>FAI-22 fire: the flame has found it. Opens the burned re-appear window; never while
+        /// <summary>Fire: the flame has found it. Opens the burned re-appear window; never while
         /// Dormant.</summary>
         public void Burn()
         {
             if (Phase == FigurePhase.Dormant) return;
             Phase = FigurePhase.Burned;
-            timer = Hunt.IsOn ? tuning.huntBurnedAwaySeconds : tuning.burnedAwaySeconds; // FAI-71 hunt
-            hiding = false; // the flame chases it from its shelter too (FAI-60 lit burn)
+            timer = Hunt.IsOn ? tuning.huntBurnedAwaySeconds : tuning.burnedAwaySeconds; // hunt
+            hiding = false; // the flame chases it from its shelter too (lit burn)
             fleeing = 0f;
         }
 
-        /// <summary>FAI-60: the hider has completed its run to the shelter. Only while hiding does the burned
+        /// <summary>The hider has completed its run to the shelter. Only while hiding does the burned
         /// countdown run. No effect outside the Burned phase.</summary>
         public void ReachedHidingPlace()
         {
             if (Phase == FigurePhase.Burned) hiding = true;
         }
 
-        /// <summary>FAI-56: send it away, onto the Away clock, rather than into an approach. No effect while
+        /// <summary>Send it away, onto the Away clock, rather than into an approach. No effect while
         /// it is Dormant.</summary>
         public void Leave(int items)
         {
             if (Phase != FigurePhase.Dormant) GoAway(items);
         }
 
-        /// <summary>FAI-58: ask it back soon by cutting the Away clock down to <see cref="SummonedAwaySeconds"/>.
+        /// <summary>Ask it back soon by cutting the Away clock down to <see cref="SummonedAwaySeconds"/>.
         /// Returns whether the clock was cut; no effect outside the Away phase or when it is due sooner anyway.</summary>
         public bool Summon()
         {

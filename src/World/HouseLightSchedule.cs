@@ -6,7 +6,7 @@ namespace Husk.World
     /// <summary>
     /// The house's ceiling lights: each room's own ceiling light comes and
     /// goes, on its own, for tens of seconds to a minute each, with a short
-    /// flicker at each change. (Owner's call, track 26: on 30-60 s, off
+    /// flicker at each change. (Owner's call: on 30-60 s, off
     /// 15-30 s, a textured short flicker to each change.)
     ///
     /// What is random is each light's own stretch: the length of each state
@@ -17,7 +17,7 @@ namespace Husk.World
     public sealed class HouseLightSchedule
     {
         /// <summary>The numbers the schedule is drawn from, so a tuning asset can
-        /// move them. Defaults are the owner's own pick (track 26).</summary>
+        /// move them. Defaults are the owner's own pick.</summary>
         public struct Numbers
         {
             /// <summary>

@@ -8,7 +8,7 @@ namespace Husk.World
     /// is missing: HouseLights reads it when it builds).
     ///
     /// Each room's own light comes and goes, on its own, tens of seconds to a
-    /// minute each way, each change with a bit of flicker (track 26). Owner's
+    /// minute each way, each change with a bit of flicker. Owner's
     /// picks are the defaults: on 30-60 s, off 15-30 s, both on per-room
     /// schedules so never two lights answer the same clock.
     /// </summary>

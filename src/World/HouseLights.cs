@@ -9,7 +9,7 @@ namespace Husk.World
     /// <summary>
     /// The ceiling lights: each room's own ceiling light comes and goes, on its
     /// own, tens of seconds each way, with a little flicker at every change
-    /// (track 26, owner's picks).
+    /// (owner's picks).
     ///
     /// The fittings are found by name in the house ("Room: Ceiling Light");
     /// each gets a real light under it and its own copy of the glass material,
