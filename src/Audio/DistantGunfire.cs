@@ -64,7 +64,7 @@ namespace Husk.Audio
         public void StartRun()
         {
             // With no asset, a default-valued tuning is used.
-            tuning = Resources.Load<GunfireTuning>("GunfireTuning");
+            tuning = Resources.Load<GunfireTuning>(GunfireTuning.ResourcePath);
             if (tuning == null) tuning = ScriptableObject.CreateInstance<GunfireTuning>();
 
             var director = FindAnyObjectByType<AmbienceDirector>();
@@ -131,7 +131,7 @@ namespace Husk.Audio
             voices.TryGetPost(random.Next(voices.PostCount), out Vector3 anchor, out Vector3 facing);
             source = GunfirePlan.PickSource(anchor, facing, tuning, random);
             // Clear of the barrage bit.
-            seed = random.Next() & ~0x40000000;
+            seed = random.Next() & ~GunfirePlan.BarrageBit;
             return true;
         }
 

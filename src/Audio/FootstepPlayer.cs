@@ -168,7 +168,7 @@ namespace Husk.Audio
                 stepClips[f] = new AudioClip[3];
                 SurfaceType type = (SurfaceType)f;
                 // Floors without a sound of their own use the one they sound like.
-                while ((int)type > 3) type = SurfaceRules.Fallback(type);
+                while (type > SurfaceType.Dirt) type = SurfaceRules.Fallback(type);
                 for (int variation = 0; variation < 3; variation++)
                 {
                     // One seed per floor and variation, never 0. For example, floor 2, variation 1

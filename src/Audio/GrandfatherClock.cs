@@ -123,7 +123,7 @@ namespace Husk.Audio
                 source.volume = 0f;
                 muffle = o.AddComponent<AudioLowPassFilter>();
                 // 22000 Hz leaves the sound unmuffled until walls are counted.
-                muffle.cutoffFrequency = 22000f;
+                muffle.cutoffFrequency = SoundReach.Clear;
             }
             source.clip = clip;
             var bounds = BoundsOf(clock);
@@ -152,7 +152,7 @@ namespace Husk.Audio
             return bounds;
         }
 
-        private float cutoff = 22000f;
+        private float cutoff = SoundReach.Clear;
 
         private void Update()
         {

@@ -40,16 +40,16 @@ namespace Husk.Audio
             {
                 case PlaceKind.Drawer:
                     // Opening plays a little higher than closing.
-                    OneShotAudio.Play(slide, at, 0.32f, pitch * (opening ? 1.05f : 0.95f), 9f, 0f, 1f, SoundKind.Effects);
-                    if (!opening) OneShotAudio.Play(knock, at, 0.28f, pitch, 9f, 0f, 1f, SoundKind.Effects);
+                    OneShotAudio.Play(slide, at, 0.32f, pitch * (opening ? 1.05f : 0.95f), Reach, 0f, 1f, SoundKind.Effects);
+                    if (!opening) OneShotAudio.Play(knock, at, 0.28f, pitch, Reach, 0f, 1f, SoundKind.Effects);
                     break;
                 case PlaceKind.Chest:
-                    OneShotAudio.Play(creak, at, 0.16f, pitch * 0.8f, 9f, 0f, 1f, SoundKind.Effects);
-                    if (!opening) OneShotAudio.Play(bump, at, 0.35f, pitch, 9f, 0f, 1f, SoundKind.Effects);
+                    OneShotAudio.Play(creak, at, 0.16f, pitch * 0.8f, Reach, 0f, 1f, SoundKind.Effects);
+                    if (!opening) OneShotAudio.Play(bump, at, 0.35f, pitch, Reach, 0f, 1f, SoundKind.Effects);
                     break;
                 default:
-                    OneShotAudio.Play(creak, at, 0.18f, pitch, 9f, 0f, 1f, SoundKind.Effects);
-                    if (!opening) OneShotAudio.Play(click, at, 0.3f, pitch, 9f, 0f, 1f, SoundKind.Effects);
+                    OneShotAudio.Play(creak, at, 0.18f, pitch, Reach, 0f, 1f, SoundKind.Effects);
+                    if (!opening) OneShotAudio.Play(click, at, 0.3f, pitch, Reach, 0f, 1f, SoundKind.Effects);
                     break;
             }
         }
@@ -74,7 +74,7 @@ namespace Husk.Audio
             // Chest lids play lower, at 0.82 of the pitch.
             float lidPitch = kind == PlaceKind.Chest ? 0.82f : 1f;
             float volume = kind == PlaceKind.Drawer ? 0.38f : 0.33f;
-            LastSource = SwingSound.Fit(OneShotAudio.Play(clip, at, volume, pitch * lidPitch * (opening ? 1.03f : 0.96f), 9f, 0f, 1f, SoundKind.Effects), swingSeconds);
+            LastSource = SwingSound.Fit(OneShotAudio.Play(clip, at, volume, pitch * lidPitch * (opening ? 1.03f : 0.96f), Reach, 0f, 1f, SoundKind.Effects), swingSeconds);
             return true;
         }
 

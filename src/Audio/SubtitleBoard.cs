@@ -44,7 +44,7 @@ namespace Husk.Audio
             // New rows go on the end, so index 0 is always the oldest; past three rows the oldest
             // go first.
             entries.Add(new Entry { key = key, who = who, text = text, caption = caption, until = now + seconds, since = now });
-            while (entries.Count > 3) entries.RemoveAt(0);
+            while (entries.Count > SubtitleRules.MaxLines) entries.RemoveAt(0);
         }
 
         public void Remove(string key) => entries.RemoveAll(e => e.key == key);

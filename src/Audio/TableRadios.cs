@@ -285,7 +285,7 @@ namespace Husk.Audio
             public AudioLowPassFilter voiceMuffle, hissMuffle;
             public int walls;
             public float gain;
-            public float cutoff = 22000f;
+            public float cutoff = SoundReach.Clear;
             public float nextWallCheck;
         }
     }

@@ -215,7 +215,7 @@ namespace Husk.Audio
         {
             var rng = new System.Random(seed);
             // 88200 samples is two seconds at Rate.
-            int n = 88200;
+            int n = 2 * Rate;
             var data = new float[n];
             var body = new Resonator(420f, 1.2f);
             var rattle = new Resonator(900f, 1.5f);

@@ -35,7 +35,7 @@ namespace Husk.Cards
             foreach (TableView.HandView h in s.Hands)
             {
                 // A hand that split is a pair, not a deal.
-                if (!h.FromSplit && h.Cards.Count == 2 && h.Cards[0] != 254 && h.Total == 21)
+                if (!h.FromSplit && h.Cards.Count == 2 && h.Cards[0] != Card.Hidden && h.Total == 21)
                     f.dealtBlackjack = true;
                 if (h.Doubled && h.Result == HandResult.Win)
                     f.wonDoubled = true;
@@ -207,7 +207,7 @@ namespace Husk.Cards
         /// <summary>Only pairs of equal rank, only while the purse can cover it.</summary>
         public static bool CanSplit(System.Collections.Generic.IReadOnlyList<byte> hand, bool alreadySplit,
             int balance, int bet) =>
-            !alreadySplit && hand.Count == 2 && hand[0] < 52 && hand[1] < 52
+            !alreadySplit && hand.Count == 2 && hand[0] < Card.InADeck && hand[1] < Card.InADeck
                 && Card.Rank(hand[0]) == Card.Rank(hand[1]) && balance >= bet;
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace Husk.Cards
         public Material cardMaterial;
         [Tooltip("A lit material for the chips (each stack gets its colour).")]
         public Material chipMaterial;
-        public CardChair[] chairs = new CardChair[4];
+        public CardChair[] chairs = new CardChair[BlackjackTable.Seats];
 
         BlackjackTuning tuning;
         BlackjackTable local;                 // single-player only
@@ -181,7 +181,7 @@ namespace Husk.Cards
 
         public void AskToSit(int seat)
         {
-            if (WhyNotSit(seat) != null || seat < 0 || seat >= 4) return;
+            if (WhyNotSit(seat) != null || seat < 0 || seat >= BlackjackTable.Seats) return;
             // Blocks the press that stood the player up from sitting them straight back down.
             if (Time.time - lastStoodUpAt < 0.4f) return;
             int bank = BlackjackMoney.Balance;
@@ -489,7 +489,7 @@ namespace Husk.Cards
                 float k = t * t * (3f - 2f * t);                  // ease in and out
                 // The arc peaks 3 cm above the straight path at the halfway point, where sin(π/2)
                 // = 1.
-                var p = Vector3.Lerp(shoe.position, to, k) + Vector3.up * Mathf.Sin(k * 3.1415927f) * 0.03f;
+                var p = Vector3.Lerp(shoe.position, to, k) + Vector3.up * Mathf.Sin(k * Mathf.PI) * 0.03f;
                 tr.SetPositionAndRotation(p, Quaternion.Slerp(shoe.rotation, rotTo, k));
                 if (t >= 1f) sliding.RemoveAt(i);
             }

@@ -26,7 +26,7 @@ namespace Husk.Cards
             // The same seed gives the same sequence of shuffles.
             random = new Random(seed);
             for (int d = 0; d < Decks; d++)
-                for (int c = 0; c < 52; c++) cards.Add((byte)c);
+                for (int c = 0; c < Card.InADeck; c++) cards.Add((byte)c);
             Shuffle();
         }
 

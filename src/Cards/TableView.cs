@@ -18,7 +18,7 @@ namespace Husk.Cards
         /// Holds 254 in place of the hole card while HoleHidden is set.
         /// </summary>
         public readonly List<byte> Dealer = new List<byte>();
-        public readonly SeatView[] Seats = new SeatView[4];
+        public readonly SeatView[] Seats = new SeatView[BlackjackTable.Seats];
 
         // Dealer hand: only their upcard is visible until the reveal.
         public bool HoleHidden;
@@ -77,7 +77,7 @@ namespace Husk.Cards
                 // While the hole card is hidden, the dealer's second card (index 1) is written as
                 // 254, so no reader ever receives its value.
                 WriteCards(w, t.Dealer, t.HoleHidden ? 1 : -1);
-                for (int s = 0; s < 4; s++)
+                for (int s = 0; s < BlackjackTable.Seats; s++)
                 {
                     var seat = t.SeatAt(s);
                     w.Write(seat.Taken);
@@ -112,20 +112,20 @@ namespace Husk.Cards
         {
             // Capped at 11 to match the reader's limit. Any cards past the eleventh are dropped
             // rather than making the whole message unreadable.
-            int n = System.Math.Min(cards.Count, 11);
+            int n = System.Math.Min(cards.Count, BlackjackTable.MostCards);
             w.Write((byte)n);
-            for (int i = 0; i < n; i++) w.Write(i == hide ? (byte)254 : cards[i]);
+            for (int i = 0; i < n; i++) w.Write(i == hide ? Card.Hidden : cards[i]);
         }
 
         static bool ReadCards(BinaryReader r, List<byte> into)
         {
             int n = r.ReadByte();
-            if (n > 11) return false;
+            if (n > BlackjackTable.MostCards) return false;
             for (int i = 0; i < n; i++)
             {
                 byte c = r.ReadByte();
                 // A card is 0..51, or 254 for the hidden hole card.
-                if (c >= 52 && c != 254) return false;
+                if (c >= Card.InADeck && c != Card.Hidden) return false;
                 into.Add(c);
             }
             return true;
@@ -159,8 +159,8 @@ namespace Husk.Cards
                     if (!ReadCards(r, v.Dealer)) return null;
                     // The seat range is only checked after the dealer cards are read. A bad seat
                     // still rejects the whole message.
-                    if (v.ActiveSeat < -1 || v.ActiveSeat >= 4) return null;
-                    for (int s = 0; s < 4; s++)
+                    if (v.ActiveSeat < -1 || v.ActiveSeat >= BlackjackTable.Seats) return null;
+                    for (int s = 0; s < BlackjackTable.Seats; s++)
                     {
                         var seat = v.Seats[s];
                         seat.Taken = r.ReadBoolean();

@@ -744,7 +744,7 @@ namespace Husk.Growth
             if (itemsFound < tuning.itemsBeforeItGrows) return;
             // Collecting an item below itemsBeforeItGrows owes nothing. From the 8th item on,
             // seedsOnLastPage seeds are owed instead of one.
-            seedsOwed += itemsFound >= 8 ? tuning.seedsOnLastPage : 1;
+            seedsOwed += itemsFound >= GameInfo.TotalItems ? tuning.seedsOnLastPage : 1;
         }
 
         void OnSprouted(int cell)

@@ -190,7 +190,7 @@ namespace Husk.Growth
             var bounds = stalkBounds;
             // 1600 is DrawWithin squared (40 × 40). SqrDistance is 0 inside the box, so a camera
             // standing among the stalks always draws them.
-            if (!anyStalk || (eyes != null && bounds.SqrDistance(eyesAt) > 1600f))
+            if (!anyStalk || (eyes != null && bounds.SqrDistance(eyesAt) > DrawWithin * DrawWithin))
             {
                 StalksDrawn = 0;
                 return;
