@@ -74,9 +74,9 @@ namespace Husk.Audio
 
         AudioSource Loop(string name)
         {
-            var source = new GameObject(name);
-            source.transform.SetParent(transform, false);
-            var audio = source.AddComponent<AudioSource>();
+            var host = new GameObject(name);
+            host.transform.SetParent(transform, false);
+            var audio = host.AddComponent<AudioSource>();
             SoundMix.Tag(audio, SoundKind.Ambience);
             audio.loop = true;
             audio.playOnAwake = false;
@@ -167,14 +167,14 @@ namespace Husk.Audio
                 else windSwapAt = Time.time + 1f;
             }
             // Fade the outgoing wind to silence but let its last word finish.
-            var fadeEveryone = Time.deltaTime * 0.12f;
+            var windFadeStep = Time.deltaTime * 0.12f;
             float zoneWind = (zones != null ? zones.WindShare : 1f);
             // Below half master the step is 1, so the wind snaps to its target. Otherwise it moves
             // 0.12 per second, e.g. 0.22 takes about 1.8 s.
             windA.volume = Mathf.MoveTowards(windA.volume, (windOnA ? windVolume * zoneWind : 0f) * master,
-                                             master < 0.5f ? 1f : fadeEveryone);
+                                             master < 0.5f ? 1f : windFadeStep);
             windB.volume = Mathf.MoveTowards(windB.volume, (windOnA ? 0f : windVolume * zoneWind) * master,
-                                             master < 0.5f ? 1f : fadeEveryone);
+                                             master < 0.5f ? 1f : windFadeStep);
             var outgoing = windOnA ? windB : windA;
             // The outgoing source is stopped only once it has faded to silence.
             if (outgoing.isPlaying && outgoing.volume <= 0.0001f) outgoing.Stop();

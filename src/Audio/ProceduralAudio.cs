@@ -233,8 +233,8 @@ namespace Husk.Audio
             float[] data = new float[count];
             System.Random random = new System.Random(seed);
             float low = 0f;
-            float number = 0f;
-            float direction = 1f;
+            float clickLevel = 0f;
+            float clickSign = 1f;
             for (int i = 0; i < count; i++)
             {
                 float t = i / (float)Rate;
@@ -245,10 +245,10 @@ namespace Husk.Audio
                 float carrier = Mathf.Sin(2f * Mathf.PI * 60f * t) * 0.06f;
                 // The odd click, with a random sign.
                 if (random.NextDouble() < 0.0004)
-                { number = 1f; direction = random.NextDouble() < 0.5 ? -1f : 1f; }
+                { clickLevel = 1f; clickSign = random.NextDouble() < 0.5 ? -1f : 1f; }
                 // Halves in about 46 samples, around 1 ms. Clicks start about 17.6 times a second.
-                number *= 0.985f;
-                data[i] = Mathf.Clamp(low * 0.55f * swell + carrier + direction * number * 0.45f * (float)random.NextDouble(), -1f, 1f);
+                clickLevel *= 0.985f;
+                data[i] = Mathf.Clamp(low * 0.55f * swell + carrier + clickSign * clickLevel * 0.45f * (float)random.NextDouble(), -1f, 1f);
             }
             // The noise itself doesn't line up at the loop point, so the end is blended toward the
             // start.

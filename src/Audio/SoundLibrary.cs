@@ -145,7 +145,7 @@ namespace Husk.Audio
         /// The shape of the dub lists that dubIndex was built from, compared in DubOf to decide
         /// whether to rebuild.
         /// </summary>
-        private int dubIndexOf = -1;
+        private int dubIndexShape = -1;
 
         [Header("V's dog")]
         [Tooltip("V's dog's short, cute barks (Audio/DogBarks; CC0, see ASSETS.md). For when V pets him.")]
@@ -174,9 +174,9 @@ namespace Husk.Audio
             int shape = 0;
             foreach (Dub dub in dubs)
                 shape = shape * 31 + (dub == null || dub.clips == null ? 0 : dub.clips.Length + 1);
-            if (dubIndex == null || dubIndexOf != shape)
+            if (dubIndex == null || dubIndexShape != shape)
             {
-                dubIndexOf = shape;
+                dubIndexShape = shape;
                 dubIndex = new Dictionary<string, Dictionary<string, AudioClip>>();
                 foreach (Dub dub in dubs)
                 {

@@ -203,9 +203,9 @@ namespace Husk.Audio
                 if (showing[key].HasValue && loudness <= showing[key].Value.loudness) continue;
                 showing[key] = (line.who, part.text, loudness);
             }
-            foreach (var key in showing)
-                if (key.Value.HasValue) board.Post(key.Key, key.Value.Value.who, key.Value.Value.text, false, now, 0.6f);
-                else board.Remove(key.Key);
+            foreach (var entry in showing)
+                if (entry.Value.HasValue) board.Post(entry.Key, entry.Value.Value.who, entry.Value.Value.text, false, now, 0.6f);
+                else board.Remove(entry.Key);
             // Expires after posting, so rows refreshed this frame survive.
             board.Expire(now);
         }

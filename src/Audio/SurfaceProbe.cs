@@ -15,7 +15,7 @@ namespace Husk.Audio
         /// Keyed by collider instance id, and cleared on every scene load. The marker is looked for
         /// once, so one added after a collider's first footfall isn't seen until the next reset.
         /// </summary>
-        private static readonly Dictionary<int, (bool known, SurfaceType surface, string name, SurfaceMarker marker)> byCollider = new Dictionary<int, (bool, SurfaceType, string, SurfaceMarker)>();
+        private static readonly Dictionary<int, (bool known, SurfaceType surface, string reason, SurfaceMarker marker)> byCollider = new Dictionary<int, (bool, SurfaceType, string, SurfaceMarker)>();
         private static CornField[] cornFields;
 
         /// <summary>Forget every scene's answers: a material's name, or which field keeps clear of what where, is the scene it was read in - a title screen, then a game, is two worlds and not one.</summary>
@@ -68,24 +68,24 @@ namespace Husk.Audio
             int id = collider.GetInstanceID();
             if (!byCollider.TryGetValue(id, out var entry))
             {
-                var grain = collider.GetComponentInParent<SurfaceMarker>();
+                var foundMarker = collider.GetComponentInParent<SurfaceMarker>();
                 bool known = SurfaceRules.FromNames(NamesOf(collider), out var named, out string how);
-                entry = (known, named, how, grain);
+                entry = (known, named, how, foundMarker);
                 byCollider[id] = entry;
             }
             marker = entry.marker;
             if (marker != null) { why = "grain"; return marker.surface; }
             // A name that says anything but open ground is final; open ground can still be refined
             // by where it is.
-            if (entry.known && !SurfaceRules.IsOpenGround(entry.surface)) { why = entry.name; return entry.surface; }
+            if (entry.known && !SurfaceRules.IsOpenGround(entry.surface)) { why = entry.reason; return entry.surface; }
             // Only reached when the name alone doesn't settle it, so the extra floor ray is spent
             // only then.
             var place = AreaAt(hit.point, HeightAboveFloorBelow(hit));
             if (entry.known)
             {
-                if (SurfaceRules.PlaceRefines(place, out var refined, out string why2))
-                { why = why2 + " (over " + entry.name + ")"; return refined; }
-                why = entry.name;
+                if (SurfaceRules.PlaceRefines(place, out var refined, out string placeWhy))
+                { why = placeWhy + " (over " + entry.reason + ")"; return refined; }
+                why = entry.reason;
                 return entry.surface;
             }
             return SurfaceRules.FromArea(place, out why);

@@ -80,7 +80,7 @@ namespace Husk.Audio
         /// heard only for shapes and materials, a grandparent only
         /// for materials.
         /// </summary>
-        public static readonly (string word, SurfaceType surface, Strength why)[] NamePatterns =
+        public static readonly (string word, SurfaceType surface, Strength strength)[] NamePatterns =
         {
             // Standing water.
             ("puddle", SurfaceType.Water, Strength.Material), ("water", SurfaceType.Water, Strength.Material),

@@ -47,11 +47,11 @@ namespace Husk.Audio
         public static float[] WhistleSamples(int seed)
         {
             var rng = new System.Random(seed);
-            float bar = 60f / Tempo;
+            float secondsPerBeat = 60f / Tempo;
 
             float total = 0;
-            // bar holds seconds per beat, 60/116 ≈ 0.517 s.
-            foreach (var (_, b) in Chorus) total += b * bar;
+            // secondsPerBeat holds seconds per beat, 60/116 ≈ 0.517 s.
+            foreach (var (_, b) in Chorus) total += b * secondsPerBeat;
             int n = Mathf.CeilToInt(total * Rate);
             var data = new float[n];
 
@@ -65,14 +65,14 @@ namespace Husk.Audio
                 // Pitched an octave above the MIDI note: 12 is added before the A440 offset, so
                 // note 70 plays at 440 * 2^(13/12), about 932 Hz. Rests get 0 Hz.
                 freqs[i] = Chorus[i].note > 0 ? 440f * Mathf.Pow(2f, (Chorus[i].note + 12 - 69) / 12f) : 0f;
-                t0 += Chorus[i].beats * bar;
+                t0 += Chorus[i].beats * secondsPerBeat;
             }
             // The closing onset lets onset[idx + 1] exist even for the last note.
             onset[count] = t0;
 
-            var vrate = new float[count];
+            var detune = new float[count];
             for (int i = 0; i < count; i++)
-                vrate[i] = 1f + (((float)rng.NextDouble() - .5f) * .012f);
+                detune[i] = 1f + (((float)rng.NextDouble() - .5f) * .012f);
 
             double phase = 0;
             float chiff = 0, env = 0;
@@ -82,16 +82,16 @@ namespace Husk.Audio
                 float t = i / (float)Rate;
                 while (idx < count - 1 && t >= onset[idx + 1]) idx++;
 
-                float nFreq = freqs[idx] * vrate[idx];
+                float nFreq = freqs[idx] * detune[idx];
                 float into = t - onset[idx];
                 float leftIn = onset[idx + 1] - t;
                 // Glides from the previous note's pitch over the first 40 ms. It only applies
                 // between two sounding notes, so nothing slides into or out of a rest.
                 if (idx > 0 && freqs[idx] > 0 && freqs[idx - 1] > 0 && into < .04f)
-                    nFreq = Mathf.Lerp(freqs[idx - 1] * vrate[idx - 1], nFreq, into / .04f);
+                    nFreq = Mathf.Lerp(freqs[idx - 1] * detune[idx - 1], nFreq, into / .04f);
 
                 // Vibrato of ±0.6% at 5.2 Hz, faded in over the first 0.35 s of each note.
-                float lag = 1f + (.006f * Mathf.Clamp01(into / .35f) * Mathf.Sin(2f * Mathf.PI * 5.2f * t));
+                float vibrato = 1f + (.006f * Mathf.Clamp01(into / .35f) * Mathf.Sin(2f * Mathf.PI * 5.2f * t));
                 bool sounding = freqs[idx] > 0;
                 // Rises over 25 ms and falls over the last 30 ms. When the next note has the same
                 // pitch, the +1 holds the release factor at 1 and the dip is skipped.
@@ -104,7 +104,7 @@ namespace Husk.Audio
 
                 // Phase holds still through rests, so the next note resumes without a jump. It is
                 // a double to keep precision over the whole tune.
-                if (sounding) phase += (nFreq * lag) / Rate;
+                if (sounding) phase += (nFreq * vibrato) / Rate;
                 float tone = Mathf.Sin((float)(2.0 * System.Math.PI * phase)) + 0.06f * Mathf.Sin((float)(4.0 * System.Math.PI * phase));
                 // One draw per sample, rests included, keeps the noise sequence fixed for a given
                 // seed.
@@ -132,9 +132,9 @@ namespace Husk.Audio
             var rng = new System.Random(seed);
             // Five to seven "ha"s of 0.17 to 0.21 s each, plus 0.25 s for the last one to ring
             // out.
-            int nuggets = 5 + rng.Next(3);
+            int haCount = 5 + rng.Next(3);
             float each = .17f + ((float)rng.NextDouble() * .04f);
-            int n = Mathf.CeilToInt((nuggets * each + .25f) * Rate);
+            int n = Mathf.CeilToInt((haCount * each + .25f) * Rate);
             var data = new float[n];
 
             var f1 = new Resonator(320f, 6f);
@@ -148,12 +148,12 @@ namespace Husk.Audio
                 float t = i / (float)Rate;
                 // The clamp lets the tail past the last "ha" keep decaying it rather than starting
                 // a new one.
-                int k = Mathf.Min(nuggets - 1, (int)(t / each));
+                int k = Mathf.Min(haCount - 1, (int)(t / each));
                 float into = t - (k * each);
 
                 // Falls slightly over the laugh, with each "ha" starting a little sharp.
-                float f = f0 * Mathf.Lerp(1f, .72f, k / (float)nuggets) * (1f + .08f * Mathf.Exp(-into * 25f));
-                // k / nuggets stops short of 1, so with five "ha"s the last one sits at Lerp(1,
+                float f = f0 * Mathf.Lerp(1f, .72f, k / (float)haCount) * (1f + .08f * Mathf.Exp(-into * 25f));
+                // k / haCount stops short of 1, so with five "ha"s the last one sits at Lerp(1,
                 // .72, .8) = 0.776 of f0.
                 pulse += f / Rate;
                 // Glottal cycle: a burst at the open phase, decaying through the cycle.

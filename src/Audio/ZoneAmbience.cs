@@ -443,11 +443,11 @@ namespace Husk.Audio
             if (clip == null || listener == null) { return false; }
             // insideUnitCircle can return zero, which normalizes to zero; straight up the map is
             // used then.
-            Vector2 angle = UnityEngine.Random.insideUnitCircle.normalized;
-            if (angle == Vector2.zero) { angle = Vector2.up; }
+            Vector2 direction = UnityEngine.Random.insideUnitCircle.normalized;
+            if (direction == Vector2.zero) { direction = Vector2.up; }
             // Min and Max let the tuning's pair be given in either order.
-            float at = UnityEngine.Random.Range(Mathf.Min(distance.x, distance.y), Mathf.Max(distance.x, distance.y));
-            Vector3 where = listener.position + new Vector3(angle.x * at, height, angle.y * at);
+            float howFar = UnityEngine.Random.Range(Mathf.Min(distance.x, distance.y), Mathf.Max(distance.x, distance.y));
+            Vector3 where = listener.position + new Vector3(direction.x * howFar, height, direction.y * howFar);
             // The duck is read once here, so the one-shot does not follow later changes. Pitch
             // varies up to 4% either way.
             OneShotAudio.Play(clip, where, volume * duck, UnityEngine.Random.Range(0.96f, 1.04f),

@@ -24,13 +24,13 @@ namespace Husk.Cards
             float width = cloth.width - 44f * s;
             float y = cloth.y + 16f * s;
 
-            GUIStyle hadBig = UiStyle.Text(UiStyle.Face.Heading, 22, UiStyle.Bright, TextAnchor.MiddleLeft);
+            GUIStyle headingStyle = UiStyle.Text(UiStyle.Face.Heading, 22, UiStyle.Bright, TextAnchor.MiddleLeft);
             GUIStyle rules = UiStyle.Text(UiStyle.Face.Italic, 15, UiStyle.Muted, TextAnchor.MiddleRight);
             string head = Texts.T("Blackjack");
-            GUI.Label(new Rect(left, y, width, 28f * s), head, hadBig);
+            GUI.Label(new Rect(left, y, width, 28f * s), head, headingStyle);
             // What fits beside the headline belongs on one line: the rules are the whole point of the
             // card, so we shrink them to the room the title leaves rather than spending a second line.
-            float headW = hadBig.CalcSize(new GUIContent(head)).x + 16f * s;
+            float headW = headingStyle.CalcSize(new GUIContent(head)).x + 16f * s;
             // Money amounts are in hundredths, so the whole-unit tuning limits are multiplied by
             // 100 before formatting or comparing with a balance. A minBet of 5 becomes 500.
             string rulesLine = Texts.F("Bets {0} to {1}. Dealer stands on 17. Blackjack pays 3 to 2.",

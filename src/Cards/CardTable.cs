@@ -297,12 +297,12 @@ namespace Husk.Cards
             if (input.CrouchPressedThisFrame) Act(TableAction.Split);
 
             // The stake: move the stick right to add a chip, left to take one off.
-            float z = input.Move.x;
+            float stickX = input.Move.x;
             // Edge-triggered: one chip per push past half way. Holding the stick adds no more
             // until it comes back inside 0.5.
-            if (z > 0.5f && moveWas <= 0.5f) Act(TableAction.BetUp);
-            if (z < -0.5f && moveWas >= -0.5f) Act(TableAction.BetDown);
-            moveWas = z;
+            if (stickX > 0.5f && moveWas <= 0.5f) Act(TableAction.BetUp);
+            if (stickX < -0.5f && moveWas >= -0.5f) Act(TableAction.BetDown);
+            moveWas = stickX;
         }
 
         public void Act(TableAction action)
@@ -392,7 +392,7 @@ namespace Husk.Cards
             {
                 var sv = view.Seats[s];
                 if (!sv.Taken) continue;
-                SeatFrame(s, out var toward, out var whose);
+                SeatFrame(s, out var toward, out var seatAcross);
                 int n = sv.Hands.Count;
                 for (int h = 0; h < n; h++)
                 {
@@ -403,16 +403,16 @@ namespace Husk.Cards
                     {
                         // Each card steps 0.012 toward the centre and 0.022 across, centred on the
                         // hand. Two cards sit at -0.011 and +0.011.
-                        var at = centre.position + toward * (0.26f - c * 0.012f) + whose * (side + (c - (hand.Cards.Count - 1) * 0.5f) * 0.022f);
+                        var at = centre.position + toward * (0.26f - c * 0.012f) + seatAcross * (side + (c - (hand.Cards.Count - 1) * 0.5f) * 0.022f);
                         // Each card is 0.0008 higher than the one before, so overlapping cards do
                         // not flicker into each other.
                         at.y = felt + 0.0008f * (c + 1);
                         PlaceCard("s" + s + "h" + h + "c" + c, hand.Cards[c], at, toward, c, ref newCards);
                     }
-                    if (hand.Bet > 0) Chips(centre.position + toward * 0.39f + whose * side, hand.Bet);
+                    if (hand.Bet > 0) Chips(centre.position + toward * 0.39f + seatAcross * side, hand.Bet);
                 }
                 if (sv.Insurance == 2 && sv.Hands.Count > 0)
-                    Chips(centre.position + toward * 0.36f + whose * 0.15f, sv.Hands[0].Bet / 2);
+                    Chips(centre.position + toward * 0.36f + seatAcross * 0.15f, sv.Hands[0].Bet / 2);
                 if (view.Phase == TablePhase.Betting && sv.BetPlaced)
                     Chips(centre.position + toward * 0.39f, sv.Bet);            // out on the layout
             }
@@ -480,11 +480,11 @@ namespace Husk.Cards
         {
             for (int i = sliding.Count - 1; i >= 0; i--)
             {
-                var (tr, to, rotTo, at) = sliding[i];
+                var (tr, to, rotTo, leavesAt) = sliding[i];
                 // The card was destroyed by a later layout.
                 if (tr == null) { sliding.RemoveAt(i); continue; }
                 // Each flight lasts 0.28 s from its start time.
-                float t = Mathf.Clamp01((Time.time - at) / 0.28f);
+                float t = Mathf.Clamp01((Time.time - leavesAt) / 0.28f);
                 if (t <= 0f) continue;                            // waiting its turn to leave the shoe
                 float k = t * t * (3f - 2f * t);                  // ease in and out
                 // The arc peaks 3 cm above the straight path at the halfway point, where sin(π/2)

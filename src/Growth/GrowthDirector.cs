@@ -232,8 +232,8 @@ namespace Husk.Growth
                 int inCorn = grid.CellAt(player.position, tuning.edgeForgiveness);
                 // Both lookups, with and without edgeForgiveness, must name the same grown cell.
                 // Standing where they disagree costs nothing.
-                bool mustTouch = inCorn >= 0 && inCorn == cell && Sim.State(inCorn) == CellState.Grown;
-                if (mustTouch && Time.time >= nextHitAt)
+                bool inGrownCorn = inCorn >= 0 && inCorn == cell && Sim.State(inCorn) == CellState.Grown;
+                if (inGrownCorn && Time.time >= nextHitAt)
                 {
                     nextHitAt = Time.time + tuning.secondsBetweenHits;
                     // Without a PlayerHealth, one hit kills at once.
@@ -534,16 +534,16 @@ namespace Husk.Growth
         {
             PlayAt(sizzles[UnityEngine.Random.Range(0, sizzles.Length)], cell, 1f, 0.05f);
             if (smoke == null) return;
-            var cell2 = grid.cells[cell];
+            var patch = grid.cells[cell];
             // Each burn event puts out 14 smoke puffs, 9 tongues and 22 embers, spread over the
             // cell's footprint.
             for (int i = 0; i < 14; i++)
             {
                 smoke.Emit(new ParticleSystem.EmitParams
                 {
-                    position = cell2.centre + new Vector3(
-                        UnityEngine.Random.Range(-cell2.halfX, cell2.halfX), UnityEngine.Random.Range(0.1f, 1.1f),
-                        UnityEngine.Random.Range(-cell2.halfZ, cell2.halfZ)),
+                    position = patch.centre + new Vector3(
+                        UnityEngine.Random.Range(-patch.halfX, patch.halfX), UnityEngine.Random.Range(0.1f, 1.1f),
+                        UnityEngine.Random.Range(-patch.halfZ, patch.halfZ)),
                     velocity = new Vector3(UnityEngine.Random.Range(-0.15f, 0.15f),
                         UnityEngine.Random.Range(0.35f, 0.8f), UnityEngine.Random.Range(-0.15f, 0.15f)),
                     startSize = UnityEngine.Random.Range(0.45f, 0.9f),
@@ -558,10 +558,10 @@ namespace Husk.Growth
             for (int i = 0; i < 9; i++)
                 fire.Emit(new ParticleSystem.EmitParams
                 {
-                    position = cell2.centre + new Vector3(
-                        UnityEngine.Random.Range(-cell2.halfX, cell2.halfX) * 0.8f,
+                    position = patch.centre + new Vector3(
+                        UnityEngine.Random.Range(-patch.halfX, patch.halfX) * 0.8f,
                         UnityEngine.Random.Range(0.05f, 0.9f),
-                        UnityEngine.Random.Range(-cell2.halfZ, cell2.halfZ) * 0.8f),
+                        UnityEngine.Random.Range(-patch.halfZ, patch.halfZ) * 0.8f),
                     velocity = new Vector3(UnityEngine.Random.Range(-0.1f, 0.1f),
                         UnityEngine.Random.Range(0.6f, 1.2f), UnityEngine.Random.Range(-0.1f, 0.1f)),
                     startSize = UnityEngine.Random.Range(0.18f, 0.38f),
@@ -572,10 +572,10 @@ namespace Husk.Growth
             for (int i = 0; i < 22; i++)
                 embers.Emit(new ParticleSystem.EmitParams
                 {
-                    position = cell2.centre + new Vector3(
-                        UnityEngine.Random.Range(-cell2.halfX, cell2.halfX),
+                    position = patch.centre + new Vector3(
+                        UnityEngine.Random.Range(-patch.halfX, patch.halfX),
                         UnityEngine.Random.Range(0.1f, 1.2f),
-                        UnityEngine.Random.Range(-cell2.halfZ, cell2.halfZ)),
+                        UnityEngine.Random.Range(-patch.halfZ, patch.halfZ)),
                     velocity = new Vector3(UnityEngine.Random.Range(-0.3f, 0.3f),
                         UnityEngine.Random.Range(0.5f, 1.6f), UnityEngine.Random.Range(-0.3f, 0.3f)),
                     startSize = UnityEngine.Random.Range(0.012f, 0.028f),
@@ -619,9 +619,9 @@ namespace Husk.Growth
             anim.frameOverTime = new ParticleSystem.MinMaxCurve(0f);
             anim.startFrame = new ParticleSystem.MinMaxCurve(0f, 3.999f);
 
-            var embers = new Material(material) { name = "Growth Embers (generated)" };
-            embers.SetTexture("_BaseMap", Core.GeneratedTextures.SoftBlob());
-            this.embers = MakeBurst("Growth Embers", embers,
+            var emberLook = new Material(material) { name = "Growth Embers (generated)" };
+            emberLook.SetTexture("_BaseMap", Core.GeneratedTextures.SoftBlob());
+            this.embers = MakeBurst("Growth Embers", emberLook,
                 ParticleSystemRenderMode.Billboard, -0.15f, 600,
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 0.5f), new GradientAlphaKey(0f, 1f) },
                 AnimationCurve.Linear(0f, 1f, 1f, 0.4f));

@@ -20,7 +20,7 @@ namespace Husk.Growth
             var found = -1;
             // Starts as the 1.2 m height limit and then holds the best height so far. A point
             // exactly 1.2 m off never matches, and on a tie the earlier cell wins.
-            float left = 1.2f;
+            float bestHeight = 1.2f;
             for (int i = 0; i < cells.Count; i++)
             {
                 GrowthCell c = cells[i];
@@ -29,7 +29,7 @@ namespace Husk.Growth
                 if (Mathf.Abs(point.x - c.centre.x) > c.halfX - shrink) continue;
                 if (Mathf.Abs(point.z - c.centre.z) > c.halfZ - shrink) continue;
                 float height = Mathf.Abs(point.y - c.centre.y);
-                if (height < left) { left = height; found = i; }
+                if (height < bestHeight) { bestHeight = height; found = i; }
             }
             return found;
         }

@@ -31,13 +31,13 @@ namespace Husk.Growth
         GrowthDirector director;
         Mesh richMesh;
         Mesh plainMesh;
-        RenderParams renderParams;
+        RenderParams shadowedParams;
         Stalk[][] stalksOfCell;
         float[] lastHeight;
 
         // Two meshes, each drawn with shadows on or off: four lists of instances.
-        readonly List<Matrix4x4> richMatrices = new List<Matrix4x4>();
-        readonly List<Matrix4x4> plainMatrices = new List<Matrix4x4>();
+        readonly List<Matrix4x4> richShadowed = new List<Matrix4x4>();
+        readonly List<Matrix4x4> plainUnshadowed = new List<Matrix4x4>();
         readonly List<Matrix4x4> richUnshadowed = new List<Matrix4x4>();
         readonly List<Matrix4x4> plainShadowed = new List<Matrix4x4>();
         readonly Matrix4x4[] batch = new Matrix4x4[BatchSize];
@@ -61,9 +61,9 @@ namespace Husk.Growth
         public const float DrawWithin = 40f;
         public int StalksDrawn { get; private set; }
         /// <summary>Stalks drawn with shadows this frame (≤ those drawn).</summary>
-        public int ShadowedStalksDrawn { get { return richMatrices.Count + plainShadowed.Count; } }
+        public int ShadowedStalksDrawn { get { return richShadowed.Count + plainShadowed.Count; } }
         /// <summary>Drawn stalks in the rich shape (the rest are plain).</summary>
-        public int RichStalksDrawn { get { return richMatrices.Count + richUnshadowed.Count; } }
+        public int RichStalksDrawn { get { return richShadowed.Count + richUnshadowed.Count; } }
 
         /// <summary>World-space box around every stalk, with room above for their height
         /// and a margin for their lean.</summary>
@@ -81,13 +81,13 @@ namespace Husk.Growth
             // This must run first, because RenderParams copies stalkBounds by value and would not
             // see bounds laid out later.
             LayOutStalks();
-            renderParams = new RenderParams(stalkMaterial)
+            shadowedParams = new RenderParams(stalkMaterial)
             {
                 shadowCastingMode = ShadowCastingMode.On,
                 receiveShadows = true,
                 worldBounds = stalkBounds,
             };
-            plainParams = new RenderParams(stalkMaterial)
+            unshadowedParams = new RenderParams(stalkMaterial)
             {
                 shadowCastingMode = ShadowCastingMode.Off,
                 receiveShadows = true,
@@ -181,8 +181,8 @@ namespace Husk.Growth
             float shadowRadius = richWithin * ShadowShare;
             float near = richRadius * richRadius;
             float nearShadowed = shadowRadius * shadowRadius;
-            richMatrices.Clear();
-            plainMatrices.Clear();
+            richShadowed.Clear();
+            plainUnshadowed.Clear();
             richUnshadowed.Clear();
             plainShadowed.Clear();
 
@@ -226,28 +226,28 @@ namespace Husk.Growth
                 {
                     var scale = new Vector3(s.width, s.height * height, s.width);
                     float dsq = (s.position - eyesAt).sqrMagnitude;
-                    bool up = dsq < near;
+                    bool rich = dsq < near;
                     // The two radii are separate, so a plain stalk may cast shadows and a rich one
                     // may not.
                     bool shadowed = dsq < nearShadowed;
-                    (up ? shadowed ? richMatrices : richUnshadowed
-                        : shadowed ? plainShadowed : plainMatrices)
+                    (rich ? shadowed ? richShadowed : richUnshadowed
+                        : shadowed ? plainShadowed : plainUnshadowed)
                         .Add(Matrix4x4.TRS(s.position, s.rotation, scale));
                 }
             }
 
-            StalksDrawn = richMatrices.Count + plainMatrices.Count
+            StalksDrawn = richShadowed.Count + plainUnshadowed.Count
                         + richUnshadowed.Count + plainShadowed.Count;
-            // renderParams casts shadows and plainParams does not. richMatrices and plainShadowed
+            // shadowedParams casts shadows and unshadowedParams does not. richShadowed and plainShadowed
             // go with the first, the other two with the second.
-            Draw(richMesh, richMatrices, renderParams);
-            Draw(richMesh, richUnshadowed, plainParams);
-            Draw(plainMesh, plainShadowed, renderParams);
-            Draw(plainMesh, plainMatrices, plainParams);
+            Draw(richMesh, richShadowed, shadowedParams);
+            Draw(richMesh, richUnshadowed, unshadowedParams);
+            Draw(plainMesh, plainShadowed, shadowedParams);
+            Draw(plainMesh, plainUnshadowed, unshadowedParams);
         }
 
         // The same material with shadows off.
-        RenderParams plainParams;
+        RenderParams unshadowedParams;
 
         void Draw(Mesh mesh, List<Matrix4x4> list, RenderParams how)
         {

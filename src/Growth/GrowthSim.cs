@@ -123,7 +123,7 @@ namespace Husk.Growth
         {
             // realClock advances even while paused, and burn cooling measures from it.
             realClock += dt;
-            float wall = dt; // heat cools in real time, not test time
+            float realDt = dt; // heat cools in real time, not test time
             dt *= tuning.testSpeedMultiplier;
             if (dt <= 0f) return; // paused
 
@@ -136,7 +136,7 @@ namespace Husk.Growth
                 // Heat starts cooling only 0.3 s of real time after the last Burn call, then drops
                 // by 1 per real second.
                 if (heat[c] > 0f && realClock - lastBurned[c] > BurnCooling)
-                    heat[c] = Math.Max(0f, heat[c] - wall);
+                    heat[c] = Math.Max(0f, heat[c] - realDt);
 
                 if (state[c] == CellState.Sprouting && age[c] >= tuning.warningSeconds)
                     FinishSprout(c, playerCells, targets);
@@ -159,16 +159,16 @@ namespace Husk.Growth
             if (spreadClock > interval) spreadClock = interval; // hitch: don't spread twice over
         }
 
-        void FinishSprout(int cell, IReadOnlyList<int> playerCell, IReadOnlyCollection<int> targets)
+        void FinishSprout(int cell, IReadOnlyList<int> playerCells, IReadOnlyCollection<int> targets)
         {
             // While someone stands on it the sprout keeps waiting, and it is tried again on every
             // Step.
-            if (Contains(playerCell, cell)) return; // never grows under anyone's feet
+            if (Contains(playerCells, cell)) return; // never grows under anyone's feet
 
             // Judge the cell as if it were empty: if growing it would strand anyone, the
             // sprout is withdrawn and the cell stays empty.
             state[cell] = CellState.Empty;
-            if (WouldStrand(cell, playerCell, targets, sproutsBlock: false))
+            if (WouldStrand(cell, playerCells, targets, sproutsBlock: false))
             {
                 // A withdrawn cell stays empty and stops ageing until it sprouts again.
                 age[cell] = 0f;
@@ -216,12 +216,12 @@ namespace Husk.Growth
         /// A burned cell tries to sprout again when its time is up. If the rules don't
         /// allow it, it stays burned and tries again a second later.
         /// </summary>
-        void Regrow(int cell, IReadOnlyList<int> playerCell, IReadOnlyCollection<int> targets)
+        void Regrow(int cell, IReadOnlyList<int> playerCells, IReadOnlyCollection<int> targets)
         {
             // TrySprout accepts only an empty cell, so the state is cleared first and restored on
             // refusal.
             state[cell] = CellState.Empty;
-            if (!TrySprout(cell, playerCell, targets))
+            if (!TrySprout(cell, playerCells, targets))
             {
                 state[cell] = CellState.Receded;
                 // The next attempt comes one second of sim time later, which testSpeedMultiplier
@@ -244,7 +244,7 @@ namespace Husk.Growth
         public bool SpreadOnce(int playerCell, int itemsFound, IReadOnlyCollection<int> targets)
             => SpreadOnce(One(playerCell), itemsFound, targets);
 
-        public bool SpreadOnce(IReadOnlyList<int> playerCell, int itemsFound, IReadOnlyCollection<int> targets)
+        public bool SpreadOnce(IReadOnlyList<int> playerCells, int itemsFound, IReadOnlyCollection<int> targets)
         {
             int highest = tuning.HighestFloor(itemsFound);
 
@@ -265,21 +265,21 @@ namespace Husk.Growth
 
             // Sometimes, once enough items are found, the growth reaches for the players:
             // the candidates nearest to them are tried first.
-            if (AnyKnown(playerCell) && itemsFound >= tuning.itemsBeforeItReaches
+            if (AnyKnown(playerCells) && itemsFound >= tuning.itemsBeforeItReaches
                 && random.NextDouble() < tuning.reachChance)
             {
                 // Distance through everything, so cells near the players come first even behind
                 // growth. Cells with no path at all come last.
-                MeasureSteps(playerCell, ignoreGrowth: true);
+                MeasureSteps(playerCells, ignoreGrowth: true);
                 // The sort must come before NoCellCanPass, because CanWalk overwrites steps.
                 candidates.Sort((x, y) => StepsOrFar(x).CompareTo(StepsOrFar(y)));
             }
 
             // Ask once whether any sprout could be allowed before trying each candidate.
-            if (NoCellCanPass(playerCell, targets)) return false;
+            if (NoCellCanPass(playerCells, targets)) return false;
 
             foreach (int c in candidates)
-                if (TrySprout(c, playerCell, targets)) return true;
+                if (TrySprout(c, playerCells, targets)) return true;
 
             return false;
         }
@@ -349,12 +349,12 @@ namespace Husk.Growth
             return true;
         }
 
-        bool TrySprout(int cell, IReadOnlyList<int> playerCell, IReadOnlyCollection<int> targets)
+        bool TrySprout(int cell, IReadOnlyList<int> playerCells, IReadOnlyCollection<int> targets)
         {
             if (state[cell] != CellState.Empty) return false;
-            if (Contains(playerCell, cell)) return false;
+            if (Contains(playerCells, cell)) return false;
             // Sprouts count as walls here, since they will grow.
-            if (WouldStrand(cell, playerCell, targets)) return false;
+            if (WouldStrand(cell, playerCells, targets)) return false;
 
             state[cell] = CellState.Sprouting;
             age[cell] = 0f;

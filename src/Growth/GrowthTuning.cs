@@ -24,29 +24,29 @@ namespace Husk.Growth
         [Tooltip("Multiplies the speed of everything the growth does. Leave at 1. Set to 10 to watch it take over the house quickly while testing.")]
         [Min(0f)] public float testSpeedMultiplier = 1f;
 
-        /// <summary>Seconds between two spreads once `pages` items have been found.</summary>
-        public float SpreadInterval(int pages)
+        /// <summary>Seconds between two spreads once `items` items have been found.</summary>
+        public float SpreadInterval(int items)
         {
             // A missing or empty table falls back to a spread every 10 seconds rather than
             // failing.
             if (secondsBetweenSpreads == null || secondsBetweenSpreads.Length == 0) return 10f;
             // The item count is clamped into the table. Counts past the last entry reuse it, and
             // negative counts use the first. With the defaults, 3 items gives 27 seconds.
-            float asset = secondsBetweenSpreads[Mathf.Clamp(pages, 0, secondsBetweenSpreads.Length - 1)];
+            float seconds = secondsBetweenSpreads[Mathf.Clamp(items, 0, secondsBetweenSpreads.Length - 1)];
             // Never below 0.05 s, so a zero or negative entry still leaves a gap between spreads.
-            return Mathf.Max(0.05f, asset);
+            return Mathf.Max(0.05f, seconds);
         }
 
-        /// <summary>The highest floor the growth may enter once `pages` items have been found: -1 for none
+        /// <summary>The highest floor the growth may enter once `items` items have been found: -1 for none
         /// yet, 0 for the ground floor, 1 for upstairs, 2 for the attic.</summary>
-        public int HighestFloor(int pages)
+        public int HighestFloor(int items)
         {
             // Checked from the highest floor down, so when thresholds overlap the higher floor
             // wins. With the defaults, 0–1 items gives -1, 2–3 gives 0, 4–5 gives 1 and 6 or more
             // gives 2.
-            if (pages >= itemsForAttic) return 2;
-            if (pages >= itemsForUpstairs) return 1;
-            if (pages >= itemsForGroundFloor) return 0;
+            if (items >= itemsForAttic) return 2;
+            if (items >= itemsForUpstairs) return 1;
+            if (items >= itemsForGroundFloor) return 0;
             return -1;
         }
 

@@ -247,9 +247,9 @@ namespace Husk.Growth
                 for (int j = 0; j <= across; j++)
                 {
                     float a = (float)j / across * Mathf.PI * 2f;
-                    var out_ = ringX * Mathf.Cos(a) + ringY * Mathf.Sin(a);
-                    p.Add(point + y * (along * EarLength) + out_ * r,
-                          (out_ - y * dRad).normalized,
+                    var outward = ringX * Mathf.Cos(a) + ringY * Mathf.Sin(a);
+                    p.Add(point + y * (along * EarLength) + outward * r,
+                          (outward - y * dRad).normalized,
                           CornAtlas.Point(CornAtlas.Part.Ear, (float)j / across, along));
                 }
             }
