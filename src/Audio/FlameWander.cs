@@ -24,6 +24,6 @@ namespace Husk.Audio
         public static float Volume(float seconds)
             => 1f + 0.06f * Mathf.Sin(2f * Mathf.PI * seconds / 6.1f + 1.3f)
                   + 0.04f * Mathf.Sin(2f * Mathf.PI * seconds / 9.7f + 0.2f)
-                  + PitchDepth * Mathf.Sin(2f * Mathf.PI * seconds / 3.3f + 5f);
+                  + 0.025f * Mathf.Sin(2f * Mathf.PI * seconds / 3.3f + 5f);
     }
 }

@@ -124,7 +124,7 @@ namespace Husk.Growth
                 // A golden spiral round the stem, a little broken up so they do not look turned out.
                 float azimuth = i * 137.5f + (float)random.NextDouble() * 24f;
                 // The lowest leaf is 0.46 × (0.9..1.1), so 0.414 to 0.506 m long.
-                float length = Mathf.Lerp(0.46f, 0.25f, along) * (StemTop + 0.2f * (float)random.NextDouble());
+                float length = Mathf.Lerp(0.46f, 0.25f, along) * (0.9f + 0.2f * (float)random.NextDouble());
                 float arch = Mathf.Lerp(16f, 46f, along) + (float)random.NextDouble() * 8f;
                 float droop = Mathf.Lerp(80f, 58f, along) + (float)random.NextDouble() * 8f;
                 float width = Mathf.Lerp(0.058f, 0.04f, along);
