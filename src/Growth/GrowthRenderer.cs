@@ -187,10 +187,9 @@ namespace Husk.Growth
             plainShadowed.Clear();
 
             // No stalk within DrawWithin of the camera: draw nothing.
-            var bounds = stalkBounds;
             // 1600 is DrawWithin squared (40 × 40). SqrDistance is 0 inside the box, so a camera
             // standing among the stalks always draws them.
-            if (!anyStalk || (eyes != null && bounds.SqrDistance(eyesAt) > DrawWithin * DrawWithin))
+            if (!anyStalk || (eyes != null && stalkBounds.SqrDistance(eyesAt) > DrawWithin * DrawWithin))
             {
                 StalksDrawn = 0;
                 return;
