@@ -8,8 +8,8 @@ namespace Husk.Audio
     /// and every now and then several guns open up at once for a few
     /// seconds. Asset > GunfireTuning.
     ///
-    /// Going by eye — the owner asked for it (brief § The world around the
-    /// player): roughly 8 to 10 minutes of play between bursts, and from
+    /// Going by eye — the owner asked for it:
+    /// roughly 8 to 10 minutes of play between bursts, and from
     /// four or five minutes in at the earliest (a run that ends in under
     /// five minutes has none), about 5 to 8 minutes between guns opening
     /// up in force. Volume, muffling, the reach of a burst, how many shots

@@ -246,7 +246,7 @@ namespace Husk.Growth
         /// <summary>
         /// The host, with paying guests: the simulation grew for everyone already (every body counts —
         /// corn does not look at whose body it is climbing); now each body, each guest's fire taken in
-        /// turn (ORS-28), and whoever is closer to corn than the block gets hurt — and the runner, if he
+        /// turn, and whoever is closer to corn than the block gets hurt — and the runner, if he
         /// stood in it. The changed bits go out ten times a second.
         /// </summary>
         void ServeUpdate()
@@ -260,7 +260,7 @@ namespace Husk.Growth
             {
                 sentSnapshot = true;
                 // Everything a guest may know yet — corn that is already up, healing, or still being
-                // cooked out of the floor — is LAYS over the same hidden bits (ORS-27).
+                // cooked out of the floor — is LAYS over the same hidden bits.
                 for (int i = 0; i < Sim.CellCount; i++)
                     if (Sim.State(i) != CellState.Empty)
                         changed[i] = Sim.State(i);
@@ -313,8 +313,8 @@ namespace Husk.Growth
 
             if (started) Sim.Step(Time.deltaTime, playerCells, found, targets);
 
-            // Damage per body; healing alone strikes nobody, and coming back up costs a second (ORS-28;
-            // applied on the server for every body — the owner of a dummy guest's body is the host).
+            // Damage per body; healing alone strikes nobody, and coming back up costs a second
+            // (applied on the server for every body — the owner of a dummy guest's body is the host).
             foreach (var body in pack)
             {
                 if (!body.IsSpawned) continue;
@@ -355,7 +355,7 @@ namespace Husk.Growth
             }
         }
 
-        /// <summary>Every cell that is not empty, as the two arrays the snapshot rides on (ORS-27).</summary>
+        /// <summary>Every cell that is not empty, as the two arrays the snapshot rides on.</summary>
         public void Snapshot(out ushort[] cells, out byte[] states)
         {
             var c = new List<ushort>(); var s = new List<byte>();
@@ -750,7 +750,7 @@ namespace Husk.Growth
         void OnSprouted(int cell)
         {
             // Someone near the corn hears it coming — and the caption says “corn”, here, where the
-            // event and the cell are both known (rep_ORS-36).
+            // event and the cell are both known.
             var source = PlayAt(rustles[UnityEngine.Random.Range(0, rustles.Length)], cell, 0.9f, 0.1f);
             Subtitles.Caption("corn", source);
         }

@@ -4,7 +4,7 @@ using UnityEngine.Serialization;
 namespace Husk.Growth
 {
     /// <summary>
-    /// The few numbers the whole growth is tuned with (FAI-28).
+    /// The few numbers the whole growth is tuned with.
     /// </summary>
     [CreateAssetMenu(menuName = "HUSK/Growth Tuning", fileName = "GrowthTuning")]
     public class GrowthTuning : ScriptableObject

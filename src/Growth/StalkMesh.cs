@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Husk.Growth
 {
     /// <summary>
-    /// The generated corn plant (FAI-21, updated by FAI-79's direction).
+    /// The generated corn plant.
     ///
     /// Every plant in the patch uses this same mesh: a stem, arching leaves (the lowest more often dead),
     /// one ear on the stem with a few glume blades on its skin, and a tassel on top. What makes plants read
@@ -60,7 +60,7 @@ namespace Husk.Growth
         /// of 6 sides, with its middle rings a little fatter.
         /// =====================================================================
         /// <summary>The curve of a stalk's centre line: a small lean that grows with height, so nothing is a
-        /// straight stick (FAI-79).</summary>
+        /// straight stick.</summary>
         private static Vector3 StemPoint(float y)
         {
             // Clamped so points above StemTop keep the top's lean. At the root t is 0, so the lean
