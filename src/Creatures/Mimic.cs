@@ -57,7 +57,7 @@ namespace Husk.Creatures
         /// "nobody, true form".
         /// </summary>
         private MimicNet told = new MimicNet
-            { skinOf = ulong.MaxValue, lookOf = ulong.MaxValue, lookCharacter = -1 };
+            { skinOf = MimicBrain.Nobody, lookOf = MimicBrain.Nobody, lookCharacter = -1 };
         private MimicTuning tuning;
         private MimicBrain brain;
         private MimicVoices voices;
@@ -421,17 +421,17 @@ namespace Husk.Creatures
 
             // Each brain result of ulong.MaxValue, or Ate below 0, means nothing happened this
             // tick.
-            if (brain.Struck != ulong.MaxValue)
+            if (brain.Struck != MimicBrain.Nobody)
             {
                 run.ServerDamage(brain.Struck, brain.StruckDamage, DeathCause.Mimic);
             }
 
-            if (brain.LetGo != ulong.MaxValue)
+            if (brain.LetGo != MimicBrain.Nobody)
             {
                 run.ServerMimicLetGo(brain.LetGo, transform.position);
             }
 
-            if (brain.TookSkin != ulong.MaxValue)
+            if (brain.TookSkin != MimicBrain.Nobody)
             {
                 // What it takes is what it comes out as. A set belongs to
                 // its owner, who carries the radio anyway, so nothing is
@@ -448,7 +448,7 @@ namespace Husk.Creatures
             }
             // Letting go is handled after the skin, so taking and letting go in one tick leaves it
             // holding nothing.
-            if (brain.LetGo != ulong.MaxValue)
+            if (brain.LetGo != MimicBrain.Nobody)
             {
                 // Letting go, it holds nothing.
                 told.heldKind = (byte)ThingKind.None;
@@ -460,7 +460,7 @@ namespace Husk.Creatures
                 run.ServerEatDrop(brain.Ate);
             }
 
-            if (brain.SkinOf != ulong.MaxValue)
+            if (brain.SkinOf != MimicBrain.Nobody)
             {
                 Talk();
             }
@@ -562,7 +562,7 @@ namespace Husk.Creatures
                     // passage to the outside still reach each other the long way
                     // round, so the check is having to cross the house at all,
                     // not whether the outdoors joins them.
-                    bool through = (brain.SkinOf != ulong.MaxValue
+                    bool through = (brain.SkinOf != MimicBrain.Nobody
                             || HouseZone.IsNear(transform.position))
                         && HouseZone.IsNear(transform.position) != HouseZone.IsNear(destination);
                     if (!through)
@@ -629,7 +629,7 @@ namespace Husk.Creatures
                 // A talker heard in the last 4 seconds is faced before the brain's goal.
                 Vector3 towards = (TalkerNear(out Vector3 heard) ? heard : brain.Goal) - transform.position;
                 towards.y = 0f;
-                if ((brain.Target != ulong.MaxValue || TalkerNear(out steady))
+                if ((brain.Target != MimicBrain.Nobody || TalkerNear(out steady))
                     && towards.sqrMagnitude > 0.01f)
                 {
                     transform.rotation = Quaternion.RotateTowards(transform.rotation,
@@ -686,7 +686,7 @@ namespace Husk.Creatures
                 LureCalls++;
             }
 
-            if (doing.FigureCallFor != ulong.MaxValue)
+            if (doing.FigureCallFor != MimicDisguise.Nobody)
             {
                 if (figure == null)
                 {
@@ -1000,15 +1000,15 @@ namespace Husk.Creatures
             told.skinOf = brain.SkinOf;
             told.lookOf = look;
             // With no look told, the character is -1, the true form.
-            told.lookCharacter = look == ulong.MaxValue ? -1 : CharacterOf(look);
-            NetPlayer followed = brain.Target != ulong.MaxValue
+            told.lookCharacter = look == MimicBrain.Nobody ? -1 : CharacterOf(look);
+            NetPlayer followed = brain.Target != MimicBrain.Nobody
                 ? NetPlayer.Of(brain.Target) : null;
             // Crawling, and carrying something by hand, are told so the
             // worn body shows them, as a player's own body does. A body
             // laid down is neither crouching nor holding anything.
-            told.crouch = brain.SkinOf != ulong.MaxValue
+            told.crouch = brain.SkinOf != MimicBrain.Nobody
                 && (brain.Disguise.Crouch || brain.Disguise.PickedUp);
-            told.lit = brain.SkinOf != ulong.MaxValue && brain.Disguise.Lit;
+            told.lit = brain.SkinOf != MimicBrain.Nobody && brain.Disguise.Lit;
             told.pitch = LookPitch(followed);
 
             MimicNet old = run.MimicOf(Index).Value;
@@ -1083,7 +1083,7 @@ namespace Husk.Creatures
             // Every frame from a real id is kept as voice before the checks below, even while
             // nothing is worn.
             voices.Heard(player, frame, now);
-            if (brain.SkinOf == ulong.MaxValue || player == brain.SkinOf
+            if (brain.SkinOf == MimicBrain.Nobody || player == brain.SkinOf
                 || voices.IsSilent(frame))
             {
                 return;

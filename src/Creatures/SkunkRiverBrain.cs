@@ -153,7 +153,7 @@ namespace Husk.Creatures
                 case RiverState.ClimbingOut:
                     // ClimbingOut always lasts a fixed 2.1 seconds, whatever the tuning.
                     Speed = 0f; // It has stopped in the water: that is what "being on the bank" looks like.
-                    if (timer >= 2.1f)
+                    if (timer >= SkunkRiverClips.ClimbSeconds)
                     {
                         // And comes straight on at whoever it came out for, rather than standing
                         // there.
@@ -309,7 +309,7 @@ namespace Husk.Creatures
                     ? timer > tuning.huntMaxChaseSeconds
                     : timer > tuning.maxChaseSeconds
                       || SkunkRiverPlaces.FromRiver(me) > tuning.maxLandDistance
-                      || me.x < 121f)
+                      || me.x < SkunkRiverPlaces.ZoneWestEdge)
             {
                 StartReturn(me);
                 return;
@@ -340,7 +340,7 @@ namespace Husk.Creatures
 
             // One bite per strike, wherever they stand inside reach. A second bite for closing
             // half a second later is what made it read as a beating.
-            if (!bitThisStrike && timer >= 0.6f)
+            if (!bitThisStrike && timer >= SkunkRiverClips.BiteSeconds)
             {
                 bitThisStrike = true;
                 // Whoever it is on now still standing: the bite is for being caught in the act,

@@ -379,9 +379,9 @@ namespace Husk.Creatures
 
             if (brain.Surfaced) OnSurfaced();
             // ulong.MaxValue means nobody this tick. The same holds for Bit.
-            if (brain.ScareOf != ulong.MaxValue) Fright(brain.ScareOf);
+            if (brain.ScareOf != SkunkRiverBrain.Nobody) Fright(brain.ScareOf);
             if (brain.ClimbStarted) OnClimb();
-            if (brain.Bit != ulong.MaxValue) Bite(brain.Bit, brain.BitDamage);
+            if (brain.Bit != SkunkRiverBrain.Nobody) Bite(brain.Bit, brain.BitDamage);
             if (brain.StrikeStarted)
             {
                 // These byte counts wrap from 255 to 0. Clients compare with != and never with <,
@@ -427,7 +427,7 @@ namespace Husk.Creatures
                     // s, from WaterY - 1.8 to WaterY - 0.45.
                     float t = Mathf.Clamp01(brain.TimeInState / Mathf.Max(0.2f, tuning.surfaceSeconds * 0.6f));
                     Vector3 p = transform.position;
-                    p.y = Mathf.Lerp(WaterY - HiddenDepth, WaterY - 0.45f, Mathf.SmoothStep(0f, 1f, t));
+                    p.y = Mathf.Lerp(WaterY - HiddenDepth, WaterY - SkunkRiverClips.SwimWater, Mathf.SmoothStep(0f, 1f, t));
                     transform.position = p;
                     FaceBank();
                     break;
@@ -436,7 +436,7 @@ namespace Husk.Creatures
                 case RiverState.ClimbingOut:
                 {
                     // The climb takes 2.1 s, from the water's edge up to the ground.
-                    float t = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(brain.TimeInState / 2.1f));
+                    float t = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(brain.TimeInState / SkunkRiverClips.ClimbSeconds));
                     Vector3 p = Vector3.Lerp(climbFrom, climbTo, t);
                     p.y = Mathf.Lerp(climbTopY, groundY, t);
                     transform.position = p;
@@ -483,9 +483,9 @@ namespace Husk.Creatures
             transform.rotation = Quaternion.LookRotation(new Vector3(spot.side, 0f, 0f));
 
             // A little ahead, at the water's edge, where the climb starts.
-            Vector3 p = transform.position + transform.forward * 1.15f;
+            Vector3 p = transform.position + transform.forward * SkunkRiverClips.ClimbForward;
             // That is WaterY + 0.25. With WaterY = -0.27 this gives -0.02.
-            p.y = WaterY - 0.45f + 0.7f;
+            p.y = WaterY - SkunkRiverClips.SwimWater + SkunkRiverClips.ClimbUp;
             climbTopY = p.y;
             transform.position = p;
             climbFrom = p;
@@ -719,7 +719,7 @@ namespace Husk.Creatures
 
         void MakeBody()
         {
-            GameObject prefab = Resources.Load<GameObject>("Creatures/SkunkRiverBody");
+            GameObject prefab = Resources.Load<GameObject>(SkunkRiverClips.BodyResource);
             if (prefab != null)
             {
                 body = Object.Instantiate(prefab, transform);
@@ -786,7 +786,7 @@ namespace Husk.Creatures
 
             // In the water is pose 1, out of it pose 0.
             bool inTheWater = state == RiverState.Submerged || state == RiverState.Surfacing || state == RiverState.Diving;
-            animator.SetInteger(PoseId, inTheWater ? 1 : 0);
+            animator.SetInteger(PoseId, inTheWater ? SkunkRiverClips.Swimming : SkunkRiverClips.OnLand);
             animator.SetFloat(SpeedId, ShownSpeed);
             animator.SetBool(HuntId, following ? followedHunting : (Hunt.IsOn && state == RiverState.Chasing));
         }

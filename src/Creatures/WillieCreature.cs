@@ -767,37 +767,37 @@ namespace Husk.Creatures
             switch (trick)
             {
                 case WillieTrick.Anchor:
-                    move = "ThrowAnchor";
-                    release = 0.45f;
+                    move = WillieClips.ThrowAnchor;
+                    release = WillieClips.AnchorCallSeconds;
                     break;
                 case WillieTrick.Knife:
-                    move = "Stab";
+                    move = WillieClips.Stab;
                     held = WillieHeld.Knife;
-                    release = 0.45f;
+                    release = WillieClips.StabHitSeconds;
                     break;
                 case WillieTrick.Grab:
-                    move = "Stretch";
-                    release = 0.75f;
+                    move = WillieClips.Stretch;
+                    release = WillieClips.StretchGrabSeconds;
                     break;
                 case WillieTrick.Pie:
-                    move = "Toss";
+                    move = WillieClips.Toss;
                     held = WillieHeld.Pie;
-                    release = 0.45f;
+                    release = WillieClips.TossReleaseSeconds;
                     break;
                 case WillieTrick.Bomb:
-                    move = "Toss";
+                    move = WillieClips.Toss;
                     held = WillieHeld.Bomb;
-                    release = 0.45f;
+                    release = WillieClips.TossReleaseSeconds;
                     break;
                 case WillieTrick.Peel:
-                    move = "Drop";
+                    move = WillieClips.Drop;
                     held = WillieHeld.BananaPeel;
-                    release = 0.4f;
+                    release = WillieClips.DropReleaseSeconds;
                     break;
                 default:
-                    move = "Drop";
+                    move = WillieClips.Drop;
                     held = WillieHeld.Tacks;
-                    release = 0.4f;
+                    release = WillieClips.DropReleaseSeconds;
                     break;
             }
             Trigger(move);
@@ -806,7 +806,7 @@ namespace Husk.Creatures
                 look.Hold(held);
                 // The knife stays in his hand until 0.75 s, after the 0.45 s release; other held
                 // items go at the release.
-                StartCoroutine(HoldUntil(trick == WillieTrick.Knife ? 0.75f : release));
+                StartCoroutine(HoldUntil(trick == WillieTrick.Knife ? WillieClips.KnifeAwaySeconds : release));
             }
             if (CoopLaunch.IsDedicatedServer) return;
             Vector3 hand = transform.position
@@ -964,7 +964,7 @@ namespace Husk.Creatures
             }
             else if (net.state != 0)
             {
-                Trigger("Whistle");
+                Trigger(WillieClips.Whistle);
             }
             knownCounts = true;
             seenWakes = net.wakes;
@@ -997,7 +997,7 @@ namespace Husk.Creatures
 
         void MakeBody()
         {
-            var prefab = Resources.Load<GameObject>("Creatures/WillieBody");
+            var prefab = Resources.Load<GameObject>(WillieClips.BodyResource);
             if (prefab != null)
             {
                 body = Instantiate(prefab, transform);
@@ -1062,7 +1062,7 @@ namespace Husk.Creatures
         GameObject MakeBoat()
         {
             GameObject go;
-            var prefab = Resources.Load<GameObject>("Creatures/Willie/Boat");
+            var prefab = Resources.Load<GameObject>(WillieClips.BoatResource);
             if (prefab != null)
             {
                 go = Instantiate(prefab);
@@ -1105,9 +1105,9 @@ namespace Husk.Creatures
         {
             get
             {
-                if (boat == null) return 0.5f;
-                var helm = boat.transform.Find("Helm");
-                return helm != null ? helm.position.y - boat.transform.position.y : 0.5f;
+                if (boat == null) return WillieClips.BoatDeckHeight;
+                var helm = boat.transform.Find(WillieClips.BoatHelm);
+                return helm != null ? helm.position.y - boat.transform.position.y : WillieClips.BoatDeckHeight;
             }
         }
 
@@ -1123,7 +1123,7 @@ namespace Husk.Creatures
         void ShowWake()
         {
             WakesShown++;
-            Trigger("Whistle");
+            Trigger(WillieClips.Whistle);
             Puff(transform.position);
             if (sounds == null) return;
             AudioSource blast = OneShotAudio.Play(sounds.Get(WillieSounds.Kit.Sound.Blast), transform.position + Vector3.up * 2f,
@@ -1136,7 +1136,7 @@ namespace Husk.Creatures
         void BoatIn()
         {
             BoatRidesShown++;
-            SetBool("Steering", true);
+            SetBool(WillieClips.Steering, true);
             if (CoopLaunch.IsDedicatedServer) return;
             // Only one boat at a time. The first toot comes 3 to 5 s after the one played here.
             if (boat != null) Destroy(boat);
@@ -1154,7 +1154,7 @@ namespace Husk.Creatures
 
         void BoatOff()
         {
-            SetBool("Steering", false);
+            SetBool(WillieClips.Steering, false);
             if (boat == null) return;
             // boat is cleared at once, so ShowBody does not destroy the departing boat.
             StartCoroutine(BoatAway(boat));
@@ -1206,7 +1206,7 @@ namespace Husk.Creatures
             {
                 // Rises to the deck between 0.1 and 0.5 s with a 0.4 m arc on top. At k = 0.5 the
                 // lift is half the deck height plus 0.4 m.
-                float k = Mathf.InverseLerp(0.1f, 0.5f, t);
+                float k = Mathf.InverseLerp(WillieClips.BoardLeaveSeconds, WillieClips.BoardLandSeconds, t);
                 lift = DeckLift * Mathf.SmoothStep(0f, 1f, k) + Mathf.Sin(Mathf.PI * k) * 0.4f;
             }
             else if (s == WillieState.Dashing)
@@ -1217,7 +1217,7 @@ namespace Husk.Creatures
             {
                 // Hops from 0.5 m down to the ground between 0.1 and 0.55 s, with an arc of up to
                 // 1 m.
-                float k = Mathf.InverseLerp(0.1f, 0.55f, t);
+                float k = Mathf.InverseLerp(WillieClips.HopLeaveSeconds, WillieClips.HopLandSeconds, t);
                 lift = 0.5f * (1f - k) + Mathf.Sin(Mathf.PI * k) * 1f;
             }
             body.transform.localPosition = new Vector3(0f, lift, 0f);
@@ -1227,7 +1227,7 @@ namespace Husk.Creatures
             {
                 lastGagShown = gag;
                 gagStartY = transform.position.y;
-                if (gag == WillieGag.Squeeze) Trigger("Squeeze");
+                if (gag == WillieGag.Squeeze) Trigger(WillieClips.Squeeze);
             }
             if (standInBody != null)
             {
@@ -1237,12 +1237,12 @@ namespace Husk.Creatures
             }
 
             if (animator == null) return;
-            Set("Speed", onBoat ? 0f : ShownSpeed);
-            SetBool("Steering", onBoat);
+            Set(WillieClips.Speed, onBoat ? 0f : ShownSpeed);
+            SetBool(WillieClips.Steering, onBoat);
             if (Whistling(s) && Time.time >= nextWhistleMove)
             {
                 nextWhistleMove = Time.time + Random.Range(6f, 12f);
-                Trigger("Whistle");
+                Trigger(WillieClips.Whistle);
             }
         }
 
@@ -1266,7 +1266,7 @@ namespace Husk.Creatures
         {
             // The look-down move starts 0.4 s before the running ends, or at once for runs shorter
             // than that.
-            Trigger("LookDown", Mathf.Max(0f, airRun - 0.4f));
+            Trigger(WillieClips.LookDown, Mathf.Max(0f, airRun - WillieClips.LookDownLookSeconds));
         }
 
         void StartSqueeze()
@@ -1429,7 +1429,7 @@ namespace Husk.Creatures
 
         void Laugh()
         {
-            Trigger("Laugh");
+            Trigger(WillieClips.Laugh);
             if (sounds == null) return;
             // Random.Range excludes its upper bound here, so this picks kit sound 1, 2 or 3.
             AudioClip clip = sounds.Get((WillieSounds.Kit.Sound)(1 + Random.Range(0, 3)));

@@ -95,7 +95,7 @@ namespace Husk.Creatures
                     circle = ShadowBlob("Anchor's shadow")
                              ?? Disc("Anchor's shadow", 0.02f, new Color(0f, 0f, 0f, 0.8f));
                     circle.SetActive(false);
-                    prop = Prop("Creatures/Willie/Anchor",
+                    prop = Prop(WillieClips.AnchorResource,
                         PrimitiveType.Cube, new Vector3(0.25f, 1.6f, 0.25f),
                         new Color(0.12f, 0.12f, 0.12f));
                     // Must follow Prop, which records whether art was found. The fallback cube is
@@ -110,7 +110,7 @@ namespace Husk.Creatures
                     // sound plays.
                     if (!realBody)
                     {
-                        prop = Prop("Creatures/Willie/Knife", PrimitiveType.Cube,
+                        prop = Prop(WillieClips.KnifeResource, PrimitiveType.Cube,
                             new Vector3(0.05f, 0.04f, 0.45f), new Color(0.85f, 0.85f, 0.85f));
                     }
                     if (prop != null)
@@ -131,17 +131,17 @@ namespace Husk.Creatures
                     break;
                 case WillieTrick.Pie:
                     // a thin disc
-                    prop = Prop("Creatures/Willie/Pie", PrimitiveType.Cylinder,
+                    prop = Prop(WillieClips.PieResource, PrimitiveType.Cylinder,
                         new Vector3(0.3f, 0.04f, 0.3f), new Color(0.92f, 0.92f, 0.9f));
                     lasts = landsIn + 0.3f;
                     break;
                 case WillieTrick.Bomb:
-                    prop = Prop("Creatures/Willie/Bomb", PrimitiveType.Sphere,
+                    prop = Prop(WillieClips.BombResource, PrimitiveType.Sphere,
                         Vector3.one * 0.4f, new Color(0.04f, 0.04f, 0.04f));
                     lasts = landsIn + 0.6f;
                     break;
                 case WillieTrick.Peel:
-                    prop = Prop("Creatures/Willie/BananaPeel", PrimitiveType.Sphere,
+                    prop = Prop(WillieClips.BananaPeelResource, PrimitiveType.Sphere,
                         new Vector3(0.3f, 0.05f, 0.18f), new Color(0.78f, 0.78f, 0.72f));
                     // Peel, tacks, bomb and anchor all read tuning, so it must not be null for
                     // them.
@@ -494,9 +494,9 @@ namespace Husk.Creatures
 
         private GameObject Tacks()
         {
-            if (Resources.Load<GameObject>("Creatures/Willie/Tacks") != null)
+            if (Resources.Load<GameObject>(WillieClips.TacksResource) != null)
             {
-                return Prop("Creatures/Willie/Tacks", PrimitiveType.Cube,
+                return Prop(WillieClips.TacksResource, PrimitiveType.Cube,
                     Vector3.one, Color.grey);
             }
             // Fallback: small pins scattered over the radius.

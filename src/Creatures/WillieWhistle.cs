@@ -35,7 +35,7 @@ namespace Husk.Creatures
             var go = new GameObject("Brass steam whistle (Willie's relic)");
             go.transform.position = at;
             // The model from Willie's folder, if there is one.
-            var prefab = Resources.Load<GameObject>("Creatures/Willie/Whistle");
+            var prefab = Resources.Load<GameObject>(WillieClips.WhistleResource);
             if (prefab != null) Instantiate(prefab, go.transform);
             else
             {
