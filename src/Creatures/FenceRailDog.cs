@@ -353,16 +353,16 @@ namespace Husk.Creatures
         /// </summary>
         bool PickTarget()
         {
-            Watcher? keep = null, among = null, chosen = null;
+            Watcher? keep = null, firstSeer = null, closest = null;
             float nearest = float.MaxValue;
             foreach (Watcher w in watchers)
             {
                 if (!w.canBeTarget || SittingInThePlane(w.id) || SafeSeat.IsSafe(w.id)) continue;
                 if (w.id == targetId) keep = w;
                 // Only the first watcher who sees it is kept.
-                if (w.sees && among == null) among = w;
+                if (w.sees && firstSeer == null) firstSeer = w;
                 float d = (w.feet - transform.position).sqrMagnitude;
-                if (d < nearest) { nearest = d; chosen = w; }
+                if (d < nearest) { nearest = d; closest = w; }
             }
 
             // The watcher it was busy with is gone; start over rather than carry their state
@@ -374,8 +374,8 @@ namespace Husk.Creatures
             // eligible one. Otherwise take the first one that sees it in list order, then the
             // previous target, then the nearest.
             if (brain.State != DogState.Lurking && keep != null) pick = keep;
-            else if (Hunt.IsOn) pick = chosen;
-            else pick = among ?? keep ?? chosen;
+            else if (Hunt.IsOn) pick = closest;
+            else pick = firstSeer ?? keep ?? closest;
 
             // No target is recorded as ulong.MaxValue, which the reset check above relies on.
             if (pick == null) { targetId = ulong.MaxValue; return false; }
@@ -480,11 +480,11 @@ namespace Husk.Creatures
             {
                 case DogState.Charging:
                     {
-                        Vector3 away = target.feet - transform.position;
-                        away.y = 0f;
+                        Vector3 toFeet = target.feet - transform.position;
+                        toFeet.y = 0f;
                         // When the dog stands within 10 cm of the feet there is no direction to
                         // them, so it runs along its own facing.
-                        Vector3 toward = away.sqrMagnitude > 0.01f ? away.normalized : transform.forward;
+                        Vector3 toward = toFeet.sqrMagnitude > 0.01f ? toFeet.normalized : transform.forward;
 
                         // Past the player and on out, a little to one side. During the hunt the
                         // run goes straight over their feet.
@@ -656,7 +656,7 @@ namespace Husk.Creatures
             // x = 1.
             float halfHeight = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             float halfWidth = halfHeight * aspect;
-            float mgn = tuning.screenMargin;
+            float margin = tuning.screenMargin;
 
             // The head first, then the body.
             seenPoints[0] = HeadPoint;
@@ -671,7 +671,7 @@ namespace Husk.Creatures
                 float x = 0.5f + (p.x / p.z) / (2f * halfWidth);
                 float y = 0.5f + (p.y / p.z) / (2f * halfHeight);
                 // The margin keeps a point barely on the edge of the screen from counting as seen.
-                if (x < mgn || x > 1f - mgn || y < mgn || y > 1f - mgn) continue;
+                if (x < margin || x > 1f - margin || y < margin || y > 1f - margin) continue;
 
                 if (ClearLine(eye, world)) return true;
             }
@@ -700,10 +700,10 @@ namespace Husk.Creatures
             foreach (Vector3 point in new[] { head, body })
             {
                 Vector3 screen = eyes.WorldToViewportPoint(point);
-                float mgn = tuning.screenMargin;
+                float margin = tuning.screenMargin;
                 if (screen.z <= 0f || screen.z > tuning.sightDistance) continue;
-                if (screen.x < mgn || screen.x > 1f - mgn) continue;
-                if (screen.y < mgn || screen.y > 1f - mgn) continue;
+                if (screen.x < margin || screen.x > 1f - margin) continue;
+                if (screen.y < margin || screen.y > 1f - margin) continue;
                 if (!ClearLine(eyes.transform.position, point)) continue;
                 return true;
             }

@@ -354,13 +354,12 @@ namespace Husk.Creatures
         private void Think()
         {
             CoopRun run = CoopRun.Instance;
-            // This local list shadows the static list of mimics inside Think.
-            System.Collections.Generic.IReadOnlyList<NetPlayer> all = NetPlayer.All;
+            System.Collections.Generic.IReadOnlyList<NetPlayer> netPlayers = NetPlayer.All;
             players.Clear();
-            bool nightFalling = Hunt.IsOn;
-            for (int i = 0; i < all.Count; i++)
+            bool hunting = Hunt.IsOn;
+            for (int i = 0; i < netPlayers.Count; i++)
             {
-                NetPlayer p = all[i];
+                NetPlayer p = netPlayers[i];
                 // Escaped players and those SafeSeat marks safe are never handed to the brain.
                 if (p == null || !p.IsSpawned || p.State == RunPlayerState.Escaped ||
                     SafeSeat.IsSafe(p.OwnerClientId))
@@ -377,7 +376,7 @@ namespace Husk.Creatures
                     crouching = p.IsCrouching,
                     lit = p.FlameLit,
                     // In the hunt, out of the moonlight.
-                    shaded = nightFalling
+                    shaded = hunting
                         && !MoonCover.InMoonlight(p.transform.position, 6f)
                 });
             }
@@ -409,7 +408,7 @@ namespace Husk.Creatures
             run.ServerFoodLying(food);
 
             // Within 0.3 m past the stopping distance counts as arrived.
-            bool pastIt = !agent.pathPending && agent.isOnNavMesh &&
+            bool arrived = !agent.pathPending && agent.isOnNavMesh &&
                 agent.remainingDistance <= agent.stoppingDistance + 0.3f;
             voices.Tick(Time.realtimeSinceStartup);
             if (Time.time >= nextSpotLook)
@@ -417,7 +416,7 @@ namespace Husk.Creatures
                 nextSpotLook = Time.time + 20f;
                 LookForSpots();
             }
-            brain.Tick(Time.deltaTime, transform.position, players, food, nightFalling, pastIt);
+            brain.Tick(Time.deltaTime, transform.position, players, food, hunting, arrived);
 
             // Each brain result of ulong.MaxValue, or Ate below 0, means nothing happened this
             // tick.
@@ -507,7 +506,7 @@ namespace Husk.Creatures
             }
 
             Walk();
-            TellTheOthers(run, nightFalling);
+            TellTheOthers(run, hunting);
         }
 
         private void Walk()
@@ -863,9 +862,9 @@ namespace Husk.Creatures
             spot = default;
             // It tries 1.3 m out, then steps of 1.1 m, and the first spot that passes wins, so the
             // nearest usable one is kept.
-            for (float steps = 1.3f; steps <= 9f; steps += 1.1f)
+            for (float outBy = 1.3f; outBy <= 9f; outBy += 1.1f)
             {
-                if (!NavMesh.SamplePosition(centre + outward * steps,
+                if (!NavMesh.SamplePosition(centre + outward * outBy,
                     out NavMeshHit hit, 1.2f, NavMesh.AllAreas))
                 {
                     continue;
@@ -1095,18 +1094,18 @@ namespace Husk.Creatures
                 return;
             }
 
-            Transform ear = talker.Head != null ? talker.Head : talker.transform;
-            Vector3 mouth = transform.position + Vector3.up * 1.5f;
+            Transform talkerHead = talker.Head != null ? talker.Head : talker.transform;
+            Vector3 listenAt = transform.position + Vector3.up * 1.5f;
             // Measured from 1.5 m above its feet to the talker's head.
-            float heard = (mouth - ear.position).magnitude;
-            if (heard > VoiceTuning.Load().hearingDistance)
+            float distance = (listenAt - talkerHead.position).magnitude;
+            if (distance > VoiceTuning.Load().hearingDistance)
             {
                 return;
             }
 
             // Facing means the talker's head points within tuning.facingAngle of the mimic.
-            bool facing = Vector3.Angle(ear.forward, mouth - ear.position) <= tuning.facingAngle;
-            speech.HeardSomeone(now, heard, facing);
+            bool facing = Vector3.Angle(talkerHead.forward, listenAt - talkerHead.position) <= tuning.facingAngle;
+            speech.HeardSomeone(now, distance, facing);
             lastTalker = talker;
             lastTalkerAt = now;
         }
@@ -1159,20 +1158,20 @@ namespace Husk.Creatures
         {
             float now = Time.realtimeSinceStartup;
             // How close the nearest standing player other than the worn one is.
-            float heard = float.MaxValue;
+            float nearest = float.MaxValue;
             for (int i = 0; i < players.Count; i++)
             {
                 if (!players[i].up || players[i].id == brain.SkinOf)
                 {
                     continue;
                 }
-                heard = Mathf.Min(heard, Vector3.Distance(
+                nearest = Mathf.Min(nearest, Vector3.Distance(
                     players[i].position, transform.position));
             }
 
             // Nothing is asked of speech while a clip is still playing; 0 means silence and 2 is
             // counted as an answer.
-            int wants = now < sayingUntil ? 0 : speech.Tick(now, heard);
+            int wants = now < sayingUntil ? 0 : speech.Tick(now, nearest);
             if (wants == 0)
             {
                 return;
@@ -1192,7 +1191,7 @@ namespace Husk.Creatures
             }
 
             Say(clip);
-            speech.Said(now, clip.Seconds, heard);
+            speech.Said(now, clip.Seconds, nearest);
         }
 
         // A copy of a named voice, said out loud now unless it is still saying

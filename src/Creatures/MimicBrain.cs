@@ -173,9 +173,9 @@ namespace Husk.Creatures
             if (State != MimicState.GoingToFood && State != MimicState.Eating
                 && State != MimicState.Revealing
                 && State != MimicState.Scurrying
-                && NearestFood(me, food, tuning.foodNotice, out MimicFood food_NearestFood))
+                && NearestFood(me, food, tuning.foodNotice, out MimicFood nearestFood))
             {
-                FoodTarget = food_NearestFood.id;
+                FoodTarget = nearestFood.id;
                 Target = Nobody;
                 Enter(MimicState.GoingToFood);
             }

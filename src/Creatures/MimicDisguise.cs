@@ -127,8 +127,8 @@ namespace Husk.Creatures
             FigureCallFor = Nobody;
             // A non-positive dt returns here with Goal and Speed still holding last tick's values.
             if (dt <= 0f) return;
-            // Lure reads this dt through Time(), and Idle stands on this position, because neither
-            // is passed down to them.
+            // Lure reads this dt through LastDt(), and Idle stands on this position, because
+            // neither is passed down to them.
             lastDt = dt;
             lastMe = me;
             worn += dt;
@@ -238,7 +238,7 @@ namespace Husk.Creatures
                 double r = random.NextDouble();
                 // If search wins the roll but no spot is in range, the same r is below
                 // searchChance + apartChance, so it stands apart instead.
-                if (r < tuning.searchChance && NearestSpot(with.position, spots, out var found))
+                if (r < tuning.searchChance && RandomSpotNear(with.position, spots, out var found))
                 {
                     spot = found;
                     // The time allowed is the travel time at walk pace plus 8 s. For example, 20 m
@@ -369,7 +369,7 @@ namespace Husk.Creatures
 
             // Already inside home, the house is ruled out. With no river points the river is too,
             // and with both ruled out the distance check below fails and it retries in 15 s.
-            float towardHouse = inHome(me) ? float.MaxValue : Flat(me, home);
+            float towardHome = inHome(me) ? float.MaxValue : Flat(me, home);
             float towardRiver = float.MaxValue;
             Vector3 nearRiver = me;
             if (river != null)
@@ -379,11 +379,11 @@ namespace Husk.Creatures
                     if (d < towardRiver) { towardRiver = d; nearRiver = p; }
                 }
 
-            float away = Mathf.Min(towardHouse, towardRiver);
+            float away = Mathf.Min(towardHome, towardRiver);
             if (away > tuning.lureMaxDistance) { lureIn = 15f; return; }
 
             // A tie goes to home. true means the lure heads for home.
-            lureToForest = towardHouse <= towardRiver;
+            lureToForest = towardHome <= towardRiver;
             lureTo = lureToForest ? home : nearRiver;
             lureFrom = me;
             // This is at least 1 so the partway call below always needs some distance.
@@ -413,7 +413,7 @@ namespace Husk.Creatures
             bool behind = NearestUp(me, players, tuning.lureFollowDistance, out var who);
             // Time spent with no follower in range adds up. Any tick with a follower in range sets
             // it back to zero.
-            unfollowed = behind ? 0f : unfollowed + Time();
+            unfollowed = behind ? 0f : unfollowed + LastDt();
             if (unfollowed >= tuning.lureLoseSeconds) { EndLure(); return; }
 
             // Back at the thing being protected, or out at the river: there is nothing more to bring.
@@ -448,7 +448,7 @@ namespace Husk.Creatures
 
             if (lookingBack > 0f)
             {
-                lookingBack -= Time();
+                lookingBack -= LastDt();
                 Speed = 0f;
                 // While looking back it stands with its goal on the follower, or on itself if no
                 // one is in range.
@@ -457,7 +457,7 @@ namespace Husk.Creatures
             }
 
             // The look-back timer only runs while it is walking.
-            lookBackIn -= Time();
+            lookBackIn -= LastDt();
             if (lookBackIn <= 0f)
             {
                 lookBackIn = Between(tuning.lookBackEveryMin, tuning.lookBackEveryMax);
@@ -477,7 +477,7 @@ namespace Husk.Creatures
             Enter(DisguiseMode.Tagging, 0f);
         }
 
-        private float Time() => lastDt;
+        private float LastDt() => lastDt;
 
         private void Enter(DisguiseMode mode, float length)
         {
@@ -515,7 +515,7 @@ namespace Husk.Creatures
         }
 
         /// <summary>A random one of the spots within reach of the player.</summary>
-        private bool NearestSpot(Vector3 near, IReadOnlyList<Vector3> spots, out Vector3 found)
+        private bool RandomSpotNear(Vector3 near, IReadOnlyList<Vector3> spots, out Vector3 found)
         {
             found = default;
             if (spots == null || spots.Count == 0) return false;

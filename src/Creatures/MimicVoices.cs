@@ -93,17 +93,17 @@ namespace Husk.Creatures
             if (frame == null || frame.Length == 0) return;
             // owner, 2026-11-21 (questions 110-114): a gap longer than a pause but shorter than the clip gap is a
             // pause inside the phrase, kept in whole frames so it is played back as it was said.
-            byte said = 0;
+            byte pause = 0;
             // Example: a 0.30-second gap stores round(15) - 1 = 14 frames of pause; the 1 taken
             // off is the arriving frame's own 20 milliseconds. Gaps of 0.25 or less store 0, and
             // gaps over clipGapSeconds start a new phrase instead.
-            if (lastHeard.TryGetValue(player, out float le))
+            if (lastHeard.TryGetValue(player, out float lastAt))
             {
                 // Closed before the new frame is added, so that frame opens the next phrase with
                 // no pause.
-                if (now - le > tuning.clipGapSeconds) Close(player);
-                else if (now - le > PauseSeconds)
-                    said = (byte)Math.Min(255, (int)Math.Round((now - le) / FrameSeconds) - 1);
+                if (now - lastAt > tuning.clipGapSeconds) Close(player);
+                else if (now - lastAt > PauseSeconds)
+                    pause = (byte)Math.Min(255, (int)Math.Round((now - lastAt) / FrameSeconds) - 1);
             }
             lastHeard[player] = now;
             if (!open.TryGetValue(player, out List<byte[]> current))
@@ -119,11 +119,11 @@ namespace Husk.Creatures
                 current = new List<byte[]>();
                 open[player] = current;
                 openPauses[player] = new List<byte>();
-                said = 0;
+                pause = 0;
             }
             // Copied, so a caller that reuses its buffer cannot change a stored frame.
             current.Add((byte[])frame.Clone());
-            openPauses[player].Add(said);
+            openPauses[player].Add(pause);
         }
 
         /// <summary>Close the phrase a player finished with, once their silence is long enough.</summary>
@@ -142,7 +142,7 @@ namespace Husk.Creatures
             // Returning when nothing is open means a second Close does nothing.
             if (!open.TryGetValue(player, out List<byte[]> current)) return;
             open.Remove(player);
-            openPauses.TryGetValue(player, out List<byte> said);
+            openPauses.TryGetValue(player, out List<byte> pauses);
             openPauses.Remove(player);
 
             // Trim the silence from both ends; only silent frames are trimmed, so a phrase never loses its own words.
@@ -160,7 +160,7 @@ namespace Husk.Creatures
                 clip.frames.Add(current[i]);
                 // A pause is only between frames spoken together; the first frame kept carries none of the
                 // silence that was trimmed off before it.
-                clip.pauses.Add(i == start || said == null || i >= said.Count ? (byte)0 : said[i]);
+                clip.pauses.Add(i == start || pauses == null || i >= pauses.Count ? (byte)0 : pauses[i]);
                 if (!IsSilent(current[i])) voiced++;
             }
             // frames.Count is at least MinFrames, itself at least 1, so there is no division by

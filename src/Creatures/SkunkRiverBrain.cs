@@ -192,16 +192,16 @@ namespace Husk.Creatures
         {
             Target = Nobody;
 
-            // Resting blocks any new surfacing, so a dive or a burn always leads to a wait. soft
-            // and softSpot are assigned by whichever finder runs.
-            if (!Resting && (hunting ? FindPrey(players, out var soft, out int softSpot)
-                                     : FindWaker(players, out soft, out softSpot)))
+            // Resting blocks any new surfacing, so a dive or a burn always leads to a wait. found
+            // and foundSpot are assigned by whichever finder runs.
+            if (!Resting && (hunting ? FindPrey(players, out var found, out int foundSpot)
+                                     : FindWaker(players, out found, out foundSpot)))
             {
-                Target = soft.id;
-                Spot = softSpot;
+                Target = found.id;
+                Spot = foundSpot;
                 Surfaced = true;
-                ScareOf = soft.id;
-                Goal = SkunkRiverPlaces.Spots[softSpot].water;
+                ScareOf = found.id;
+                Goal = SkunkRiverPlaces.Spots[foundSpot].water;
                 Speed = 0f;
                 Enter(RiverState.Surfacing);
                 return;

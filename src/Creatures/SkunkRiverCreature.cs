@@ -92,7 +92,7 @@ namespace Husk.Creatures
         public static readonly List<RiverPlayer> TestPlayers = new List<RiverPlayer>();
 
         // The dive: from where it went in to where it goes under.
-        Vector3 handFrom, handTo;
+        Vector3 diveFrom, diveTo;
 
         // The climb out: from the water's edge up onto the bank spot the brain chose.
         float climbTopY;               // the body's y at the start of the climb
@@ -364,14 +364,14 @@ namespace Husk.Creatures
 
             bool hunting = Hunt.IsOn;
             // Standing where it was asked to go.
-            bool notThere = agent.enabled && agent.isOnNavMesh && !agent.pathPending
-                            && agent.remainingDistance <= agent.stoppingDistance + 0.5f;
+            bool arrived = agent.enabled && agent.isOnNavMesh && !agent.pathPending
+                           && agent.remainingDistance <= agent.stoppingDistance + 0.5f;
 
             RiverState before = brain.State;
             // The flags read below (Surfaced, ClimbStarted, Bit and so on) describe this tick.
             // They are handled before Move so that positions set by OnSurfaced, OnClimb and Land
             // are in place when Move reads them.
-            brain.Tick(Time.deltaTime, transform.position, players, hunting, notThere);
+            brain.Tick(Time.deltaTime, transform.position, players, hunting, arrived);
 
             // While sent away nothing below runs: no events, no Move, so it stays where it was
             // placed under the water.
@@ -458,11 +458,11 @@ namespace Husk.Creatures
                 {
                     if (agent.enabled) agent.enabled = false;
                     float t = Mathf.Clamp01(brain.TimeInState / tuning.diveSeconds);
-                    Vector3 where = Vector3.Lerp(handFrom, handTo, Mathf.SmoothStep(0f, 1f, t));
+                    Vector3 where = Vector3.Lerp(diveFrom, diveTo, Mathf.SmoothStep(0f, 1f, t));
                     transform.position = where;
-                    // Looks past handTo along the dive line. If the two points match on the flat,
+                    // Looks past diveTo along the dive line. If the two points match on the flat,
                     // FaceFlat leaves the rotation as it is.
-                    FaceFlat(handTo + (handTo - handFrom), 360f);
+                    FaceFlat(diveTo + (diveTo - diveFrom), 360f);
                     break;
                 }
             }
@@ -521,13 +521,13 @@ namespace Husk.Creatures
         void OnDive()
         {
             if (agent.enabled) agent.enabled = false;
-            handFrom = transform.position;
-            handTo = new Vector3(brain.Goal.x, WaterY - 1.08f, brain.Goal.y);
+            diveFrom = transform.position;
+            diveTo = new Vector3(brain.Goal.x, WaterY - 1.08f, brain.Goal.y);
             // A dive goal more than 6 m away on the flat is dropped in favour of going straight
             // down by HiddenDepth. Otherwise the end point is 1.08 below the surface.
-            if (Vector3.Distance(new Vector3(handFrom.x, 0f, handFrom.z),
-                                 new Vector3(handTo.x, 0f, handTo.z)) > 6f)
-                handTo = new Vector3(handFrom.x, handFrom.y - HiddenDepth, handFrom.z);
+            if (Vector3.Distance(new Vector3(diveFrom.x, 0f, diveFrom.z),
+                                 new Vector3(diveTo.x, 0f, diveTo.z)) > 6f)
+                diveTo = new Vector3(diveFrom.x, diveFrom.y - HiddenDepth, diveFrom.z);
         }
 
         void Walk(Vector3 where, float speed)

@@ -632,11 +632,11 @@ TellTheOthers();
             YukiNet want = owner.Yuki;
             Vector3 at = want.position;
             // Ease towards the told place; a big jump is taken at once.
-            float look = 1f - Mathf.Exp(-10f * dt);
+            float ease = 1f - Mathf.Exp(-10f * dt);
             // The squared value 25 is 5 m. Beyond that, easing would drag him visibly across the
             // map, so he snaps.
-            transform.position = (at - transform.position).sqrMagnitude > 25f ? at : Vector3.Lerp(transform.position, at, look);
-            transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.Euler(0f, want.yaw, 0f), look);
+            transform.position = (at - transform.position).sqrMagnitude > 25f ? at : Vector3.Lerp(transform.position, at, ease);
+            transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.Euler(0f, want.yaw, 0f), ease);
             Speed = want.speed;
             Sitting = want.pose == PoseSit;
             ShowPose(want.pose, want.speed);

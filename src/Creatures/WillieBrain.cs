@@ -287,7 +287,7 @@ namespace Husk.Creatures
         {
             // On spotting someone, Goal is left as the wander goal for this tick. Stalk sets it on
             // the next.
-            if (PickTarget(me, players, out var seen)) { Enter(WillieState.Stalking); Speed = tuning.walkSpeed; return; }
+            if (PickTarget(me, players, out _)) { Enter(WillieState.Stalking); Speed = tuning.walkSpeed; return; }
             wanderFor -= step;
             // timer below 1e-4 catches the call made on the same tick he entered Wandering.
             if (arrived || wanderFor <= 0f || timer < 1e-4f)
@@ -321,12 +321,12 @@ namespace Husk.Creatures
 
         void Dash(Vector3 me, IList<WilliePlayer> players, bool hunting)
         {
-            bool current = PickTarget(me, players, out var target);
+            bool sawSomeone = PickTarget(me, players, out var target);
             // With nobody seen, the last Goal stays, and the check below hops him off this tick.
-            if (current) Goal = WilliePlaces.OutOfTheHouse(new Vector2(target.feet.x, target.feet.z));
+            if (sawSomeone) Goal = WilliePlaces.OutOfTheHouse(new Vector2(target.feet.x, target.feet.z));
             Speed = hunting ? tuning.huntDashSpeed : tuning.dashSpeed;
             // Hops off next to them, or if there is nobody to run after — or at the end of his time.
-            if (!current || Flat(me, target.feet) <= tuning.hopOffDistance || timer >= tuning.dashMaxSeconds)
+            if (!sawSomeone || Flat(me, target.feet) <= tuning.hopOffDistance || timer >= tuning.dashMaxSeconds)
             { HoppedOff = true; Speed = 0f; Enter(WillieState.HoppingOff); }
         }
 

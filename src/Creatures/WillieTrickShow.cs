@@ -331,11 +331,11 @@ namespace Husk.Creatures
                     : new Vector3(CircleRadius * 2f, 0.01f, CircleRadius * 2f);
             }
             // In on the last stretch of its call, down to where its bottom ends.
-            var arm = landsIn - 0.25f;
-            if (age >= arm && prop != null)
+            var fallStart = landsIn - 0.25f;
+            if (age >= fallStart && prop != null)
             {
                 prop.SetActive(true);
-                float u = Mathf.Clamp01((age - arm) / 0.25f);
+                float u = Mathf.Clamp01((age - fallStart) / 0.25f);
                 float y;
                 // Falls from high up, rests a moment, then is pulled back up.
                 if (age < landsIn)
