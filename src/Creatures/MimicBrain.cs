@@ -150,8 +150,7 @@ namespace Husk.Creatures
             // event happens. A tick with dt of zero or less still clears them but advances
             // nothing.
             StrikeStarted = CopyStarted = ScreechNow = RevealStarted = TrueRevealStarted = false;
-            ulong none = Nobody;
-            LetGo = TookSkin = Struck = none;
+            LetGo = TookSkin = Struck = Nobody;
             StruckDamage = 0f;
             Ate = -1;
             // Timers do not move on a non-positive dt.

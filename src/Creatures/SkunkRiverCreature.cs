@@ -458,8 +458,7 @@ namespace Husk.Creatures
                 {
                     if (agent.enabled) agent.enabled = false;
                     float t = Mathf.Clamp01(brain.TimeInState / tuning.diveSeconds);
-                    Vector3 where = Vector3.Lerp(diveFrom, diveTo, Mathf.SmoothStep(0f, 1f, t));
-                    transform.position = where;
+                    transform.position = Vector3.Lerp(diveFrom, diveTo, Mathf.SmoothStep(0f, 1f, t));
                     // Looks past diveTo along the dive line. If the two points match on the flat,
                     // FaceFlat leaves the rotation as it is.
                     FaceFlat(diveTo + (diveTo - diveFrom), 360f);
