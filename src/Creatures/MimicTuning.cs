@@ -48,7 +48,7 @@ namespace Husk.Creatures
         [Header("True form")]
         [Tooltip("Ambling about its home (metres a second; its Walk clip is made for 1.0).")]
         [Min(0.3f)] public float wanderSpeed = 1.0f;
-        // owner, 2026-11-21 (question 109): with one in each forest, each is slower (was 5.5): a player running
+        // owner, 2026-11-21: with one in each forest, each is slower (was 5.5): a player running
         // (4.4) only just loses ground to it.
         [Tooltip("Going for a player in its forest (its Charge clip is made for 5.5). Owner, question 109: " +
                  "with one in each forest, each is slower (was 5.5): a player running (4.4) only just loses " +

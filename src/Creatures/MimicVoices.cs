@@ -28,8 +28,8 @@ namespace Husk.Creatures
             /// </summary>
             public float clarity;                          // voiced frames / all frames
             public int heardOrder;
-            // owner, 2026-11-21: a phrase keeps the pauses said inside it, one entry a frame (questions 110-114:
-            // per-syllable pauses lost the sentences' own rhythm). 0 between frames spoken together.
+            // owner, 2026-11-21: a phrase keeps the pauses said inside it, one entry a frame
+            // (per-syllable pauses lost the sentences' own rhythm). 0 between frames spoken together.
             public readonly List<byte> pauses = new List<byte>();
 
             /// <summary>
@@ -91,7 +91,7 @@ namespace Husk.Creatures
             // An empty frame is dropped before lastHeard is touched, so it does not count as
             // speech.
             if (frame == null || frame.Length == 0) return;
-            // owner, 2026-11-21 (questions 110-114): a gap longer than a pause but shorter than the clip gap is a
+            // owner, 2026-11-21: a gap longer than a pause but shorter than the clip gap is a
             // pause inside the phrase, kept in whole frames so it is played back as it was said.
             byte pause = 0;
             // Example: a 0.30-second gap stores round(15) - 1 = 14 frames of pause; the 1 taken

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Husk.Creatures
 {
     /// <summary>
-    /// The way a player moves, watched on the server (owner, 2026-11-21 (question 109): "its posture exactly like the
+    /// The way a player moves, watched on the server (owner, 2026-11-21: "its posture exactly like the
     /// player we copied, they should crouch identically, use their lighter exactly the same, climb, jump, sprint,
     /// etc"). The mimic learns it once it has a skin, and plays it back: how often it sprints, how long it holds
     /// still, how often it hops up, how often it goes low, how long it keeps its lighter lit.
