@@ -191,7 +191,7 @@ namespace Husk.Net
             // the argument reaches CatchUpRpc as null. A flag of true followed by a zero-length
             // array arrives as an empty array, not null, so the method can tell "nothing sent"
             // from "sent but empty". For example, if only the doorsLocked array is present, the
-            // stream holds five false flags, then true and a bool[], then two more false flags.
+            // stream holds five false flags, then true and a bool[], then three more false flags.
             reader.ReadValueSafe(out bool hasFoundItems);
             // Each array starts as null so that a false flag leaves it null when it is passed on.
             int[] foundItems = null;
